@@ -1,0 +1,293 @@
+namespace DeployLX.Licensing.Limits
+{
+	using System;
+	using System.ComponentModel;
+	using System.Globalization;
+	using System.Runtime.CompilerServices;
+
+	[Serializable, TypeConverter(typeof(TriBoolConverter))]
+	internal struct TriBool : IFormattable, IComparable
+	{
+		public const TriBoolValue No = TriBoolValue.No;
+		public const TriBoolValue Yes = TriBoolValue.Yes;
+		public const TriBoolValue Default = TriBoolValue.Default;
+		
+		// Fields
+		private TriBoolValue _value;
+
+		// Methods
+		public TriBool(TriBoolValue c)
+		{
+			_value = c;
+		}
+
+		public TriBool(bool c)
+		{
+			_value = (TriBoolValue)(c ? 1 : 0);
+		}
+
+		// Properties
+		public TriBoolValue Value
+		{
+			get
+			{
+				return _value;
+			}
+			set
+			{
+				_value = value;
+			}
+		}
+
+
+		public bool HasValue
+		{
+			get
+			{
+				return (_value != TriBoolValue.Default);
+			}
+		}
+		// Methods
+		public int CompareTo(object obj)
+		{
+			TriBool d = (TriBool)obj;
+			if (!HasValue && !d.HasValue)
+			{
+				return 0;
+			}
+			if (!HasValue)
+			{
+				return -1;
+			}
+			if (!d.HasValue)
+			{
+				return 1;
+			}
+			return Value.CompareTo(d.Value);
+		}
+
+		public override string ToString()
+		{
+			return ToString("", CultureInfo.InvariantCulture);
+		}
+
+		public string ToString(string format, IFormatProvider formatProvider)
+		{
+			return Value.ToString();
+		}
+
+		public bool ValueOr(bool c)
+		{
+			if (_value == TriBoolValue.Default)
+			{
+				return c;
+			}
+			return (_value == TriBoolValue.Yes);
+		}
+
+		// Operators
+		public static bool operator ==(TriBool value, TriBool value2)
+		{
+			return value.Equals(value2);
+		}
+
+		public static bool operator <(TriBool value, TriBool value2)
+		{
+			return (value.CompareTo(value2) < 0);
+		}
+
+		public static bool operator >(TriBool value, TriBool value2)
+		{
+			return (value.CompareTo(value2) > 0);
+		}
+
+		public static bool operator !=(TriBool value, TriBool value2)
+		{
+			return !value.Equals(value2);
+		}
+
+		// Implicit Booleans
+		public static implicit operator bool(TriBool value)
+		{
+			if (!value.HasValue)
+			{
+				throw new SecureLicenseException("E_ValueNotSet");
+			}
+			return (value.Value == TriBoolValue.Yes);
+		}
+
+		public static implicit operator TriBool(bool value) 
+		{
+			return new TriBool((TriBoolValue)(value ? 1 : 0));
+		}
+
+		// Implicit Ints
+		public static implicit operator TriBool(int value)
+		{
+			if (value == 1)
+			{
+				return new TriBool(TriBoolValue.Yes);
+			}
+			if (value == 0)
+			{
+				return new TriBool(TriBoolValue.No);
+			}
+			return TriBoolValue.Default;
+		}
+
+		public static implicit operator int(TriBool value)
+		{
+			return (int)value.Value;
+		}
+
+		public static implicit operator TriBool(TriBoolValue value)
+		{
+			return new TriBool(value);
+		}
+
+		public static implicit operator TriBoolValue(TriBool value)
+		{
+			return value.Value;
+		}
+
+		// Parsing
+		public static TriBool Parse(string c)
+		{
+			if ((c == null) || (c.Length == 0))
+			{
+				return TriBoolValue.Default;
+			}
+			if ((string.Compare(c, "Default", true) == 0) || (c == "D"))
+			{
+				return TriBoolValue.Default;
+			}
+			if ((((string.Compare(c, "Yes", true) == 0) || (string.Compare(c, "True", true) == 0)) || ((c == "T") || (c == "1"))) || (c == "Y"))
+			{
+				return TriBoolValue.Yes;
+			}
+			if ((((string.Compare(c, "No", true) == 0) || (string.Compare(c, "False", true) == 0)) || ((c == "F") || (c == "0"))) || (c == "N"))
+			{
+				return (TriBool)TriBoolValue.No;
+			}
+			throw new InvalidCastException();
+		}
+
+		public override bool Equals(object obj)
+		{
+			if (obj == null)
+			{
+				return false;
+			}
+			TriBool d = (TriBool)obj;
+			return (_value == d.Value);
+		}
+
+		public override int GetHashCode()
+		{
+			return _value.GetHashCode();
+		}
+	}
+
+	internal sealed class TriBoolConverter : TypeConverter
+	{
+		// Methods
+		public TriBoolConverter()
+		{
+		}
+
+		public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+		{
+			if ((sourceType == typeof(string)) || (sourceType == typeof(bool)) || (sourceType == typeof(TriBoolValue)))
+			{
+				return true;
+			}
+			return base.CanConvertFrom(context, sourceType);
+		}
+
+		public override bool CanConvertTo(ITypeDescriptorContext context, Type destinationType)
+		{
+			if ((((destinationType == typeof(string)) || (destinationType == typeof(bool))) || (destinationType == typeof(TriBoolValue))) || (destinationType == typeof(System.ComponentModel.Design.Serialization.InstanceDescriptor)))
+			{
+				return true;
+			}
+			return base.CanConvertTo(context, destinationType);
+		}
+
+		public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+		{
+			string c = value as string;
+			if (c != null)
+			{
+				return new TriBool((TriBoolValue)Enum.Parse(typeof(TriBoolValue), c, true));
+			}
+			if (value is bool)
+			{
+				return new TriBool((bool)value);
+			}
+			if (value is TriBoolValue)
+			{
+				return new TriBool((TriBoolValue)value);
+			}
+			return base.ConvertFrom(context, culture, value);
+		}
+
+		public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
+		{
+			if (destinationType == null)
+			{
+				throw new ArgumentNullException("destinationType");
+			}
+			if (destinationType == typeof(string))
+			{
+				if (value == null)
+				{
+					return null;
+				}
+				TriBool c1 = (TriBool)value;
+				return c1.ToString(null, culture);
+			}
+			if (destinationType == typeof(bool))
+			{
+				return (bool)((TriBool)value);
+			}
+			if (destinationType == typeof(TriBoolValue))
+			{
+				return ((TriBool)value).Value;
+			}
+			if (destinationType != typeof(System.ComponentModel.Design.Serialization.InstanceDescriptor))
+			{
+				return base.ConvertTo(context, culture, value, destinationType);
+			}
+			object[] args;
+			TriBool c2 = (TriBool)value;
+			object[] argArray = new object[1];
+			argArray[0] = c2.Value;
+			args = argArray;
+			Type[] types;
+			Type[] typeArray = new Type[1];
+			typeArray[0] = typeof(TriBoolValue);
+			types = typeArray;
+			System.Reflection.ConstructorInfo constructor = typeof(TriBool).GetConstructor(types);
+			return new System.ComponentModel.Design.Serialization.InstanceDescriptor(constructor, args);
+		}
+
+		public override bool GetStandardValuesSupported(ITypeDescriptorContext context)
+		{
+			return true;
+		}
+
+		public override bool GetStandardValuesExclusive(ITypeDescriptorContext context)
+		{
+			return true;
+		}
+
+		public override TypeConverter.StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
+		{
+			TriBool[] values_ = new TriBool[3];
+			values_[0] = new TriBool(TriBoolValue.Default);
+			values_[1] = new TriBool(TriBoolValue.Yes);
+			values_[2] = new TriBool(TriBoolValue.No);
+			return new TypeConverter.StandardValuesCollection((System.Collections.ICollection)values_);
+		}
+	}
+}
