@@ -72,14 +72,14 @@ namespace Prirador.Licensing.Registration
     {
       if (products != null)
       {
-        SPFarmUtility.SetProperty("VIRTOSOFTWARE_LICENSED_PRODUCTS", GetXmlFromProducts(products));
+        SPFarmUtility.SetFarmProperty("VIRTOSOFTWARE_LICENSED_PRODUCTS", GetXmlFromProducts(products));
       }
     }
 
     public PriradorProducts LoadProducts()
     {
       // An empty or missing property gives an empty list, never null.
-      var products = SPFarmUtility.GetProperty("VIRTOSOFTWARE_LICENSED_PRODUCTS");
+      var products = SPFarmUtility.GetFarmProperty("VIRTOSOFTWARE_LICENSED_PRODUCTS");
       if (!string.IsNullOrEmpty(products))
       {
         return ParseXmlToProducts(products);

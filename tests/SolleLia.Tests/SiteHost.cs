@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using System.Web;
+using System.Web.Hosting;
+using Microsoft.SharePoint.Administration;
+
+namespace SolleLia.Tests
+{
+    /// <summary>
+    /// The example site (site/web.config and site/Global.asax) hosted by ASP.NET in this process: requests run
+    /// through the real pipeline, the module that web.config registers and the farm that Global.asax makes.
+    /// </summary>
+    public sealed class SiteHost : MarshalByRefObject
+    {
+        static SiteHost shared;
+
+        internal static SiteHost Shared => shared ?? (shared = Start());
+
+        static SiteHost Start()
+        {
+            string site = Path.Combine(Path.GetTempPath(), "sollelia-site-" + Guid.NewGuid().ToString("N"));
+            string source = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "site"));
+            Directory.CreateDirectory(Path.Combine(site, "bin"));
+            Directory.CreateDirectory(Path.Combine(site, "Features", "Prirador", "Products"));
+            foreach (string name in new[] { "web.config", "Global.asax" })
+                File.Copy(Path.Combine(source, name), Path.Combine(site, name));
+            foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
+                File.Copy(dll, Path.Combine(site, "bin", Path.GetFileName(dll)));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Products", "Products.xml"),
+                Path.Combine(site, "Features", "Prirador", "Products", "Products.xml"));
+            var host = (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", site);
+            host.Get("http://127.0.0.1:8090/");
+            return host;
+        }
+
+        public override object InitializeLifetimeService() => null;
+
+        /// <summary>Runs one GET request; returns the status, then the Location header or the body.</summary>
+        public string[] Get(string url)
+        {
+            var output = new StringWriter();
+            var request = new Request(new Uri(url), output);
+            HttpRuntime.ProcessRequest(request);
+            request.Done.WaitOne(TimeSpan.FromSeconds(30));
+            return new[] { request.Status.ToString(), request.Location ?? output.ToString() };
+        }
+
+        /// <summary>Adds an item to the SolleLia list in Central Administration, inside the site's farm.</summary>
+        public void Store(string shortUrl, string longUrl)
+        {
+            var item = SPAdministrationWebApplication.Local.Sites[0].RootWeb.Lists["SolleLia"].Items.Add();
+            item["ShortUrl"] = shortUrl;
+            item["LongUrl"] = longUrl;
+            item.Update();
+        }
+
+        sealed class Request : SimpleWorkerRequest
+        {
+            readonly Uri uri;
+            internal readonly System.Threading.ManualResetEvent Done = new System.Threading.ManualResetEvent(false);
+            internal int Status = 200;
+            internal string Location;
+
+            internal Request(Uri uri, TextWriter output) : base(uri.AbsolutePath.TrimStart('/'), uri.Query.TrimStart('?'), output) { this.uri = uri; }
+
+            public override string GetServerName() => uri.Host;
+            public override int GetLocalPort() => uri.Port;
+            public override string GetLocalAddress() => uri.Host;
+            public override string GetKnownRequestHeader(int index) =>
+                index == HeaderHost ? uri.Authority : base.GetKnownRequestHeader(index);
+            public override void SendStatus(int statusCode, string statusDescription) { Status = statusCode; }
+            public override void SendKnownResponseHeader(int index, string value)
+            {
+                if (index == HeaderLocation) Location = value;
+            }
+            public override void SendUnknownResponseHeader(string name, string value)
+            {
+                if (name == "Location") Location = value;
+            }
+            public override void EndOfRequest() { base.EndOfRequest(); Done.Set(); }
+        }
+    }
+}
