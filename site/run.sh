@@ -12,11 +12,8 @@ if ! command -v fastcgi-mono-server4 >/dev/null || ! command -v nginx >/dev/null
 fi
 
 dotnet build "$here/../src/SolleLia.csproj" -c Release -o "$out/build" -v q -nologo
-rm -rf "$out/www"
-mkdir -p "$out/www/bin" "$out/www/Features/Prirador/Products" "$out/logs" "$out/tmp"
-cp "$out/build/"*.dll "$out/www/bin/"
-cp "$here/web.config" "$here/Global.asax" "$out/www/"
-cp "$here/../src/Prirador/EventHandlers/Features/Products/Products.xml" "$out/www/Features/Prirador/Products/"
+"$here/layout.sh" "$out/www" "$out/build"
+mkdir -p "$out/logs" "$out/tmp"
 
 cat > "$out/nginx.conf" <<CONF
 daemon off;

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Web;
 using System.Web.Hosting;
@@ -7,7 +8,7 @@ using Microsoft.SharePoint.Administration;
 namespace SolleLia.Tests
 {
     /// <summary>
-    /// The example site (site/web.config and site/Global.asax) hosted by ASP.NET in this process: requests run
+    /// The example site, laid out by site/layout.sh, hosted by ASP.NET in this process: requests run
     /// through the real pipeline, the module that web.config registers and the farm that Global.asax makes.
     /// </summary>
     public sealed class SiteHost : MarshalByRefObject
@@ -19,15 +20,8 @@ namespace SolleLia.Tests
         static SiteHost Start()
         {
             string site = Path.Combine(Path.GetTempPath(), "sollelia-site-" + Guid.NewGuid().ToString("N"));
-            string source = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "site"));
-            Directory.CreateDirectory(Path.Combine(site, "bin"));
-            Directory.CreateDirectory(Path.Combine(site, "Features", "Prirador", "Products"));
-            foreach (string name in new[] { "web.config", "Global.asax" })
-                File.Copy(Path.Combine(source, name), Path.Combine(site, name));
-            foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
-                File.Copy(dll, Path.Combine(site, "bin", Path.GetFileName(dll)));
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Products", "Products.xml"),
-                Path.Combine(site, "Features", "Prirador", "Products", "Products.xml"));
+            string layout = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "site", "layout.sh"));
+            Process.Start(new ProcessStartInfo("bash", $"\"{layout}\" \"{site}\" \"{AppDomain.CurrentDomain.BaseDirectory}\"") { UseShellExecute = false }).WaitForExit();
             var host = (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", site);
             host.Get("http://127.0.0.1:8090/");
             return host;
