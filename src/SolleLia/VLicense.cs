@@ -61,12 +61,12 @@ namespace SolleLia
             {
                 // An activated or full license returns before the panel is touched, so no warning
                 // box is added.
-                if (license.Activated == true || license.Full_Version == true)
+                if (license.IsActivated == true || license.Full_Version == true)
                 {return true;}
-                if (license.Trial_Version == true)
+                if (license.HasTrialLimit == true)
                 {
                     // EvaluationExpires is the time remaining in the trial.
-                    TimeSpan ts = license.Get_Usage().EvaluationExpires;
+                    TimeSpan ts = license.GetUsageInfo().EvaluationExpires;
                     string TT;
                     // Whole days are shown when there is at least one, otherwise hours. For
                     // example, 1 day 5 hours shows "1 days", 0 days 5 hours shows "5 hours", and

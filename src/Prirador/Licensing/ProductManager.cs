@@ -221,14 +221,14 @@ namespace Prirador.Licensing
     {
       // The enterprise key overrides the normal storage key. ClearLicenseValue applies the same
       // rule, but decides it from the type name "ELicense" instead.
-      var storKeyName = LicenseSettings2.GetStorageKey();
+      var storKeyName = LicenseSettings2.GetProductTag();
 
-      if (LicenseSettings2.IsEnterpriseLicense())
+      if (LicenseSettings2.IsEnterpriseLicensed())
       {
         storKeyName = "PriradorSoftwareEnterpriseLicense";
       }
 
-      if (PersistedStorage.ContainsKey(targetServer, storKeyName))
+      if (PersistedStorage.HasProperty(targetServer, storKeyName))
       {
         // The stored property is returned as text and handed to LoadXml as license file content.
         return targetServer.Properties[storKeyName].ToString();
@@ -289,11 +289,11 @@ namespace Prirador.Licensing
       }
       else
       {
-        storKeyName = LicenseSettings2.GetStorageKey();
+        storKeyName = LicenseSettings2.GetProductTag();
       }
 
       // GetSPServerObjById throws when the id is unknown, so nothing is removed in that case.
-      PersistedStorage.RemoveValue(GetSPServerObjById(serverId), storKeyName);
+      PersistedStorage.RemoveProperty(GetSPServerObjById(serverId), storKeyName);
     }
 
     /// <summary>
@@ -308,17 +308,17 @@ namespace Prirador.Licensing
       {
         // Contains checks the whole text built so far. A description already present, even as part
         // of a longer one, is skipped, so each text appears at most once.
-        if (!exceptMessage.ToString().Contains(record.Description))
+        if (!exceptMessage.ToString().Contains(record.Message))
         {
           // Descriptions are joined with no separator.
-          exceptMessage.Append(record.Description);
+          exceptMessage.Append(record.Message);
         }
 
-        foreach (ValidationRecord subRecord in record.InnerRecords)
+        foreach (ValidationRecord subRecord in record.SubRecords)
         {
-          if (!exceptMessage.ToString().Contains(subRecord.Description))
+          if (!exceptMessage.ToString().Contains(subRecord.Message))
           {
-            exceptMessage.Append(subRecord.Description);
+            exceptMessage.Append(subRecord.Message);
           }
         }
       }
@@ -783,7 +783,7 @@ namespace Prirador.Licensing
     public static bool IsEnterpriseLicense(Type activatorType, string serverID)
     {
       // Both parameters are ignored, and the answer comes from LicenseSettings2 alone.
-      return LicenseSettings2.IsEnterpriseLicense();
+      return LicenseSettings2.IsEnterpriseLicensed();
     }
 
     /// <summary>

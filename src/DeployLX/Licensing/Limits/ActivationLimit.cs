@@ -36,7 +36,7 @@ namespace DeployLX.Licensing.Limits
 		public ActivationLimit() : base()
 		{
 			_profiles.Changed += new LicenseStatusHandler(this.OnProfilesChanged);
-			_profiles.ut(new ActivationProfile());
+			_profiles.Add(new ActivationProfile());
 
 			this._servers.Changed += new LicenseStatusHandler(this.OnServersChanged);
 		}
@@ -75,7 +75,7 @@ namespace DeployLX.Licensing.Limits
 			RaiseChildChanged(c, "Profiles", e);
 			if (this.License != null)
 			{
-				this.License.hj(e);
+				this.License.SubscribeChildChanges(e);
 			}
 		}
 
@@ -374,6 +374,41 @@ namespace DeployLX.Licensing.Limits
 			}
 		}
 
+		/// <summary>
+		/// Whether this limit takes part in deactivation: it must allow deactivation.
+		/// </summary>
+		internal bool fh_
+		{
+			get
+			{
+				return _canDeactivate;
+			}
+		}
+
+		/// <summary>
+		/// Whether there is an activation to deactivate: some profile carries codes.
+		/// </summary>
+		internal bool fn_
+		{
+			get
+			{
+				return this.HasProfileCodes;
+			}
+		}
+
+		/// <summary>
+		/// Sets whether this machine counts as activated. clearProfiles first clears the activation
+		/// state of every profile, as ClearActivationState does.
+		/// </summary>
+		internal void SetActivation(bool activated, bool clearProfiles)
+		{
+			if (clearProfiles)
+			{
+				this.ClearActivationState();
+			}
+			_validMachine = activated;
+		}
+
 		public DateTime LastActivatedDate
 		{
 			get
@@ -492,11 +527,11 @@ namespace DeployLX.Licensing.Limits
 					c.ExtraValues[this.LimitId + ".AttachedToWeb"] = this;
 
 					// Do we have a serial Code?
-					if (!String.IsNullOrEmpty(c.LicenseConfig.Ձ))
+					if (!String.IsNullOrEmpty(c.LicenseConfig.ServerUrl))
 					{
 						 // Profiles[0] always exists because the constructor and ReadFromXml each
 						 // leave at least one profile in the collection.
-						 if (!this.CheckActivationCode(c, c.LicenseConfig.Ձ, this.Profiles[0]))
+						 if (!this.CheckActivationCode(c, c.LicenseConfig.ServerUrl, this.Profiles[0]))
 						 {
 							 return ValidationResult.Invalid;
 						 }
@@ -517,7 +552,7 @@ namespace DeployLX.Licensing.Limits
 						}
 
 					}
-					else if (c.LicenseConfig.Ղ)
+					else if (c.LicenseConfig.UseProxy)
 					{
 						return this.ActivateOnServers(c, true, this.Profiles[0]);
 					}
@@ -675,7 +710,7 @@ namespace DeployLX.Licensing.Limits
 							// is copied into the local profile with the same _referenceId, under
 							// CacheLock, and the machine is then matched again against the updated
 							// profile.
-							ActivationLimit secureCopy = sr.CopyLicense.ar_.Խ(((Limit)this).LimitId) as ActivationLimit;
+							ActivationLimit secureCopy = sr.CopyLicense.Limits.GetLimitById(((Limit)this).LimitId) as ActivationLimit;
 							if (secureCopy != null)
 							{
 								ActivationProfile newestProfile = null;
@@ -701,7 +736,7 @@ namespace DeployLX.Licensing.Limits
 									lock (SecureLicenseProvider.CacheLock)
 									{
 										clientAP.Խ(newestProfile);
-										this.License.ak_ = sr.CopyLicense.ak_;
+										this.License.Signature = sr.CopyLicense.Signature;
 									}
 									
 									c.ExtraValues["Activating"] = "true";
@@ -723,7 +758,7 @@ namespace DeployLX.Licensing.Limits
 
 							// When the returned copy has no matching limit or profile, the whole
 							// server license is applied instead.
-							return c.ApplyServerLicense(sr.CopyLicense.an_, sr.CopyLicense.aq_);
+							return c.ApplyServerLicense(sr.CopyLicense.FileSource, sr.CopyLicense.LicenseId);
 						}
 					}
 				}
@@ -779,7 +814,7 @@ namespace DeployLX.Licensing.Limits
 				return false;
 			}
 
-			Limit[] limits = this.Limits.Թ(typeof(IExtendableLimit), true);
+			Limit[] limits = this.Limits.GetLimitsOfType(typeof(IExtendableLimit), true);
 			if (limits == null || limits.Length == 0)
 			{
 				return false;
@@ -839,7 +874,7 @@ namespace DeployLX.Licensing.Limits
 
 				if (q == DeactivationPhase.Commit)
 				{
-					License.Վ();
+					License.StartWatcher();
 				}
 			}
 			catch (Exception er)
@@ -1190,7 +1225,7 @@ namespace DeployLX.Licensing.Limits
 								{
 									return false;
 								}
-								this._profiles.ut(newAP);
+								this._profiles.Add(newAP);
 								break;
 							case "Server":
 								s = reader.GetAttribute("address");
@@ -1233,7 +1268,7 @@ namespace DeployLX.Licensing.Limits
 			// Profile element.
 			if (this._profiles.Count == 0)
 			{
-				this._profiles.ut(new ActivationProfile());
+				this._profiles.Add(new ActivationProfile());
 			}
 			return true;
 		} // of ReadFromXml()
@@ -1307,10 +1342,10 @@ namespace DeployLX.Licensing.Limits
 			else
 			{
 				immediately = LicenseLog.GetMessage("UI_AboutActivationToActivate", context.LicenseValidator.Product);
-				string divider = (limit.License.ar_.Ի(typeof(OrLimit), true) == null
+				string divider = (limit.License.Limits.FindFirstOfType(typeof(OrLimit), true) == null
 					  ? LicenseLog.GetMessage("M_Or") : LicenseLog.GetMessage("M_And"));
 
-				foreach (Limit child in ((Limit)limit).Limits.Մ())
+				foreach (Limit child in ((Limit)limit).Limits.GetAllExtendable())
 				{
 					IExtendableLimit e = (IExtendableLimit)child;
 					if (limits.Length > 0)
@@ -1319,7 +1354,7 @@ namespace DeployLX.Licensing.Limits
 						limits.Append(divider);
 						limits.Append(' ');
 					}
-					limits.Append(e.ի(context));
+					limits.Append(e.ComputeCode(context));
 				}
 			}
 
@@ -1342,7 +1377,7 @@ namespace DeployLX.Licensing.Limits
 			{
 				if (p.fv_ == ak.ann || p.fv_ == SystemProfile.anm)
 				{
-					s.ut(p);
+					s.Add(p);
 
 					// The first candidate is the default pick. If its gf_ is set, bestAge stays at
 					// int.MaxValue, so any later candidate with gf_ false replaces it. For
@@ -1352,12 +1387,12 @@ namespace DeployLX.Licensing.Limits
 						np = p;
 						if (!np.gf_)
 						{
-							bestAge = SystemProfile.Հ(p.fx_, p.Է(), false);
+							bestAge = SystemProfile.Compare(p.fx_, p.Է(), false);
 						}
 					}
 					else if (!p.gf_)
 					{
-						int newAge = SystemProfile.Հ(p.fx_, p.Է(), false);
+						int newAge = SystemProfile.Compare(p.fx_, p.Է(), false);
 						if (newAge < bestAge)
 						{
 							bestAge = newAge;
@@ -1371,8 +1406,8 @@ namespace DeployLX.Licensing.Limits
 			{
 				// The chosen profile is removed and reinserted at index 0 so callers taking o[0]
 				// get it.
-				s.Դ(np);
-				s.Գ(0, np);
+				s.Remove(np);
+				s.Insert(0, np);
 			}
 
 			return s;

@@ -298,6 +298,8 @@ namespace DeployLX.Licensing.Limits {
         
         private bool isCached;
 
+        private string assemblyName;
+
         /// <summary>
         /// Restores the defaults. Contact, product and fingerprint are cleared so ForAssembly can
         /// fill them from assembly metadata. Unlicensed use is allowed only outside design mode.
@@ -439,6 +441,27 @@ namespace DeployLX.Licensing.Limits {
                 this.isCached = value;
             }
         }
+
+        /// <summary>
+        /// Name of a further assembly whose developer serial numbers apply to this product.
+        /// </summary>
+        public string AssemblyName {
+            get {
+                return this.assemblyName;
+            }
+            set {
+                this.assemblyName = value;
+            }
+        }
+
+        /// <summary>
+        /// Whether the product runs under the enterprise license stored on the target server.
+        /// </summary>
+        public bool EnterpriseLicense {
+            get {
+                return LicenseSettings2.IsEnterpriseLicensed();
+            }
+        }
         
         public LicenseInfo() {
         }
@@ -507,6 +530,8 @@ namespace DeployLX.Licensing.Limits {
         string proxyAddress;
 
         bool enableLogging;
+
+        bool wssSolution;
 
         LicenseValuesDictionary values = new LicenseValuesDictionary();
 
@@ -770,6 +795,37 @@ namespace DeployLX.Licensing.Limits {
             }
             set {
                 this.enableLogging = value;
+            }
+        }
+
+        /// <summary>
+        /// Set for a WSS solution, where enterprise licensing is not used (see
+        /// LicenseSettings2.IsDisabled).
+        /// </summary>
+        public bool WssSolution {
+            get {
+                return this.wssSolution;
+            }
+            set {
+                this.wssSolution = value;
+            }
+        }
+
+        /// <summary>
+        /// Whether a test date has set the clock.
+        /// </summary>
+        public bool ClockWasSet {
+            get {
+                return (this.testDate != DateTime.MinValue);
+            }
+        }
+
+        /// <summary>
+        /// Whether server errors are recorded with their full exception.
+        /// </summary>
+        internal bool Զ {
+            get {
+                return this.showErrors;
             }
         }
     }
@@ -1219,7 +1275,7 @@ namespace DeployLX.Licensing.Limits {
         {
             // Copies the records at throw time, so later changes to the context do not alter this
             // exception.
-            this.records.AddRange(context.ValidationRecords);
+            this.records.AppendCollection(context.ValidationRecords);
             this.licenses = new SecureLicenseCollection();
             context.ApplyNoLicense(this);
         }

@@ -174,9 +174,9 @@ namespace DeployLX.Licensing.Limits
 		{
 			get 
 			{
-				// None reads as Advanced, matching the ReadFromXml default and WriteToXml, which
+				// NotSet reads as Advanced, matching the ReadFromXml default and WriteToXml, which
 				// writes neither of the two.
-				return (this._codeAlgorithm == CodeAlgorithm.None) ? CodeAlgorithm.Advanced : _codeAlgorithm;
+				return (this._codeAlgorithm == CodeAlgorithm.NotSet) ? CodeAlgorithm.Advanced : _codeAlgorithm;
 			}
 			set
 			{
@@ -282,6 +282,17 @@ namespace DeployLX.Licensing.Limits
 			}
 		}
 
+		/// <summary>
+		/// True while an extension held in memory raises the ceiling above the stored value.
+		/// </summary>
+		bool IExtendableLimit.IsExtended
+		{
+			get
+			{
+				return ((IExtendableLimit)this).ExtendableValue > this._extendableValue;
+			}
+		}
+
 		int IExtendableLimit.ComputeCurrentValue()
 		{
 			return this.ComputeCurrentValue();
@@ -360,7 +371,7 @@ namespace DeployLX.Licensing.Limits
 			}
 			int outType;
 			byte[] data;
-			if (!context.TryParseSerialCode(serialNumber, this.License.EncryptedLimitKey, out outType, out data))
+			if (!context.TryParseSerialCode(serialNumber, this.License.SerialNumber, out outType, out data))
 			{
 				return false;
 			}
@@ -425,7 +436,7 @@ namespace DeployLX.Licensing.Limits
 								// If the returned license has a limit with this LimitId, only its
 								// ceiling and invoice are taken. Otherwise the whole returned
 								// license file is applied.
-								IExtendableLimit ext = extension.CopyLicense.Limits.Find(this.LimitId) as IExtendableLimit;
+								IExtendableLimit ext = extension.CopyLicense.Limits.GetLimitById(this.LimitId) as IExtendableLimit;
 								if (ext != null)
 								{
 									lock (SecureLicenseProvider.CacheLock)
@@ -441,7 +452,7 @@ namespace DeployLX.Licensing.Limits
 								}
 								else
 								{
-									return context.ApplyServerLicense(extension.CopyLicense.LicenseFile, extension.CopyLicense.ResultMessage);
+									return context.ApplyServerLicense(extension.CopyLicense.FileSource, extension.CopyLicense.LicenseId);
 								}
 							}
 
@@ -547,7 +558,7 @@ namespace DeployLX.Licensing.Limits
 			{
 				writer.WriteAttributeString("codeMask", this._codeMask);
 			}
-			if (this._codeAlgorithm != CodeAlgorithm.None && this._codeAlgorithm != CodeAlgorithm.Advanced)
+			if (this._codeAlgorithm != CodeAlgorithm.NotSet && this._codeAlgorithm != CodeAlgorithm.Advanced)
 			{
 				writer.WriteAttributeString("codeAlgorithm", ((int)this._codeAlgorithm).ToString());
 			}

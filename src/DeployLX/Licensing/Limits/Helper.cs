@@ -203,6 +203,33 @@ internal class LicenseSettings2
             return productName;
         }
 
+        /// <summary>
+        /// The object that holds the enterprise unlock time, which StoreUnlockTime writes to the
+        /// target server.
+        /// </summary>
+        internal static SPPersistedUpgradableObject currentFeatureLimits
+        {
+            get { return TargetServer; }
+        }
+
+        /// <summary>
+        /// The farm property name under which the product feature keeps the named value, for
+        /// example the "Unlock" time that StoreUnlockTime writes.
+        /// </summary>
+        internal static string GetPropertyFromFeature(string name)
+        {
+            return BuildVersionKey(name);
+        }
+
+        /// <summary>
+        /// True when the unlock time is kept with the enterprise licence on the target server
+        /// (currentFeatureLimits) rather than on the local farm, as StoreUnlockTime decides.
+        /// </summary>
+        internal static bool IsSPAdminRunning()
+        {
+            return IsEnterpriseLicensed();
+        }
+
         internal static void StoreUnlockTime()
         {
             string dt = PersistedStorage.Encrypt(DateTime.Now.Ticks.ToString());
@@ -224,7 +251,7 @@ internal class LicenseSettings2
         {
             ProductType = type;
 
-            if (string.IsNullOrEmpty(si.LicenseConfig.ServerId))
+            if (string.IsNullOrEmpty(si.LicenseConfig.ProxyAddress))
             {
                 TargetServer = SPServer.Local;
             }
@@ -234,7 +261,7 @@ internal class LicenseSettings2
                 // case-sensitively. The last match wins.
                 foreach(SPServer s in SPFarm.Local.Servers)
                 {
-                    if (s.Id.ToString().Equals(si.LicenseConfig.ServerId))
+                    if (s.Id.ToString().Equals(si.LicenseConfig.ProxyAddress))
                     {
                         TargetServer = s;
                     }
@@ -256,7 +283,7 @@ internal class LicenseSettings2
             PriradorTraceProvider.LogTrace(message);
             // The error is recorded on the context before any throw, so the record outlives the
             // exception.
-            si.ValidationRecords.Add(new ValidationRecord(message));
+            si.ValidationRecords.Append(new ValidationRecord(message));
 
             if (throwException)
             {

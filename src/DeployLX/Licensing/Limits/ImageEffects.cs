@@ -435,18 +435,18 @@ namespace DeployLX.Licensing.Limits
 
   public static void DrawStringWithShadow(Graphics graphics, string text, Font font, Brush brush, RectangleF bounds, DropShadow shadow, StringFormat format) {
    if (text == null || text.Length == 0) return;
-   if (shadow != null && shadow.Enabled) {
+   if (shadow != null && shadow.Visible) {
     // The measured size is not used; only the bounds size decides the shadow bitmap.
     graphics.MeasureString(text, font, new SizeF(bounds.Width, bounds.Height), format);
     // The inset is forced odd, e.g. radius 8 gives 4 then 5, and places the text inside the bitmap
     // so the blur has room at the top and left.
-    int inset = shadow.Radius / 2;
+    int inset = shadow.Size / 2;
     if ((inset & 1) == 0) inset++;
-    int radius = shadow.Radius;
+    int radius = shadow.Size;
     using (Bitmap shadowBitmap = new Bitmap((int)Math.Ceiling(bounds.Width + radius), (int)Math.Ceiling(bounds.Height + radius + radius), PixelFormat.Format32bppArgb)) {
      shadowBitmap.MakeTransparent(Color.White);
      using (Graphics shadowGraphics = Graphics.FromImage(shadowBitmap)) {
-      using (Brush shadowBrush = new SolidBrush(shadow.Color)) {
+      using (Brush shadowBrush = new SolidBrush(shadow.ShadowColor)) {
        shadowGraphics.TextRenderingHint = graphics.TextRenderingHint;
        shadowGraphics.SmoothingMode = graphics.SmoothingMode;
        shadowGraphics.CompositingMode = graphics.CompositingMode;
@@ -454,7 +454,7 @@ namespace DeployLX.Licensing.Limits
        shadowGraphics.DrawString(text, font, shadowBrush, new RectangleF(inset, inset, bounds.Width, bounds.Height), format);
       }
      }
-     using (Bitmap blurred = ApplyKernelBlur(shadowBitmap, GetGaussianKernel(shadow.Radius))) {
+     using (Bitmap blurred = ApplyKernelBlur(shadowBitmap, GetGaussianKernel(shadow.Size))) {
       ColorMatrix matrix = new ColorMatrix(IdentityMatrix);
       using (ImageAttributes attributes = new ImageAttributes()) {
        matrix[3, 3] = (float)shadow.Opacity / 255F;
@@ -622,7 +622,7 @@ namespace DeployLX.Licensing.Limits
      }
      // Moves the image down half the shadow radius to match the upward shift of the bounds below,
      // so the image stays in place while the text moves up.
-     if (shadow != null && shadow.Enabled) imageY += (shadow.Radius / 2);
+     if (shadow != null && shadow.Visible) imageY += (shadow.Size / 2);
     } else {
      ContentAlignment imageAlignment = alignment;
      switch (imageAlignment) {
@@ -665,26 +665,26 @@ namespace DeployLX.Licensing.Limits
      }
     }
     
-    if (shadow != null && shadow.Enabled) {
+    if (shadow != null && shadow.Visible) {
      // Text bounds move up by half the radius so the shadow drawn below the text stays inside the
      // area.
-     bounds.Offset(0, -(shadow.Radius / 2));
+     bounds.Offset(0, -(shadow.Size / 2));
      // The padding of one radius on each side gives the blur room so the shadow is not cut at the
      // image edges.
-     using (Bitmap shadowBitmap = new Bitmap(image.Width + shadow.Radius * 2, image.Height + shadow.Radius * 2, PixelFormat.Format32bppArgb)) {
+     using (Bitmap shadowBitmap = new Bitmap(image.Width + shadow.Size * 2, image.Height + shadow.Size * 2, PixelFormat.Format32bppArgb)) {
       using (Graphics shadowGraphics = Graphics.FromImage(shadowBitmap)) {
-       shadowGraphics.DrawImage(image, shadow.Radius, shadow.Radius);
+       shadowGraphics.DrawImage(image, shadow.Size, shadow.Size);
       }
       // The tint is applied in place, so the padded copy, not the caller's image, becomes a solid
       // shadow-coloured silhouette.
-      ApplyColorTint(shadowBitmap, shadow.Color, false);
+      ApplyColorTint(shadowBitmap, shadow.ShadowColor, false);
       ColorMatrix matrix = new ColorMatrix(IdentityMatrix);
       using (ImageAttributes attributes = new ImageAttributes()) {
        matrix[3, 3] = (float)shadow.Opacity / 255F;
        attributes.ClearColorMatrix();
        attributes.SetColorMatrix(matrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
-       using (Bitmap blurred = ApplyKernelBlur(shadowBitmap, GetGaussianKernel(shadow.Radius))) {
-        graphics.DrawImage(blurred, new Rectangle(bounds.X + imageX - shadow.Radius + shadow.OffsetX, bounds.Y + imageY - shadow.Radius + shadow.OffsetY, blurred.Width, blurred.Height), 0, 0, blurred.Width, blurred.Height, GraphicsUnit.Pixel, attributes);
+       using (Bitmap blurred = ApplyKernelBlur(shadowBitmap, GetGaussianKernel(shadow.Size))) {
+        graphics.DrawImage(blurred, new Rectangle(bounds.X + imageX - shadow.Size + shadow.OffsetX, bounds.Y + imageY - shadow.Size + shadow.OffsetY, blurred.Width, blurred.Height), 0, 0, blurred.Width, blurred.Height, GraphicsUnit.Pixel, attributes);
        }
       }
      }

@@ -253,7 +253,7 @@ namespace DeployLX.Licensing.Limits
             writer.WriteAttributeString("name", _name);
 
 			// If it's embedded and we have a local file we can load, read it
-			if (flags == LicenseXml.Embed && _source != null)
+			if (flags == LicenseXml.Embedded && _source != null)
 			{
 				// Embedding rereads the file so the written content matches it; a failure only
 				// propagates when there is nothing else to write.

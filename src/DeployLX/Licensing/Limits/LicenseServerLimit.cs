@@ -413,16 +413,16 @@ namespace DeployLX.Licensing.Limits
 		}
 
         /// <summary>
-        /// Starts a new cache period from the clock source's time, or from UTC now when none is
+        /// Starts a new cache period from the context's TestDate, or from UTC now when none is
         /// given. For example, a base time T with a length of 12 expires at T plus 12 hours.
         /// Returns false and changes nothing when the limit is not periodic or machine is null.
         /// EnsureWritable runs before those checks.
         /// </summary>
-        public bool RefreshCache(string machine, ClockSource context)
+        public bool RefreshCache(string machine, SecureLicenseContext context)
         {
             EnsureWritable();
             if (!IsPeriodic || machine == null) return false;
-            DateTime base_ = context == null ? DateTime.UtcNow : context.CurrentTime;
+            DateTime base_ = context == null ? DateTime.UtcNow : context.TestDate;
             CachePeriodExpires = base_.AddHours(this.CachePeriodLength);
             ValidatedMachine = machine;
             return true;

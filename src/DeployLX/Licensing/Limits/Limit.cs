@@ -99,6 +99,14 @@ namespace DeployLX.Licensing.Limits
 		{
 			get { return _disposed; }
 		}
+
+		/// <summary>
+		/// A limit is read-only while its license is; EnsureWritable throws in the same case.
+		/// </summary>
+		public bool IsReadOnly
+		{
+			get { return _license != null && _license.IsReadOnly; }
+		}
 		#region Methods
 
 		/// <summary>
@@ -237,7 +245,7 @@ namespace DeployLX.Licensing.Limits
 		private void limits_Changed(object sender, CollectionChangeArgs e)
 		{
 			this.RaiseChildChanged(sender, "Limits", e);
-			IChange change = e.Value as IChange;
+			IChange change = e.Element as IChange;
 			if (e.Action == CollectionChangeAction.Add)
 			{
 				if (_limitChanged == null)
@@ -344,7 +352,7 @@ namespace DeployLX.Licensing.Limits
 		private PeekResult PeekChildLimits(SecureLicenseContext context)
 		{
 			if (this.HasLimits)
-				return _limits.PeekChildLimits(context);
+				return _limits.Peek(context);
 			else
 				return PeekResult.None;
 		}
@@ -522,7 +530,7 @@ namespace DeployLX.Licensing.Limits
 		{
 			if (this._license != null)
 			{
-				this._license.CheckReadOnly();
+				this._license.EnsureWritable();
 			}
 		}
 
@@ -707,13 +715,13 @@ namespace DeployLX.Licensing.Limits
 		{
 			if (this._changed != null)
 			{
-				ComponentChangedArgs e = new ComponentChangedArgs(propertyName, this, value.Value, value.Action);
+				ComponentChangedArgs e = new ComponentChangedArgs(propertyName, this, value.Element, value.Action);
 				this._changed(this, e);
 			}
 			// Only collection entries that are themselves change sources are forwarded to the
 			// license.
-			if (value.Value is IChange && this._license != null)
-				License.OnChanged(value);
+			if (value.Element is IChange && this._license != null)
+				License.SubscribeChildChanges(value);
 		}
 
 		protected void RaisePropertyChanged(string propertyName)

@@ -12,7 +12,7 @@ namespace DeployLX.Licensing.Limits
 	[Serializable()]
 	internal sealed class LimitCollection : WithEventsCollection
 	{
-        private SecureLicense _license;   
+        internal SecureLicense _license;   
 		/// <summary>
 		/// Not serialized, so the use count starts again at 0 after deserialization.
 		/// </summary>
@@ -347,6 +347,14 @@ namespace DeployLX.Licensing.Limits
         public Limit[] GetAllExtendable()
         {
             return GetExtendable(false);
+        }
+
+        /// <summary>
+        /// The limits of this level only, in order; children are not included.
+        /// </summary>
+        public Limit[] ToArray()
+        {
+            return InnerList.ToArray(typeof(Limit)) as Limit[];
         }
 	}
 }

@@ -328,11 +328,11 @@ namespace DeployLX.Licensing.Limits
 			return base.Peek(context);
 		}
 
-		protected override bool WriteToXml(System.Xml.XmlWriter writer, SigningMode signing)
+		protected override bool WriteToXml(System.Xml.XmlWriter writer, LicenseXml signing)
 		{
 			// isRegistered and nextReminder are written only when signing is None. They change on
 			// the user's machine, so they stay out of the signed content.
-			if ((signing == SigningMode.None) && _isRegistered)
+			if ((signing == LicenseXml.None) && _isRegistered)
 			{
 				writer.WriteAttributeString("isRegistered", "true");
 			}
@@ -363,7 +363,7 @@ namespace DeployLX.Licensing.Limits
 			{
 				writer.WriteAttributeString("reminderPeriod", _reminderPeriod.ToString());
 			}
-			if ((signing == SigningMode.None) && _nextReminder != DateTime.MinValue)
+			if ((signing == LicenseXml.None) && _nextReminder != DateTime.MinValue)
 			{
 				writer.WriteAttributeString("nextReminder", ValueFormatter.DateTimeToXml(_nextReminder));
 			}
@@ -390,7 +390,7 @@ namespace DeployLX.Licensing.Limits
 			
 			if (_requiredFields.Count > 0)
 			{
-				_requiredFields.WriteToXml(writer, null, "Required", "field");
+				_requiredFields.WriteXml(writer, null, "Required", "field");
 			}
 
 
@@ -496,7 +496,7 @@ namespace DeployLX.Licensing.Limits
 							att = reader.GetAttribute("address");
 							if (att == null)
 								return false;
-							_servers.Add(ValueFormatter.Unescape(att));
+							_servers.AddUri(ValueFormatter.Unescape(att));
 							reader.Read();
 							continue;
 
@@ -518,7 +518,7 @@ namespace DeployLX.Licensing.Limits
 						case "Required":
 							// The collection reader consumes the whole Required element itself, so
 							// there is no extra Read here.
-							_requiredFields.ReadFromXml(reader, null, "Required", "field", false);
+							_requiredFields.ReadXml(reader, null, "Required", "field", false);
 							continue;
 
 						case "Limit":
@@ -595,7 +595,7 @@ namespace DeployLX.Licensing.Limits
 
 				// If another license in the same file is already registered, the supplied serial
 				// number selects the target license instead of this one.
-				foreach (SecureLicense moreLicense in License.LicenseFile.Licenses)
+				foreach (SecureLicense moreLicense in License.FileSource.Licenses)
 				{
 					if (moreLicense != License && moreLicense.IsRegistered)
 					{
@@ -610,7 +610,7 @@ namespace DeployLX.Licensing.Limits
 					license = FindMatchingLicense(context, serialNumber);
 					// When no license matches, or its serial request fails, the call returns
 					// Canceled and copies nothing.
-					if (license == null || !license.RegisterSerialNumberRequest(context, serialNumber))
+					if (license == null || !license.TrySetSerialNumber(context, serialNumber))
 						return ValidationResult.Canceled;
 				}
 
@@ -624,10 +624,10 @@ namespace DeployLX.Licensing.Limits
 				// has at least one server.
 				if (registrationInfo["_autoactivate"] == "true" && ValueFormatter.CanActivate(null))
 				{
-					ActivationLimit limit = license.Limits.FindByType(typeof(ActivationLimit), true) as ActivationLimit;
+					ActivationLimit limit = license.Limits.FindFirstOfType(typeof(ActivationLimit), true) as ActivationLimit;
 					if (limit != null && limit.Servers.Count > 0)
 					{
-						limit.ActivateSerialNumberRequest(context, true, null);
+						limit.ActivateOnServers(context, true, null);
 					}
 				}
 
@@ -653,9 +653,9 @@ namespace DeployLX.Licensing.Limits
 					ResourceValidator.LaunchUrl(ValueFormatter.CreateLicenseUrl(_followUpUrl, SecureLicenseContext.CreateLicensed(license, context)).ToString(), true);
 				}
 
-				// When a different license was registered, that license's file and serial number
+				// When a different license was registered, that license's file and license id
 				// are applied to the context in place of this one's.
-				return license == License ? ValidationResult.Valid : context.ApplyServerLicense(license.LicenseFile, license.SerialNumber);
+				return license == License ? ValidationResult.Valid : context.ApplyServerLicense(license.FileSource, license.LicenseId);
 			}
 			catch (Exception)
 			{
@@ -682,12 +682,12 @@ namespace DeployLX.Licensing.Limits
 			int keyID;
 			byte[] data;
 
-			foreach (SecureLicense license2 in License.LicenseFile.Licenses)
+			foreach (SecureLicense license2 in License.FileSource.Licenses)
 			{
-				if (license2.IsRegistered && license2 != this.License && license2.MatchesType(c.LicensedType.FullName))
+				if (license2.IsRegistered && license2 != this.License && license2.IsComponentAllowed(c.LicensedType.FullName))
 				{
 					moreLicenses = true;
-					if (c.TryParseSerialCode(serialNumber, license2.SerialNumberInfo, out keyID, out data))
+					if (c.TryParseSerialCode(serialNumber, license2.SerialNumber, out keyID, out data))
 					{
 						return license2;
 					}
@@ -710,7 +710,7 @@ namespace DeployLX.Licensing.Limits
 			if (oldSerialNumber == null)
 				return null;
 
-			Limit[] limits = license.Limits.FindAllByType(typeof(UpgradeLimit), true);
+			Limit[] limits = license.Limits.GetLimitsOfType(typeof(UpgradeLimit), true);
 
 			foreach (UpgradeLimit limit in limits)
 			{

@@ -47,7 +47,7 @@ namespace DeployLX.Licensing.Limits {
 		string _comments;
 		string _licenseId = System.Guid.NewGuid().ToString("N");
 		
-		LimitCollection _limits;
+		internal LimitCollection _limits;
 		StringCollection _classNames;
 		LicenseValuesDictionary _values;
 		LicenseValuesDictionary _metaValues;
@@ -68,7 +68,7 @@ namespace DeployLX.Licensing.Limits {
 		bool _tagsEncrypted;
 		bool _isTemplate;
 		
-		CacheEntry _cacheData;
+		internal CacheEntry _cacheData;
 		bool _isReadOnly;
 		long _readOnlyTicks;
 		bool _serialNumberChanged;
@@ -766,6 +766,140 @@ namespace DeployLX.Licensing.Limits {
 			}
 		}
 		
+		/// <summary>
+		/// Gets whether or not any registration limit of this license has been registered.
+		/// </summary>
+		public bool IsRegistered {
+			get {
+				Limit[] ls = this.Limits.GetLimitsOfType(typeof(RegistrationLimit), true);
+				if (ls == null) return false;
+				foreach (Limit lim in ls) {
+					if (((RegistrationLimit)lim).IsRegistered) return true;
+				}
+				return false;
+			}
+		}
+		
+		/// <summary>
+		/// Gets the first <see cref="ActivationLimit"/> of this license (or null).
+		/// </summary>
+		public ActivationLimit Activator {
+			get {return this.Limits.FindFirstOfType(typeof(ActivationLimit), true) as ActivationLimit;}
+		}
+		
+		/// <summary>
+		/// Gets the registration values of this license (name, organization, email).
+		/// </summary>
+		public LicenseValuesDictionary Attributes {
+			get {return this._regInfo;}
+		}
+		
+		/// <summary>
+		/// Gets the issuer of this license: the key that signed it.
+		/// </summary>
+		public LicenseIssuer Issuer {
+			get {return new LicenseIssuer(this._keyName);}
+		}
+		
+		/// <summary>
+		/// Gets the name of this license: its type, or its LicenseId when it has none.
+		/// </summary>
+		public string Description {
+			get {return this._type == null || this._type.Trim().Length == 0 ? this._licenseId : this._type;}
+		}
+		
+		/// <summary>
+		/// Gets the prefix that the serial numbers of this license start with.
+		/// </summary>
+		public string Prefix {
+			get {return this._serialNumberInfo.bw_;}
+		}
+		
+		/// <summary>
+		/// Gets whether or not this license has been unlocked with a serial number, which carries the prefix.
+		/// </summary>
+		public bool PrefixChecked {
+			get {return !this._tagsEncrypted && this.IsSerialValid;}
+		}
+		
+		/// <summary>
+		/// Gets whether or not this license is a demo, that is a trial license.
+		/// </summary>
+		public bool IsDemo {
+			get {return this.HasTrialLimit;}
+		}
+		
+		/// <summary>
+		/// Gets whether or not this license is a full (not a trial) license.
+		/// </summary>
+		public bool Full_Version {
+			get {return !this.IsDemo;}
+		}
+		
+		/// <summary>
+		/// Gets whether or not the signature of this license has been withdrawn.
+		/// </summary>
+		public bool IsRevoked {
+			get {return this._signature == null;}
+		}
+		
+		/// <summary>
+		/// Gets whether or not this license is a signed full license that has been validated.
+		/// </summary>
+		public bool Valid {
+			get {return this.Full_Version && !this.IsRevoked && this._readOnlyTicks != 0;}
+		}
+		
+		/// <summary>
+		/// Gets whether or not this license must still be activated on this machine.
+		/// </summary>
+		public bool IsInGracePeriod {
+			get {return this.HasActivationLimit && !this.IsActivated;}
+		}
+		
+		/// <summary>
+		/// Gets the time left on the first time limit of this license (zero without one).
+		/// </summary>
+		public TimeSpan RemainingTime {
+			get {
+				TimeLimitMonitor monitor = this.GetTimeInfo();
+				return monitor == null ? TimeSpan.Zero : monitor.RemainingTime;
+			}
+		}
+		
+		/// <summary>
+		/// Gets whether or not this license is not part of a <see cref="LicenseFile"/>.
+		/// </summary>
+		public bool IsTransient {
+			get {return this.licenseFile == null;}
+		}
+		
+		/// <summary>
+		/// Gets or sets the invoice of this license, kept with the meta-values.
+		/// </summary>
+		public string Invoice {
+			get {return this._metaValues["Invoice"];}
+			set {this._metaValues["Invoice"] = value;}
+		}
+		
+		/// <summary>
+		/// Returns this license when it is a demo, otherwise null.
+		/// </summary>
+		public SecureLicense GetDemoLicense() {
+			return this.IsDemo ? this : null;
+		}
+		
+		/// <summary>
+		/// Decrypts this license with the given key.
+		/// </summary>
+		public void SetEncryptionKey(byte[] key) {
+			this.Decrypt(key);
+		}
+		
+		internal void OnReadOnlyObjectModified(CollectionChangeArgs e) {
+			this.EnsureWritable();
+		}
+		
 		internal ValidationResult Validate(SecureLicenseContext context) {
 			this.RequireNotEncrypted();
 			// While validating, every change marks the license for re-signing (see
@@ -780,9 +914,9 @@ namespace DeployLX.Licensing.Limits {
 				if (this._canUnlock) {
 					// A new serial is searched for when a new one is requested, when none is set,
 					// or when the current one is only a tag.
-					if (context.LicenseConfig.RequestNewSerial || this._serialNumberInfo.Number == null || this._serialNumberInfo.IsTag) {
+					if (context.LicenseConfig.ForceRefresh || this._serialNumberInfo.Number == null || this._serialNumberInfo.IsTag) {
 						string foundSerialNumber = null;
-						string[] possibles = context.LicenseConfig.SerialNumbers;
+						string[] possibles = new string[] { context.LicenseConfig.Values["serialNumber"] };
 						if (possibles != null) {
 							foreach (String serialNumber in possibles) {
 								// The current number is skipped unless it is a tag, so a request
@@ -813,8 +947,8 @@ namespace DeployLX.Licensing.Limits {
 						if (foundSerialNumber == null || foundSerialNumber.Length == 0) {
 							// No second error is raised when a candidate already failed as
 							// E_InvalidSerialNumber.
-							if (context.LastRecord == null || context.LastRecord.ErrorId != "E_InvalidSerialNumber") {
-								return context.RaiseError(context.LicenseConfig.RequestNewSerial ? "E_RequestingNewSerialNumber" : "E_MissingSerialNumber", this, null, ErrorSeverity.Low, new object[0]);
+							if (context.LastRecord == null || context.LastRecord.ErrorCode != "E_InvalidSerialNumber") {
+								return context.RaiseError(context.LicenseConfig.ForceRefresh ? "E_RequestingNewSerialNumber" : "E_MissingSerialNumber", this, null, ErrorSeverity.Low, new object[0]);
 							}
 							return ValidationResult.Invalid;
 						}
@@ -895,7 +1029,7 @@ namespace DeployLX.Licensing.Limits {
 						// example, 0x28 >> 3 selects limit 5.
 						Limit limit = this.Limits.GetAt(mode[i + 3] >> 3);
 						if (limit is IExtendableLimit) {
-							if (!((IExtendableLimit)limit).ValidateSerialNumberPortion(context, serialNumber, i)) return context.RaiseMessage("E_CouldNotInitializeFromSerialNumber", this, new object[0]);
+							if (!((IExtendableLimit)limit).TryExtendWithCode(context, serialNumber, i)) return context.RaiseMessage("E_CouldNotInitializeFromSerialNumber", this, new object[0]);
 						}
 						else return context.RaiseMessage("E_CouldNotInitializeFromSerialNumber", this, new object[0]);
 					}
@@ -1022,7 +1156,7 @@ namespace DeployLX.Licensing.Limits {
 			// as well.
 			if (this.FileSource.FileName != null && System.IO.File.Exists(this.FileSource.FileName)) {
 				LicenseFile file = new LicenseFile(this.FileSource.FileName, false);
-				SecureLicense eLicense = file.Licenses.GetByLicenseId(_licenseId);
+				SecureLicense eLicense = file.Licenses[_licenseId];
 				if (eLicense != null) {
 					eLicense.Deactivate(removeFromFile);
 				}
@@ -1685,7 +1819,7 @@ namespace DeployLX.Licensing.Limits {
 			this.LoadFromString(info.GetValue("SecureLicense", typeof(String)) as String);
 		}
 
-		private sealed class CacheEntry {
+		internal sealed class CacheEntry {
 			public Hashtable Table = new Hashtable();
 			public DateTime LastAccess = DateTime.UtcNow;
 		}

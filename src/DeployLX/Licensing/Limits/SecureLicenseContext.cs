@@ -36,15 +36,15 @@ namespace DeployLX.Licensing.Limits {
 			foreach(object item in trackedObjects) {
 				SecureLicense license = item as SecureLicense;
 				if (license != null) {
-					license.Օ();
+					license.ClearSessionData();
 					if (license != primaryLicense) {
 						license.Dispose();
 					}
 				} else {
 					LicenseFile file = item as LicenseFile;
 					if (file != null) {
-						foreach(SecureLicense entry in file.i_) entry.Օ();
-						if (primaryLicense==null || primaryLicense.an_!=file) {
+						foreach(SecureLicense entry in file.Licenses) entry.ClearSessionData();
+						if (primaryLicense==null || primaryLicense.FileSource!=file) {
 							file.Dispose();
 						}
 					}
@@ -642,7 +642,7 @@ namespace DeployLX.Licensing.Limits {
 		}
 
 		internal void SetPrimaryLicense(SecureLicense license) {
-			if (!ArgumentGuard.Ի() || license != null && license.bj_) {
+			if (!ArgumentGuard.Ի() || license != null && license.IsTemplate) {
 				primaryLicense = null;
 				currentLicense = null;
 				return;
@@ -652,7 +652,7 @@ namespace DeployLX.Licensing.Limits {
 		}
 
 		internal void SetCurrentLicense(SecureLicense license) {
-			if (!ArgumentGuard.Ի() || license != null && license.bj_) {
+			if (!ArgumentGuard.Ի() || license != null && license.IsTemplate) {
 				currentLicense = null;
 				return;
 			}
@@ -661,11 +661,11 @@ namespace DeployLX.Licensing.Limits {
 			failureRecord = null;
 			currentLicense = license;
 			if (license != null) {
-				licenses.du(license);
+				licenses.AddLicense(license);
 				UnlockLicense(license);
 				((IChange)license).MakeReadOnly();
 				if (theme == null) {
-					theme = license.an_.o_;
+					theme = license.FileSource.o_;
 				}
 			}
 		}
@@ -711,9 +711,9 @@ namespace DeployLX.Licensing.Limits {
 			hasValidationFailure = true;
 			EnsureFailureRecord(record);
 			if (failureRecord == null) {
-				validationRecords.pa(record);
+				validationRecords.Append(record);
 			} else {
-				failureRecord.dl_.pa(record);
+				failureRecord.SubRecords.Append(record);
 			}
 			lastRecord = record;
 			return ValidationResult.Invalid;
@@ -721,21 +721,21 @@ namespace DeployLX.Licensing.Limits {
 
 		private void EnsureFailureRecord(ValidationRecord record) {
 			if (failureRecord == null) {
-				SecureLicense license = currentLicense == null ? record.di_ as SecureLicense : currentLicense;
-				if (license == null && record.di_ is Limit) {
-					license = ((Limit)record.di_).License;
+				SecureLicense license = currentLicense == null ? record.RelatedObject as SecureLicense : currentLicense;
+				if (license == null && record.RelatedObject is Limit) {
+					license = ((Limit)record.RelatedObject).License;
 				}
 				if (license != null) {
-					string location = license.an_.d_;
-					if (license.bl_) {
+					string location = license.FileSource.Location;
+					if (license.HasLicenseFile) {
 						location = licensedType.Assembly.GetName().Name;
 					}
-					if (license.fo && !HasDelayedLimits) {
+					if (license.isLoaded && !HasDelayedLimits) {
 						failureRecord = new ValidationRecord("E_CouldNotValidateCached", license, null, ErrorSeverity.Low, new object[]{license, location});
 					} else {
 						failureRecord = new ValidationRecord("E_CouldNotValidate", license, null, ErrorSeverity.Invalid, new object[]{license, location});
 					}
-					validationRecords.pa(failureRecord);
+					validationRecords.Append(failureRecord);
 				}
 			}
 		}
@@ -801,12 +801,12 @@ namespace DeployLX.Licensing.Limits {
 				worker.Worker.IsBackground = true;
 				worker.Worker.SetApartmentState(ApartmentState.STA);
 				delayedWorkers.Add(((Limit)limit).LimitId, worker);
-				if (limit.License.fl == null) {
-					limit.License.fl = new ArrayList();
+				if (limit.License.pendingChanges == null) {
+					limit.License.pendingChanges = new ArrayList();
 				}
 				lock (SecureLicenseProvider.SyncRoot) {
-					if (!limit.License.fl.Contains(this)) {
-						limit.License.fl.Add(this);
+					if (!limit.License.pendingChanges.Contains(this)) {
+						limit.License.pendingChanges.Add(this);
 					}
 				}
 			} else {
@@ -876,11 +876,11 @@ namespace DeployLX.Licensing.Limits {
 		}
 
 		internal bool ContainsLicense(SecureLicense license) {
-			return licenses.Թ(license);
+			return licenses.ContainsLicense(license);
 		}
 
 		internal void ApplyNoLicense(NoLicenseException exception) {
-			exception.Licenses.Բ(licenses);
+			exception.Licenses.AddRange(licenses);
 			exception.Licenses.MakeReadOnly();
 		}
 		
@@ -893,10 +893,10 @@ namespace DeployLX.Licensing.Limits {
 		internal SignatureStatus VerifySignature(object license) {
 			try {
 				SecureLicense sl = license as SecureLicense;
-				if (sl==null || sl.ak_==null || sl.ak_.Length==0) return default(SignatureStatus);
-				if (!sl.ak_.EndsWith(Convert.ToBase64String(signatureSuffix))) return SignatureStatus.Ա; // tampered
+				if (sl==null || sl.Signature==null || sl.Signature.Length==0) return default(SignatureStatus);
+				if (!sl.Signature.EndsWith(Convert.ToBase64String(signatureSuffix))) return SignatureStatus.Ա; // tampered
 				byte[] hash = SerializeLicense(sl);
-				byte[] sig = Convert.FromBase64String(sl.ak_.Substring(0,sl.ak_.Length-24));
+				byte[] sig = Convert.FromBase64String(sl.Signature.Substring(0,sl.Signature.Length-24));
 				RSACryptoServiceProvider rsa = this.CreateRsa(publicKeyModulus,true);
 				try {
 					return VerifyData(rsa, hash, sig) ? SignatureStatus.Բ : default(SignatureStatus);
@@ -1031,7 +1031,7 @@ namespace DeployLX.Licensing.Limits {
 						alg.Key = this.sessionKey;
 						b=alg.CreateDecryptor().TransformFinalBlock(firstKeyPart, 0, firstKeyPart.Length);
 					}
-					x.Շ(xw,LicenseXml.Բ,b);
+					x.WriteXml(xw,LicenseXml.Բ,b);
 				} finally {
 					Array.Clear(b,0,b.Length);
 				}
@@ -1047,7 +1047,7 @@ namespace DeployLX.Licensing.Limits {
 				return false;
 			}
 			try {
-				if (ArgumentGuard.Ի() && x.bi_) {
+				if (ArgumentGuard.Ի() && x.IsEncrypted) {
 					byte[] pw=null;
 					try {
 						using (RijndaelManaged alg = new RijndaelManaged()) {
@@ -1055,12 +1055,12 @@ namespace DeployLX.Licensing.Limits {
 							alg.Key = sessionKey;
 							pw=alg.CreateDecryptor().TransformFinalBlock(firstKeyPart, 0, firstKeyPart.Length);
 						}
-						x.Յ(pw);
+						x.Decrypt(pw);
 					} finally {
 						if (pw!=null) Array.Clear(pw,0,pw.Length);
 					}
 				}
-				return !x.bi_;
+				return !x.IsEncrypted;
 			} catch (Exception ex) {
 				if (this.licenseConfig!=null && this.licenseConfig.DeveloperMode) {
 					this.RaiseError("E_UnexpectedValidate",this,ex,ErrorSeverity.High);
@@ -1074,7 +1074,7 @@ namespace DeployLX.Licensing.Limits {
 			if (x == null) {
 				return;
 			}
-			if (ArgumentGuard.Ի() && !x.bi_) {
+			if (ArgumentGuard.Ի() && !x.IsEncrypted) {
 				byte[] pw=null;
 				try {
 					using (RijndaelManaged alg = new RijndaelManaged()) {
@@ -1082,7 +1082,7 @@ namespace DeployLX.Licensing.Limits {
 						alg.Key = sessionKey;
 						pw=alg.CreateDecryptor().TransformFinalBlock(firstKeyPart, 0, firstKeyPart.Length);
 					}
-					x.Չ(pw);
+					x.ExportXmlEncrypted(pw);
 				} finally {
 					if (pw!=null) Array.Clear(pw,0,pw.Length);
 				}
@@ -1268,8 +1268,8 @@ namespace DeployLX.Licensing.Limits {
 			}
 			serialNumber=BitConverter.ToInt32(a,0);
 			if(serialNumber>0x00ffffff) return RegisterFailure();
-			if(serialNumber<info.ca_ || serialNumber>info.Է) return RegisterFailure();
-			if((serialNumber-info.ca_)%info.Ը!=0) return RegisterFailure();
+			if(serialNumber<info.MinSeed || serialNumber>info.MaxSeed) return RegisterFailure();
+			if((serialNumber-info.MinSeed)%info.SeedStep!=0) return RegisterFailure();
 			failDelay=0;
 			return RegisterSuccess();
 		}
@@ -1280,7 +1280,7 @@ namespace DeployLX.Licensing.Limits {
 			ArgumentGuard.Ա(extendable,"limit");
 			Limit limit=extendable as Limit;
 			byte[] b;
-			b=DecodeCode(code,limit.License.bf_,limit.License.be_,extendable.Ն);
+			b=DecodeCode(code,limit.License.SerialNumberValue,limit.License.SerialNumber,extendable.CodeAlgorithm);
 			if(b==null) return RegisterFailure();
 			if(b.Length!=12) return RegisterFailure();
 			if(Hashing.Ժ(((Limit)extendable).LimitId)!=BitConverter.ToInt32(b,0)) return RegisterFailure();
@@ -1309,7 +1309,7 @@ namespace DeployLX.Licensing.Limits {
 		}
 		
 		public string BuildExtensionCode(IExtendableLimit limit) {
-			byte[] b = BitConverter.GetBytes(Math.Max(limit.Պ,limit.խ()));
+			byte[] b = BitConverter.GetBytes(Math.Max(limit.ExtendableValue,limit.ComputeCurrentValue()));
 			// set the modified date flags
 			b[0]|=0x80;
 			// 85: 01010101
@@ -1317,7 +1317,7 @@ namespace DeployLX.Licensing.Limits {
 			b[1]^=swap;
 			b[2]^=swap;
 			b[3]^=swap;
-			return Hashing.Բ(b,limit.License.be_.Ժ);
+			return Hashing.Բ(b,limit.License.SerialNumber.Ժ);
 		}
 
 		public bool TryParseActivationCode(string code,ActivationLimit limit,ActivationProfile profile,string hash,out DateTime expires) {
@@ -1327,8 +1327,8 @@ namespace DeployLX.Licensing.Limits {
 			ArgumentGuard.Ա(limit,"limit");
 			ArgumentGuard.Ա(profile,"profile");
 			byte[] b;
-			b=DecodeCode(code,limit.License.bf_,limit.License.be_,limit.fe_);
-			if(b==null) b=DecodeCode(code,null,limit.License.be_,limit.fe_);
+			b=DecodeCode(code,limit.License.SerialNumberValue,limit.License.SerialNumber,limit.CodeAlgorithm);
+			if(b==null) b=DecodeCode(code,null,limit.License.SerialNumber,limit.CodeAlgorithm);
 			if(b==null || b.Length<6) return RegisterFailure();
 			int value=profile.gd_;
 			if(b[2]!=(byte)(b[0]^(0xff-value))
@@ -1347,7 +1347,7 @@ namespace DeployLX.Licensing.Limits {
 		long cachedTicks=0;
 		public string BuildActivationCode(ActivationLimit limit) {
 			ArgumentGuard.Ա(limit,"limit");
-			int myType=Hashing.Ի(limit.License.bf_);
+			int myType=Hashing.Ի(limit.License.SerialNumberValue);
 			// cache ticks
 			if (cachedTicks==0) {
 				if (SecureLicenseProvider.CurrentValidationContext != null) {
@@ -1358,7 +1358,7 @@ namespace DeployLX.Licensing.Limits {
 			}
 			long myTicks=cachedTicks;
 			int fkType = -1;
-			if (limit.fq_!=null) fkType=Hashing.Ի(limit.fq_.fx_);
+			if (limit.ActiveProfile!=null) fkType=Hashing.Ի(limit.ActiveProfile.fx_);
 			byte[] b = new byte[12];
 			System.Array.Copy(BitConverter.GetBytes(myType),0,b,0,2);
 			System.Array.Copy(BitConverter.GetBytes(fkType),0,b,2,2);
@@ -1382,10 +1382,10 @@ namespace DeployLX.Licensing.Limits {
 			System.Array.Copy(b,0,b1,17,1);
 			b=b1;
 			
-			StringBuilder sb = new StringBuilder(Hashing.aci(b,limit.License.be_.Ժ,-1,0,b.Length,true));
+			StringBuilder sb = new StringBuilder(Hashing.aci(b,limit.License.SerialNumber.Ժ,-1,0,b.Length,true));
 			for (int index=5;index<sb.Length;index+=6) sb.Insert(index,'-');
-			if(limit.License.be_.bw_!=null && limit.License.be_.bw_.IndexOf('-')==-1) sb.Insert(0,'-');
-			sb.Insert(0,limit.License.be_.bw_);
+			if(limit.License.SerialNumber.bw_!=null && limit.License.SerialNumber.bw_.IndexOf('-')==-1) sb.Insert(0,'-');
+			sb.Insert(0,limit.License.SerialNumber.bw_);
 			this.lastActivationCode=sb.ToString();
 			return sb.ToString();
 		}
@@ -1397,8 +1397,8 @@ namespace DeployLX.Licensing.Limits {
 			ServerResult sr=SendServerRequestOnce(command,address,limit,license,values,silent);
 			if (!sr.Success) {
 				IServerLimit lim=limit as IServerLimit;
-				if (lim==null || lim.Ձ<=0) return sr;
-				for (int i=0;i<lim.Ձ;i++) {
+				if (lim==null || lim.ServerRetries<=0) return sr;
+				for (int i=0;i<lim.ServerRetries;i++) {
 					System.Threading.Thread.Sleep(1000);
 					ServerResult res=SendServerRequestOnce(command,address,limit,license,values,silent);
 					if (res.Success) return res;
@@ -1412,9 +1412,9 @@ namespace DeployLX.Licensing.Limits {
 				_LicenseServer lksrv=new _LicenseServer();
 				if (values==null) values=new LicenseValuesDictionary();
 				if (values["MachineProfile"]==null) {
-					values["MachineProfile"]=SystemProfile.anl.Գ(false,null);
+					values["MachineProfile"]=SystemProfile.CurrentMachine.Գ(false,null);
 				} else {
-					values["MachineProfile.Absolute"]=SystemProfile.anl.Գ(false,null);
+					values["MachineProfile.Absolute"]=SystemProfile.CurrentMachine.Գ(false,null);
 				}
 				values["LicensedType"]=licensedType.FullName;
 				values["LicensedAssembly"]=licensedType.Assembly.FullName;
@@ -1449,32 +1449,32 @@ namespace DeployLX.Licensing.Limits {
 				SecureLicense mthis=null;
 				try {
 					SecureLicense b=license==null ? limit==null ? this.currentLicense : limit.License : license;
-					if (license!=null && limit!=null && license.ar_.Խ(limit.LimitId)!=limit) {
+					if (license!=null && limit!=null && license.Limits.GetLimitById(limit.LimitId)!=limit) {
 						throw new SecureLicenseException("E_ReferenceLimitMustBeInReferenceLicense");
 					}
 					
 					byte[] b1=null;
 					if (b!=null) {
-						foreach(SecureLicense sl in b.an_.i_) {
+						foreach(SecureLicense sl in b.FileSource.Licenses) {
 							LockLicense(sl);
 						}
-						if (b.an_.i_.Count==0) {
+						if (b.FileSource.Licenses.Count==0) {
 							LockLicense(b);
-							b1=Encoding.UTF8.GetBytes(b.Պ());
+							b1=Encoding.UTF8.GetBytes(b.ExportXml());
 						} else {
 							// get the license file for the secure license
 							// to pass to the web service
 							using(MemoryStream ShttpCookies=new MemoryStream()) {
-								b.an_.Ն(ShttpCookies);
+								b.FileSource.Ն(ShttpCookies);
 								b1=ShttpCookies.ToArray();
 							}
 						}
 					}
 					DelayedLimit dl = limit as DelayedLimit;
 					if (dl==null || !dl.aph || licenseConfig.ServerCheck) {
-						b1=lksrv.Dispatch(command,b1,b == null ? null : b.aq_,limit == null ? null : limit.LimitId,b == null ? null : b.anr,Thread.CurrentThread.CurrentUICulture.ToString(),values.ToXmlString(),en);
+						b1=lksrv.Dispatch(command,b1,b == null ? null : b.LicenseId,limit == null ? null : limit.LimitId,b == null ? null : b.KeyName,Thread.CurrentThread.CurrentUICulture.ToString(),values.ToXmlString(),en);
 					} else {
-						IAsyncResult ar=lksrv.BeginDispatch(command,b1,b == null ? null : b.aq_,limit == null ? null : limit.LimitId,b == null ? null : b.anr,Thread.CurrentThread.CurrentUICulture.Name,values.ToXmlString(),en,null,null);
+						IAsyncResult ar=lksrv.BeginDispatch(command,b1,b == null ? null : b.LicenseId,limit == null ? null : limit.LimitId,b == null ? null : b.KeyName,Thread.CurrentThread.CurrentUICulture.Name,values.ToXmlString(),en,null,null);
 						WaitHandle[] lw=new WaitHandle[]{ar.AsyncWaitHandle};
 						while (!ar.IsCompleted) {
 							WaitHandle.WaitAny(lw,100,false);
@@ -1491,31 +1491,31 @@ namespace DeployLX.Licensing.Limits {
 							lthis = new LicenseFile();
 							lthis.Ձ(ms);
 						}
-						if (lthis.h_==LicenseFileKind.Ա) lthis._location=b.an_.d_;
-						if (lthis._location==null) {
-							if (b.an_.d_!=null) {
-								string dir=b.an_.d_;
+						if (lthis.h_==LicenseFileKind.Ա) lthis.Location=b.FileSource.Location;
+						if (lthis.Location==null) {
+							if (b.FileSource.Location!=null) {
+								string dir=b.FileSource.Location;
 								if (dir.StartsWith("isolated:")) dir=dir.Substring(9);
-								lthis._location=Path.Combine(Path.GetDirectoryName(dir),b.aq_ + ".lic");
+								lthis.Location=Path.Combine(Path.GetDirectoryName(dir),b.LicenseId + ".lic");
 							} else {
-								lthis._location=LicenseChecker.Յ(b.aq_+".lic");
+								lthis.Location=LicenseChecker.Յ(b.LicenseId+".lic");
 							}
 						}
-						ls=lthis.i_.Count>0;
+						ls=lthis.Licenses.Count>0;
 						if (ls) {
 							// this "hack" allows it to always be a new license
 							if(lthis.b_["__NEWLICENSE"]=="true") {
 								isChanged=true;
 								lthis.b_.Remove("__NEWLICENSE");
-							} else if (lthis.ang != b.an_.ang || lthis.i_.get_Բ(b.aq_)==null) {
+							} else if (lthis.ang != b.FileSource.ang || lthis.Licenses[b.LicenseId]==null) {
 								isChanged=true;
 							} else {
-								mthis=lthis.i_.get_Բ(b.aq_);
+								mthis=lthis.Licenses[b.LicenseId];
 								
 								bool isFalse=false;
 								bool isTrue=false;
 								string key="__MODIFIEDATSERVER."+limit.LimitId;
-								foreach(DictionaryEntry de in mthis.au_) {
+								foreach(DictionaryEntry de in mthis.MetaValues) {
 									string mlks_tKey=de.Key as string;
 									if (mlks_tKey!=null && String.Compare(mlks_tKey,0,"__MODIFIEDATSERVER",0,16,true)==0) {
 										isFalse=true;
@@ -1529,7 +1529,7 @@ namespace DeployLX.Licensing.Limits {
 								}
 								isChanged|=isFalse && !isTrue;
 							}
-							if(mthis!=null) mthis.au_.RemoveByPrefix("__MODIFIEDATSERVER");
+							if(mthis!=null) mthis.MetaValues.RemoveByPrefix("__MODIFIEDATSERVER");
 						}
 					}
 					if (!ls) {
@@ -1557,16 +1557,16 @@ namespace DeployLX.Licensing.Limits {
 				
 				// attempt to update cached license
 				if (isChanged) {
-					if (lthis!=null) lthis.Ք(this,true);
-					ApplyServerLicense(lthis,mthis==null ? null : mthis.aq_);
+					if (lthis!=null) lthis.Save(this,true);
+					ApplyServerLicense(lthis,mthis==null ? null : mthis.LicenseId);
 				}
 
-				if(mthis!=null && mthis.au_["__SUCCESSMESSAGE"]!=null) {
-					mthis.au_.Remove("__SUCCESSMESSAGE");
+				if(mthis!=null && mthis.MetaValues["__SUCCESSMESSAGE"]!=null) {
+					mthis.MetaValues.Remove("__SUCCESSMESSAGE");
 				}
 
 				if (!isChanged && lthis!=null) {
-					foreach(SecureLicense sl in lthis.i_) {
+					foreach(SecureLicense sl in lthis.Licenses) {
 						UnlockLicense(sl);
 					}
 				}
@@ -1578,14 +1578,14 @@ namespace DeployLX.Licensing.Limits {
 			this.RaiseError("E_ModifiedOrUnlocked",currentLicense,null,ErrorSeverity.Low);
 			this.activeFile = file;
 			if (licenseId!=null) {
-				this.activeLicense=file.i_.get_Բ(licenseId);
+				this.activeLicense=file.Licenses[licenseId];
 			} else {
 				this.activeLicense=null;
 			}
 			if (this.activeLicense!=null) {
-				this.licenses.Դ(this.activeLicense);
+				this.licenses.RemoveLicense(this.activeLicense);
 			}
-			this.activeFile.Ք(this,false);
+			this.activeFile.Save(this,false);
 			return ValidationResult.Retry;			
 		}
 		
@@ -1599,8 +1599,8 @@ namespace DeployLX.Licensing.Limits {
 				int index;
 				byte[] b;
  				foreach(String value in this.GetCandidateCodes()) {
-					foreach(SecureLicense l in this.CurrentLicense.an_.i_) {
-						if(!l.bi_ && l.bg_ && this.TryParseSerialCode(value,l.be_,out index,out b))
+					foreach(SecureLicense l in this.CurrentLicense.FileSource.Licenses) {
+						if(!l.IsEncrypted && l.UnlockBySerial && this.TryParseSerialCode(value,l.SerialNumber,out index,out b))
 							return value;
 					}
 				}
@@ -1650,8 +1650,8 @@ namespace DeployLX.Licensing.Limits {
 			try {
 				if (this.CurrentLicense==null) return Result;
 				System.Collections.Generic.List<string> SerialsKnown=new System.Collections.Generic.List<string>();
-				foreach(SecureLicense sl in CurrentLicense.an_.i_) {
-					if (!sl.bi_ && sl.be_.bw_!=null) SerialsKnown.Add(sl.be_.bw_);
+				foreach(SecureLicense sl in CurrentLicense.FileSource.Licenses) {
+					if (!sl.IsEncrypted && sl.SerialNumber.bw_!=null) SerialsKnown.Add(sl.SerialNumber.bw_);
 				}
 				if (SerialsKnown.Count==0) return Result;
 				string Foots=Hashing.Ճ("Text") as string;
@@ -1865,7 +1865,7 @@ namespace DeployLX.Licensing.Limits {
 						Owner.delayedWorkers.Remove(((Limit)this.Limit).LimitId);
 						if (Owner.delayedWorkers.Count == 0) {
 							if (!Owner.hasValidationFailure && Owner.failureRecord == null) {
-								Limit.License.Ր(Owner, false);
+								Limit.License.SaveIfChanged(Owner, false);
 								SecureLicenseProvider.RaiseDelayedValidationComplete(Owner, new ValidationEventArgs(Owner));
 							} else {
 								SecureLicenseProvider.RaiseDelayedValidationFailed(Owner, new ValidationEventArgs(Limit.License, Owner, Owner.failureRecord));
@@ -1873,7 +1873,7 @@ namespace DeployLX.Licensing.Limits {
 							}
 							if (license != null) {
 								lock (SecureLicenseProvider.SyncRoot) {
-									license.fl.Remove(Owner);
+									license.pendingChanges.Remove(Owner);
 								}
 							}
 							Owner.Dispose();

@@ -271,7 +271,7 @@ namespace DeployLX.Licensing.Limits
 				IntPtr num = IntPtr.Zero;
 				try
 				{
-					if (LicenseSecurity.aax && (int)RuntimeInfo.gu_.gs_ > 81)
+					if (LicenseSecurity.aax && (int)RuntimeInfo.Current.gs_ > 81)
 					{
 						try
 						{
@@ -297,14 +297,14 @@ namespace DeployLX.Licensing.Limits
 					// ends.
 					previousContext = currentContext;
 					currentContext = context;
-					LicenseSettings2.Դ(context, type);
+					LicenseSettings2.InitProductInfo(context, type);
 					SecureLicenseContext.CurrentContext = context;
-					if (PersistedStorage.Բ(LicenseSettings2.aea, "TorbeRelEnterpriseLicense"))
+					if (PersistedStorage.HasProperty(LicenseSettings2.TargetServer, Constants.EnterpriseLicenseName))
 					{
-						string text = PersistedStorage.Գ(LicenseSettings2.aea, "TorbeRelEnterpriseLicense");
+						string text = PersistedStorage.GetProperty(LicenseSettings2.TargetServer, Constants.EnterpriseLicenseName);
 						LicenseFile licenseFile = new LicenseFile();
-						licenseFile.Վ(text);
-						result = FinalizeLicense(context, FindLicense(context, licenseFile.i_, false, arrayList));
+						licenseFile.LoadXml(text);
+						result = FinalizeLicense(context, FindLicense(context, licenseFile.Licenses, false, arrayList));
 						if (result != null)
 						{
 							SecureLicense result2 = result;
@@ -313,12 +313,12 @@ namespace DeployLX.Licensing.Limits
 					}
 					// Types whose name contains "ELicense" skip the stored product license and go
 					// straight on to the bundled license file.
-					if (result == null && !type.Name.Contains("ELicense") && PersistedStorage.Բ(LicenseSettings2.aea, LicenseSettings2.Բ()))
+					if (result == null && !type.Name.Contains("ELicense") && PersistedStorage.HasProperty(LicenseSettings2.TargetServer, LicenseSettings2.GetProductTag()))
 					{
-						string text2 = PersistedStorage.Գ(LicenseSettings2.aea, LicenseSettings2.Բ());
+						string text2 = PersistedStorage.GetProperty(LicenseSettings2.TargetServer, LicenseSettings2.GetProductTag());
 						LicenseFile licenseFile2 = new LicenseFile();
-						licenseFile2.Վ(text2);
-						result = FinalizeLicense(context, FindLicense(context, licenseFile2.i_, false, arrayList));
+						licenseFile2.LoadXml(text2);
+						result = FinalizeLicense(context, FindLicense(context, licenseFile2.Licenses, false, arrayList));
 						if (result != null)
 						{
 							SecureLicense result3 = result;
@@ -332,7 +332,7 @@ namespace DeployLX.Licensing.Limits
 							LicenseFile licenseFile3 = LoadLicenseFile(type);
 							if (licenseFile3 != null)
 							{
-								result = FinalizeLicense(context, FindLicense(context, licenseFile3.i_, false, arrayList));
+								result = FinalizeLicense(context, FindLicense(context, licenseFile3.Licenses, false, arrayList));
 							}
 							else
 							{
@@ -498,7 +498,7 @@ namespace DeployLX.Licensing.Limits
 					currentContext = context;
 					SecureLicenseContext.CurrentContext = context;
 					context.IsTopLevel = (HelpRequested != null);
-					Limit[] array = license.ar_.Թ(typeof(ActivationLimit), true);
+					Limit[] array = license.Limits.GetLimitsOfType(typeof(ActivationLimit), true);
 					if (array != null)
 					{
 						bool flag = false;
@@ -519,7 +519,7 @@ namespace DeployLX.Licensing.Limits
 							{
 								foreach (ActivationLimit activationLimit2 in array)
 								{
-									if (activationLimit2.fh_ && activationLimit2.fn_ && activationLimit2.Թ(context, true, currentDeactivationPhase) != ValidationResult.Valid)
+									if (activationLimit2.fh_ && activationLimit2.fn_ && activationLimit2.Deactivate(context, true, currentDeactivationPhase) != ValidationResult.Valid)
 									{
 										bool flag2 = false;
 										return flag2;
@@ -527,8 +527,8 @@ namespace DeployLX.Licensing.Limits
 								}
 								currentDeactivationPhase = DeactivationPhase.Commit;
 							}
-							license.Ձ(false);
-							license.an_.Ջ(true, true);
+							license.Deactivate(false);
+							license.FileSource.Ջ(true, true);
 							if (activationCodes == null)
 							{
 								activationCodes = new string[1];
@@ -591,7 +591,7 @@ namespace DeployLX.Licensing.Limits
 			}
 			encodedTypeDescriptorName = ((context.LicensedInstance != null) ? AssemblyFingerprint.adi(context.LicensedInstance.GetType().Assembly) : null);
 			string name;
-			if (license.as_.Է("*") || license.as_.Count == 0)
+			if (license.Classes.Contains("*") || license.Classes.Count == 0)
 			{
 				name = encodedTypeDescriptorName + AssemblyFingerprint.adi(context.LicensedType.Assembly) + ".*";
 			}
@@ -604,7 +604,7 @@ namespace DeployLX.Licensing.Limits
 			// disposed.
 			if (!context.LicenseConfig.AllowDemo)
 			{
-				license.fo = true;
+				license.isLoaded = true;
 				SecureLicense secureLicense = licenseCache[name] as SecureLicense;
 				if (secureLicense != null && secureLicense != license)
 				{
@@ -617,9 +617,9 @@ namespace DeployLX.Licensing.Limits
 			}
 			if (context.UsageMode == LicenseUsageMode.Designtime)
 			{
-				context.SetSavedLicenseKey(context.LicensedType, license.Պ());
+				context.SetSavedLicenseKey(context.LicensedType, license.LicenseKey);
 			}
-			license.ar_.Է();
+			license.Limits.BeginUse();
 			return license;
 		}
 
@@ -635,12 +635,12 @@ namespace DeployLX.Licensing.Limits
 			try
 			{
 				ValidationRecord record = new ValidationRecord("E_CouldNotGrant", license, null, ErrorSeverity.High, new object[0]);
-				if (!license.bm_)
+				if (!license.IsReadOnly)
 				{
 					((IChange)license).MakeReadOnly();
 				}
 				context.SetPrimaryLicense(license);
-				ValidationResult validationResult = license.ar_.Granted(context);
+				ValidationResult validationResult = license.Limits.Granted(context);
 				if (validationResult != ValidationResult.Valid)
 				{
 					context.Invalidate(record);
@@ -648,8 +648,8 @@ namespace DeployLX.Licensing.Limits
 				}
 				else
 				{
-					license.Վ();
-					license.Ր(context, false);
+					license.StartWatcher();
+					license.SaveIfChanged(context, false);
 					context.StartDelayedThreads();
 					result = ValidationResult.Valid;
 				}
@@ -685,13 +685,13 @@ namespace DeployLX.Licensing.Limits
 			}
 			if (secureLicenseCollection != null)
 			{
-				if (stringCollection.Է(secureLicenseCollection._licenseFile._location))
+				if (stringCollection.Contains(secureLicenseCollection._licenseFile.Location))
 				{
 					return null;
 				}
-				stringCollection.adw(secureLicenseCollection._licenseFile._location);
-				context.AddLicenseFile(secureLicenseCollection.ani);
-				string f_ = secureLicenseCollection.ani.f_;
+				stringCollection.Add(secureLicenseCollection._licenseFile.Location);
+				context.AddLicenseFile(secureLicenseCollection.LicenseFile);
+				string f_ = secureLicenseCollection.LicenseFile.f_;
 				if (f_ != null)
 				{
 					try
@@ -707,7 +707,7 @@ namespace DeployLX.Licensing.Limits
 								return null;
 							}
 							licenseFile = LoadLicenseFile(context.LicensedType);
-							if ((licenseFile == null || string.Compare(licenseFile.d_, f_, true) != 0) && !LicenseSettings2.aee())
+							if ((licenseFile == null || string.Compare(licenseFile.Location, f_, true) != 0) && !LicenseSettings2.IsEnterpriseLicensed())
 							{
 								return null;
 							}
@@ -719,18 +719,18 @@ namespace DeployLX.Licensing.Limits
 						// When the file on disk has a different identity value or a larger
 						// counter, the newer file's licenses replace the ones in memory, and it is
 						// marked as tried too.
-						if (licenseFile.ang != secureLicenseCollection.ani.ang || licenseFile.k_ > secureLicenseCollection.ani.k_)
+						if (licenseFile.ang != secureLicenseCollection.LicenseFile.ang || licenseFile.k_ > secureLicenseCollection.LicenseFile.k_)
 						{
 							context.RaiseError("E_OriginalUpdated", licenseFile, null, ErrorSeverity.High, new object[]
 							{
 								f_
 							});
-							secureLicenseCollection = licenseFile.i_;
-							if (stringCollection.Է(secureLicenseCollection._licenseFile._location))
+							secureLicenseCollection = licenseFile.Licenses;
+							if (stringCollection.Contains(secureLicenseCollection._licenseFile.Location))
 							{
 								return null;
 							}
-							stringCollection.adw(secureLicenseCollection._licenseFile._location);
+							stringCollection.Add(secureLicenseCollection._licenseFile.Location);
 						}
 						else
 						{
@@ -743,13 +743,13 @@ namespace DeployLX.Licensing.Limits
 						return null;
 					}
 				}
-				licenses = secureLicenseCollection.ani.Խ(context.LicensedType.FullName);
+				licenses = secureLicenseCollection.LicenseFile.Խ(context.LicensedType.FullName);
 				if (licenses.Count == 0)
 				{
 					context.RaiseError("E_NoComponentInLicense", secureLicenseCollection, null, ErrorSeverity.High, new object[]
 					{
 						context.LicensedType.FullName,
-						secureLicenseCollection.ani.e_
+						secureLicenseCollection.LicenseFile.e_
 					});
 					return null;
 				}
@@ -760,7 +760,7 @@ namespace DeployLX.Licensing.Limits
 				{
 					return null;
 				}
-				if (!secureLicense.bj_)
+				if (!secureLicense.IsTemplate)
 				{
 					context.SetCurrentLicense(null);
 					SignatureStatus status = context.ValidateLicense(secureLicense);
@@ -770,8 +770,8 @@ namespace DeployLX.Licensing.Limits
 						{
 							context.RaiseError("E_InvalidSignature", secureLicense, null, ErrorSeverity.Exception, new object[]
 							{
-								secureLicense.aq_,
-								secureLicense.an_.e_
+								secureLicense.LicenseId,
+								secureLicense.FileSource.e_
 							});
 						}
 						else
@@ -779,7 +779,7 @@ namespace DeployLX.Licensing.Limits
 							context.RaiseError("E_DifferentProduct", secureLicense, null, ErrorSeverity.High, new object[]
 							{
 								context.LicensedType.FullName,
-								secureLicense.an_.e_
+								secureLicense.FileSource.e_
 							});
 						}
 					}
@@ -787,21 +787,21 @@ namespace DeployLX.Licensing.Limits
 					{
 						// Trial licenses are skipped outright when trial information is asked for,
 						// so that a full license can be found instead.
-						if (secureLicense.bo_ && (DeveloperMode.Գ || context.LicenseConfig.ShowTrialInfo))
+						if (secureLicense.HasTrialLimit && (DeveloperMode.Գ || context.LicenseConfig.ShowTrialInfo))
 						{
 							context.RaiseError("E_SkipTrial", secureLicense, null, ErrorSeverity.High, new object[]
 							{
 								secureLicense,
-								secureLicense.an_.e_
+								secureLicense.FileSource.e_
 							});
 							continue;
 						}
-						// Deferral applies only when a delayLicenses list was given and bq_ is
-						// clear. When trialsLast is set, trials go to the local list; otherwise
-						// every eligible license goes to delayLicenses.
-						if ((!trialsLast || secureLicense.bo_) && delayLicenses != null && !secureLicense.bq_)
+						// Deferral applies only when a delayLicenses list was given and the license
+						// is not unlocked by a serial number. When trialsLast is set, trials go to
+						// the local list; otherwise every eligible license goes to delayLicenses.
+						if ((!trialsLast || secureLicense.HasTrialLimit) && delayLicenses != null && !secureLicense.IsSerialValid)
 						{
-							if (trialsLast && secureLicense.bo_)
+							if (trialsLast && secureLicense.HasTrialLimit)
 							{
 								arrayList.Add(secureLicense);
 								continue;
@@ -809,7 +809,7 @@ namespace DeployLX.Licensing.Limits
 							delayLicenses.Add(secureLicense);
 							continue;
 						}
-						if (secureLicense.bo_ && trialsLast && !secureLicense.bq_)
+						if (secureLicense.HasTrialLimit && trialsLast && !secureLicense.IsSerialValid)
 						{
 							arrayList.Add(secureLicense);
 						}
@@ -845,7 +845,7 @@ namespace DeployLX.Licensing.Limits
 		}
 
 		/// <summary>
-		/// Returns null for a license already in the context or one with bj_ set. Debugger hooks
+		/// Returns null for a license already in the context or a template license. Debugger hooks
 		/// are sampled before validation. A Valid result is returned right away only when hooks
 		/// were present; every other outcome goes through RetryValidation if a file is active or
 		/// the result is Retry. Exceptions are logged and become null.
@@ -860,7 +860,7 @@ namespace DeployLX.Licensing.Limits
 				{
 					result = null;
 				}
-				else if (license.bj_)
+				else if (license.IsTemplate)
 				{
 					result = null;
 				}
@@ -877,8 +877,8 @@ namespace DeployLX.Licensing.Limits
 							{
 								context.RaiseError("E_InvalidSignature", license, null, ErrorSeverity.Exception, new object[]
 								{
-									license.aq_,
-									license.an_.e_
+									license.LicenseId,
+									license.FileSource.e_
 								});
 							}
 							else
@@ -886,7 +886,7 @@ namespace DeployLX.Licensing.Limits
 								context.RaiseError("E_DifferentProduct", license, null, ErrorSeverity.High, new object[]
 								{
 									context.LicensedType.FullName,
-									license.an_.e_
+									license.FileSource.e_
 								});
 							}
 							result = null;
@@ -896,7 +896,7 @@ namespace DeployLX.Licensing.Limits
 					flag = true;
 					// Config values are changed here and put back in finally, only when this point
 					// was reached.
-					context.LicenseConfig.Values.Ի();
+					context.LicenseConfig.Values.PushState();
 					ValidationResult validationResult = license.Validate(context);
 					if (validationResult == ValidationResult.Valid)
 					{
@@ -918,7 +918,7 @@ namespace DeployLX.Licensing.Limits
 			}
 			catch (Exception ex)
 			{
-				LicenseSettings2.Ե(ex.ToString(), context, true);
+				LicenseSettings2.ReportError(ex.ToString(), context, true);
 				result = null;
 			}
 			finally
@@ -926,7 +926,7 @@ namespace DeployLX.Licensing.Limits
 				context.SetCurrentLicense(null);
 				if (flag)
 				{
-					context.LicenseConfig.Values.Լ();
+					context.LicenseConfig.Values.PopState();
 				}
 			}
 			return result;
@@ -956,18 +956,18 @@ namespace DeployLX.Licensing.Limits
 			{
 				ArrayList arrayList = new ArrayList();
 				LicenseFile activeFile = context.activeFile;
-				SecureLicense secureLicense = FindLicense(context, activeFile.i_, false, arrayList);
+				SecureLicense secureLicense = FindLicense(context, activeFile.Licenses, false, arrayList);
 				if (secureLicense == null)
 				{
 					secureLicense = FindLicense(context, arrayList, true, null);
 				}
 				if (secureLicense != null)
 				{
-					secureLicense.an_.Ք(context, true);
+					secureLicense.FileSource.Save(context, true);
 				}
 				result = secureLicense;
 			}
-			else if (!context.activeLicense.bg_)
+			else if (!context.activeLicense.UnlockBySerial)
 			{
 				result = TryLicense(context.activeLicense, context, false);
 			}
@@ -1006,7 +1006,7 @@ namespace DeployLX.Licensing.Limits
 		public static LicenseFile LoadLicenseFile(Type type)
 		{
 			string text = "runtime.lic";
-			if (LicenseSettings2.aee())
+			if (LicenseSettings2.IsEnterpriseLicensed())
 			{
 				text = "Enterprise.lic";
 			}
@@ -1039,7 +1039,7 @@ namespace DeployLX.Licensing.Limits
 						// the suffix is added.
 						text2 = new Uri(type.Assembly.CodeBase).LocalPath + ".ldat";
 					}
-					licenseFile._location = text2;
+					licenseFile.Location = text2;
 					string text3 = LicenseFile.dg(text2);
 					if (File.Exists(text2) || LicenseFile.de(text2) || File.Exists(text3))
 					{
@@ -1176,16 +1176,16 @@ namespace DeployLX.Licensing.Limits
 			{
 				DictionaryEntry dictionaryEntry = (DictionaryEntry)obj;
 				SecureLicense secureLicense = dictionaryEntry.Value as SecureLicense;
-				secureLicense.Օ();
-				if (secureLicense.fl != null)
+				secureLicense.ClearSessionData();
+				if (secureLicense.pendingChanges != null)
 				{
 					ArrayList arrayList = new ArrayList();
 					object obj2;
 					Monitor.Enter(obj2 = SyncRoot);
 					try
 					{
-						arrayList.AddRange(secureLicense.fl);
-						secureLicense.fl.Clear();
+						arrayList.AddRange(secureLicense.pendingChanges);
+						secureLicense.pendingChanges.Clear();
 					}
 					finally
 					{
@@ -1223,9 +1223,9 @@ namespace DeployLX.Licensing.Limits
 				foreach (DictionaryEntry dictionaryEntry in licenseCache)
 				{
 					SecureLicense secureLicense = dictionaryEntry.Value as SecureLicense;
-					// && binds tighter than ||, so an entry matches either when both bf_ and the
-					// file identity d_ are equal, or when aq_ alone is equal.
-					if (secureLicense.bf_ == license.bf_ && secureLicense.an_.d_ == license.an_.d_ || secureLicense.aq_ == license.aq_)
+					// && binds tighter than ||, so an entry matches either when both the serial number
+					// and the file Location are equal, or when LicenseId alone is equal.
+					if (secureLicense.SerialNumberValue == license.SerialNumberValue && secureLicense.FileSource.Location == license.FileSource.Location || secureLicense.LicenseId == license.LicenseId)
 					{
 						arrayList.Add(dictionaryEntry);
 					}

@@ -180,7 +180,7 @@ namespace DeployLX.Licensing.Limits
 			// Zero is the default and is omitted; the value is written as its integer form.
 			if (_allowed != 0)
 				writer.WriteAttributeString("allowed", ((int)_allowed).ToString());
-			_serviceNames.WriteToXml(writer, null, "Service", "name");
+			_serviceNames.WriteXml(writer, null, "Service", "name");
 			return true;
 		}
 
@@ -205,7 +205,7 @@ namespace DeployLX.Licensing.Limits
 					switch (reader.Name)
 					{
 						case "Service":
-							if (!_serviceNames.ReadFromXml(reader, null, "Service", "name", false))
+							if (!_serviceNames.ReadXml(reader, null, "Service", "name", false))
 								return false;
 							break;
 						case "Limit":

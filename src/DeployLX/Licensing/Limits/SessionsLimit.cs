@@ -112,11 +112,11 @@ namespace DeployLX.Licensing.Limits
 			}
 			// Session IDs map to last contact time, shared per license and keyed by this limit's
 			// qualified ID.
-			Hashtable ht = License.Sessions[QualifiedLimitId] as Hashtable;
+			Hashtable ht = License.SessionStore[QualifiedLimitId] as Hashtable;
 			if (ht == null)
 			{
 				ht = new Hashtable();
-				License.Sessions[QualifiedLimitId] = ht;
+				License.SessionStore[QualifiedLimitId] = ht;
 			}
 			if (ht[s.SessionID] == null)
 			{

@@ -47,14 +47,14 @@ namespace DeployLX.Licensing.Limits
 				// The flag is stored in the license data, keyed by the qualified id, not on the
 				// limit. Example key: "<LicenseId>.<LimitId>.FormShown". Without a license it
 				// reads false, and writes are dropped.
-				object o = this.License.LicenseData[this.QualifiedLimitId + ".FormShown"];
+				object o = this.License.SessionStore[this.QualifiedLimitId + ".FormShown"];
 				return o != null && (bool)o == true;
 			}
 			set
 			{
 				if (this.License != null)
 				{
-					this.License.LicenseData[this.QualifiedLimitId + ".FormShown"] = value;
+					this.License.SessionStore[this.QualifiedLimitId + ".FormShown"] = value;
 				}
 			}
 		}

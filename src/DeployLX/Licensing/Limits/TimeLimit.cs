@@ -84,7 +84,7 @@ namespace DeployLX.Licensing.Limits
 
 		public int Amount
 		{
-			get { return ((IExtendableLimit)this).Amount; }
+			get { return ((IExtendableLimit)this).ExtendableValue; }
 			set
 			{
 				EnsureWritable();
@@ -93,9 +93,9 @@ namespace DeployLX.Licensing.Limits
 					throw new ArgumentOutOfRangeException("Time",
 						 value, LicenseLog.GetMessage("E_PropertyAtLeast", "Time", 0));
 
-				if (((IExtendableLimit)this).Amount != value)
+				if (((IExtendableLimit)this).ExtendableValue != value)
 				{
-					((IExtendableLimit)this).Amount = value;
+					((IExtendableLimit)this).ExtendableValue = value;
 					RaisePropertyChanged("Time");
 				}
 			}
@@ -105,7 +105,7 @@ namespace DeployLX.Licensing.Limits
 		{
 			get
 			{
-				int remaining = ((IExtendableLimit)this).Amount;
+				int remaining = ((IExtendableLimit)this).ExtendableValue;
 
 				if (_timeLimitType == LicenseTerm.Lifetime)
 				{
@@ -176,11 +176,11 @@ namespace DeployLX.Licensing.Limits
 		{
 			if (_monitor == null)
 			{
-				_monitor = License._memory[LimitId + ".Monitor"] as TimeLimitMonitor;
+				_monitor = License.SessionStore[LimitId + ".Monitor"] as TimeLimitMonitor;
 				if (_monitor == null)
 				{
 					_monitor = new TimeLimitMonitor(this);
-					License._memory[LimitId + ".Monitor"] = _monitor;
+					License.SessionStore[LimitId + ".Monitor"] = _monitor;
 				}
 				else
 					_monitor.SetLimit(this);
@@ -220,7 +220,7 @@ namespace DeployLX.Licensing.Limits
 							reader.Skip(); continue;
 					}
 
-					ServerAddresses.Add(LicenseChecker.FormatString(value));
+					Servers.AddUri(LicenseChecker.FormatString(value));
 					reader.Read();
 				}
 				else
@@ -238,7 +238,7 @@ namespace DeployLX.Licensing.Limits
 
 			writer.WriteAttributeString("timeLimitType", ((int)_timeLimitType).ToString());
 
-			foreach (string address in (IEnumerable)ServerAddresses)
+			foreach (string address in (IEnumerable)Servers)
 			{
 				writer.WriteStartElement("Server");
 				writer.WriteAttributeString("address", LicenseChecker.UnformatString(address));
@@ -250,13 +250,13 @@ namespace DeployLX.Licensing.Limits
 
 		public override ValidationResult Validate(SecureLicenseContext context)
 		{
-			License._memory[QualifiedLimitId + ".DCC"] = context.LicenseValidator.EnterpriseLicense || License.Limits.Find(typeof(TimeServerLimit)) != null;
-			if (context.LicenseConfig._network != DateTime.MinValue)
+			License.SessionStore[QualifiedLimitId + ".DCC"] = context.LicenseValidator.EnterpriseLicense || License.Limits.GetLimitByType(typeof(TimeServerLimit)) != null;
+			if (context.LicenseConfig.TestDate != DateTime.MinValue)
 				_offset = context.TestDate - DateTime.UtcNow;
 			if (IsWithinLimit(context, false))
 				return base.Validate(context);
 
-			ValidationResult result = Compare(context);
+			ValidationResult result = TryAutoExtend(context);
 			if (result != ValidationResult.Valid)
 			{
 				if (result != ValidationResult.Retry)
@@ -285,57 +285,57 @@ namespace DeployLX.Licensing.Limits
 
 		protected bool IsWithinLimit(SecureLicenseContext c, bool isGranted)
 		{
-			if (Group.Owner.IsDeveloper)
+			if (c.IsDeveloperMode)
 				return true;
 
-			if (Group.ParentLimit.GetType().Name.Equals("TrialLimit"))
+			if (Group.Owner.GetType().Name.Equals("TrialLimit"))
 			{
 				if (PersistedStorage
-					   .KeyExists(SPFarm.Local, trialName))
+					   .HasProperty(SPFarm.Local, trialName))
 				{
 					var storedStarted =
-						PersistedStorage.GetStringValue(SPFarm.Local, trialName);
-					var decodedStarted = PersistedStorage.Decode(storedStarted);
+						PersistedStorage.GetProperty(SPFarm.Local, trialName);
+					var decodedStarted = PersistedStorage.Decrypt(storedStarted);
 					_started = new DateTime(long.Parse(decodedStarted)).ToUniversalTime();
 				}
 				else if (!LicenseSettings2.IsSPAdminRunning())
 				{
 					_started = DateTime.Now;
-					var unencodedTicks = PersistedStorage.Encode(_started.Ticks.ToString());
-					PersistedStorage.SetStringValue(SPFarm.Local, trialName, unencodedTicks);
+					var unencodedTicks = PersistedStorage.Encrypt(_started.Ticks.ToString());
+					PersistedStorage.SetProperty(SPFarm.Local, trialName, unencodedTicks);
 				}
 			}
-			else if (Group.ParentLimit.GetType().Name.Equals("ActivationLimit"))
+			else if (Group.Owner.GetType().Name.Equals("ActivationLimit"))
 			{
 				if (LicenseSettings2.IsSPAdminRunning())
 				{
 					if (PersistedStorage
-					   .KeyExists(LicenseSettings2.currentFeatureLimits, "PriradorSoftwareEnterpriseLicenseUnlockTime"))
+					   .HasProperty(LicenseSettings2.currentFeatureLimits, "PriradorSoftwareEnterpriseLicenseUnlockTime"))
 					{
 						var storedStarted =
-						 PersistedStorage.GetStringValue(LicenseSettings2.currentFeatureLimits, "PriradorSoftwareEnterpriseLicenseUnlockTime");
-						var decodedStarted = PersistedStorage.Decode(storedStarted);
+						 PersistedStorage.GetProperty(LicenseSettings2.currentFeatureLimits, "PriradorSoftwareEnterpriseLicenseUnlockTime");
+						var decodedStarted = PersistedStorage.Decrypt(storedStarted);
 						_started = new DateTime(long.Parse(decodedStarted)).ToUniversalTime();
 					}
 				}
 				else if (PersistedStorage
-					   .KeyExists(SPFarm.Local, unlockName))
+					   .HasProperty(SPFarm.Local, unlockName))
 				{
 					var storedStarted =
-						PersistedStorage.GetStringValue(SPFarm.Local, unlockName);
-					var decodedStarted = PersistedStorage.Decode(storedStarted);
+						PersistedStorage.GetProperty(SPFarm.Local, unlockName);
+					var decodedStarted = PersistedStorage.Decrypt(storedStarted);
 					_started = new DateTime(long.Parse(decodedStarted)).ToUniversalTime();
 				}
 			}
 			if (GetElapsedSeconds() <= RemainingSeconds)
 				return true;
 
-			LicenseSettings2.LogMessage("VLM error: Time expired, started date: " + _started.ToString(), c, false);
+			LicenseSettings2.ReportError("VLM error: Time expired, started date: " + _started.ToString(), c, false);
 
 			return false;
 		}
 
-		protected override int GetElapsedAmount()
+		protected override int ComputeCurrentValue()
 		{
 			return GetElapsedSeconds();
 		}
@@ -443,7 +443,7 @@ namespace DeployLX.Licensing.Limits
 						SecureLicenseContext.ReportError("E_InvalidClock", this,
 							 new SecureLicenseException("Clock has been modified."),
 							 ErrorSeverity.High, true);
-						License._cachedLicenseData = null;
+						License._cacheData = null;
 					}
 				}
 			}
@@ -469,7 +469,7 @@ namespace DeployLX.Licensing.Limits
 			return PeekResult.Retry;
 		}
 
-		public override string GetStatusText(SecureLicenseContext context)
+		public override string ComputeCode(SecureLicenseContext context)
 		{
 			long seconds = RemainingSeconds;
 			int timeSpent = GetElapsedSeconds();
@@ -484,7 +484,7 @@ namespace DeployLX.Licensing.Limits
 				 LicenseChecker.FormatTimeLimit(seconds, seconds, true));
 		}
 
-		public override void GetAmounts(SecureLicenseContext context, out int start, out int end, out int current)
+		public override void GetLimits(SecureLicenseContext context, out int start, out int end, out int current)
 		{
 			start = 0;
 			end = RemainingSeconds;

@@ -217,7 +217,7 @@ namespace DeployLX.Licensing.Limits
 					}
 					return message.Trim();
 				}
-				else if (context.LicenseConfig.ShowDetailedErrors)
+				else if (context.LicenseConfig.ShowErrors)
 				{
 					return exception.ToString();
 				}
@@ -288,7 +288,7 @@ namespace DeployLX.Licensing.Limits
 			}
 			builder.Append('\t', depth);
 			builder.Append(record._message);
-			if (context != null && context.LicenseConfig.ShowDetailedErrors)
+			if (context != null && context.LicenseConfig.ShowErrors)
 			{
 				builder.Append(Environment.NewLine);
 				if (_relatedObject != null)

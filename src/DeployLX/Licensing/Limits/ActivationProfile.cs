@@ -1,0 +1,231 @@
+using System;
+using System.Xml;
+
+namespace DeployLX.Licensing.Limits {
+	/// <summary>
+	/// One hardware profile of an <see cref="ActivationLimit"/>: the kinds of machine data it is
+	/// made of and, once activated, the machine it was activated for and the code that activated
+	/// it. The machine is the license's target server (see <see cref="SystemProfile"/>).
+	/// </summary>
+	[Serializable()]
+	internal sealed class ActivationProfile {
+		/// <summary>
+		/// The limit that owns the profile (set when it is added to the limit's profiles).
+		/// </summary>
+		internal ActivationLimit _limit;
+		/// <summary>
+		/// The number that matches the profile with its copy on a license server.
+		/// </summary>
+		internal int _referenceId;
+		/// <summary>
+		/// The kinds of machine data the profile is made of; empty means all of them.
+		/// </summary>
+		internal MachineProfileEntryCollection fu_ = new MachineProfileEntryCollection();
+		/// <summary>
+		/// The kind of profile.
+		/// </summary>
+		internal string fv_ = SystemProfile.anm;
+		/// <summary>
+		/// The machine profile (<see cref="SystemProfile"/> entries) recorded at activation.
+		/// </summary>
+		internal string fx_;
+		/// <summary>
+		/// The machine code the activation code was issued for.
+		/// </summary>
+		internal string fy_;
+		/// <summary>
+		/// The activation code that activated the profile (user code).
+		/// </summary>
+		internal string ga_;
+		/// <summary>
+		/// The system code a license server gave with the activation.
+		/// </summary>
+		internal string gb_;
+		/// <summary>
+		/// When the profile was last activated.
+		/// </summary>
+		internal DateTime gc_ = DateTime.MinValue;
+		/// <summary>
+		/// The profile number, which activation codes carry.
+		/// </summary>
+		internal int gd_;
+		/// <summary>
+		/// Whether the profile is locked: it is then picked for activation only when no unlocked
+		/// profile is a candidate.
+		/// </summary>
+		internal bool gf_;
+
+		public ActivationProfile() {
+		}
+
+		/// <summary>
+		/// Gets the limit the profile belongs to.
+		/// </summary>
+		public ActivationLimit Limit {
+			get {return _limit;}
+		}
+
+		// The license's target server, or the local one.
+		private static SystemProfile GetMachine() {
+			if (LicenseSettings2.TargetServer != null) return new SystemProfile(LicenseSettings2.TargetServer);
+			return SystemProfile.CurrentMachine;
+		}
+
+		/// <summary>
+		/// Checks the activation code of an activated profile; with <paramref name="clearExpired"/>
+		/// set, an activation whose code has expired is cleared. Codes of another machine are left,
+		/// so the limit can still tell a different machine from one never activated.
+		/// </summary>
+		internal void Բ(SecureLicenseContext c, bool clearExpired) {
+			if (ga_ == null || fy_ == null || _limit == null) return;
+			DateTime expires;
+			if (c.TryParseActivationCode(ga_, _limit, this, null, out expires) && expires != DateTime.MinValue && expires <= c.TestDate) {
+				if (clearExpired) this.Ծ();
+			}
+		}
+
+		/// <summary>
+		/// Returns whether the profile is activated for this machine: it was activated for this
+		/// machine's profile and code, and its activation code is valid and has not expired.
+		/// </summary>
+		internal bool Դ(SecureLicenseContext c) {
+			if (fx_ == null || fy_ == null || ga_ == null || _limit == null) return false;
+			SystemProfile machine = GetMachine();
+			if (SystemProfile.Compare(fx_, machine.Գ(false, fu_), false) != 0) return false;
+			if (fy_ != machine.SystemIdentifier) return false;
+			DateTime expires;
+			if (!c.TryParseActivationCode(ga_, _limit, this, null, out expires)) return false;
+			return expires == DateTime.MinValue || expires > c.TestDate;
+		}
+
+		/// <summary>
+		/// Reads the Profile element the reader is on, and moves past it.
+		/// </summary>
+		internal bool Ե(XmlReader reader) {
+			reader.MoveToContent();
+			if (!reader.IsStartElement("Profile")) return false;
+			try {
+				string s = reader.GetAttribute("referenceId");
+				_referenceId = s == null ? 0 : XmlConvert.ToInt32(s);
+				s = reader.GetAttribute("id");
+				gd_ = s == null ? 0 : XmlConvert.ToInt32(s);
+				s = reader.GetAttribute("type");
+				fv_ = s == null ? SystemProfile.anm : s;
+				gf_ = reader.GetAttribute("locked") == "true";
+				fx_ = reader.GetAttribute("machine");
+				fy_ = reader.GetAttribute("machineCode");
+				ga_ = reader.GetAttribute("userCode");
+				gb_ = reader.GetAttribute("systemCode");
+				s = reader.GetAttribute("activated");
+				gc_ = s == null ? DateTime.MinValue : XmlConvert.ToDateTime(s, XmlDateTimeSerializationMode.Utc);
+			}
+			catch (FormatException) {
+				return false;
+			}
+			catch (OverflowException) {
+				return false;
+			}
+			fu_.Clear();
+			if (reader.IsEmptyElement) {
+				reader.Read();
+				return true;
+			}
+			int depth = reader.Depth;
+			reader.Read();
+			while (!reader.EOF) {
+				reader.MoveToContent();
+				if (reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth) {
+					reader.Read();
+					return true;
+				}
+				if (reader.IsStartElement()) {
+					if (reader.Name == "Entry") {
+						string type = reader.GetAttribute("type");
+						if (type == null) return false;
+						fu_.AddEntry(new MachineProfileEntry(type));
+					}
+					reader.Skip();
+				}
+				else reader.Read();
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Writes the Profile element; values at their defaults are left out.
+		/// </summary>
+		internal void Զ(XmlWriter writer, LicenseXml signing) {
+			writer.WriteStartElement("Profile");
+			if (_referenceId != 0) writer.WriteAttributeString("referenceId", XmlConvert.ToString(_referenceId));
+			if (gd_ != 0) writer.WriteAttributeString("id", XmlConvert.ToString(gd_));
+			if (fv_ != null && fv_ != SystemProfile.anm) writer.WriteAttributeString("type", fv_);
+			if (gf_) writer.WriteAttributeString("locked", "true");
+			if (fx_ != null) writer.WriteAttributeString("machine", fx_);
+			if (fy_ != null) writer.WriteAttributeString("machineCode", fy_);
+			if (ga_ != null) writer.WriteAttributeString("userCode", ga_);
+			if (gb_ != null) writer.WriteAttributeString("systemCode", gb_);
+			if (gc_ != DateTime.MinValue) writer.WriteAttributeString("activated", XmlConvert.ToString(gc_, XmlDateTimeSerializationMode.Utc));
+			for (int i = 0; i < fu_.Count; i++) {
+				writer.WriteStartElement("Entry");
+				writer.WriteAttributeString("type", fu_[i].ann);
+				writer.WriteEndElement();
+			}
+			writer.WriteEndElement();
+		}
+
+		/// <summary>
+		/// Gets this machine's profile, written over the profile's kinds of machine data.
+		/// </summary>
+		internal string Է() {
+			return GetMachine().Գ(false, fu_);
+		}
+
+		/// <summary>
+		/// Activates the profile with an activation code issued for this machine's code. Returns
+		/// false, changing nothing, when the code is not valid for it or has expired.
+		/// </summary>
+		internal bool Ը(SecureLicenseContext c, string code) {
+			if (code == null || _limit == null) return false;
+			SystemProfile machine = GetMachine();
+			string machineCode = machine.SystemIdentifier;
+			DateTime expires;
+			if (!c.TryParseActivationCode(code, _limit, this, machineCode, out expires)) return false;
+			if (expires != DateTime.MinValue && expires <= c.TestDate) return false;
+			fx_ = machine.Գ(false, fu_);
+			fy_ = machineCode;
+			ga_ = code;
+			gc_ = c.TestDate;
+			_limit.OnProfileActivated(c, this);
+			return true;
+		}
+
+		/// <summary>
+		/// Takes over the kinds of machine data and the activation of <paramref name="source"/>
+		/// (a license server's copy of this profile); the owner and reference id stay.
+		/// </summary>
+		internal void Խ(ActivationProfile source) {
+			fu_.Clear();
+			for (int i = 0; i < source.fu_.Count; i++) {
+				fu_.AddEntry(new MachineProfileEntry(source.fu_[i].ann));
+			}
+			fv_ = source.fv_;
+			fx_ = source.fx_;
+			fy_ = source.fy_;
+			ga_ = source.ga_;
+			gb_ = source.gb_;
+			gc_ = source.gc_;
+			gd_ = source.gd_;
+			gf_ = source.gf_;
+		}
+
+		/// <summary>
+		/// Clears the activation of the profile; the date it was last activated stays.
+		/// </summary>
+		internal void Ծ() {
+			fx_ = null;
+			fy_ = null;
+			ga_ = null;
+			gb_ = null;
+		}
+	}
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace DeployLX.Licensing.Limits
+{
+	/// <summary>
+	/// Activation profile kinds.
+	/// </summary>
+	internal static class ak
+	{
+		/// <summary>
+		/// The kind of an activation profile that fits any system.
+		/// </summary>
+		internal static readonly string ann = "Any";
+	}
+}
