@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Web;
 using System.Web.Hosting;
-using Microsoft.SharePoint.Administration;
 
 namespace SolleLia.Tests
 {
@@ -39,14 +38,8 @@ namespace SolleLia.Tests
             return new[] { request.Status.ToString(), request.Location ?? output.ToString() };
         }
 
-        /// <summary>Adds an item to the SolleLia list in Central Administration, inside the site's farm.</summary>
-        public void Store(string shortUrl, string longUrl)
-        {
-            var item = SPAdministrationWebApplication.Local.Sites[0].RootWeb.Lists["SolleLia"].Items.Add();
-            item["ShortUrl"] = shortUrl;
-            item["LongUrl"] = longUrl;
-            item.Update();
-        }
+        /// <summary>Runs code inside the site's application domain, beside its farm.</summary>
+        public object Run(Func<object> code) => code();
 
         sealed class Request : SimpleWorkerRequest
         {
