@@ -28,11 +28,11 @@ namespace SolleLia.Tests
 
         public override object InitializeLifetimeService() => null;
 
-        /// <summary>Runs one GET request; returns the status, then the Location header or the body.</summary>
-        public string[] Get(string url)
+        /// <summary>Runs one request, a POST of the form when one is given; returns the status, then the Location header or the body.</summary>
+        public string[] Get(string url, string form = null)
         {
             var output = new StringWriter();
-            var request = new Request(new Uri(url), output);
+            var request = new Request(new Uri(url), output) { Body = form == null ? null : System.Text.Encoding.UTF8.GetBytes(form) };
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne(TimeSpan.FromSeconds(30));
             return new[] { request.Status.ToString(), request.Location ?? output.ToString() };
@@ -47,14 +47,25 @@ namespace SolleLia.Tests
             internal readonly System.Threading.ManualResetEvent Done = new System.Threading.ManualResetEvent(false);
             internal int Status = 200;
             internal string Location;
+            internal byte[] Body;
 
             internal Request(Uri uri, TextWriter output) : base(uri.AbsolutePath.TrimStart('/'), uri.Query.TrimStart('?'), output) { this.uri = uri; }
 
+            public override string GetUriPath() => uri.AbsolutePath;
+            public override string GetFilePath() => uri.AbsolutePath;
+            public override string GetPathInfo() => "";
+            public override string GetFilePathTranslated() => Path.Combine(GetAppPathTranslated(), uri.AbsolutePath.TrimStart('/'));
             public override string GetServerName() => uri.Host;
             public override int GetLocalPort() => uri.Port;
             public override string GetLocalAddress() => uri.Host;
+            public override string GetHttpVerbName() => Body == null ? "GET" : "POST";
+            public override byte[] GetPreloadedEntityBody() => Body;
+            public override bool IsEntireEntityBodyIsPreloaded() => true;
             public override string GetKnownRequestHeader(int index) =>
-                index == HeaderHost ? uri.Authority : base.GetKnownRequestHeader(index);
+                index == HeaderHost ? uri.Authority
+                : index == HeaderContentType && Body != null ? "application/x-www-form-urlencoded"
+                : index == HeaderContentLength && Body != null ? Body.Length.ToString()
+                : base.GetKnownRequestHeader(index);
             public override void SendStatus(int statusCode, string statusDescription) { Status = statusCode; }
             public override void SendKnownResponseHeader(int index, string value)
             {
