@@ -1,7 +1,7 @@
 // Stand-in for the SharePoint server object model (Microsoft.SharePoint.Administration), written
 // from this project's callers in src/: a plain in-memory farm, one per process. Nothing is persisted;
-// Update() keeps state in memory. SPFarm.Reset/AddServer/AddWebApplication/AddAdministrationWebApplication,
-// SPFeatureCollection.Contains and SPWebService.AppliedCount are the host's additions (tests, example site).
+// Update() keeps state in memory. SPFarm.Reset/AddServer/AddWebApplication/AddAdministrationWebApplication
+// and SPFeatureCollection.Contains are the host's additions (tests, example site).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -177,11 +177,6 @@ namespace Microsoft.SharePoint.Administration
 		{
 			get { return SPFarm.Local.Servers.First; }
 		}
-
-		public string Address
-		{
-			get { return Name; }
-		}
 	}
 
 	public sealed class SPServerCollection : IEnumerable
@@ -190,11 +185,6 @@ namespace Microsoft.SharePoint.Administration
 
 		internal SPServerCollection()
 		{
-		}
-
-		public int Count
-		{
-			get { lock (_servers) { return _servers.Count; } }
 		}
 
 		internal SPServer First
@@ -219,7 +209,7 @@ namespace Microsoft.SharePoint.Administration
 		}
 	}
 
-	public sealed class SPServiceCollection : IEnumerable
+	public sealed class SPServiceCollection
 	{
 		private readonly List<SPPersistedObject> _services = new List<SPPersistedObject>();
 
@@ -245,17 +235,11 @@ namespace Microsoft.SharePoint.Administration
 			}
 			return null;
 		}
-
-		public IEnumerator GetEnumerator()
-		{
-			return _services.GetEnumerator();
-		}
 	}
 
 	public class SPWebService : SPPersistedUpgradableObject
 	{
 		private readonly SPWebApplicationCollection _webApplications = new SPWebApplicationCollection();
-		private int _appliedCount;
 
 		internal SPWebService()
 			: base(string.Empty)
@@ -272,16 +256,9 @@ namespace Microsoft.SharePoint.Administration
 			get { return _webApplications; }
 		}
 
-		/// <summary>Host addition: how many times ApplyWebConfigModifications was called.</summary>
-		public int AppliedCount
-		{
-			get { return _appliedCount; }
-		}
-
-		// No web.config is rewritten: the call is only recorded.
+		// No web.config is rewritten: the modifications stay in memory.
 		public void ApplyWebConfigModifications()
 		{
-			System.Threading.Interlocked.Increment(ref _appliedCount);
 		}
 	}
 
@@ -291,11 +268,6 @@ namespace Microsoft.SharePoint.Administration
 
 		internal SPWebApplicationCollection()
 		{
-		}
-
-		public int Count
-		{
-			get { lock (_webApplications) { return _webApplications.Count; } }
 		}
 
 		internal void Add(SPWebApplication webApplication)
@@ -392,7 +364,7 @@ namespace Microsoft.SharePoint.Administration
 		}
 	}
 
-	public sealed class SPSiteCollection : IEnumerable
+	public sealed class SPSiteCollection
 	{
 		private readonly List<SPSite> _sites = new List<SPSite>();
 
@@ -413,11 +385,6 @@ namespace Microsoft.SharePoint.Administration
 		internal void Add(SPSite site)
 		{
 			_sites.Add(site);
-		}
-
-		public IEnumerator GetEnumerator()
-		{
-			return _sites.GetEnumerator();
 		}
 	}
 

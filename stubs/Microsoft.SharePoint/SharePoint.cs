@@ -181,11 +181,6 @@ namespace Microsoft.SharePoint
 			_web = web;
 		}
 
-		public int Count
-		{
-			get { lock (_lists) { return _lists.Count; } }
-		}
-
 		public Guid Add(string title, string description, SPListTemplateType templateType)
 		{
 			if (string.IsNullOrEmpty(title))
@@ -426,18 +421,13 @@ namespace Microsoft.SharePoint
 		}
 	}
 
-	public sealed class SPFieldCollection : IEnumerable
+	public sealed class SPFieldCollection
 	{
 		private readonly List<SPField> _fields = new List<SPField>();
 
 		internal SPFieldCollection()
 		{
 			_fields.Add(new SPField("Title", "Title", SPFieldType.Text, true));
-		}
-
-		public int Count
-		{
-			get { lock (_fields) { return _fields.Count; } }
 		}
 
 		/// <summary>Adds a field and returns its internal name (the display name, spaces encoded).</summary>
@@ -472,22 +462,6 @@ namespace Microsoft.SharePoint
 				throw new ArgumentException("Value does not fall within the expected range. Field not found: " + strName, "strName");
 			}
 			return field;
-		}
-
-		internal bool Contains(string name)
-		{
-			lock (_fields)
-			{
-				return Find(name) != null;
-			}
-		}
-
-		public IEnumerator GetEnumerator()
-		{
-			lock (_fields)
-			{
-				return _fields.ToArray().GetEnumerator();
-			}
 		}
 
 		private SPField Find(string name)
@@ -529,7 +503,7 @@ namespace Microsoft.SharePoint
 		}
 	}
 
-	public sealed class SPViewFieldCollection : IEnumerable
+	public sealed class SPViewFieldCollection
 	{
 		private readonly SPList _list;
 		private readonly List<string> _names = new List<string>();
@@ -537,11 +511,6 @@ namespace Microsoft.SharePoint
 		internal SPViewFieldCollection(SPList list)
 		{
 			_list = list;
-		}
-
-		public int Count
-		{
-			get { return _names.Count; }
 		}
 
 		/// <summary>Shows the field (internal or display name) in the view.</summary>
@@ -552,11 +521,6 @@ namespace Microsoft.SharePoint
 			{
 				_names.Add(name);
 			}
-		}
-
-		public IEnumerator GetEnumerator()
-		{
-			return _names.GetEnumerator();
 		}
 	}
 
@@ -617,12 +581,6 @@ namespace Microsoft.SharePoint
 			_values = values == null ? new Dictionary<string, object>() : new Dictionary<string, object>(values);
 		}
 
-		/// <summary>0 until the new item is first stored by Update.</summary>
-		public int ID
-		{
-			get { return _id; }
-		}
-
 		/// <summary>A field value by internal or display name (null when unset).</summary>
 		public object this[string fieldName]
 		{
@@ -655,7 +613,7 @@ namespace Microsoft.SharePoint
 		}
 	}
 
-	public sealed class SPListItemCollection : IEnumerable
+	public sealed class SPListItemCollection
 	{
 		private readonly SPList _list;
 		private readonly List<SPListItem> _items;
@@ -680,11 +638,6 @@ namespace Microsoft.SharePoint
 		public SPListItem Add()
 		{
 			return new SPListItem(_list, 0, null);
-		}
-
-		public IEnumerator GetEnumerator()
-		{
-			return _items.GetEnumerator();
 		}
 	}
 
@@ -810,7 +763,7 @@ namespace Microsoft.SharePoint
 	}
 
 	// Activated features of one owner. Add and Remove only record: no receiver runs.
-	public sealed class SPFeatureCollection : IEnumerable
+	public sealed class SPFeatureCollection
 	{
 		private readonly object _parent;
 		private readonly List<SPFeature> _features = new List<SPFeature>();
@@ -818,11 +771,6 @@ namespace Microsoft.SharePoint
 		internal SPFeatureCollection(object parent)
 		{
 			_parent = parent;
-		}
-
-		public int Count
-		{
-			get { lock (_features) { return _features.Count; } }
 		}
 
 		public SPFeature Add(Guid featureId, bool force)
@@ -867,14 +815,6 @@ namespace Microsoft.SharePoint
 			lock (_features)
 			{
 				return Find(id) != null;
-			}
-		}
-
-		public IEnumerator GetEnumerator()
-		{
-			lock (_features)
-			{
-				return _features.ToArray().GetEnumerator();
 			}
 		}
 

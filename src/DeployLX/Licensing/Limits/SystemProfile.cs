@@ -101,14 +101,6 @@ namespace DeployLX.Licensing.Limits {
 		}
 
 		/// <summary>
-		/// How far a recorded profile is from another: the number of entries that differ (see
-		/// <see cref="Compare"/>).
-		/// </summary>
-		public static int Հ(string a, string b, bool ignoreCase) {
-			return Compare(a, b, ignoreCase);
-		}
-
-		/// <summary>
 		/// A profile stands for its written form (all entries, without types) where a machine
 		/// string is expected.
 		/// </summary>

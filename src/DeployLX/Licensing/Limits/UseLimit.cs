@@ -8,7 +8,7 @@ namespace DeployLX.Licensing.Limits
 {
 	/// <summary>
 	/// Implements the Use template: the licence may be granted only as many times as
-	/// <see cref="Uses"/> allows. The uses made are kept in the farm's storage, encrypted, under
+	/// its uses attribute allows. The uses made are kept in the farm's storage, encrypted, under
 	/// the limit's qualified id (the way a TimeLimit under a TrialLimit keeps its start).
 	/// </summary>
 	[Serializable]
@@ -37,12 +37,6 @@ namespace DeployLX.Licensing.Limits
 			{
 				return "Use";
 			}
-		}
-
-		/// <summary>Gets the number of uses allowed.</summary>
-		public int Uses
-		{
-			get { return _uses; }
 		}
 
 		/// <summary>
