@@ -128,6 +128,10 @@ namespace SolleLia
                 shortLink = shortLink.Replace(" ","");
             }
             regularUrl = ShortUrlManager.GetShortUrlBase(SPContext.Current.Site.WebApplication);
+            if (string.IsNullOrEmpty(regularUrl)) //no short url base is configured, so there is no address to make one under
+            {
+                return resultedUrl;
+            }
             string _regularUrl = regularUrl.TrimEnd('/') + "/" + shortLink;
             SPAdministrationWebApplication adminWebApp = SPAdministrationWebApplication.Local;
             SPSecurity.RunWithElevatedPrivileges(delegate() //using elevted privilegies

@@ -917,8 +917,7 @@ namespace DeployLX.Licensing.Limits
 				else
 				{
 					LicenseValuesDictionary values = new LicenseValuesDictionary();
-					LicenseSettings2.ProductName = c.BuildActivationCode(this);
-					values["ConfirmationCode"] = LicenseSettings2.ProductName;
+					values["ConfirmationCode"] = c.BuildActivationCode(this);
 					values["DeactivationPhase"] = ((DeactivationPhase)m[0]).ToString();
 
 					foreach (string server in this._servers)
@@ -1335,7 +1334,7 @@ namespace DeployLX.Licensing.Limits
 			string immediately = null;
 			// Without extendable children the text says activation is needed immediately.
 			// Otherwise each child's text is joined with the or/and divider, e.g. "A or B or C".
-			if (!limit.CanActivateWithExtensions(context))
+			if (limit == null || !limit.CanActivateWithExtensions(context))
 			{
 				limits.Append(LicenseLog.GetMessage("UI_AboutActivationImmediately", context.LicenseValidator.Product));
 			}

@@ -102,7 +102,8 @@ namespace DeployLX.Licensing.Limits
 			{
 				name.CultureInfo = new CultureInfo(Culture);
 			}
-			if (PublicKeyToken != null)
+			// "null" is the token text of an unsigned assembly: the token stays unset.
+			if ((PublicKeyToken != null) && (PublicKeyToken != "null"))
 			{
 				byte[] buffer = new byte[8];
 				for (int i = 0; i < PublicKeyToken.Length; i += 2)

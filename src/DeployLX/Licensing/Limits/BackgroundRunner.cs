@@ -19,6 +19,7 @@ namespace DeployLX.Licensing.Limits {
 
         //==========================================================
         public void StartAndWait() {
+            this.done.Reset();
             Start();
             // Blocks until Run finishes, including the one retry; this waits about a second longer
             // when the first attempt fails.

@@ -116,8 +116,9 @@ namespace DeployLX.Licensing.Limits
 			}
 			else
 			{
-				// Any non-start content ends the list, and the reader is moved past it.
-				reader.Read();
+				// Any non-start content ends the list. Without a list name the reader is moved past
+				// it here; with one, the read below moves past the list's end tag.
+				if (listName == null) reader.Read();
 				break;
 			}
 		}

@@ -722,6 +722,7 @@ namespace DeployLX.Licensing.Limits
    using (Brush textBrush = new SolidBrush(color)) {
     DrawStringWithShadow(graphics, text, font, textBrush, bounds, shadow, format);
    }
+   format.Dispose();
   }
 
   public static string ColorToHex(Color color) {

@@ -109,6 +109,9 @@ namespace DeployLX.Licensing.Limits {
       }
       this.timer.Stop();
       this.timer.Dispose();
+      if (this.priorityScope != null) {
+        this.priorityScope.Dispose();
+      }
     }
 
     private void ReleaseBitmaps() {
@@ -136,14 +139,13 @@ namespace DeployLX.Licensing.Limits {
       // Only from is checked; a null to means show from without a fade.
       ArgumentGuard.Ա(from, "from");
       if (this.InvokeRequired) {
-        TransitionDelegate callback = new TransitionDelegate(this.StartFade);
-        // The marshalled call drops keepVisible, so it ends up false when started from another
-        // thread.
-        BeginInvoke(callback, new object[3]
+        TransitionDelegate callback = new TransitionDelegate(this.StartTransition);
+        BeginInvoke(callback, new object[4]
         {
           from,
           to,
-          milliseconds
+          milliseconds,
+          keepVisible
         });
       } else {
         // Disposes the old bitmaps unless they are being reused as the new from or to, so a caller
@@ -157,8 +159,13 @@ namespace DeployLX.Licensing.Limits {
         this.fromBitmap = from;
         this.toBitmap = to;
         this.opacity = 1f;
+        // A fade still running ends here, so its timer and raised priority do not carry over.
+        this.timer.Stop();
+        if (this.priorityScope != null) {
+          this.priorityScope.Dispose();
+        }
         if (this.toBitmap != null) {
-          // Held until Stop disposes it; Stop assumes a fade has set this scope.
+          // Held until Stop, the next transition or Dispose releases it.
           this.priorityScope = LicenseChecker.Փ(System.Threading.ThreadPriority.Highest);
           this.sourceRect = new Rectangle(0, 0, from.Width, from.Height);
           // Tick interval is milliseconds/50 so 50 steps of 0.02 fill the time: 1000 ms gives 20
@@ -197,7 +204,9 @@ namespace DeployLX.Licensing.Limits {
       } else {
         // Called from the first tick where opacity drops below zero; the bitmaps are released, so
         // later paints show the last buffer.
-        this.priorityScope.Dispose();
+        if (this.priorityScope != null) {
+          this.priorityScope.Dispose();
+        }
         this.timer.Stop();
         this.ReleaseBitmaps();
         // With keepVisible the control stays up showing the buffered last frame and Finished is
@@ -274,6 +283,6 @@ namespace DeployLX.Licensing.Limits {
       }
     }
 
-    private delegate void TransitionDelegate(System.Drawing.Bitmap fromBitmap, System.Drawing.Bitmap toBitmap, int milliseconds);
+    private delegate void TransitionDelegate(System.Drawing.Bitmap fromBitmap, System.Drawing.Bitmap toBitmap, int milliseconds, bool keepVisible);
   }
 }

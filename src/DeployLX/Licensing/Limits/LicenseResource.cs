@@ -182,6 +182,8 @@ namespace DeployLX.Licensing.Limits
 
 			set
 			{
+				CheckReadOnly();
+
 				if (value != Text)
 				{
 					// Setting text switches the resource to text mode and drops any binary data,
@@ -243,7 +245,7 @@ namespace DeployLX.Licensing.Limits
 
 			writer.WriteStartElement("Resource");
 
-			if (_name == null)
+			if (_name == null && _source == null)
 				throw new SecureLicenseException("E_PropertyNotSet", new object[] { "Name", GetType() });
 
 			// Update the name to match a relative source if it ends up missing

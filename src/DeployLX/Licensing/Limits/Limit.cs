@@ -453,7 +453,7 @@ namespace DeployLX.Licensing.Limits
 							return false;
 						continue;
 					}
-					reader.Read();
+					reader.Skip();
 					continue;
 				}
 				reader.Read();

@@ -465,6 +465,7 @@ namespace DeployLX.Licensing.Limits {
 			if(this._back != null)
 				this._back.Dispose();
 			LicenseSecurity.abb(this._backBrush);
+			this._backBrush = IntPtr.Zero;
 			// Dropping the bitmap makes the next paint allocate one at the new size.
 			this._back = null;
 		}
@@ -534,7 +535,9 @@ namespace DeployLX.Licensing.Limits {
 											y = 0;
 											break;
 									}			
-									IntPtr mask = LicenseSecurity.aba(this._back.GetHbitmap());
+									IntPtr hbitmap = this._back.GetHbitmap();
+									IntPtr mask = LicenseSecurity.aba(hbitmap);
+									LicenseSecurity.abb(hbitmap);
 									if(mask != new IntPtr(-1)){
 										byte[] header = new byte[16];
 										Array.Copy(BitConverter.GetBytes(this.Width), 0, header, 8, 4);
@@ -582,7 +585,9 @@ namespace DeployLX.Licensing.Limits {
 			// edit follows the latest paint.
 			if(this._backBrush != IntPtr.Zero)
 				LicenseSecurity.abb(this._backBrush);
-			this._backBrush = LicenseSecurity.aba(this._back.GetHbitmap());
+			IntPtr backBitmap = this._back.GetHbitmap();
+			this._backBrush = LicenseSecurity.aba(backBitmap);
+			LicenseSecurity.abb(backBitmap);
 			pevent.Graphics.DrawImage(this._back, 0, 0);
 		}
 
@@ -1422,8 +1427,10 @@ namespace DeployLX.Licensing.Limits {
 
 						case EM_UNDO:
 						case WM_UNDO:
-							// Undo restores the text and selection saved by SaveTextState.
-							this.SelectTextBoxText(this._undoText, true);
+							// Undo restores the text and selection saved by SaveTextState; with none
+							// saved it does nothing.
+							if (this._undoText != null)
+								this.SelectTextBoxText(this._undoText, true);
 							return;
 
 						case WM_CUT:

@@ -21,8 +21,10 @@ namespace DeployLX.Licensing.Limits
 			this.m_iBuild = v.Build;
 			this.m_iRevision = v.Revision;
 			
-			// Only the four numbers are copied; the extra text and the original text stay null.
+			// The four numbers are copied and the original text is the version's own text; the
+			// extra text stays null.
 			this.m_sBuildName = BuildNameFromBuild(this.m_iBuild);
+			this.m_sFullVersion = v.ToString();
 		}
 
 		public int Major {

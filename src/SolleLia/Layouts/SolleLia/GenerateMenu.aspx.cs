@@ -65,7 +65,7 @@ namespace SolleLia.Layouts.SolleLia
                     if (string.IsNullOrEmpty(Request.QueryString["List"]))
                     {
                         ddlForms.Visible = false;
-                        currentUrl = Request.QueryString["Source"];
+                        currentUrl = Request.QueryString["Source"] ?? string.Empty;
                         titleText = ShortUrlManager.GenerateShortCode(currentUrl);
                         if (!IsPostBack)
                         {
@@ -97,8 +97,13 @@ namespace SolleLia.Layouts.SolleLia
                     }
                     if (!IsPostBack)
                     {
-                        HyperLinkLongUrl.Text = currentUrl.Length < 50 ? currentUrl : currentUrl.Substring(0, 40) + "...";
-                        HyperLinkLongUrl.NavigateUrl = currentUrl;
+                        HyperLinkLongUrl.Text = HttpUtility.HtmlEncode(currentUrl.Length < 50 ? currentUrl : currentUrl.Substring(0, 40) + "...");
+                        // Only a web, ftp or mail address becomes the link target; any other scheme, such as a script, is shown as text.
+                        Uri longUri;
+                        if (Uri.TryCreate(currentUrl, UriKind.Absolute, out longUri) && (longUri.Scheme == Uri.UriSchemeHttp || longUri.Scheme == Uri.UriSchemeHttps || longUri.Scheme == Uri.UriSchemeFtp || longUri.Scheme == Uri.UriSchemeMailto))
+                        {
+                            HyperLinkLongUrl.NavigateUrl = currentUrl;
+                        }
                         txbLongUrl.Text = currentUrl;
                         txbCustomNameShortUrl.Text = titleText;
                     }
