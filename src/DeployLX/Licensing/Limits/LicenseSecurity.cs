@@ -28,18 +28,18 @@ namespace DeployLX.Licensing.Limits
 		#region kernel32
 
 		[DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
-		public static extern IntPtr Բ(string module);
+		public static extern IntPtr GetModuleHandle(string module);
 
 		[DllImport("kernel32.dll", EntryPoint = "GetProcAddress", CharSet = CharSet.Ansi, ExactSpelling = true)]
-		public static extern IntPtr Ա(IntPtr module, string proc);
+		public static extern IntPtr GetProcAddress(IntPtr module, string proc);
 
 		[DllImport("kernel32.dll", EntryPoint = "Wow64DisableWow64FsRedirection")]
 		[return: MarshalAs(UnmanagedType.Bool)]
-		public static extern bool Ւ(ref IntPtr oldValue);
+		public static extern bool Wow64DisableWow64FsRedirection(ref IntPtr oldValue);
 
 		[DllImport("kernel32.dll", EntryPoint = "Wow64RevertWow64FsRedirection")]
 		[return: MarshalAs(UnmanagedType.Bool)]
-		public static extern bool Փ(IntPtr oldValue);
+		public static extern bool Wow64RevertWow64FsRedirection(IntPtr oldValue);
 
 		[DllImport("kernel32.dll", EntryPoint = "GetDriveTypeW", CharSet = CharSet.Unicode)]
 		public static extern int GetDriveType(string drive);
@@ -60,31 +60,31 @@ namespace DeployLX.Licensing.Limits
 		#region gdi32
 
 		[DllImport("gdi32.dll", EntryPoint = "CreatePatternBrush")]
-		public static extern IntPtr aba(IntPtr hbitmap);
+		public static extern IntPtr CreatePatternBrush(IntPtr hbitmap);
 
 		[DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
 		[return: MarshalAs(UnmanagedType.Bool)]
-		public static extern bool abb(IntPtr handle);
+		public static extern bool DeleteObject(IntPtr handle);
 
 		[DllImport("gdi32.dll", EntryPoint = "SetTextColor")]
-		public static extern int abc(IntPtr hdc, int color);
+		public static extern int SetTextColor(IntPtr hdc, int color);
 
 		/// <summary>
 		/// GetTextExtentPoint32: size receives the SIZE (cx, cy) as 8 bytes.
 		/// </summary>
 		[DllImport("gdi32.dll", EntryPoint = "GetTextExtentPoint32W", CharSet = CharSet.Unicode)]
 		[return: MarshalAs(UnmanagedType.Bool)]
-		public static extern bool abd(IntPtr hdc, string s, int length, [Out] byte[] size);
+		public static extern bool GetTextExtentPoint32(IntPtr hdc, string s, int length, [Out] byte[] size);
 
 		[DllImport("gdi32.dll", EntryPoint = "TextOutW", CharSet = CharSet.Unicode)]
 		[return: MarshalAs(UnmanagedType.Bool)]
-		public static extern bool ՙ(IntPtr hdc, int x, int y, string s, int length);
+		public static extern bool TextOut(IntPtr hdc, int x, int y, string s, int length);
 
 		[DllImport("gdi32.dll", EntryPoint = "SelectObject")]
-		public static extern IntPtr Ք(IntPtr hdc, IntPtr obj);
+		public static extern IntPtr SelectObject(IntPtr hdc, IntPtr obj);
 
 		[DllImport("gdi32.dll", EntryPoint = "SetBkMode")]
-		public static extern int Օ(IntPtr hdc, int mode);
+		public static extern int SetBkMode(IntPtr hdc, int mode);
 
 		#endregion
 
@@ -92,14 +92,14 @@ namespace DeployLX.Licensing.Limits
 
 		[DllImport("user32.dll", EntryPoint = "MessageBeep")]
 		[return: MarshalAs(UnmanagedType.Bool)]
-		public static extern bool abe(int type);
+		public static extern bool MessageBeep(int type);
 
 		/// <summary>
 		/// FillRect: rect holds the RECT (left, top, right, bottom) as 16 bytes.
 		/// </summary>
 		[DllImport("user32.dll", EntryPoint = "FillRect")]
 		[return: MarshalAs(UnmanagedType.Bool)]
-		public static extern bool abf(IntPtr hdc, byte[] rect, IntPtr brush);
+		public static extern bool FillRect(IntPtr hdc, byte[] rect, IntPtr brush);
 
 		#endregion
 	}

@@ -29,7 +29,7 @@ namespace DeployLX.Licensing.Limits {
 			// Released after the base dispose, like the resize path does.
 			if(this._back != null)
 				this._back.Dispose();
-			LicenseSecurity.abb(this._backBrush);
+			LicenseSecurity.DeleteObject(this._backBrush);
 		}
 
 		public override Color BackColor{
@@ -447,8 +447,8 @@ namespace DeployLX.Licensing.Limits {
 				// Before the first paint _backBrush is still zero, so the message gets default
 				// handling.
 				if(this._backBrush != IntPtr.Zero) {
-					LicenseSecurity.Ք(m.WParam, this._backBrush);
-					LicenseSecurity.Օ(m.WParam, TRANSPARENT);
+					LicenseSecurity.SelectObject(m.WParam, this._backBrush);
+					LicenseSecurity.SetBkMode(m.WParam, TRANSPARENT);
 					m.Result = this._backBrush;
 				}
 				else
@@ -464,7 +464,7 @@ namespace DeployLX.Licensing.Limits {
 			base.OnResize(e);
 			if(this._back != null)
 				this._back.Dispose();
-			LicenseSecurity.abb(this._backBrush);
+			LicenseSecurity.DeleteObject(this._backBrush);
 			this._backBrush = IntPtr.Zero;
 			// Dropping the bitmap makes the next paint allocate one at the new size.
 			this._back = null;
@@ -536,14 +536,14 @@ namespace DeployLX.Licensing.Limits {
 											break;
 									}			
 									IntPtr hbitmap = this._back.GetHbitmap();
-									IntPtr mask = LicenseSecurity.aba(hbitmap);
-									LicenseSecurity.abb(hbitmap);
+									IntPtr mask = LicenseSecurity.CreatePatternBrush(hbitmap);
+									LicenseSecurity.DeleteObject(hbitmap);
 									if(mask != new IntPtr(-1)){
 										byte[] header = new byte[16];
 										Array.Copy(BitConverter.GetBytes(this.Width), 0, header, 8, 4);
 										Array.Copy(BitConverter.GetBytes(this.Height), 0, header, 12, 4);
-										LicenseSecurity.abf(hdc, header, mask);
-										LicenseSecurity.abb(mask);
+										LicenseSecurity.FillRect(hdc, header, mask);
+										LicenseSecurity.DeleteObject(mask);
 									}
 									Color maskColor = this._maskColor;
 									if(maskColor == Color.Empty){
@@ -557,12 +557,12 @@ namespace DeployLX.Licensing.Limits {
 									}
 									// Packs the colour with red in the low byte and blue in the
 									// high byte. For example, R=255, G=0, B=0 gives 0x0000FF.
-									LicenseSecurity.abc(hdc, (maskColor.B << 16) | (maskColor.G << 8) | maskColor.R);
-									LicenseSecurity.Ք(hdc, hfont);
-									LicenseSecurity.Օ(hdc, TRANSPARENT);
+									LicenseSecurity.SetTextColor(hdc, (maskColor.B << 16) | (maskColor.G << 8) | maskColor.R);
+									LicenseSecurity.SelectObject(hdc, hfont);
+									LicenseSecurity.SetBkMode(hdc, TRANSPARENT);
 									
 									byte[] buffer = new byte[8];
-									LicenseSecurity.abd(hdc, s, s.Length, buffer);
+									LicenseSecurity.GetTextExtentPoint32(hdc, s, s.Length, buffer);
 									// The first four bytes of the buffer are read as the width of
 									// the typed text.
 									int width = BitConverter.ToInt32(buffer, 0);
@@ -571,8 +571,8 @@ namespace DeployLX.Licensing.Limits {
 									// text, shifted by the border offset. For example, display
 									// mask "XXXX-XXXX" with text "AB" draws "XX-XXXX" after the
 									// width of "AB".
-									LicenseSecurity.ՙ(hdc, width + x, y, this._displayMask.Substring(s.Length), this._displayMask.Length - s.Length);
-									LicenseSecurity.abb(hfont);
+									LicenseSecurity.TextOut(hdc, width + x, y, this._displayMask.Substring(s.Length), this._displayMask.Length - s.Length);
+									LicenseSecurity.DeleteObject(hfont);
 									graphics.ReleaseHdc(hdc);
 								}
 							}
@@ -580,14 +580,14 @@ namespace DeployLX.Licensing.Limits {
 					}
 				}
 			}
-			// The previous handle is passed to LicenseSecurity.abb before _backBrush is rebuilt
+			// The previous handle is passed to LicenseSecurity.DeleteObject before _backBrush is rebuilt
 			// from the freshly composed bitmap. WM_CTLCOLOREDIT returns _backBrush, so the inner
 			// edit follows the latest paint.
 			if(this._backBrush != IntPtr.Zero)
-				LicenseSecurity.abb(this._backBrush);
+				LicenseSecurity.DeleteObject(this._backBrush);
 			IntPtr backBitmap = this._back.GetHbitmap();
-			this._backBrush = LicenseSecurity.aba(backBitmap);
-			LicenseSecurity.abb(backBitmap);
+			this._backBrush = LicenseSecurity.CreatePatternBrush(backBitmap);
+			LicenseSecurity.DeleteObject(backBitmap);
 			pevent.Graphics.DrawImage(this._back, 0, 0);
 		}
 
@@ -1494,7 +1494,7 @@ namespace DeployLX.Licensing.Limits {
 
 			private void BadChar(){
 				if(this._owner._beepOnError)
-					LicenseSecurity.abe(-1);
+					LicenseSecurity.MessageBeep(-1);
 			}
 
 			internal void ClearSavedText() {

@@ -672,14 +672,14 @@ namespace DeployLX.Licensing.Limits {
 
 		internal bool HasDebuggerHooks() {
 			if (debuggerHooks[0] == IntPtr.Zero) {
-				debuggerHooks[0] = LicenseSecurity.Բ("kernel32");
-				debuggerHooks[1] = LicenseSecurity.Բ("");
+				debuggerHooks[0] = LicenseSecurity.GetModuleHandle("kernel32");
+				debuggerHooks[1] = LicenseSecurity.GetModuleHandle("");
 				if (debuggerHooks[0] == IntPtr.Zero) {
 					return false;
 				}
 				IntPtr kernel = debuggerHooks[0];
-				debuggerHooks[2] = LicenseSecurity.Ա(kernel, "CreateFileW");
-				debuggerHooks[3] = LicenseSecurity.Ա(kernel, "IsDebuggerAttached");
+				debuggerHooks[2] = LicenseSecurity.GetProcAddress(kernel, "CreateFileW");
+				debuggerHooks[3] = LicenseSecurity.GetProcAddress(kernel, "IsDebuggerAttached");
 			}
 			for (int index = 2; index < debuggerHooks.Length; index++) {
 				if (debuggerHooks[index] != IntPtr.Zero) {

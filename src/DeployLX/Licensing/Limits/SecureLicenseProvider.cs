@@ -275,7 +275,7 @@ namespace DeployLX.Licensing.Limits
 					{
 						try
 						{
-							LicenseSecurity.Ւ(ref num);
+							LicenseSecurity.Wow64DisableWow64FsRedirection(ref num);
 						}
 						catch
 						{
@@ -428,7 +428,7 @@ namespace DeployLX.Licensing.Limits
 					{
 						if (num != IntPtr.Zero)
 						{
-							LicenseSecurity.Փ(num);
+							LicenseSecurity.Wow64RevertWow64FsRedirection(num);
 						}
 					}
 				}
