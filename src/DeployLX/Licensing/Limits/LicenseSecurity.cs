@@ -20,7 +20,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// True for a 32-bit process on a 64-bit Windows, where file system redirection applies.
 		/// </summary>
-		public static bool aax
+		public static bool IsWow64
 		{
 			get { return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess; }
 		}
