@@ -971,7 +971,7 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		internal string[] GetCodeKeys()
 		{
-			if (ArgumentGuard.Ի())
+			if (ArgumentGuard.IsFullyTrusted())
 			{
 				return null;
 			}
@@ -1009,7 +1009,7 @@ namespace DeployLX.Licensing.Limits
 
 		internal void OnProfileActivated(SecureLicenseContext c, ActivationProfile p)
 		{
-			if (ArgumentGuard.Ի())
+			if (ArgumentGuard.IsFullyTrusted())
 			{
 				return;
 			}

@@ -112,7 +112,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// True when the licensing code runs with full trust in this application domain.
 		/// </summary>
-		public static bool Ի()
+		public static bool IsFullyTrusted()
 		{
 			return AppDomain.CurrentDomain.IsFullyTrusted;
 		}

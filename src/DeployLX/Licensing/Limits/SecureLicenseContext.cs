@@ -290,7 +290,7 @@ namespace DeployLX.Licensing.Limits {
 		
 		internal SecureLicenseContext(SecureLicense license, SecureLicenseContext parent) {
 			// create a new context for validating a license
-			if (ArgumentGuard.Ի()) {
+			if (ArgumentGuard.IsFullyTrusted()) {
 				this.baseContext = LicenseManager.CurrentContext;
 				if ((parent == null) && SecureLicenseProvider.CurrentValidationContext != null) {
 					parent = SecureLicenseProvider.CurrentValidationContext;
@@ -327,7 +327,7 @@ namespace DeployLX.Licensing.Limits {
 
 		internal SecureLicenseContext(System.ComponentModel.LicenseContext context, Type type, object instance, LicenseSettings settings, StackTrace stack) {
 			// create a new context for creating or validating a license
-			ArgumentGuard.Ի();
+			ArgumentGuard.IsFullyTrusted();
 			this.baseContext = context;
 			this.licensedType = type;
 			this.licensedInstance = instance;
@@ -642,7 +642,7 @@ namespace DeployLX.Licensing.Limits {
 		}
 
 		internal void SetPrimaryLicense(SecureLicense license) {
-			if (!ArgumentGuard.Ի() || license != null && license.IsTemplate) {
+			if (!ArgumentGuard.IsFullyTrusted() || license != null && license.IsTemplate) {
 				primaryLicense = null;
 				currentLicense = null;
 				return;
@@ -652,7 +652,7 @@ namespace DeployLX.Licensing.Limits {
 		}
 
 		internal void SetCurrentLicense(SecureLicense license) {
-			if (!ArgumentGuard.Ի() || license != null && license.IsTemplate) {
+			if (!ArgumentGuard.IsFullyTrusted() || license != null && license.IsTemplate) {
 				currentLicense = null;
 				return;
 			}
@@ -827,7 +827,7 @@ namespace DeployLX.Licensing.Limits {
 		}
 
 		internal void WaitForDelayed(int timeout, ValidationRecord record, DelayedLimit limit) {
-			if (!ArgumentGuard.Ի()) {
+			if (!ArgumentGuard.IsFullyTrusted()) {
 				return;
 			}
 			ArgumentGuard.Ա(record, "record");
@@ -1047,7 +1047,7 @@ namespace DeployLX.Licensing.Limits {
 				return false;
 			}
 			try {
-				if (ArgumentGuard.Ի() && x.IsEncrypted) {
+				if (ArgumentGuard.IsFullyTrusted() && x.IsEncrypted) {
 					byte[] pw=null;
 					try {
 						using (RijndaelManaged alg = new RijndaelManaged()) {
@@ -1074,7 +1074,7 @@ namespace DeployLX.Licensing.Limits {
 			if (x == null) {
 				return;
 			}
-			if (ArgumentGuard.Ի() && !x.IsEncrypted) {
+			if (ArgumentGuard.IsFullyTrusted() && !x.IsEncrypted) {
 				byte[] pw=null;
 				try {
 					using (RijndaelManaged alg = new RijndaelManaged()) {
