@@ -255,7 +255,7 @@ namespace DeployLX.Licensing.Limits
 			set
 			{
 				this.EnsureWritable();
-				ArgumentGuard.Ե(value, 0, "ContinueDelay");
+				ArgumentGuard.EnsureValue(value, 0, "ContinueDelay");
 				if (_continueDelay != value)
 				{
 					_continueDelay = value;

@@ -24,11 +24,6 @@ namespace DeployLX.Licensing.Limits
 				throw new ArgumentNullException(name);
 		}
 
-		public static void Ա(object value, string name)
-		{
-			NotNull(value, name);
-		}
-
 		public static void Argument(object value, string name)
 		{
 			NotNull(value, name);
@@ -70,11 +65,6 @@ namespace DeployLX.Licensing.Limits
 		{
 			if (value < minimum)
 				throw new ArgumentOutOfRangeException(name, value, null);
-		}
-
-		public static void Ե(int value, int minimum, string name)
-		{
-			EnsureValue(value, minimum, name);
 		}
 
 		public static void EnsureNonNegative(int value, int minimum, string name)
@@ -168,11 +158,6 @@ namespace DeployLX.Licensing.Limits
 			NotNull(asm, "asm");
 			if (!asm.IsFullyTrusted)
 				throw new SecurityException();
-		}
-
-		public static void Ժ(Assembly asm)
-		{
-			DemandAssembly(asm);
 		}
 
 		private static bool IsGranted(IPermission permission)

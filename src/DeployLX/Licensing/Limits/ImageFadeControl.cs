@@ -137,7 +137,7 @@ namespace DeployLX.Licensing.Limits {
 
     public void StartTransition(Bitmap from, Bitmap to, int milliseconds, bool keepVisible) {
       // Only from is checked; a null to means show from without a fade.
-      ArgumentGuard.Ա(from, "from");
+      ArgumentGuard.NotNull(from, "from");
       if (this.InvokeRequired) {
         TransitionDelegate callback = new TransitionDelegate(this.StartTransition);
         BeginInvoke(callback, new object[4]

@@ -283,7 +283,7 @@ namespace DeployLX.Licensing.Limits {
 
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		public static SecureLicenseContext CreateForInstance(object instance) {
-			ArgumentGuard.Ա(instance,"instance");
+			ArgumentGuard.NotNull(instance,"instance");
 			return new SecureLicenseContext(LicenseManager.CurrentContext, instance.GetType(),instance,null,new StackTrace(1,false));
 			
 		}
@@ -550,8 +550,8 @@ namespace DeployLX.Licensing.Limits {
 			if (pageHandlers == null) {
 				pageHandlers = new Hashtable();
 			}
-			ArgumentGuard.Ա(html, "html");
-			ArgumentGuard.Ա(htmlId, "htmlId");
+			ArgumentGuard.NotNull(html, "html");
+			ArgumentGuard.NotNull(htmlId, "htmlId");
 			PageLicenseHandler handler = pageHandlers[htmlId] as PageLicenseHandler;
 			if (handler == null) {
 				handler = new PageLicenseHandler();
@@ -788,7 +788,7 @@ namespace DeployLX.Licensing.Limits {
 		}
 
 		internal void RegisterDelayedLimit(DelayedLimit limit) {
-			ArgumentGuard.Ա(limit, "limit");
+			ArgumentGuard.NotNull(limit, "limit");
 			if (delayedWorkers == null) {
 				delayedWorkers = new Hashtable();
 			}
@@ -830,7 +830,7 @@ namespace DeployLX.Licensing.Limits {
 			if (!ArgumentGuard.IsFullyTrusted()) {
 				return;
 			}
-			ArgumentGuard.Ա(record, "record");
+			ArgumentGuard.NotNull(record, "record");
 			if (timeout < -1) {
 				throw new ArgumentOutOfRangeException("timeout", timeout, "Must be >= -1.");
 			}
@@ -1090,8 +1090,8 @@ namespace DeployLX.Licensing.Limits {
 		}
 		
 		byte[] DecodeCode(string code, string userKey, SerialNumberInfo info, params CodeAlgorithm[] algorithms) {
-			ArgumentGuard.Ա(code,"code");
-			ArgumentGuard.Ա(info,"sni");
+			ArgumentGuard.NotNull(code,"code");
+			ArgumentGuard.NotNull(info,"sni");
 
 			Thread.Sleep(failDelay);
 			
@@ -1276,8 +1276,8 @@ namespace DeployLX.Licensing.Limits {
 
 		public bool TryParseLimitCode(string code, IExtendableLimit extendable, out int value, out DateTime expires) {
 			value = 0; expires = DateTime.MinValue;
-			ArgumentGuard.Ա(code,"code");
-			ArgumentGuard.Ա(extendable,"limit");
+			ArgumentGuard.NotNull(code,"code");
+			ArgumentGuard.NotNull(extendable,"limit");
 			Limit limit=extendable as Limit;
 			byte[] b;
 			b=DecodeCode(code,limit.License.SerialNumberValue,limit.License.SerialNumber,extendable.CodeAlgorithm);
@@ -1323,9 +1323,9 @@ namespace DeployLX.Licensing.Limits {
 		public bool TryParseActivationCode(string code,ActivationLimit limit,ActivationProfile profile,string hash,out DateTime expires) {
 			expires = DateTime.MinValue;
 			
-			ArgumentGuard.Ա(code,"code");
-			ArgumentGuard.Ա(limit,"limit");
-			ArgumentGuard.Ա(profile,"profile");
+			ArgumentGuard.NotNull(code,"code");
+			ArgumentGuard.NotNull(limit,"limit");
+			ArgumentGuard.NotNull(profile,"profile");
 			byte[] b;
 			b=DecodeCode(code,limit.License.SerialNumberValue,limit.License.SerialNumber,limit.CodeAlgorithm);
 			if(b==null) b=DecodeCode(code,null,limit.License.SerialNumber,limit.CodeAlgorithm);
@@ -1346,7 +1346,7 @@ namespace DeployLX.Licensing.Limits {
 		
 		long cachedTicks=0;
 		public string BuildActivationCode(ActivationLimit limit) {
-			ArgumentGuard.Ա(limit,"limit");
+			ArgumentGuard.NotNull(limit,"limit");
 			int myType=Hashing.Ի(limit.License.SerialNumberValue);
 			// cache ticks
 			if (cachedTicks==0) {
@@ -1392,8 +1392,8 @@ namespace DeployLX.Licensing.Limits {
 		
 		internal string lastActivationCode=null;
 		public ServerResult SendServerRequest(string command, string address, Limit limit, SecureLicense license, LicenseValuesDictionary values,bool silent) {
-			ArgumentGuard.Ա(command,"command");
-			ArgumentGuard.Ա(address,"address");
+			ArgumentGuard.NotNull(command,"command");
+			ArgumentGuard.NotNull(address,"address");
 			ServerResult sr=SendServerRequestOnce(command,address,limit,license,values,silent);
 			if (!sr.Success) {
 				IServerLimit lim=limit as IServerLimit;
@@ -1574,7 +1574,7 @@ namespace DeployLX.Licensing.Limits {
 		}
 			
 		public ValidationResult ApplyServerLicense(LicenseFile file,string licenseId) {
-			ArgumentGuard.Ա(file,"license");
+			ArgumentGuard.NotNull(file,"license");
 			this.RaiseError("E_ModifiedOrUnlocked",currentLicense,null,ErrorSeverity.Low);
 			this.activeFile = file;
 			if (licenseId!=null) {

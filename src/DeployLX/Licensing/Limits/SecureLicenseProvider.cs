@@ -459,7 +459,7 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		internal static bool ValidateWithLimits(SecureLicense license, object instance, Type type, LicenseSettings info, StackTrace stackTrace, out string[] activationCodes)
 		{
-			ArgumentGuard.Ա(license, "license");
+			ArgumentGuard.NotNull(license, "license");
 			if (instance == null && type == null)
 			{
 				throw new ArgumentNullException("instance");
@@ -1292,10 +1292,10 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		public static void RegisterProcessor(Assembly asm, CodeAlgorithm algorithm, object processor, string methodName, string errorKey)
 		{
-			ArgumentGuard.Ա(asm, "asm");
-			ArgumentGuard.Ա(processor, "processor");
-			ArgumentGuard.Ա(methodName, "methodName");
-			ArgumentGuard.Ժ(asm);
+			ArgumentGuard.NotNull(asm, "asm");
+			ArgumentGuard.NotNull(processor, "processor");
+			ArgumentGuard.NotNull(methodName, "methodName");
+			ArgumentGuard.DemandAssembly(asm);
 			string key = asm.FullName + ":" + algorithm.ToString();
 			object obj;
 			Monitor.Enter(obj = SyncRoot);
