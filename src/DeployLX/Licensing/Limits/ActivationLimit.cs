@@ -239,7 +239,7 @@ namespace DeployLX.Licensing.Limits
 				this.EnsureWritable();
 				if (_logoResource != value)
 				{
-					Hashing.Հ(value, true);
+					Hashing.CheckResourceUri(value, true);
 					_logoResource = value;
 					this.RaisePropertyChanged("LogoResource");
 				}

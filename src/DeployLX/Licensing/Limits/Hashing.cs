@@ -17,7 +17,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// The SHA-1 hash of data.
 		/// </summary>
-		public static byte[] Թ(byte[] data)
+		public static byte[] ComputeSha1(byte[] data)
 		{
 			ArgumentGuard.NotNull(data, "data");
 			using (SHA1 sha = SHA1.Create())
@@ -29,7 +29,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// The CRC-16 (CCITT, start 0xFFFF) of data, from 0 to 65535.
 		/// </summary>
-		public static int Խ(byte[] data)
+		public static int ComputeCrc16(byte[] data)
 		{
 			ArgumentGuard.NotNull(data, "data");
 			int crc = 0xFFFF;
@@ -45,7 +45,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// The sum of count bytes of data from offset.
 		/// </summary>
-		public static int Լ(byte[] data, int offset, int count)
+		public static int SumBytes(byte[] data, int offset, int count)
 		{
 			ArgumentGuard.NotNull(data, "data");
 			int sum = 0;
@@ -58,21 +58,21 @@ namespace DeployLX.Licensing.Limits
 		/// A 32-bit hash of a text: the first four bytes of the SHA-1 hash of its UTF-8 form. Null
 		/// gives 0.
 		/// </summary>
-		public static int Ժ(string s)
+		public static int GetTextHash32(string s)
 		{
 			if (s == null)
 				return 0;
-			return BitConverter.ToInt32(Թ(Encoding.UTF8.GetBytes(s)), 0);
+			return BitConverter.ToInt32(ComputeSha1(Encoding.UTF8.GetBytes(s)), 0);
 		}
 
 		/// <summary>
 		/// A 16-bit hash of a text: the CRC-16 of its UTF-8 form. Null gives -1.
 		/// </summary>
-		public static int Ի(string s)
+		public static int GetTextHash16(string s)
 		{
 			if (s == null)
 				return -1;
-			return Խ(Encoding.UTF8.GetBytes(s));
+			return ComputeCrc16(Encoding.UTF8.GetBytes(s));
 		}
 
 		/// <summary>
@@ -100,18 +100,18 @@ namespace DeployLX.Licensing.Limits
 		/// Writes bytes as a number in the base of the alphabet, most significant digit first;
 		/// each leading zero byte is written as the first character of the alphabet.
 		/// </summary>
-		public static string Բ(byte[] data, string alphabet)
+		public static string EncodeInAlphabet(byte[] data, string alphabet)
 		{
 			ArgumentGuard.NotNull(data, "data");
-			return aci(data, alphabet, -1, 0, data.Length, false);
+			return EncodeRangeInAlphabet(data, alphabet, -1, 0, data.Length, false);
 		}
 
 		/// <summary>
-		/// Writes count bytes of data from offset like Բ. A prefix of zero or more is written
+		/// Writes count bytes of data from offset like EncodeInAlphabet. A prefix of zero or more is written
 		/// first as the character at that index of the alphabet, and check adds the character
 		/// at the CRC-16 of the bytes modulo the alphabet length less one at the end.
 		/// </summary>
-		public static string aci(byte[] data, string alphabet, int prefix, int offset, int count, bool check)
+		public static string EncodeRangeInAlphabet(byte[] data, string alphabet, int prefix, int offset, int count, bool check)
 		{
 			ArgumentGuard.NotNull(data, "data");
 			ArgumentGuard.NotNull(alphabet, "alphabet");
@@ -145,16 +145,16 @@ namespace DeployLX.Licensing.Limits
 			{
 				byte[] part = new byte[count];
 				Buffer.BlockCopy(data, offset, part, 0, count);
-				sb.Append(alphabet[Խ(part) % (radix - 1)]);
+				sb.Append(alphabet[ComputeCrc16(part) % (radix - 1)]);
 			}
 			return sb.ToString();
 		}
 
 		/// <summary>
-		/// Reads a text written by Բ back into bytes. A character that is not in the alphabet is
+		/// Reads a text written by EncodeInAlphabet back into bytes. A character that is not in the alphabet is
 		/// looked for in upper case; one not found either way throws FormatException.
 		/// </summary>
-		public static byte[] Ե(string s, string alphabet)
+		public static byte[] DecodeFromAlphabet(string s, string alphabet)
 		{
 			ArgumentGuard.NotNull(s, "s");
 			ArgumentGuard.NotNull(alphabet, "alphabet");
@@ -226,7 +226,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// Checks the address of a resource, which may also be relative (a resource name).
 		/// </summary>
-		public static Uri Հ(string value, bool allowEmpty)
+		public static Uri CheckResourceUri(string value, bool allowEmpty)
 		{
 			return CheckUri(value, allowEmpty, UriKind.RelativeOrAbsolute);
 		}
@@ -254,7 +254,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// Puts data on the clipboard in the format; null clears the clipboard.
 		/// </summary>
-		public static void Ղ(string format, object data)
+		public static void SetClipboardData(string format, object data)
 		{
 			RunSta(delegate
 			{
@@ -269,7 +269,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// The clipboard data in the format, or null.
 		/// </summary>
-		public static object Ճ(string format)
+		public static object GetClipboardData(string format)
 		{
 			return RunSta(delegate { return Clipboard.GetData(format); });
 		}

@@ -1474,15 +1474,15 @@ namespace DeployLX.Licensing.Limits {
 			private bool CopyToClipboard(){
 				string text = this.SelectedText;
 				if (text.Length == 0)
-					Hashing.Ղ(DataFormats.Text, null);
+					Hashing.SetClipboardData(DataFormats.Text, null);
 				else
-					Hashing.Ղ(DataFormats.Text, text);
+					Hashing.SetClipboardData(DataFormats.Text, text);
 				return true;
 			}
 
 			private bool PasteText(){
 				if (!ReadOnly){
-					string text = Hashing.Ճ(DataFormats.Text) as string;
+					string text = Hashing.GetClipboardData(DataFormats.Text) as string;
 					if (text != null && this.TryInsertText(text)){
 						// After a paste the saved undo selection length becomes the pasted length.
 						this._undoSelectionLength = (text == null) ? 0 : text.Length;

@@ -349,7 +349,7 @@ namespace DeployLX.Licensing.Limits {
 					cb=apcArg.Key;
 				}
 				if (cb!=null) {
-					by=Hashing.Թ(Hashing.Ե(cb,"7$,lsj*0mkyL._JV3b{Y;^HO~nSK8W@?[w`9F%RP(!qiC52DA&/4v:p)ZcU-6T|Med§GN=g'hoE}+]zQBft¶ax#rI1X"));
+					by=Hashing.ComputeSha1(Hashing.DecodeFromAlphabet(cb,"7$,lsj*0mkyL._JV3b{Y;^HO~nSK8W@?[w`9F%RP(!qiC52DA&/4v:p)ZcU-6T|Med§GN=g'hoE}+]zQBft¶ax#rI1X"));
 				} else {
 					throw new SecureLicenseException("E_MissingPublicKey",null,ErrorSeverity.Critical,new object[]{type.Assembly});								
 				}
@@ -1161,8 +1161,8 @@ namespace DeployLX.Licensing.Limits {
 			char s=sb[sb.Length-1];
 			sb.Length--;
 			if(sb.Length==0) return null;
-			byte[] b = Hashing.Ե(sb.ToString(), charsUsed);
-			if(charsUsed[Hashing.Խ(b)%(charsUsed.Length-1)]!=s) return null;
+			byte[] b = Hashing.DecodeFromAlphabet(sb.ToString(), charsUsed);
+			if(charsUsed[Hashing.ComputeCrc16(b)%(charsUsed.Length-1)]!=s) return null;
 			
 			byte ib=b[0];
 			for(int i=1;i<b.Length;i++) {
@@ -1221,7 +1221,7 @@ namespace DeployLX.Licensing.Limits {
 			}
 			
 			// check parity
-			byte n=(byte)(Hashing.Լ(b1,0,b1.Length-1));
+			byte n=(byte)(Hashing.SumBytes(b1,0,b1.Length-1));
 			if(b1[b1.Length-1]!=n) return null;
 
 			byte[] r = new byte[b1.Length-1];
@@ -1261,7 +1261,7 @@ namespace DeployLX.Licensing.Limits {
 			if(a.Length<4) return RegisterFailure();
 			b=a[3];
 			a[3]=0;
-			if(b!=(Hashing.Լ(a,0,3) & 0xff)) return RegisterFailure();
+			if(b!=(Hashing.SumBytes(a,0,3) & 0xff)) return RegisterFailure();
 			if(a.Length>4) {
 				extraData=new byte[a.Length-4];
 				Array.Copy(a,4,extraData,0,extraData.Length);
@@ -1283,7 +1283,7 @@ namespace DeployLX.Licensing.Limits {
 			b=DecodeCode(code,limit.License.SerialNumberValue,limit.License.SerialNumber,extendable.CodeAlgorithm);
 			if(b==null) return RegisterFailure();
 			if(b.Length!=12) return RegisterFailure();
-			if(Hashing.Ժ(((Limit)extendable).LimitId)!=BitConverter.ToInt32(b,0)) return RegisterFailure();
+			if(Hashing.GetTextHash32(((Limit)extendable).LimitId)!=BitConverter.ToInt32(b,0)) return RegisterFailure();
 
 			value=BitConverter.ToInt32(b,4);
 			int ed=BitConverter.ToInt32(b,8);
@@ -1317,7 +1317,7 @@ namespace DeployLX.Licensing.Limits {
 			b[1]^=swap;
 			b[2]^=swap;
 			b[3]^=swap;
-			return Hashing.Բ(b,limit.License.SerialNumber.Ժ);
+			return Hashing.EncodeInAlphabet(b,limit.License.SerialNumber.Ժ);
 		}
 
 		public bool TryParseActivationCode(string code,ActivationLimit limit,ActivationProfile profile,string hash,out DateTime expires) {
@@ -1335,7 +1335,7 @@ namespace DeployLX.Licensing.Limits {
 				|| b[3]!=(byte)(b[1]^(0xff-value))
 				|| b[4]!=(byte)value) return RegisterFailure();
 			
-			if(BitConverter.ToUInt16(b,0)!=(ushort)Hashing.Խ(Encoding.UTF8.GetBytes(hash==null ? profile.fy_ : hash))) return RegisterFailure();
+			if(BitConverter.ToUInt16(b,0)!=(ushort)Hashing.ComputeCrc16(Encoding.UTF8.GetBytes(hash==null ? profile.fy_ : hash))) return RegisterFailure();
 			value=BitConverter.ToInt32(b,5);
 			DateTime dtl=new DateTime(2000+(value&0x3ff),((value>>10)&0x0f),value>>14);
 			DateTime dtu=dtl.ToUniversalTime();
@@ -1347,7 +1347,7 @@ namespace DeployLX.Licensing.Limits {
 		long cachedTicks=0;
 		public string BuildActivationCode(ActivationLimit limit) {
 			ArgumentGuard.NotNull(limit,"limit");
-			int myType=Hashing.Ի(limit.License.SerialNumberValue);
+			int myType=Hashing.GetTextHash16(limit.License.SerialNumberValue);
 			// cache ticks
 			if (cachedTicks==0) {
 				if (SecureLicenseProvider.CurrentValidationContext != null) {
@@ -1358,7 +1358,7 @@ namespace DeployLX.Licensing.Limits {
 			}
 			long myTicks=cachedTicks;
 			int fkType = -1;
-			if (limit.ActiveProfile!=null) fkType=Hashing.Ի(limit.ActiveProfile.fx_);
+			if (limit.ActiveProfile!=null) fkType=Hashing.GetTextHash16(limit.ActiveProfile.fx_);
 			byte[] b = new byte[12];
 			System.Array.Copy(BitConverter.GetBytes(myType),0,b,0,2);
 			System.Array.Copy(BitConverter.GetBytes(fkType),0,b,2,2);
@@ -1382,7 +1382,7 @@ namespace DeployLX.Licensing.Limits {
 			System.Array.Copy(b,0,b1,17,1);
 			b=b1;
 			
-			StringBuilder sb = new StringBuilder(Hashing.aci(b,limit.License.SerialNumber.Ժ,-1,0,b.Length,true));
+			StringBuilder sb = new StringBuilder(Hashing.EncodeRangeInAlphabet(b,limit.License.SerialNumber.Ժ,-1,0,b.Length,true));
 			for (int index=5;index<sb.Length;index+=6) sb.Insert(index,'-');
 			if(limit.License.SerialNumber.bw_!=null && limit.License.SerialNumber.bw_.IndexOf('-')==-1) sb.Insert(0,'-');
 			sb.Insert(0,limit.License.SerialNumber.bw_);
@@ -1437,7 +1437,7 @@ namespace DeployLX.Licensing.Limits {
 				
 				string en=Guid.NewGuid().ToString("N");
 				if (LicenseConfig.DeveloperMode) {
-					byte[] kr=Hashing.Թ(Encoding.UTF8.GetBytes(en));
+					byte[] kr=Hashing.ComputeSha1(Encoding.UTF8.GetBytes(en));
 					values["DeveloperMode"]=Convert.ToBase64String(kr);
 					if (lksrv.Timeout==120000) lksrv.Timeout=600000;
 				}
@@ -1654,7 +1654,7 @@ namespace DeployLX.Licensing.Limits {
 					if (!sl.IsEncrypted && sl.SerialNumber.bw_!=null) SerialsKnown.Add(sl.SerialNumber.bw_);
 				}
 				if (SerialsKnown.Count==0) return Result;
-				string Foots=Hashing.Ճ("Text") as string;
+				string Foots=Hashing.GetClipboardData("Text") as string;
 				if (Foots==null || Foots.Length==0) return Result;
 				
  				foreach (string l in Foots.Split(new char[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries)) {
