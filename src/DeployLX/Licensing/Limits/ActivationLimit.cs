@@ -452,7 +452,7 @@ namespace DeployLX.Licensing.Limits
 				{
 					return ValidationResult.Valid;
 				}
-				else if (LicenseChecker.ie_ && ((bool)context.ExtraValues["skipForm"] == true))
+				else if (LicenseChecker.IsWebRequest && ((bool)context.ExtraValues["skipForm"] == true))
 				{
 					return ValidationResult.Valid;
 				}

@@ -166,7 +166,7 @@ namespace DeployLX.Licensing.Limits {
         }
         if (this.toBitmap != null) {
           // Held until Stop, the next transition or Dispose releases it.
-          this.priorityScope = LicenseChecker.Փ(System.Threading.ThreadPriority.Highest);
+          this.priorityScope = LicenseChecker.SetThreadPriority(System.Threading.ThreadPriority.Highest);
           this.sourceRect = new Rectangle(0, 0, from.Width, from.Height);
           // Tick interval is milliseconds/50 so 50 steps of 0.02 fill the time: 1000 ms gives 20
           // ms ticks. At 150 ms or less the interval is fixed at 5 ms and the step is 5/ms, e.g.

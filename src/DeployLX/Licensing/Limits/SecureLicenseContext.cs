@@ -70,7 +70,7 @@ namespace DeployLX.Licensing.Limits {
 		public bool IsWebRequest {
 			get {
 				if (webRequestState == 0) {
-					webRequestState = LicenseChecker.ie_ ? 1 : 2;
+					webRequestState = LicenseChecker.IsWebRequest ? 1 : 2;
 				}
 				return webRequestState == 1;
 			}
@@ -85,7 +85,7 @@ namespace DeployLX.Licensing.Limits {
 		public bool IsServiceRequest {
 			get {
 				if (serviceRequestState==0) {
-					serviceRequestState = LicenseChecker.if_ ? 1 : 2;
+					serviceRequestState = LicenseChecker.IsService ? 1 : 2;
 				}
 				return serviceRequestState==1;
 			}
@@ -521,7 +521,7 @@ namespace DeployLX.Licensing.Limits {
 			if (cachedPage != null) {
 				return cachedPage;
 			}
-			if (!LicenseChecker.ig_) {
+			if (!LicenseChecker.IsAspNetAvailable) {
 				return null;
 			}
 			Page page = null;
@@ -594,7 +594,7 @@ namespace DeployLX.Licensing.Limits {
 			if (cachedHttpContext != null) {
 				return cachedHttpContext;
 			}
-			if (!LicenseChecker.ig_) {
+			if (!LicenseChecker.IsAspNetAvailable) {
 				return null;
 			}
 			HttpContext context = null;
@@ -775,7 +775,7 @@ namespace DeployLX.Licensing.Limits {
 
 		private void SendFailureReport() {
 			try {
-				string report = LicenseChecker.Ց(LicenseLog.GetMessage("M_FailureReport", new object[0]), validationRecords, this);
+				string report = LicenseChecker.GetFailureReport(LicenseLog.GetMessage("M_FailureReport", new object[0]), validationRecords, this);
 				LicenseValuesDictionary values = new LicenseValuesDictionary();
 				values["FAILUREREPORT"] = report;
 				values["Version"] = "1.0";
@@ -1407,7 +1407,7 @@ namespace DeployLX.Licensing.Limits {
 			return sr;
 		}
 		private ServerResult SendServerRequestOnce(string command, string address, Limit limit, SecureLicense license, LicenseValuesDictionary values,bool silent) {
-				Uri u = LicenseChecker.Հ(address,this);
+				Uri u = LicenseChecker.CreateServerUri(address,this);
 
 				_LicenseServer lksrv=new _LicenseServer();
 				if (values==null) values=new LicenseValuesDictionary();
@@ -1498,7 +1498,7 @@ namespace DeployLX.Licensing.Limits {
 								if (dir.StartsWith("isolated:")) dir=dir.Substring(9);
 								lthis.Location=Path.Combine(Path.GetDirectoryName(dir),b.LicenseId + ".lic");
 							} else {
-								lthis.Location=LicenseChecker.Յ(b.LicenseId+".lic");
+								lthis.Location=LicenseChecker.GetDefaultLicensePath(b.LicenseId+".lic");
 							}
 						}
 						ls=lthis.Licenses.Count>0;

@@ -290,7 +290,7 @@ namespace DeployLX.Licensing.Limits
 						requestInfo = new LicenseSettings();
 						requestInfo.AllowDemo = true;
 					}
-					cultureInfo = LicenseChecker.Զ();
+					cultureInfo = LicenseChecker.SetInvariantCulture();
 					context = new SecureLicenseContext(((licenseContext == null) ? LicenseManager.CurrentContext : licenseContext), type, instance, requestInfo, stackTrace);
 					// currentContext is saved and restored in the finally block so that a
 					// validation nested inside another one gives back the outer context when it
@@ -393,7 +393,7 @@ namespace DeployLX.Licensing.Limits
 								{
 								}
 							}
-							if (context.LicenseConfig.DeveloperMode && !context.LicenseConfig.DebugLogging && LicenseChecker.ie_)
+							if (context.LicenseConfig.DeveloperMode && !context.LicenseConfig.DebugLogging && LicenseChecker.IsWebRequest)
 							{
 								context.RegisterPageValidation("<div style=\"background-color:yellow;color:black;padding: 5px; font: bold 10pt Tahoma\">" + LicenseLog.GetMessage("M_UsingDeveloperMode", new object[0]) + "</div>", "DLX_DeveloperMode", null, MessageStyle.Բ, false);
 							}
@@ -410,7 +410,7 @@ namespace DeployLX.Licensing.Limits
 						{
 							try
 							{
-								LicenseChecker.Ե(cultureInfo);
+								LicenseChecker.RestoreCulture(cultureInfo);
 							}
 							catch
 							{
@@ -469,7 +469,7 @@ namespace DeployLX.Licensing.Limits
 				type = instance.GetType();
 			}
 			activationCodes = null;
-			if (System.Threading.Thread.CurrentThread.ApartmentState != ApartmentState.STA && !LicenseChecker.if_ && !LicenseChecker.ie_)
+			if (System.Threading.Thread.CurrentThread.ApartmentState != ApartmentState.STA && !LicenseChecker.IsService && !LicenseChecker.IsWebRequest)
 			{
 				LimitValidationTask task = new LimitValidationTask(license, instance, type, info, stackTrace);
 				task.StartAndWait();
@@ -492,7 +492,7 @@ namespace DeployLX.Licensing.Limits
 				CultureInfo cultureInfo = null;
 				try
 				{
-					cultureInfo = LicenseChecker.Զ();
+					cultureInfo = LicenseChecker.SetInvariantCulture();
 					context = new SecureLicenseContext(LicenseManager.CurrentContext, type, instance, info, stackTrace);
 					previousContext = currentContext;
 					currentContext = context;
@@ -558,7 +558,7 @@ namespace DeployLX.Licensing.Limits
 					currentContext = previousContext;
 					if (cultureInfo != null)
 					{
-						LicenseChecker.Ե(cultureInfo);
+						LicenseChecker.RestoreCulture(cultureInfo);
 					}
 					// The license is dropped from the cache whatever the outcome, so a later
 					// Validate call has to grant it again.
@@ -1011,7 +1011,7 @@ namespace DeployLX.Licensing.Limits
 				text = "Enterprise.lic";
 			}
 			PriradorTraceProvider.LogTrace("VLM monitoring: Uses lic file " + text);
-			using (Stream stream = LicenseChecker.Ը(type, text, out _))
+			using (Stream stream = LicenseChecker.OpenLicenseResource(type, text, out _))
 			{
 				if (stream != null)
 				{
@@ -1065,7 +1065,7 @@ namespace DeployLX.Licensing.Limits
 			stringBuilder.Append("--------------------------------------------------");
 			stringBuilder.Append(Environment.NewLine);
 			stringBuilder.Append(Environment.NewLine);
-			stringBuilder.Append(LicenseChecker.Տ());
+			stringBuilder.Append(LicenseChecker.GetSystemInformation());
 			stringBuilder.Append(Environment.NewLine);
 			stringBuilder.Append(Environment.NewLine);
 			stringBuilder.Append(LicenseLog.GetMessage("M_Assemblies", new object[0]));
@@ -1073,7 +1073,7 @@ namespace DeployLX.Licensing.Limits
 			stringBuilder.Append("--------------------------------------------------");
 			stringBuilder.Append(Environment.NewLine);
 			stringBuilder.Append(Environment.NewLine);
-			stringBuilder.Append(LicenseChecker.Ր());
+			stringBuilder.Append(LicenseChecker.ListLoadedAssemblies());
 			return stringBuilder.ToString();
 		}
 

@@ -52,7 +52,7 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		public static Uri CreateLicenseUrl(string url, SecureLicenseContext context)
 		{
-			return LicenseChecker.Հ(url, context);
+			return LicenseChecker.CreateServerUri(url, context);
 		}
 	}
 }
