@@ -1132,7 +1132,7 @@ namespace DeployLX.Licensing.Limits
 			foreach (string server in this._servers)
 			{
 				writer.WriteStartElement("Server");
-				writer.WriteAttributeString("address", LicenseChecker.Ս(server));
+				writer.WriteAttributeString("address", LicenseChecker.URLEncode(server));
 				writer.WriteEndElement();
 			}
 
@@ -1164,7 +1164,7 @@ namespace DeployLX.Licensing.Limits
 			string s = reader.GetAttribute("serverRetries");
 			if (s != null)
 			{
-				this._serverRetries = LicenseChecker.Ջ(s);
+				this._serverRetries = LicenseChecker.ParseInt32(s);
 			}
 			else
 			{
@@ -1174,7 +1174,7 @@ namespace DeployLX.Licensing.Limits
 			s = reader.GetAttribute("algorithm");
 			if (s != null)
 			{
-				this._codeAlgorithm = (CodeAlgorithm)LicenseChecker.Ջ(s);
+				this._codeAlgorithm = (CodeAlgorithm)LicenseChecker.ParseInt32(s);
 			}
 			else
 			{
@@ -1184,7 +1184,7 @@ namespace DeployLX.Licensing.Limits
 			s = reader.GetAttribute("shouldShowForm");
 			if (s != null)
 			{
-				this._shouldShowForm = (FormDisplayMode)LicenseChecker.Ջ(s);
+				this._shouldShowForm = (FormDisplayMode)LicenseChecker.ParseInt32(s);
 			}
 			else
 			{
@@ -1194,14 +1194,14 @@ namespace DeployLX.Licensing.Limits
 			s = reader.GetAttribute("continueDelay");
 			if (s != null)
 			{
-				this._continueDelay = LicenseChecker.Ջ(s);
+				this._continueDelay = LicenseChecker.ParseInt32(s);
 			}
 			else
 			{
 				this._continueDelay = 0;
 			}
 
-			this._logoResource = LicenseChecker.Վ(reader.GetAttribute("logoResource"));			
+			this._logoResource = LicenseChecker.URLDecode(reader.GetAttribute("logoResource"));			
 
 			if (!base.ReadFromXml(reader))
 			{
@@ -1232,7 +1232,7 @@ namespace DeployLX.Licensing.Limits
 								{
 									return false;
 								}
-								this._servers.AddUri(LicenseChecker.Վ(s));
+								this._servers.AddUri(LicenseChecker.URLDecode(s));
 								// Server is an empty element, so one Read moves past it; Profile
 								// and Limit children advance the reader themselves.
 								reader.Read();
