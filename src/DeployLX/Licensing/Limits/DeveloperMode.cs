@@ -50,7 +50,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// The proxy server requests go through: the system proxy.
 		/// </summary>
-		public static IWebProxy Բ
+		public static IWebProxy Proxy
 		{
 			get { return WebRequest.DefaultWebProxy; }
 		}
@@ -58,7 +58,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// True while a debugger is attached, when a developer runs the code.
 		/// </summary>
-		public static bool Գ
+		public static bool IsDebuggerAttached
 		{
 			get { return Debugger.IsAttached; }
 		}
@@ -67,7 +67,7 @@ namespace DeployLX.Licensing.Limits
 		/// Timeout of a server request in milliseconds: none while a debugger is attached, else
 		/// the 100 seconds web service clients default to.
 		/// </summary>
-		public static int Դ
+		public static int RequestTimeout
 		{
 			get { return Debugger.IsAttached ? System.Threading.Timeout.Infinite : 100000; }
 		}

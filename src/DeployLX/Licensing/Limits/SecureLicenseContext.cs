@@ -1429,9 +1429,9 @@ namespace DeployLX.Licensing.Limits {
 					values["Server."+de.Key]=de.Value as string;
 				}
 				lksrv.Url=u.ToString();
-				lksrv.Proxy=DeveloperMode.Բ;
+				lksrv.Proxy=DeveloperMode.Proxy;
 				lksrv.AllowAutoRedirect=true;
-				lksrv.Timeout=DeveloperMode.Դ;
+				lksrv.Timeout=DeveloperMode.RequestTimeout;
 				ServicePoint sp=ServicePointManager.FindServicePoint(lksrv.Url,lksrv.Proxy);
 				sp.Expect100Continue=false;
 				

@@ -787,7 +787,7 @@ namespace DeployLX.Licensing.Limits
 					{
 						// Trial licenses are skipped outright when trial information is asked for,
 						// so that a full license can be found instead.
-						if (secureLicense.HasTrialLimit && (DeveloperMode.Գ || context.LicenseConfig.ShowTrialInfo))
+						if (secureLicense.HasTrialLimit && (DeveloperMode.IsDebuggerAttached || context.LicenseConfig.ShowTrialInfo))
 						{
 							context.RaiseError("E_SkipTrial", secureLicense, null, ErrorSeverity.High, new object[]
 							{
