@@ -31,7 +31,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// The fingerprint of an assembly as text; license cache keys start with it.
 		/// </summary>
-		public static string adi(Assembly asm)
+		public static string GetFingerprint(Assembly asm)
 		{
 			return GetKey(asm).ToString();
 		}

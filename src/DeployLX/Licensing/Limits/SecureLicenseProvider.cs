@@ -589,11 +589,11 @@ namespace DeployLX.Licensing.Limits
 			{
 				return null;
 			}
-			encodedTypeDescriptorName = ((context.LicensedInstance != null) ? AssemblyFingerprint.adi(context.LicensedInstance.GetType().Assembly) : null);
+			encodedTypeDescriptorName = ((context.LicensedInstance != null) ? AssemblyFingerprint.GetFingerprint(context.LicensedInstance.GetType().Assembly) : null);
 			string name;
 			if (license.Classes.Contains("*") || license.Classes.Count == 0)
 			{
-				name = encodedTypeDescriptorName + AssemblyFingerprint.adi(context.LicensedType.Assembly) + ".*";
+				name = encodedTypeDescriptorName + AssemblyFingerprint.GetFingerprint(context.LicensedType.Assembly) + ".*";
 			}
 			else
 			{
@@ -1133,7 +1133,7 @@ namespace DeployLX.Licensing.Limits
 			{
 				return;
 			}
-			string str = AssemblyFingerprint.adi(type.Assembly);
+			string str = AssemblyFingerprint.GetFingerprint(type.Assembly);
 			string key = str + type.FullName;
 			// The assembly fingerprint appears twice here, which matches an "AB.*" key only when
 			// the instance and licensed assemblies share a fingerprint.
