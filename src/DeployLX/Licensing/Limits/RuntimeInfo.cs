@@ -51,7 +51,7 @@ namespace DeployLX.Licensing.Limits
 		/// The version as one number, the major version in the high half-byte and the minor in
 		/// the low one: 5.1 gives 81 (0x51), 5.2 gives 82.
 		/// </summary>
-		internal int gs_
+		internal int PackedVersion
 		{
 			get { return (Math.Max(_major, 0) << 4) | (Math.Max(_minor, 0) & 0x0f); }
 		}

@@ -271,7 +271,7 @@ namespace DeployLX.Licensing.Limits
 				IntPtr num = IntPtr.Zero;
 				try
 				{
-					if (LicenseSecurity.IsWow64 && (int)RuntimeInfo.Current.gs_ > 81)
+					if (LicenseSecurity.IsWow64 && (int)RuntimeInfo.Current.PackedVersion > 81)
 					{
 						try
 						{
