@@ -7,10 +7,10 @@ namespace DeployLX.Licensing.Limits
 
 	internal sealed class AssemblyIdentity
 	{
-		private string adj;
-		private Version adk;
-		private string adl;
-		private string adm;
+		private string _name;
+		private Version _version;
+		private string _culture;
+		private string _publicKeyToken;
 
 		public AssemblyIdentity(string c)
 		{
@@ -22,21 +22,21 @@ namespace DeployLX.Licensing.Limits
 				int index = str.IndexOf('=');
 				if (index == -1)
 				{
-					adj = str.Trim();
+					_name = str.Trim();
 					continue;
 				}
 				switch ((str2 = str.Substring(0, index).ToLower(CultureInfo.InvariantCulture).Trim()))
 				{
 					case "version":
-						adk = new Version(str.Substring(index + 1).Trim());
+						_version = new Version(str.Substring(index + 1).Trim());
 						break;
 
 					case "culture":
-						adl = str.Substring(index + 1).Trim();
+						_culture = str.Substring(index + 1).Trim();
 						break;
 
 					case "publickeytoken":
-						adm = str.Substring(index + 1).Trim();
+						_publicKeyToken = str.Substring(index + 1).Trim();
 						break;
 
 					default:
@@ -49,11 +49,11 @@ namespace DeployLX.Licensing.Limits
 		{
 			get
 			{
-				return adj;
+				return _name;
 			}
 			set
 			{
-				adj = value;
+				_name = value;
 			}
 		}
 
@@ -61,11 +61,11 @@ namespace DeployLX.Licensing.Limits
 		{
 			get
 			{
-				return adk;
+				return _version;
 			}
 			set
 			{
-				adk = value;
+				_version = value;
 			}
 		}
 
@@ -73,11 +73,11 @@ namespace DeployLX.Licensing.Limits
 		{
 			get
 			{
-				return adl;
+				return _culture;
 			}
 			set
 			{
-				adl = value;
+				_culture = value;
 			}
 		}
 
@@ -85,11 +85,11 @@ namespace DeployLX.Licensing.Limits
 		{
 			get
 			{
-				return adm;
+				return _publicKeyToken;
 			}
 			set
 			{
-				adm = value;
+				_publicKeyToken = value;
 			}
 		}
 
@@ -119,28 +119,28 @@ namespace DeployLX.Licensing.Limits
 		public string ToDisplayString()
 		{
 			StringBuilder builder = new StringBuilder();
-			if (adj != null)
+			if (_name != null)
 			{
-				builder.Append(adj);
-				if (((adk != null) && (adl != null)) && (adm != null))
+				builder.Append(_name);
+				if (((_version != null) && (_culture != null)) && (_publicKeyToken != null))
 				{
 					builder.Append(", ");
-					if (adk != null)
+					if (_version != null)
 					{
 						builder.Append("Version=");
-						builder.Append(adk.ToString());
+						builder.Append(_version.ToString());
 					}
 					builder.Append(", ");
-					if (adl != null)
+					if (_culture != null)
 					{
 						builder.Append("Culture=");
-						builder.Append(adl);
+						builder.Append(_culture);
 					}
 					builder.Append(", ");
-					if (adm != null)
+					if (_publicKeyToken != null)
 					{
 						builder.Append("PublicKeyToken=");
-						builder.Append(adm);
+						builder.Append(_publicKeyToken);
 					}
 				}
 			}
