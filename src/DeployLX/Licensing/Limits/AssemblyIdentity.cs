@@ -12,10 +12,10 @@ namespace DeployLX.Licensing.Limits
 		private string _culture;
 		private string _publicKeyToken;
 
-		public AssemblyIdentity(string c)
+		public AssemblyIdentity(string name)
 		{
-			ArgumentGuard.NotNull(c, "name");
-			string[] array = c.Split(new char[] { ',' });
+			ArgumentGuard.NotNull(name, "name");
+			string[] array = name.Split(new char[] { ',' });
 			foreach (string str in array)
 			{
 				string str2;
