@@ -15,17 +15,15 @@ namespace DeployLX.Licensing.Limits
 		public AssemblyIdentity(string name)
 		{
 			ArgumentGuard.NotNull(name, "name");
-			string[] array = name.Split(new char[] { ',' });
-			foreach (string str in array)
+			foreach (string str in name.Split(new char[] { ',' }))
 			{
-				string str2;
 				int index = str.IndexOf('=');
 				if (index == -1)
 				{
 					_name = str.Trim();
 					continue;
 				}
-				switch ((str2 = str.Substring(0, index).ToLower(CultureInfo.InvariantCulture).Trim()))
+				switch (str.Substring(0, index).ToLower(CultureInfo.InvariantCulture).Trim())
 				{
 					case "version":
 						_version = new Version(str.Substring(index + 1).Trim());
@@ -108,8 +106,7 @@ namespace DeployLX.Licensing.Limits
 				byte[] buffer = new byte[8];
 				for (int i = 0; i < PublicKeyToken.Length; i += 2)
 				{
-					byte num2 = (byte) Convert.ToInt32(PublicKeyToken.Substring(i, 2), 0x10);
-					buffer[i >> 1] = num2;
+					buffer[i >> 1] = (byte) Convert.ToInt32(PublicKeyToken.Substring(i, 2), 0x10);
 				}
 				name.SetPublicKeyToken(buffer);
 			}
