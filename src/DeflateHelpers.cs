@@ -92,7 +92,7 @@ internal sealed class DeflateHelpers
 			else if (blockType == 3)
 			{
 				storedRemaining = 0;
-				codes = DeflateTables.ajv;
+				codes = DeflateTables.FixedCodes;
 				endOfBlock = false;
 			}
 			else if (blockType == 1)
@@ -101,7 +101,7 @@ internal sealed class DeflateHelpers
 				HuffmanEntry[] distanceCodes;
 				ReadDynamicTables(reader, out literalCodes, out distanceCodes);
 				storedRemaining = 0;
-				codes = DeflateTables.Դ(literalCodes, distanceCodes);
+				codes = DeflateTables.CreateCodePair(literalCodes, distanceCodes);
 				endOfBlock = false;
 			}
 			blockEnd = reader.BitPosition;
@@ -130,7 +130,7 @@ internal sealed class DeflateHelpers
 				}
 				while (count > 0)
 				{
-					int symbol = DecodeSymbol(reader, codes.akk);
+					int symbol = DecodeSymbol(reader, codes.LiteralTree);
 					// Symbol 256 marks the end of a block. It leaves endOfBlock set, so the next
 					// call returns 0.
 					endOfBlock = symbol == 256;
@@ -147,7 +147,7 @@ internal sealed class DeflateHelpers
 					else if (symbol <= 285)
 					{
 						int length = ReadLength(reader, symbol);
-						matchDistance = ReadDistance(reader, codes.Ա);
+						matchDistance = ReadDistance(reader, codes.DistanceTree);
 						// The distance must lie inside both the window and the output produced so
 						// far, otherwise GetRecent would read bytes never written.
 						if (matchDistance <= 0 || matchDistance > window.Size || matchDistance > window.TotalWritten)
@@ -212,18 +212,18 @@ internal sealed class DeflateHelpers
 		private static int DecodeSymbol(BitReader reader, HuffmanTree tree)
 		{
 			// Walks the tree one bit per level until it reaches a leaf.
-			while (tree != null && !tree.akj)
+			while (tree != null && !tree.IsLeaf)
 			{
-				tree = reader.ReadBits(1) > 0 ? tree.Գ : tree.Բ;
+				tree = reader.ReadBits(1) > 0 ? tree.Right : tree.Left;
 			}
-			return tree.Ա;
+			return tree.Symbol;
 		}
 
 		private static int ReadLength(BitReader reader, int symbol)
 		{
 			int baseLength;
 			int extraBits;
-			DeflateTables.Է(symbol, out baseLength, out extraBits);
+			DeflateTables.GetLengthBase(symbol, out baseLength, out extraBits);
 			if (extraBits > 0)
 			{
 				return baseLength + reader.ReadBits(extraBits);
@@ -234,8 +234,8 @@ internal sealed class DeflateHelpers
 		private static int ReadDistance(BitReader reader, HuffmanTree tree)
 		{
 			int symbol = DecodeSymbol(reader, tree);
-			int baseDistance = DeflateTables.ajz[symbol];
-			int extraBits = DeflateTables.aka[symbol];
+			int baseDistance = DeflateTables.DistanceBase[symbol];
+			int extraBits = DeflateTables.DistanceExtraBits[symbol];
 			if (extraBits <= 0)
 			{
 				return baseDistance;
@@ -250,7 +250,7 @@ internal sealed class DeflateHelpers
 			int literalCount = reader.ReadBits(5) + 257;
 			int distanceCount = reader.ReadBits(5) + 1;
 			int codeLengthCount = reader.ReadBits(4) + 4;
-			int[] order = DeflateTables.ajw;
+			int[] order = DeflateTables.CodeLengthOrder;
 			int[] codeLengthLengths = new int[19];
 			for (int i = 0; i < codeLengthCount; i++)
 			{
@@ -258,21 +258,21 @@ internal sealed class DeflateHelpers
 				// sent stay 0.
 				codeLengthLengths[order[i]] = reader.ReadBits(3);
 			}
-			HuffmanEntry[] codeLengthCodes = DeflateTables.Բ(codeLengthLengths);
-			HuffmanTree codeLengthTree = DeflateTables.Ե(codeLengthCodes);
+			HuffmanEntry[] codeLengthCodes = DeflateTables.CreateEntries(codeLengthLengths);
+			HuffmanTree codeLengthTree = DeflateTables.BuildTree(codeLengthCodes);
 			int[] lengths = ReadCodeLengths(reader, codeLengthTree, literalCount + distanceCount);
 			literalCodes = new HuffmanEntry[literalCount];
 			for (int i = 0; i < literalCount; i++)
 			{
-				literalCodes[i].Ա = lengths[i];
+				literalCodes[i].Length = lengths[i];
 			}
-			DeflateTables.Գ(literalCodes);
+			DeflateTables.AssignCodes(literalCodes);
 			distanceCodes = new HuffmanEntry[distanceCount];
 			for (int i = 0; i < distanceCount; i++)
 			{
-				distanceCodes[i].Ա = lengths[i + literalCount];
+				distanceCodes[i].Length = lengths[i + literalCount];
 			}
-			DeflateTables.Գ(distanceCodes);
+			DeflateTables.AssignCodes(distanceCodes);
 		}
 
 		private static int[] ReadCodeLengths(BitReader reader, HuffmanTree tree, int count)
