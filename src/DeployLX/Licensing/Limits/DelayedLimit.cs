@@ -22,7 +22,7 @@ namespace DeployLX.Licensing.Limits
 		/// Gets whether the check runs in the background after the licence is granted. The server
 		/// call is then made asynchronously so that the context can abort it.
 		/// </summary>
-		public bool aph
+		public bool IsDelayed
 		{
 			get { return _isDelayed; }
 		}

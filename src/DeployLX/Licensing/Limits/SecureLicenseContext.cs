@@ -1471,7 +1471,7 @@ namespace DeployLX.Licensing.Limits {
 						}
 					}
 					DelayedLimit dl = limit as DelayedLimit;
-					if (dl==null || !dl.aph || licenseConfig.ServerCheck) {
+					if (dl==null || !dl.IsDelayed || licenseConfig.ServerCheck) {
 						b1=lksrv.Dispatch(command,b1,b == null ? null : b.LicenseId,limit == null ? null : limit.LimitId,b == null ? null : b.KeyName,Thread.CurrentThread.CurrentUICulture.ToString(),values.ToXmlString(),en);
 					} else {
 						IAsyncResult ar=lksrv.BeginDispatch(command,b1,b == null ? null : b.LicenseId,limit == null ? null : limit.LimitId,b == null ? null : b.KeyName,Thread.CurrentThread.CurrentUICulture.Name,values.ToXmlString(),en,null,null);
