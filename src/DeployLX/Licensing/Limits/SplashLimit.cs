@@ -39,7 +39,7 @@ namespace DeployLX.Licensing.Limits
 		}
 
 		/// <summary>Gets or sets whether the splash screen should only be shown the first time the form is run.</summary>
-		public bool FormShown
+		public bool ShowFirstTimeOnly
 		{
 			get
 			{
