@@ -15,7 +15,7 @@ namespace DeployLX.Licensing.Limits
 		{
 		}
 
-		[IndexerName("app")] 
+		[IndexerName("Item")] 
 		public IPRange this[int index] 
 		{ 
 			get 
