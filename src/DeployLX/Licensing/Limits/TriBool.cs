@@ -16,14 +16,14 @@ namespace DeployLX.Licensing.Limits
 		private TriBoolValue _value;
 
 		// Methods
-		public TriBool(TriBoolValue c)
+		public TriBool(TriBoolValue value)
 		{
-			_value = c;
+			_value = value;
 		}
 
-		public TriBool(bool c)
+		public TriBool(bool value)
 		{
-			_value = (TriBoolValue)(c ? 1 : 0);
+			_value = (TriBoolValue)(value ? 1 : 0);
 		}
 
 		// Properties
@@ -50,8 +50,8 @@ namespace DeployLX.Licensing.Limits
 		// Methods
 		public int CompareTo(object obj)
 		{
-			TriBool d = (TriBool)obj;
-			if (!HasValue && !d.HasValue)
+			TriBool other = (TriBool)obj;
+			if (!HasValue && !other.HasValue)
 			{
 				return 0;
 			}
@@ -59,11 +59,11 @@ namespace DeployLX.Licensing.Limits
 			{
 				return -1;
 			}
-			if (!d.HasValue)
+			if (!other.HasValue)
 			{
 				return 1;
 			}
-			return Value.CompareTo(d.Value);
+			return Value.CompareTo(other.Value);
 		}
 
 		public override string ToString()
@@ -76,11 +76,11 @@ namespace DeployLX.Licensing.Limits
 			return Value.ToString();
 		}
 
-		public bool ValueOr(bool c)
+		public bool ValueOr(bool defaultValue)
 		{
 			if (_value == TriBoolValue.Default)
 			{
-				return c;
+				return defaultValue;
 			}
 			return (_value == TriBoolValue.Yes);
 		}
@@ -151,21 +151,21 @@ namespace DeployLX.Licensing.Limits
 		}
 
 		// Parsing
-		public static TriBool Parse(string c)
+		public static TriBool Parse(string text)
 		{
-			if ((c == null) || (c.Length == 0))
+			if ((text == null) || (text.Length == 0))
 			{
 				return TriBoolValue.Default;
 			}
-			if ((string.Compare(c, "Default", true) == 0) || (c == "D"))
+			if ((string.Compare(text, "Default", true) == 0) || (text == "D"))
 			{
 				return TriBoolValue.Default;
 			}
-			if ((((string.Compare(c, "Yes", true) == 0) || (string.Compare(c, "True", true) == 0)) || ((c == "T") || (c == "1"))) || (c == "Y"))
+			if ((((string.Compare(text, "Yes", true) == 0) || (string.Compare(text, "True", true) == 0)) || ((text == "T") || (text == "1"))) || (text == "Y"))
 			{
 				return TriBoolValue.Yes;
 			}
-			if ((((string.Compare(c, "No", true) == 0) || (string.Compare(c, "False", true) == 0)) || ((c == "F") || (c == "0"))) || (c == "N"))
+			if ((((string.Compare(text, "No", true) == 0) || (string.Compare(text, "False", true) == 0)) || ((text == "F") || (text == "0"))) || (text == "N"))
 			{
 				return (TriBool)TriBoolValue.No;
 			}
@@ -178,8 +178,8 @@ namespace DeployLX.Licensing.Limits
 			{
 				return false;
 			}
-			TriBool d = (TriBool)obj;
-			return (_value == d.Value);
+			TriBool other = (TriBool)obj;
+			return (_value == other.Value);
 		}
 
 		public override int GetHashCode()
@@ -215,10 +215,10 @@ namespace DeployLX.Licensing.Limits
 
 		public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
 		{
-			string c = value as string;
-			if (c != null)
+			string text = value as string;
+			if (text != null)
 			{
-				return new TriBool((TriBoolValue)Enum.Parse(typeof(TriBoolValue), c, true));
+				return new TriBool((TriBoolValue)Enum.Parse(typeof(TriBoolValue), text, true));
 			}
 			if (value is bool)
 			{
@@ -283,11 +283,11 @@ namespace DeployLX.Licensing.Limits
 
 		public override TypeConverter.StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
 		{
-			TriBool[] values_ = new TriBool[3];
-			values_[0] = new TriBool(TriBoolValue.Default);
-			values_[1] = new TriBool(TriBoolValue.Yes);
-			values_[2] = new TriBool(TriBoolValue.No);
-			return new TypeConverter.StandardValuesCollection((System.Collections.ICollection)values_);
+			TriBool[] values = new TriBool[3];
+			values[0] = new TriBool(TriBoolValue.Default);
+			values[1] = new TriBool(TriBoolValue.Yes);
+			values[2] = new TriBool(TriBoolValue.No);
+			return new TypeConverter.StandardValuesCollection((System.Collections.ICollection)values);
 		}
 	}
 }
