@@ -172,13 +172,13 @@ namespace DeployLX.Licensing.Limits {
           // ms ticks. At 150 ms or less the interval is fixed at 5 ms and the step is 5/ms, e.g.
           // 100 ms gives 0.05 per tick. Zero milliseconds would divide by zero into an infinite
           // step.
-          int num = milliseconds / 50;
-          if (num <= 2) {
+          int interval = milliseconds / 50;
+          if (interval <= 2) {
             this.timer.Interval = 5;
             this.opacityStep = 5f / (float) milliseconds;
           } else {
             this.opacityStep = 0.02f;
-            this.timer.Interval = num;
+            this.timer.Interval = interval;
           }
           this.timer.Start();
         } else if (this.fromBitmap == null) {

@@ -606,9 +606,9 @@ namespace DeployLX.Licensing.Limits {
 			if(!this.TryApplyText(output, text, position, out readPosition))
 				return false;
 			int writePosition = this.FindNextEditable(output, position, true);
-			bool flag = this.FindAssignedEditPositionInRange(output, writePosition, readPosition, true, MaskCharKind.Filled) != -1;
+			bool mustShift = this.FindAssignedEditPositionInRange(output, writePosition, readPosition, true, MaskCharKind.Filled) != -1;
 			int lastAssignedPosition = this.FindAssignedEditPositionInRange(output, 0, output.Length, false, MaskCharKind.Filled);
-			if(flag){
+			if(mustShift){
 				if (readPosition == (this._parsedMask.Length - 1)){
 					readPosition = this._parsedMask.Length;
 					return false;
@@ -891,7 +891,7 @@ namespace DeployLX.Licensing.Limits {
 			char defaultPromptChar = this._defaultPromptChar;
 			for (int i = 0; i < newMask.Length; i++){
 				char ch = newMask[i];
-				bool flag = true;
+				bool appendPromptChar = true;
 				switch(ch){
 					case '\\':
 						i++;
@@ -899,14 +899,14 @@ namespace DeployLX.Licensing.Limits {
 							list.Add(new MaskElement(newMask[i], true, CharacterCasing.Normal));
 							builder.Append(newMask[i]);
 						}
-						flag = false;
+						appendPromptChar = false;
 						break;
 
 					case '&':
 						i++;
 						if(i < newMask.Length)
 							defaultPromptChar = newMask[i];
-						flag = false;
+						appendPromptChar = false;
 						break;
 					case 'X':
 						list.Add(new MaskElement(ch, false, CharacterCasing.Upper, PromptMaskedEdit.AnyLetterOrDigitDelegate));
@@ -934,14 +934,14 @@ namespace DeployLX.Licensing.Limits {
 						else{
 							list.Add(new MaskElement(ch, true, CharacterCasing.Normal));
 							builder.Append(ch);
-							flag = false;
+							appendPromptChar = false;
 						}
 						break;
 					}
 				}
 				// Only editable slots show the prompt char; literals show themselves, so both
 				// masks keep one char per element.
-				if(flag)
+				if(appendPromptChar)
 					builder.Append(defaultPromptChar);
 			}
 			this._parsedMask = list.ToArray(typeof(MaskElement)) as MaskElement[];
@@ -1002,16 +1002,16 @@ namespace DeployLX.Licensing.Limits {
 			MaskElement element = this._parsedMask[position];
 			if(element.IsLiteral){
 				if(char.IsUpper(element.Character)){
-					char ch = char.ToUpper(c);
-					if(ch == element.Character){
-						c = ch;
+					char upper = char.ToUpper(c);
+					if(upper == element.Character){
+						c = upper;
 						return true;
 					}
 				}
 				else{
-					char ch2 = char.ToLower(c);
-					if(ch2 == element.Character){
-						c = ch2;
+					char lower = char.ToLower(c);
+					if(lower == element.Character){
+						c = lower;
 						return true;
 					}
 				}
@@ -1046,9 +1046,9 @@ namespace DeployLX.Licensing.Limits {
 					if(lastAssigned >= this._parsedMask.Length)
 						return false;
 
-					char c2 = c;
+					char accepted = c;
 					//ignore auto edit positions
-					if(this.IsLiteralPosition(lastAssigned) && !this.TryAcceptChar(ref c2, lastAssigned)){
+					if(this.IsLiteralPosition(lastAssigned) && !this.TryAcceptChar(ref accepted, lastAssigned)){
 						// With no buffer given, a scratch one padded with spaces is built so the
 						// editable search has text to measure.
 						if (output == null){
@@ -1063,7 +1063,7 @@ namespace DeployLX.Licensing.Limits {
 							return false;
 						}
 					}
-					if(!this.TryAcceptChar(ref c2, lastAssigned))
+					if(!this.TryAcceptChar(ref accepted, lastAssigned))
 						return false;
 
 					lastAssigned++;
@@ -1395,12 +1395,12 @@ namespace DeployLX.Licensing.Limits {
 			}
 
 			protected override bool ProcessCmdKey(ref Message msg, Keys keyData) {
-				bool f = base.ProcessCmdKey(ref msg, keyData);
-				if(f == false && keyData == (Keys.Control | Keys.A)) { // ctrl+a
+				bool handled = base.ProcessCmdKey(ref msg, keyData);
+				if(handled == false && keyData == (Keys.Control | Keys.A)) { // ctrl+a
 					this.SelectAll();
-					f = true;
+					handled = true;
 				}
-				return f;
+				return handled;
 			}
 
 			protected override void OnGotFocus(EventArgs e) {
