@@ -54,7 +54,7 @@ namespace DeployLX.Licensing.Limits
    using (ImageAttributes attributes = new ImageAttributes()) {
     // Element [3,3] scales alpha, so opacity 128 draws the image at about half its alpha; 255
     // leaves it unchanged.
-    matrix[3, 3] = (float)opacity / 255F;
+    matrix[3, 3] = opacity / 255F;
     attributes.ClearColorMatrix();
     attributes.SetColorMatrix(matrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
     
@@ -457,7 +457,7 @@ namespace DeployLX.Licensing.Limits
      using (Bitmap blurred = ApplyKernelBlur(shadowBitmap, GetGaussianKernel(shadow.Size))) {
       ColorMatrix matrix = new ColorMatrix(IdentityMatrix);
       using (ImageAttributes attributes = new ImageAttributes()) {
-       matrix[3, 3] = (float)shadow.Opacity / 255F;
+       matrix[3, 3] = shadow.Opacity / 255F;
        attributes.ClearColorMatrix();
        attributes.SetColorMatrix(matrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
        // Subtracting the inset lines the blurred text up with the real text, shifted only by the
@@ -574,7 +574,7 @@ namespace DeployLX.Licensing.Limits
    bounds.Offset(offsetX, offsetY);
    
    if (image != null) {
-    SizeF measured = ((text == null || text.Length == 0) ? SizeF.Empty : graphics.MeasureString(text, font, (SizeF)bounds.Size, format));
+    SizeF measured = ((text == null || text.Length == 0) ? SizeF.Empty : graphics.MeasureString(text, font, bounds.Size, format));
     Size textSize = new Size((int)Math.Ceiling(measured.Width), (int)Math.Ceiling(measured.Height));
     int imageX = 0, imageY = 0;
     
@@ -680,7 +680,7 @@ namespace DeployLX.Licensing.Limits
       ApplyColorTint(shadowBitmap, shadow.ShadowColor, false);
       ColorMatrix matrix = new ColorMatrix(IdentityMatrix);
       using (ImageAttributes attributes = new ImageAttributes()) {
-       matrix[3, 3] = (float)shadow.Opacity / 255F;
+       matrix[3, 3] = shadow.Opacity / 255F;
        attributes.ClearColorMatrix();
        attributes.SetColorMatrix(matrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
        using (Bitmap blurred = ApplyKernelBlur(shadowBitmap, GetGaussianKernel(shadow.Size))) {

@@ -121,8 +121,8 @@ namespace DeployLX.Licensing.Limits {
       if (this.toBitmap != null) {
         this.toBitmap.Dispose();
       }
-      this.fromBitmap = (Bitmap) null;
-      this.toBitmap = (Bitmap) null;
+      this.fromBitmap = null;
+      this.toBitmap = null;
     }
 
     // properties
@@ -175,7 +175,7 @@ namespace DeployLX.Licensing.Limits {
           int interval = milliseconds / 50;
           if (interval <= 2) {
             this.timer.Interval = 5;
-            this.opacityStep = 5f / (float) milliseconds;
+            this.opacityStep = 5f / milliseconds;
           } else {
             this.opacityStep = 0.02f;
             this.timer.Interval = interval;
@@ -275,9 +275,9 @@ namespace DeployLX.Licensing.Limits {
         this.opacity -= this.opacityStep;
         // An opacity of exactly zero neither repaints nor stops; the next tick goes negative and
         // stops.
-        if ((double) this.opacity > 0.0) {
+        if (this.opacity > 0.0) {
           Invalidate(false);
-        } else if ((double) this.opacity < 0.0) {
+        } else if (this.opacity < 0.0) {
             this.Stop();
         }
       }

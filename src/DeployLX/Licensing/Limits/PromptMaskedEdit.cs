@@ -495,7 +495,7 @@ namespace DeployLX.Licensing.Limits {
 			else if(this._textBox.BorderStyle == BorderStyle.FixedSingle)
 				borderWidth = 1;
 			string s = this._textBox.Text;
-			using(Graphics graphics = Graphics.FromImage((Image)this._back)){
+			using(Graphics graphics = Graphics.FromImage(this._back)){
 				PaintEventArgs e = new PaintEventArgs(graphics, this.ClientRectangle);
 				base.OnPaintBackground(e);
 			
@@ -510,7 +510,7 @@ namespace DeployLX.Licensing.Limits {
 					if(promptColor == Color.Empty)
 						promptColor = Color.FromArgb(0x80, this.ForeColor);
 					using(Brush brush2 = new SolidBrush(promptColor))
-						graphics.DrawString(this._prompt, this.PromptFont, brush2, (float)(borderWidth - 1), (float)(borderWidth + 1));
+						graphics.DrawString(this._prompt, this.PromptFont, brush2, borderWidth - 1, borderWidth + 1);
 				}
 				else{
 					// The mask hint is skipped when a password character is set. When the box is

@@ -167,7 +167,7 @@ namespace DeployLX.Licensing.Limits
 			}
 			if ((((string.Compare(text, "No", true) == 0) || (string.Compare(text, "False", true) == 0)) || ((text == "F") || (text == "0"))) || (text == "N"))
 			{
-				return (TriBool)TriBoolValue.No;
+				return TriBoolValue.No;
 			}
 			throw new InvalidCastException();
 		}
@@ -287,7 +287,7 @@ namespace DeployLX.Licensing.Limits
 			values[0] = new TriBool(TriBoolValue.Default);
 			values[1] = new TriBool(TriBoolValue.Yes);
 			values[2] = new TriBool(TriBoolValue.No);
-			return new TypeConverter.StandardValuesCollection((System.Collections.ICollection)values);
+			return new TypeConverter.StandardValuesCollection(values);
 		}
 	}
 }
