@@ -537,8 +537,7 @@ namespace DeployLX.Licensing.Limits
    format.HotkeyPrefix = HotkeyPrefix.Show;
    if (noWrap) format.FormatFlags |= StringFormatFlags.NoWrap;
    
-   ContentAlignment textAlignment = alignment;
-   switch (textAlignment) {
+   switch (alignment) {
     case ContentAlignment.TopLeft:
      break;
     case ContentAlignment.TopCenter:
@@ -581,8 +580,7 @@ namespace DeployLX.Licensing.Limits
     if (!imageAbove) {
      // A 2-pixel gap is used only when there is text beside the image.
      int spacing = (textSize.Width > 0 ? 2 : 0);
-     ContentAlignment imageAlignment = alignment;
-     switch (imageAlignment) {
+     switch (alignment) {
       case ContentAlignment.TopLeft:
        imageX = 0;
        imageY = (textSize.Height - image.Height) / 2;
@@ -624,8 +622,7 @@ namespace DeployLX.Licensing.Limits
      // so the image stays in place while the text moves up.
      if (shadow != null && shadow.Visible) imageY += (shadow.Size / 2);
     } else {
-     ContentAlignment imageAlignment = alignment;
-     switch (imageAlignment) {
+     switch (alignment) {
       case ContentAlignment.TopLeft:
        imageX = (textSize.Width - image.Width) / 2;
        imageY = 0;

@@ -139,8 +139,7 @@ namespace DeployLX.Licensing.Limits {
       // Only from is checked; a null to means show from without a fade.
       ArgumentGuard.NotNull(from, "from");
       if (this.InvokeRequired) {
-        TransitionDelegate callback = new TransitionDelegate(this.StartTransition);
-        BeginInvoke(callback, new object[4]
+        BeginInvoke(new TransitionDelegate(this.StartTransition), new object[4]
         {
           from,
           to,
@@ -265,8 +264,7 @@ namespace DeployLX.Licensing.Limits {
 
     private void OnTimerTick(object sender, EventArgs e) {
       if (this.InvokeRequired) {
-        EventHandler handler = new EventHandler(this.OnTimerTick);
-        BeginInvoke(handler, new object[2]
+        BeginInvoke(new EventHandler(this.OnTimerTick), new object[2]
         {
           sender,
           e

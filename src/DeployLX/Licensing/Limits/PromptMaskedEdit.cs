@@ -1464,9 +1464,7 @@ namespace DeployLX.Licensing.Limits {
 
 			private bool DeleteSelection(){
 				if (!ReadOnly){
-					int position = this.SelectionStart;
-					int length = this.SelectionLength;
-					return this.BaseRemoveText(Keys.Delete, position, length, false);
+					return this.BaseRemoveText(Keys.Delete, this.SelectionStart, this.SelectionLength, false);
 				}
 				return false;
 			}

@@ -243,8 +243,7 @@ namespace DeployLX.Licensing.Limits
 				{
 					return null;
 				}
-				TriBool c1 = (TriBool)value;
-				return c1.ToString(null, culture);
+				return ((TriBool)value).ToString(null, culture);
 			}
 			if (destinationType == typeof(bool))
 			{
@@ -258,15 +257,8 @@ namespace DeployLX.Licensing.Limits
 			{
 				return base.ConvertTo(context, culture, value, destinationType);
 			}
-			object[] args;
-			TriBool c2 = (TriBool)value;
-			object[] argArray = new object[1];
-			argArray[0] = c2.Value;
-			args = argArray;
-			Type[] types;
-			Type[] typeArray = new Type[1];
-			typeArray[0] = typeof(TriBoolValue);
-			types = typeArray;
+			object[] args = new object[] { ((TriBool)value).Value };
+			Type[] types = new Type[] { typeof(TriBoolValue) };
 			System.Reflection.ConstructorInfo constructor = typeof(TriBool).GetConstructor(types);
 			return new System.ComponentModel.Design.Serialization.InstanceDescriptor(constructor, args);
 		}
