@@ -23,7 +23,7 @@ namespace DeployLX.Licensing.Limits
 
 		public TriBool(bool value)
 		{
-			_value = (TriBoolValue)(value ? 1 : 0);
+			_value = value ? TriBoolValue.Yes : TriBoolValue.No;
 		}
 
 		// Properties
@@ -118,7 +118,7 @@ namespace DeployLX.Licensing.Limits
 
 		public static implicit operator TriBool(bool value) 
 		{
-			return new TriBool((TriBoolValue)(value ? 1 : 0));
+			return new TriBool(value ? TriBoolValue.Yes : TriBoolValue.No);
 		}
 
 		// Implicit Ints
