@@ -11,25 +11,25 @@ namespace DeployLX.Licensing.Limits
 		{
 			add
 			{
-				EventHandler handler = this.TimeExpiredInt;
+				EventHandler handler = this._timeExpiredHandler;
 				EventHandler handler2;
 				do
 				{
 					handler2 = handler;
 					EventHandler value2 = (EventHandler)Delegate.Combine(handler2, value);
-					handler = Interlocked.CompareExchange<EventHandler>(ref this.TimeExpiredInt, value2, handler2);
+					handler = Interlocked.CompareExchange<EventHandler>(ref this._timeExpiredHandler, value2, handler2);
 				}
 				while (handler != handler2);
 			}
 			remove
 			{
-				EventHandler handler = this.TimeExpiredInt;
+				EventHandler handler = this._timeExpiredHandler;
 				EventHandler handler2;
 				do
 				{
 					handler2 = handler;
 					EventHandler value2 = (EventHandler)Delegate.Remove(handler2, value);
-					handler = Interlocked.CompareExchange<EventHandler>(ref this.TimeExpiredInt, value2, handler2);
+					handler = Interlocked.CompareExchange<EventHandler>(ref this._timeExpiredHandler, value2, handler2);
 				}
 				while (handler != handler2);
 			}
@@ -37,13 +37,13 @@ namespace DeployLX.Licensing.Limits
 
 		private void RaiseTimeExpired(EventArgs e)
 		{
-			if (this.TimeExpiredInt != null)
-				this.TimeExpiredInt(this, e);
+			if (this._timeExpiredHandler != null)
+				this._timeExpiredHandler(this, e);
 		}
 
 		private Thread _monitorThread;
 		private bool _stopMonitor;
-		private EventHandler TimeExpiredInt;
+		private EventHandler _timeExpiredHandler;
 
 		private TimeLimit _limit;
 
