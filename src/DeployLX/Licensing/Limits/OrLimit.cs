@@ -77,14 +77,14 @@ namespace DeployLX.Licensing.Limits
 			// child can be tried a second time in these passes.
 			ArrayList inProgressLimits = new ArrayList();
 			ArrayList otherLimits = new ArrayList();
-			PeekResult _limitStatus;
+			PeekResult status;
 			ValidationResult result2, result3, result4, result5;
 			foreach (Limit limit in Limits) 
 			{
 				// A child without a licence takes this limit's licence.
 				if (limit.License == null) limit.License = this.License;
-				_limitStatus = limit.Peek(context);
-				switch (_limitStatus) 
+				status = limit.Peek(context);
+				switch (status) 
 				{
 					case PeekResult.Unknown:
 					case PeekResult.Invalid:

@@ -113,8 +113,8 @@ namespace DeployLX.Licensing.Limits
 				int comma = value.IndexOf(',');
 				if (comma == -1)
 					throw new SecureLicenseException("E_InvalidInvokeSignature");
-				int cp = value.LastIndexOf('.', comma);
-				if (cp == -1)
+				int dot = value.LastIndexOf('.', comma);
+				if (dot == -1)
 					throw new SecureLicenseException("E_InvalidInvokeSignature");
 			}
 		}
@@ -262,9 +262,9 @@ namespace DeployLX.Licensing.Limits
 				// At run time the tick count makes each type name unique within the process; a
 				// package build uses 0 so the name is fixed and can be found again by the image
 				// loader.
-				string tn = string.Format("SCRIPT_{0}_{1}", LimitId, !forFinalPackage ? DateTime.Now.Ticks : 0);
+				string typeName = string.Format("SCRIPT_{0}_{1}", LimitId, !forFinalPackage ? DateTime.Now.Ticks : 0);
 				CodeCompileUnit compileUnit = new CodeCompileUnit();
-				CodeDomProvider provider = InitProvider(compileUnit, tn);
+				CodeDomProvider provider = InitProvider(compileUnit, typeName);
 
 				System.CodeDom.Compiler.ICodeCompiler compiler = provider.CreateCompiler();
 				CompilerParameters parms = new CompilerParameters(new string[] { "System.dll", "System.Windows.Forms.dll", typeof(ScriptLimit).Assembly.Location });
@@ -286,7 +286,7 @@ namespace DeployLX.Licensing.Limits
 					throw er;
 				}
 				// Case-insensitive lookup that throws if the generated type is absent.
-				_compiledScript = results.CompiledAssembly.GetType(typeof(ScriptLimit).Namespace + '.' + tn, true, true);
+				_compiledScript = results.CompiledAssembly.GetType(typeof(ScriptLimit).Namespace + '.' + typeName, true, true);
 			}
 		}
 
@@ -393,10 +393,10 @@ namespace DeployLX.Licensing.Limits
 			Type type;
 
 			int comma = stmt.IndexOf(',');
-			int cp = stmt.LastIndexOf('.', comma);
-			type = AssemblyFingerprint.GetType(stmt.Substring(8, cp - 8) + "," + stmt.Substring(comma + 1), true);
+			int dot = stmt.LastIndexOf('.', comma);
+			type = AssemblyFingerprint.GetType(stmt.Substring(8, dot - 8) + "," + stmt.Substring(comma + 1), true);
 			
-			string memberName = stmt.Substring(cp + 1, comma - cp - 1);
+			string memberName = stmt.Substring(dot + 1, comma - dot - 1);
 			System.Reflection.MethodInfo mi = type.GetMethod(memberName, System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
 			if (mi == null)
 				throw new SecureLicenseException("E_InvalidInvokeSignature");

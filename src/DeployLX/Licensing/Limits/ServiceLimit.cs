@@ -88,33 +88,33 @@ namespace DeployLX.Licensing.Limits
 			{
 				// check to see if current process name is in list
 				Assembly asm = Assembly.GetEntryAssembly();
-				string en = null;
+				string processName = null;
 				if (asm != null)
-					en = Path.GetFileNameWithoutExtension(asm.Location);
-				if (en == null || en.Length == 0)
+					processName = Path.GetFileNameWithoutExtension(asm.Location);
+				if (processName == null || processName.Length == 0)
 				{
 					try
 					{
 						// Falls back to the command line when there is no entry assembly, as in
 						// hosted processes; any failure leaves the name null.
-						en = Environment.GetCommandLineArgs()[0];
-						if (en != null && en.Length == 0)
-							en = null;
+						processName = Environment.GetCommandLineArgs()[0];
+						if (processName != null && processName.Length == 0)
+							processName = null;
 						else
-							en = Path.GetFileNameWithoutExtension(en);
+							processName = Path.GetFileNameWithoutExtension(processName);
 					}
 					catch
 					{
 					}
 				}
-				if (en != null)
+				if (processName != null)
 				{
-					foreach(string t in _serviceNames)
+					foreach(string serviceName in _serviceNames)
 					{
 						// Matches the name exactly, or a listed "name.exe" by comparing only its
-						// first en.Length characters case-insensitively, e.g. "Host.exe" matches
+						// first processName.Length characters case-insensitively, e.g. "Host.exe" matches
 						// "Host".
-						if (string.Compare(t, en, true) == 0 || (t.Length > 4 && string.Compare(t, t.Length - 4, ".exe", 0, 4, true) == 0 && string.Compare(t, 0, en, 0, en.Length, true) == 0))
+						if (string.Compare(serviceName, processName, true) == 0 || (serviceName.Length > 4 && string.Compare(serviceName, serviceName.Length - 4, ".exe", 0, 4, true) == 0 && string.Compare(serviceName, 0, processName, 0, processName.Length, true) == 0))
 						{
 							ok = true;
 							break;
