@@ -488,7 +488,7 @@ namespace DeployLX.Licensing.Limits
 			{
 				if (reader.IsStartElement())
 				{
-					string att2;
+					string fieldName;
 
 					switch (reader.Name)
 					{
@@ -501,8 +501,8 @@ namespace DeployLX.Licensing.Limits
 							continue;
 
 						case "Custom":
-							att2 = reader.GetAttribute("field");
-							if (att2 == null)
+							fieldName = reader.GetAttribute("field");
+							if (fieldName == null)
 								return false;
 							string displayName = reader.GetAttribute("displayName");
 							att = reader.GetAttribute("type");
@@ -511,7 +511,7 @@ namespace DeployLX.Licensing.Limits
 							string customType = reader.GetAttribute("customType");
 							// The numeric type attribute is cast to LicenseFeatureLevel without
 							// checking that it is a defined value.
-							_customFields.AddField(new CustomRegistrationField(att2, displayName, (LicenseFeatureLevel)ValueFormatter.ParseInt(att), customType));
+							_customFields.AddField(new CustomRegistrationField(fieldName, displayName, (LicenseFeatureLevel)ValueFormatter.ParseInt(att), customType));
 							reader.Read();
 							continue;
 
