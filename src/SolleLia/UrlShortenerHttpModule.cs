@@ -64,7 +64,7 @@ namespace SolleLia
                                     if (col.Count == 1) //found an url, check javascript code
                                     {
                                         SPListItem currentItem = col[0];
-                                        string _longUrl = ((object)(currentItem["LongUrl"])).ToString();
+                                        string _longUrl = currentItem["LongUrl"].ToString();
                                         if (_longUrl.StartsWith("javascript:"))
                                         {
                                             string command = _longUrl.Substring(11, _longUrl.Length - 11);
@@ -74,7 +74,7 @@ namespace SolleLia
                                         }
                                         else // if its not javascript - redirect
                                         {
-                                            context.Response.Redirect(((object)(currentItem["LongUrl"])).ToString());
+                                            context.Response.Redirect(currentItem["LongUrl"].ToString());
                                         }
                                     }
                                 }
