@@ -91,16 +91,16 @@ namespace SolleLia
         /// <returns></returns>
         internal static string GetShortUrlBase(SPWebApplication webApplicationInfo)
         {
-            string webAppShortUrl = (string)(webApplicationInfo.Properties)["ShortUrl"];
+            string webAppShortUrl = (string)webApplicationInfo.Properties["ShortUrl"];
             if (!string.IsNullOrEmpty(webAppShortUrl))
             {
-                return (string)(webApplicationInfo.Properties)["ShortUrl"];
+                return (string)webApplicationInfo.Properties["ShortUrl"];
             }
             SPAdministrationWebApplication _adminWebApp = SPAdministrationWebApplication.Local;
-            string defaultWebAppShortUrl = (string)(_adminWebApp.Properties)["DefaultShortUrl"];
+            string defaultWebAppShortUrl = (string)_adminWebApp.Properties["DefaultShortUrl"];
             if (!string.IsNullOrEmpty(defaultWebAppShortUrl))
             {
-                return (string)(_adminWebApp.Properties)["DefaultShortUrl"];
+                return (string)_adminWebApp.Properties["DefaultShortUrl"];
             }
             else
             {
