@@ -37,7 +37,6 @@ namespace SolleLia
             //gets context, and request url
             HttpContext context = HttpContext.Current;
             string requestUrl = context.Request.Url.ToString();
-            SPSecurity.CodeToRunElevated codeToRunElevated = null;
             if (requestUrl.ToLower().Contains("owssvr.dll"))
             {
                 return;
@@ -45,46 +44,39 @@ namespace SolleLia
             if (requestUrl.Length > 1)
             {  
                 
-                if (codeToRunElevated == null) //no need to create more than one delegate
+                SPSecurity.RunWithElevatedPrivileges(delegate()//using elevted privilegies here
                 {
-                    codeToRunElevated = delegate()//using elevted privilegies here
+                    SPAdministrationWebApplication _adminWebApp = SPAdministrationWebApplication.Local;
+                    using (SPSite site = _adminWebApp.Sites[0])
                     {
-                        SPAdministrationWebApplication _adminWebApp = SPAdministrationWebApplication.Local;
-                        var siteCollection = _adminWebApp.Sites[0];
-                        using (SPSite site = siteCollection)
+                        using (SPWeb rootSite = site.RootWeb)
                         {
-                            using (SPWeb rootSite = site.RootWeb)
+                            if (SharePointExtensions.ListExists(rootSite, "SolleLia"))
                             {
-                                if (SharePointExtensions.ListExists(rootSite, "SolleLia"))
+                                SPList list = rootSite.Lists["SolleLia"];
+                                SPQuery query = new SPQuery();
+                                query.Query = "<Where><Eq><FieldRef Name='ShortUrl'/><Value Type='Text'>" + SecurityElement.Escape(requestUrl) + "</Value></Eq></Where>";
+                                SPListItemCollection col = list.GetItems(query);
+                                if (col.Count == 1) //found an url, check javascript code
                                 {
-                                    SPList list = rootSite.Lists["SolleLia"];
-                                    SPQuery query = new SPQuery();
-                                    query.Query = "<Where><Eq><FieldRef Name='ShortUrl'/><Value Type='Text'>" + SecurityElement.Escape(requestUrl) + "</Value></Eq></Where>";
-                                    SPListItemCollection col = list.GetItems(query);
-                                    if (col.Count == 1) //found an url, check javascript code
+                                    SPListItem currentItem = col[0];
+                                    string _longUrl = currentItem["LongUrl"].ToString();
+                                    if (_longUrl.StartsWith("javascript:"))
                                     {
-                                        SPListItem currentItem = col[0];
-                                        string _longUrl = currentItem["LongUrl"].ToString();
-                                        if (_longUrl.StartsWith("javascript:"))
-                                        {
-                                            string command = _longUrl.Substring(11, _longUrl.Length - 11);
-                                            context.Response.Clear();
-                                            context.Response.Write("<html><script language=javascript>" + command + "</script></html>");
-                                            context.Response.End();
-                                        }
-                                        else // if its not javascript - redirect
-                                        {
-                                            context.Response.Redirect(currentItem["LongUrl"].ToString());
-                                        }
+                                        string command = _longUrl.Substring(11, _longUrl.Length - 11);
+                                        context.Response.Clear();
+                                        context.Response.Write("<html><script language=javascript>" + command + "</script></html>");
+                                        context.Response.End();
+                                    }
+                                    else // if its not javascript - redirect
+                                    {
+                                        context.Response.Redirect(currentItem["LongUrl"].ToString());
                                     }
                                 }
                             }
                         }
-                    };
-                }
-
-                //adding delegate
-                SPSecurity.RunWithElevatedPrivileges(codeToRunElevated);
+                    }
+                });
             }
         }
     }
