@@ -164,7 +164,6 @@ namespace SolleLia.Layouts.SolleLia
             if (!_isDisable && _isLicenseValidate)
             {
                 CssRegistration.Register(ResolveClientUrl("/_layouts/Prirador.UrlShortener/scriptAndCss/prirador.urlshortener.css"));
-                ClientScriptManager cs = Page.ClientScript;
                 ScriptManager.RegisterStartupScript(this, this.GetType(), "currentState", _jsCodeCurState, true);
                 ScriptManager.RegisterClientScriptInclude(this, this.GetType(), "Prirador.UrlShortener.jqueryScript", ResolveClientUrl("/_layouts/Prirador.UrlShortener/scriptAndCss/jquery-1.7.min.js"));
                 ScriptManager.RegisterClientScriptInclude(this, this.GetType(), "Prirador.UrlShortener.script", ResolveClientUrl("/_layouts/Prirador.UrlShortener/scriptAndCss/prirador.urlshortener.js"));
