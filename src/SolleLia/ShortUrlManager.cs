@@ -53,8 +53,8 @@ namespace SolleLia
             }
         }
 
-        private const string Base62Characters = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
-        private static int BaseCount = Base62Characters.Length;
+        private const string ShortCodeCharacters = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
+        private static int BaseCount = ShortCodeCharacters.Length;
 
         /// <summary>
         /// Gets the hash from string.
@@ -74,11 +74,11 @@ namespace SolleLia
         private static string GetHashFromInt(int i)
         {
             i = Math.Abs(i);
-            if (i == 0) return Base62Characters[0].ToString();
+            if (i == 0) return ShortCodeCharacters[0].ToString();
             string re = string.Empty;
             while (i > 0)
             {
-                re += Base62Characters[(i % BaseCount)];
+                re += ShortCodeCharacters[(i % BaseCount)];
                 i = i / BaseCount;
             }
             return re;
