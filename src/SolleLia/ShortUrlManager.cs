@@ -118,7 +118,7 @@ namespace SolleLia
         internal static string CreateShortUrl(string longLink, string shortLink, string OldUrl)
         {
             string resultedUrl = "";
-            string regularUrl="";
+            string shortUrlBase="";
             if (string.IsNullOrEmpty(shortLink))
             {
                 shortLink = ShortUrlManager.GenerateShortCode(longLink);
@@ -127,12 +127,12 @@ namespace SolleLia
             {
                 shortLink = shortLink.Replace(" ","");
             }
-            regularUrl = ShortUrlManager.GetShortUrlBase(SPContext.Current.Site.WebApplication);
-            if (string.IsNullOrEmpty(regularUrl)) //no short url base is configured, so there is no address to make one under
+            shortUrlBase = ShortUrlManager.GetShortUrlBase(SPContext.Current.Site.WebApplication);
+            if (string.IsNullOrEmpty(shortUrlBase)) //no short url base is configured, so there is no address to make one under
             {
                 return resultedUrl;
             }
-            string _regularUrl = regularUrl.TrimEnd('/') + "/" + shortLink;
+            string shortUrl = shortUrlBase.TrimEnd('/') + "/" + shortLink;
             SPAdministrationWebApplication adminWebApp = SPAdministrationWebApplication.Local;
             SPSecurity.RunWithElevatedPrivileges(delegate() //using elevted privilegies
             {
@@ -141,20 +141,20 @@ namespace SolleLia
                     using (SPWeb rootSite = site.RootWeb) //getting rootweb
                     {
                         SPList list = rootSite.Lists["SolleLia"]; //getting list
-                        if ((SharePointExtensions.HasShortUrl(list, _regularUrl)) && (_regularUrl!=OldUrl)) //Check Url for duplicate in the list, return true if exists.
+                        if ((SharePointExtensions.HasShortUrl(list, shortUrl)) && (shortUrl!=OldUrl)) //Check Url for duplicate in the list, return true if exists.
                         {
                             resultedUrl = "*" + OldUrl; //generate error
                             return;
                         }
                         if (string.IsNullOrEmpty(OldUrl)) //if need to add new url to the list
                         {
-                            AddNewItem(longLink, _regularUrl, list, rootSite);
+                            AddNewItem(longLink, shortUrl, list, rootSite);
                         }
                         else //if need to change existing url
                         {
-                            ChangeItem(longLink, _regularUrl, OldUrl, list, rootSite);
+                            ChangeItem(longLink, shortUrl, OldUrl, list, rootSite);
                         }
-                        resultedUrl = _regularUrl; //returns sourse url
+                        resultedUrl = shortUrl; //returns sourse url
                     }
                 }
             });
