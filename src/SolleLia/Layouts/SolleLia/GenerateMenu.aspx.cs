@@ -147,11 +147,11 @@ namespace SolleLia.Layouts.SolleLia
             _jsCodeCurState = "var isOpen = 1;";
         }
 
-        private bool IsValidUrl(string _txbLongUrl)
+        private bool IsValidUrl(string url)
         {
             if (!string.IsNullOrEmpty(txbLongUrl.Text))
             {
-                if ((_txbLongUrl.Contains("http://") || _txbLongUrl.Contains("https://") || _txbLongUrl.Contains("ftp://") || _txbLongUrl.Contains("mailto:") || _txbLongUrl.Contains("javascript:")))
+                if ((url.Contains("http://") || url.Contains("https://") || url.Contains("ftp://") || url.Contains("mailto:") || url.Contains("javascript:")))
                 {
                     return true;
                 }
