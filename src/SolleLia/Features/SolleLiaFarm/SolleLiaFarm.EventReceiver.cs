@@ -16,7 +16,7 @@ namespace SolleLia.Features.SolleLiaFarm
     public class SolleLiaFarmEventReceiver : SPFeatureReceiver
     {
         private SPAdministrationWebApplication _adminWebApp = SPAdministrationWebApplication.Local;
-        private string _lName = "SolleLia";
+        private string _listName = "SolleLia";
 
 
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
@@ -27,18 +27,18 @@ namespace SolleLia.Features.SolleLiaFarm
                 using (SPWeb spWeb = spSite.RootWeb)
                 {
                     //check and delete custom list if exists
-                    if (SharePointExtensions.ListExists(spWeb, _lName))
+                    if (SharePointExtensions.ListExists(spWeb, _listName))
                     {
                         // Removing an existing list means every activation rebuilds it empty, so
                         // stored link pairs are lost.
-                        SPList lastC = spWeb.Lists[_lName];
+                        SPList lastC = spWeb.Lists[_listName];
                         lastC.Delete();
                         spWeb.Update();
                     }
                     //create only if not exists
-                    if (!SharePointExtensions.ListExists(spWeb, _lName))
+                    if (!SharePointExtensions.ListExists(spWeb, _listName))
                     {
-                        Guid guidList = spWeb.Lists.Add(_lName, "SolleLiaDescription", SPListTemplateType.GenericList);
+                        Guid guidList = spWeb.Lists.Add(_listName, "SolleLiaDescription", SPListTemplateType.GenericList);
                         SPList newList = spWeb.Lists[guidList];
                         newList.EnableAttachments = false;
                         SPField fieldTitle = newList.Fields.GetField("Title");
@@ -69,7 +69,7 @@ namespace SolleLia.Features.SolleLiaFarm
                 {
                     // The string indexer throws when no list has this name, so deactivation
                     // expects the list to exist.
-                    SPList lastC = spWeb.Lists[_lName];
+                    SPList lastC = spWeb.Lists[_listName];
                     lastC.Delete();
                     spWeb.Update();
                 }
