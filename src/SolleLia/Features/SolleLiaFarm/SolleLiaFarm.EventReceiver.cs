@@ -31,8 +31,8 @@ namespace SolleLia.Features.SolleLiaFarm
                     {
                         // Removing an existing list means every activation rebuilds it empty, so
                         // stored link pairs are lost.
-                        SPList lastC = spWeb.Lists[_listName];
-                        lastC.Delete();
+                        SPList list = spWeb.Lists[_listName];
+                        list.Delete();
                         spWeb.Update();
                     }
                     //create only if not exists
@@ -69,8 +69,8 @@ namespace SolleLia.Features.SolleLiaFarm
                 {
                     // The string indexer throws when no list has this name, so deactivation
                     // expects the list to exist.
-                    SPList lastC = spWeb.Lists[_listName];
-                    lastC.Delete();
+                    SPList list = spWeb.Lists[_listName];
+                    list.Delete();
                     spWeb.Update();
                 }
             }
