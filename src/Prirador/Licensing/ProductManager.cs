@@ -59,7 +59,7 @@ namespace Prirador.Licensing
     {
       // The context is built even when typeName matches no type, in which case the type handed to
       // it is null.
-      var activatorType = GetActivatorTypeByTypeName(typeName);
+      var activatorType = GetLicenseContextByTypeName(typeName);
 
       var licFileObj = new LicenseFile();
       // The licFile argument must be license XML; malformed input makes LoadXml throw.
@@ -94,7 +94,7 @@ namespace Prirador.Licensing
     /// </summary>
     /// <param name="typeName">All typos that associate with Licensed product</param>
     /// <returns>License context</returns>
-    private static SecureLicenseContext GetActivatorTypeByTypeName(string typeName)
+    private static SecureLicenseContext GetLicenseContextByTypeName(string typeName)
     {
       var assembly = Assembly.GetExecutingAssembly();
       // SingleOrDefault throws InvalidOperationException if two types in this assembly share the
@@ -725,10 +725,10 @@ namespace Prirador.Licensing
     /// <returns>List with license prefixes string. In normal case should return only a one item otherwise will be exception</returns>
     public static List<string> GetLicensePrefixes(string typeName)
     {
-      var activatorType = GetActivatorTypeByTypeName(typeName);
+      var activatorType = GetLicenseContextByTypeName(typeName);
       var assembly = Assembly.GetExecutingAssembly();
       // The type is looked up again only to check for null; the lookup in
-      // GetActivatorTypeByTypeName has already run by this point.
+      // GetLicenseContextByTypeName has already run by this point.
       var type = assembly.GetTypes().SingleOrDefault(m => m.Name == typeName);
 
       if (type == null)
