@@ -59,7 +59,7 @@ namespace Prirador.Licensing
     {
       // The context is built even when typeName matches no type, in which case the type handed to
       // it is null.
-      var activatorType = GetLicenseContextByTypeName(typeName);
+      var licenseContext = GetLicenseContextByTypeName(typeName);
 
       var licFileObj = new LicenseFile();
       // The licFile argument must be license XML; malformed input makes LoadXml throw.
@@ -68,7 +68,7 @@ namespace Prirador.Licensing
       // Only the first license with a non-empty Prefix is used, and later ones are ignored.
       foreach (SecureLicense license in licFileObj.Licenses)
       {
-        DecryptLicenseObject(license, activatorType);
+        DecryptLicenseObject(license, licenseContext);
         if (!string.IsNullOrEmpty(license.Prefix))
         {
           // Callers index this list by position: 0 name, 1 organization, 2 prefix, 3 email, 4
@@ -101,9 +101,9 @@ namespace Prirador.Licensing
       // name, and returns null if none does.
       var type = assembly.GetTypes().SingleOrDefault(m => m.Name == typeName);
       // The StackTrace skips one frame so that it starts at this method's caller.
-      var activatorType = new SecureLicenseContext(null, type, null, new LicenseSettings(),
+      var licenseContext = new SecureLicenseContext(null, type, null, new LicenseSettings(),
           new StackTrace(1, false));
-      return activatorType;
+      return licenseContext;
     }
 
     /// <summary>
@@ -725,7 +725,7 @@ namespace Prirador.Licensing
     /// <returns>List with license prefixes string. In normal case should return only a one item otherwise will be exception</returns>
     public static List<string> GetLicensePrefixes(string typeName)
     {
-      var activatorType = GetLicenseContextByTypeName(typeName);
+      var licenseContext = GetLicenseContextByTypeName(typeName);
       var assembly = Assembly.GetExecutingAssembly();
       // The type is looked up again only to check for null; the lookup in
       // GetLicenseContextByTypeName has already run by this point.
@@ -741,7 +741,7 @@ namespace Prirador.Licensing
       var result = new List<string>();
       foreach (SecureLicense license in licFileObj.Licenses)
       {
-        DecryptLicenseObject(license, activatorType);
+        DecryptLicenseObject(license, licenseContext);
         // The list can hold several entries or none; one entry is expected.
         if (license.PrefixChecked)
         {
