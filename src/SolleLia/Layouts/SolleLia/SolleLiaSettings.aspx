@@ -10,7 +10,7 @@
     <p>Web application: <SharePoint:WebApplicationSelector ID="WebAppSelector" runat="server" /></p>
     <p>Short URL: <asp:TextBox ID="ShortUrl" runat="server" /></p>
     <p>Default short URL: <asp:TextBox ID="DefaultShortUrl" runat="server" /></p>
-    <asp:Literal ID="Literal1" runat="server" Visible="false" Text="Both URLs must be addresses of web applications of this farm." />
+    <asp:Literal ID="LiteralErrorUrl" runat="server" Visible="false" Text="Both URLs must be addresses of web applications of this farm." />
     <p>
       <asp:Button ID="ButtonOk" runat="server" Text="OK" />
       <asp:Button ID="ButtonCancel" runat="server" Text="Cancel" />

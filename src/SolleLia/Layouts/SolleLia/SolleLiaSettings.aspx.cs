@@ -17,7 +17,7 @@ namespace SolleLia.Layouts.SolleLia
         protected WebApplicationSelector WebAppSelector;
         protected TextBox ShortUrl;
         protected TextBox DefaultShortUrl;
-        protected Literal Literal1;
+        protected Literal LiteralErrorUrl;
         protected Button ButtonOk;
         protected Button ButtonCancel;
 
@@ -61,7 +61,7 @@ namespace SolleLia.Layouts.SolleLia
             _isInited = true;
             if (!SharePointExtensions.HasWebApplication(contentService, DefaultShortUrl.Text) || !SharePointExtensions.HasWebApplication(contentService, ShortUrl.Text))
             {
-                Literal1.Visible = true;
+                LiteralErrorUrl.Visible = true;
                 return;
             }
             _isInited = false;
