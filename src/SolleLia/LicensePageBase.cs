@@ -37,10 +37,10 @@ namespace SolleLia
         /// <summary>
         /// Only the panel is passed to VLicense, and its result is returned unchanged.
         /// </summary>
-        internal static bool CheckLicense(LicensePageBase lpb, Panel pan, bool withAdd)
+        internal static bool CheckLicense(LicensePageBase page, Panel panel, bool withAdd)
         {
             var lic = new VLicense();
-            return lic.CheckLicense(pan);
+            return lic.CheckLicense(panel);
         }
 
         #endregion
