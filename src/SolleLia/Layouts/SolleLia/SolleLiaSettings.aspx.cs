@@ -106,11 +106,11 @@ namespace SolleLia.Layouts.SolleLia
             _adminWebApp.Update();
             currentWebApp.Update();
 
-            SPWebApplication webAppDShort = SPWebApplication.Lookup(new Uri(_defaultShortUrl));
+            SPWebApplication webAppDefaultShort = SPWebApplication.Lookup(new Uri(_defaultShortUrl));
             SPWebApplication webAppShort = SPWebApplication.Lookup(new Uri(currentShortUrl));
-            string defaultTest = webAppDShort.GetResponseUri(SPUrlZone.Default).AbsoluteUri;
+            string defaultTest = webAppDefaultShort.GetResponseUri(SPUrlZone.Default).AbsoluteUri;
             string shortTest = webAppShort.GetResponseUri(SPUrlZone.Default).AbsoluteUri;
-            webAppDShort.Features.Add(new Guid("b7f72322-9730-4986-a75b-f46fc6b33bb5"), true);
+            webAppDefaultShort.Features.Add(new Guid("b7f72322-9730-4986-a75b-f46fc6b33bb5"), true);
             if (defaultTest != shortTest)
             {
                 webAppShort.Features.Add(new Guid("b7f72322-9730-4986-a75b-f46fc6b33bb5"), true);  
