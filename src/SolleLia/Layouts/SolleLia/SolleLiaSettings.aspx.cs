@@ -108,10 +108,10 @@ namespace SolleLia.Layouts.SolleLia
 
             SPWebApplication webAppDefaultShort = SPWebApplication.Lookup(new Uri(_defaultShortUrl));
             SPWebApplication webAppShort = SPWebApplication.Lookup(new Uri(currentShortUrl));
-            string defaultTest = webAppDefaultShort.GetResponseUri(SPUrlZone.Default).AbsoluteUri;
-            string shortTest = webAppShort.GetResponseUri(SPUrlZone.Default).AbsoluteUri;
+            string webAppDefaultShortUrl = webAppDefaultShort.GetResponseUri(SPUrlZone.Default).AbsoluteUri;
+            string webAppShortUrl = webAppShort.GetResponseUri(SPUrlZone.Default).AbsoluteUri;
             webAppDefaultShort.Features.Add(new Guid("b7f72322-9730-4986-a75b-f46fc6b33bb5"), true);
-            if (defaultTest != shortTest)
+            if (webAppDefaultShortUrl != webAppShortUrl)
             {
                 webAppShort.Features.Add(new Guid("b7f72322-9730-4986-a75b-f46fc6b33bb5"), true);  
             }
