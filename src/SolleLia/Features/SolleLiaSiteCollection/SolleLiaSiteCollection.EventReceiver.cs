@@ -46,15 +46,15 @@ namespace SolleLia.Features.SolleLiaSiteCollection
             try
             {
                 SPWebApplication webApplication = (SPWebApplication)properties.Feature.Parent;
-                var techModifications = new System.Collections.Generic.List<SPWebConfigModification>();
+                var priradorModifications = new System.Collections.Generic.List<SPWebConfigModification>();
                 foreach (SPWebConfigModification modification in webApplication.WebConfigModifications)
                 {
                     if (modification.Owner == "Prirador")
                     {
-                        techModifications.Add(modification);
+                        priradorModifications.Add(modification);
                     }
                 }
-                foreach (SPWebConfigModification mod in techModifications)
+                foreach (SPWebConfigModification mod in priradorModifications)
                 {
                     webApplication.WebConfigModifications.Remove(mod);
                 }
