@@ -48,9 +48,9 @@ namespace SolleLia.Layouts.SolleLia
             {
                 hidePanel.Controls.Clear();
                 SPUrlZone adminZone = SPContext.Current.Site.Zone;
-                string _adminUrl = SPAdministrationWebApplication.Local.GetResponseUri(adminZone).AbsoluteUri + "_admin/Prirador.UrlShortener/SolleLiaSettings.aspx";
-                string _serviceUrl = SPContext.Current.Site.WebApplication.GetResponseUri(adminZone).AbsoluteUri;
-                string message = "In order to use this application the systems administrator will need to configure in the <a href = '" + _adminUrl + "?App=" + HttpUtility.UrlEncode(_serviceUrl) + "'>SolleLia Settings</a> in the Sharepoint Central Adminstration website";
+                string adminUrl = SPAdministrationWebApplication.Local.GetResponseUri(adminZone).AbsoluteUri + "_admin/Prirador.UrlShortener/SolleLiaSettings.aspx";
+                string serviceUrl = SPContext.Current.Site.WebApplication.GetResponseUri(adminZone).AbsoluteUri;
+                string message = "In order to use this application the systems administrator will need to configure in the <a href = '" + adminUrl + "?App=" + HttpUtility.UrlEncode(serviceUrl) + "'>SolleLia Settings</a> in the Sharepoint Central Adminstration website";
                 System.Web.UI.LiteralControl content = new System.Web.UI.LiteralControl();
                 content.Text = string.Format("<div><div style='background-color:#ffffe1;padding:5px;'><blockquote style='border-left:solid 2px #CE3431; padding-left:10px; margin:5px; margin-left:15px; padding-top:3px; padding-bottom:3px'><table width='90%' style='background-color:#ffffe1;'><tr><td style='padding:3px;'></td><td style='padding:0px;color:red;font-size:11px;font-names:Arial;'>{0}</td></tr></table></blockquote></div></div>", message);
                 hidePanel.Controls.Add(content);
