@@ -75,13 +75,13 @@ namespace SolleLia
         {
             i = Math.Abs(i);
             if (i == 0) return ShortCodeCharacters[0].ToString();
-            string re = string.Empty;
+            string result = string.Empty;
             while (i > 0)
             {
-                re += ShortCodeCharacters[(i % BaseCount)];
+                result += ShortCodeCharacters[(i % BaseCount)];
                 i = i / BaseCount;
             }
-            return re;
+            return result;
         }
 
         /// <summary>
