@@ -78,7 +78,7 @@ namespace SolleLia
             string result = string.Empty;
             while (i > 0)
             {
-                result += ShortCodeCharacters[(i % BaseCount)];
+                result += ShortCodeCharacters[i % BaseCount];
                 i = i / BaseCount;
             }
             return result;
