@@ -110,8 +110,8 @@ namespace Prirador.Licensing
     /// Decrypt License
     /// </summary>
     /// <param name="obj">License object</param>
-    /// <param name="activator">Instance of helper license context</param>
-    private static void DecryptLicenseObject(object obj, SecureLicenseContext activator)
+    /// <param name="licenseContext">Instance of helper license context</param>
+    private static void DecryptLicenseObject(object obj, SecureLicenseContext licenseContext)
     {
       // Anything that is not a SecureLicense is left unchanged.
       if (!(obj is SecureLicense))
@@ -122,7 +122,7 @@ namespace Prirador.Licensing
       var lic = obj as SecureLicense;
       // The key is set only when a session key exists and the check for design time and revocation
       // passes. Otherwise the license keeps its current key.
-      if (activator.sessionKey == null || !(ArgumentGuard.IsDesignTime() && lic.IsRevoked))
+      if (licenseContext.sessionKey == null || !(ArgumentGuard.IsDesignTime() && lic.IsRevoked))
       {
         return;
       }
@@ -135,10 +135,10 @@ namespace Prirador.Licensing
         {
           //Do not change the IV = 16 bytes of 0
           r.IV = new byte[16];
-          r.Key = activator.sessionKey;
+          r.Key = licenseContext.sessionKey;
           // TransformFinalBlock throws CryptographicException if the session key or the padding of
           // firstKeyPart does not match.
-          staticKeyValue = r.CreateDecryptor().TransformFinalBlock(activator.firstKeyPart, 0, activator.firstKeyPart.Length);
+          staticKeyValue = r.CreateDecryptor().TransformFinalBlock(licenseContext.firstKeyPart, 0, licenseContext.firstKeyPart.Length);
         }
           
         lic.SetEncryptionKey(staticKeyValue);
