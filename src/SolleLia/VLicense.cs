@@ -67,13 +67,13 @@ namespace SolleLia
                 {
                     // EvaluationExpires is the time remaining in the trial.
                     TimeSpan ts = license.GetUsageInfo().EvaluationExpires;
-                    string TT;
+                    string remainingTime;
                     // Whole days are shown when there is at least one, otherwise hours. For
                     // example, 1 day 5 hours shows "1 days", 0 days 5 hours shows "5 hours", and
                     // under an hour shows "0 hours".
-                    TT = ts.Days != 0 ? ts.Days + " days" : ts.Hours + (" hours");
-                    string evalexpires_ = TT;
-                    licmsg = String.Format(this.strTrial, evalexpires_);
+                    remainingTime = ts.Days != 0 ? ts.Days + " days" : ts.Hours + (" hours");
+                    string evaluationExpires = remainingTime;
+                    licmsg = String.Format(this.strTrial, evaluationExpires);
                 }
             }
 
