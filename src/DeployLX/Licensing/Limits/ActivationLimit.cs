@@ -805,7 +805,7 @@ namespace DeployLX.Licensing.Limits
 
 		/// <summary>
 		/// Activation through extensions needs at least one child limit that implements
-		/// IExtendableLimit and a Peek result other than Ա or Բ.
+		/// IExtendableLimit and a Peek result other than Unknown or Invalid.
 		/// </summary>
 		public bool CanActivateWithExtensions(SecureLicenseContext c)
 		{
@@ -821,7 +821,7 @@ namespace DeployLX.Licensing.Limits
 			}
 
 			PeekResult w = this.Peek(c);
-			if (w == PeekResult.Ա || w == PeekResult.Բ)
+			if (w == PeekResult.Unknown || w == PeekResult.Invalid)
 			{
 				return false;
 			}

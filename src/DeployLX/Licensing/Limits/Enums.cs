@@ -48,11 +48,7 @@ namespace DeployLX.Licensing.Limits
 		Grant,
 		Nothing,
 		None,
-		Valid,
-		/// <summary>The same value as Unknown.</summary>
-		Ա = Unknown,
-		/// <summary>The same value as Invalid.</summary>
-		Բ = Invalid
+		Valid
 	}
 
 	/// <summary>
