@@ -22,7 +22,7 @@ namespace DeployLX.Licensing.Limits
 		private bool _canDeactivateWithoutServer;
 		private ActivationProfile _activeProfile;
 
-		private FormDisplayMode _shouldShowForm = FormDisplayMode.Ա;
+		private FormDisplayMode _shouldShowForm = FormDisplayMode.Default;
 					
 		private ActivationProfileCollection _profiles = new ActivationProfileCollection();
 		private UriCollection _servers = new UriCollection();
@@ -1064,7 +1064,7 @@ namespace DeployLX.Licensing.Limits
 				writer.WriteAttributeString("canDeactivateWithoutServer", "true");
 			}
 
-			if (this._shouldShowForm != FormDisplayMode.Ա)
+			if (this._shouldShowForm != FormDisplayMode.Default)
 			{
 				writer.WriteAttributeString("shouldShowForm", ((int)this._shouldShowForm).ToString());
 			}
@@ -1188,7 +1188,7 @@ namespace DeployLX.Licensing.Limits
 			}
 			else
 			{
-				this._shouldShowForm = FormDisplayMode.Ա;
+				this._shouldShowForm = FormDisplayMode.Default;
 			}
 
 			s = reader.GetAttribute("continueDelay");

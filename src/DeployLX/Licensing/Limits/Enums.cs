@@ -59,7 +59,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>Plain XML with the runtime state, not for signing.</summary>
 		None = 0,
 		/// <summary>The form a signature is computed over.</summary>
-		Բ,
+		Signature,
 		/// <summary>A full signing, with every part produced.</summary>
 		Full,
 		/// <summary>The source form, with signature, key name and editor data.</summary>
@@ -92,7 +92,7 @@ namespace DeployLX.Licensing.Limits
 	internal enum FormDisplayMode
 	{
 		/// <summary>The default display mode.</summary>
-		Ա = 0
+		Default = 0
 	}
 
 	/// <summary>
@@ -107,7 +107,7 @@ namespace DeployLX.Licensing.Limits
 	internal enum LicenseFileKind
 	{
 		/// <summary>The default kind: a file returned for a license takes that license's location.</summary>
-		Ա = 0
+		Default = 0
 	}
 
 	/// <summary>
@@ -124,9 +124,9 @@ namespace DeployLX.Licensing.Limits
 	internal enum MessageStyle
 	{
 		/// <summary>Registered as a startup script.</summary>
-		Ա = 1,
+		StartupScript = 1,
 		/// <summary>Inserted after the host control.</summary>
-		Բ = 2
+		AfterHostControl = 2
 	}
 
 	internal enum SecureStorageRequirement
@@ -154,9 +154,9 @@ namespace DeployLX.Licensing.Limits
 	internal enum SignatureStatus
 	{
 		/// <summary>The signature does not end with the expected suffix.</summary>
-		Ա = 1,
+		Tampered = 1,
 		/// <summary>The signature verifies.</summary>
-		Բ = 2,
+		Valid = 2,
 		User = 3
 	}
 

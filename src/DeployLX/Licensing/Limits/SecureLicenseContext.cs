@@ -894,12 +894,12 @@ namespace DeployLX.Licensing.Limits {
 			try {
 				SecureLicense sl = license as SecureLicense;
 				if (sl==null || sl.Signature==null || sl.Signature.Length==0) return default(SignatureStatus);
-				if (!sl.Signature.EndsWith(Convert.ToBase64String(signatureSuffix))) return SignatureStatus.Ա; // tampered
+				if (!sl.Signature.EndsWith(Convert.ToBase64String(signatureSuffix))) return SignatureStatus.Tampered; // tampered
 				byte[] hash = SerializeLicense(sl);
 				byte[] sig = Convert.FromBase64String(sl.Signature.Substring(0,sl.Signature.Length-24));
 				RSACryptoServiceProvider rsa = this.CreateRsa(publicKeyModulus,true);
 				try {
-					return VerifyData(rsa, hash, sig) ? SignatureStatus.Բ : default(SignatureStatus);
+					return VerifyData(rsa, hash, sig) ? SignatureStatus.Valid : default(SignatureStatus);
 				} finally {
 					DisposeRsa(rsa);
 				}
@@ -1031,7 +1031,7 @@ namespace DeployLX.Licensing.Limits {
 						alg.Key = this.sessionKey;
 						b=alg.CreateDecryptor().TransformFinalBlock(firstKeyPart, 0, firstKeyPart.Length);
 					}
-					x.WriteXml(xw,LicenseXml.Բ,b);
+					x.WriteXml(xw,LicenseXml.Signature,b);
 				} finally {
 					Array.Clear(b,0,b.Length);
 				}
@@ -1491,7 +1491,7 @@ namespace DeployLX.Licensing.Limits {
 							lthis = new LicenseFile();
 							lthis.Ձ(ms);
 						}
-						if (lthis.h_==LicenseFileKind.Ա) lthis.Location=b.FileSource.Location;
+						if (lthis.h_==LicenseFileKind.Default) lthis.Location=b.FileSource.Location;
 						if (lthis.Location==null) {
 							if (b.FileSource.Location!=null) {
 								string dir=b.FileSource.Location;
@@ -1805,9 +1805,9 @@ namespace DeployLX.Licensing.Limits {
 				}
 				Control control = HostControl;
 				MessageStyle placement = Placement;
-				if (placement == MessageStyle.Բ) {
+				if (placement == MessageStyle.AfterHostControl) {
 					if (control == null || control is System.Web.UI.Page || control.Parent == null) {
-						placement = MessageStyle.Ա;
+						placement = MessageStyle.StartupScript;
 					}
 				}
 				if (UseBufferedOutput) {
@@ -1823,13 +1823,13 @@ namespace DeployLX.Licensing.Limits {
 					context.Response.End();
 				}
 				switch (placement) {
-				case MessageStyle.Ա:
+				case MessageStyle.StartupScript:
 					Page.ClientScript.RegisterStartupScript(typeof(System.Web.UI.Page), "XSLB:" + HtmlId, Html);
 					break;
 				case default(MessageStyle):
 					Page.ClientScript.RegisterClientScriptBlock(typeof(System.Web.UI.Page), "XSLB:" + HtmlId, Html, false);
 					break;
-				case MessageStyle.Բ:
+				case MessageStyle.AfterHostControl:
 					if (control == null || control is System.Web.UI.Page || control.Parent == null) {
 						Page.Controls.Add(new LiteralControl(Html));
 					} else {

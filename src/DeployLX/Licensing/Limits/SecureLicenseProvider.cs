@@ -395,7 +395,7 @@ namespace DeployLX.Licensing.Limits
 							}
 							if (context.LicenseConfig.DeveloperMode && !context.LicenseConfig.DebugLogging && LicenseChecker.IsWebRequest)
 							{
-								context.RegisterPageValidation("<div style=\"background-color:yellow;color:black;padding: 5px; font: bold 10pt Tahoma\">" + LicenseLog.GetMessage("M_UsingDeveloperMode", new object[0]) + "</div>", "DLX_DeveloperMode", null, MessageStyle.Բ, false);
+								context.RegisterPageValidation("<div style=\"background-color:yellow;color:black;padding: 5px; font: bold 10pt Tahoma\">" + LicenseLog.GetMessage("M_UsingDeveloperMode", new object[0]) + "</div>", "DLX_DeveloperMode", null, MessageStyle.AfterHostControl, false);
 							}
 							try
 							{
@@ -764,7 +764,7 @@ namespace DeployLX.Licensing.Limits
 				{
 					context.SetCurrentLicense(null);
 					SignatureStatus status = context.ValidateLicense(secureLicense);
-					if (status != SignatureStatus.Բ)
+					if (status != SignatureStatus.Valid)
 					{
 						if (status == SignatureStatus.User)
 						{
@@ -871,7 +871,7 @@ namespace DeployLX.Licensing.Limits
 					if (!signatureChecked)
 					{
 						SignatureStatus status = context.ValidateLicense(license);
-						if (status != SignatureStatus.Բ)
+						if (status != SignatureStatus.Valid)
 						{
 							if (status == SignatureStatus.User)
 							{
