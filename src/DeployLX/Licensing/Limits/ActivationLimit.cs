@@ -1361,7 +1361,7 @@ namespace DeployLX.Licensing.Limits
 		}
 
 		/// <summary>
-		/// Candidates are the profiles whose fv_ is ak.ann or SystemProfile.anm. The one with the
+		/// Candidates are the profiles whose fv_ is ActivationProfileKind.Any or SystemProfile.ProfileKind. The one with the
 		/// lowest age among those with gf_ false is moved to the front; the others keep their
 		/// order.
 		/// </summary>
@@ -1374,7 +1374,7 @@ namespace DeployLX.Licensing.Limits
 
 			foreach (ActivationProfile p in this.Profiles)
 			{
-				if (p.fv_ == ak.ann || p.fv_ == SystemProfile.anm)
+				if (p.fv_ == ActivationProfileKind.Any || p.fv_ == SystemProfile.ProfileKind)
 				{
 					s.Add(p);
 

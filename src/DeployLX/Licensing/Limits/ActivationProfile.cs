@@ -24,7 +24,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// The kind of profile.
 		/// </summary>
-		internal string fv_ = SystemProfile.anm;
+		internal string fv_ = SystemProfile.ProfileKind;
 		/// <summary>
 		/// The machine profile (<see cref="SystemProfile"/> entries) recorded at activation.
 		/// </summary>
@@ -110,7 +110,7 @@ namespace DeployLX.Licensing.Limits {
 				s = reader.GetAttribute("id");
 				gd_ = s == null ? 0 : XmlConvert.ToInt32(s);
 				s = reader.GetAttribute("type");
-				fv_ = s == null ? SystemProfile.anm : s;
+				fv_ = s == null ? SystemProfile.ProfileKind : s;
 				gf_ = reader.GetAttribute("locked") == "true";
 				fx_ = reader.GetAttribute("machine");
 				fy_ = reader.GetAttribute("machineCode");
@@ -158,7 +158,7 @@ namespace DeployLX.Licensing.Limits {
 			writer.WriteStartElement("Profile");
 			if (_referenceId != 0) writer.WriteAttributeString("referenceId", XmlConvert.ToString(_referenceId));
 			if (gd_ != 0) writer.WriteAttributeString("id", XmlConvert.ToString(gd_));
-			if (fv_ != null && fv_ != SystemProfile.anm) writer.WriteAttributeString("type", fv_);
+			if (fv_ != null && fv_ != SystemProfile.ProfileKind) writer.WriteAttributeString("type", fv_);
 			if (gf_) writer.WriteAttributeString("locked", "true");
 			if (fx_ != null) writer.WriteAttributeString("machine", fx_);
 			if (fy_ != null) writer.WriteAttributeString("machineCode", fy_);

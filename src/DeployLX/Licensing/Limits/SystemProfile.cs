@@ -13,7 +13,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// The kind of <see cref="ActivationProfile"/> that is made of system profile entries.
 		/// </summary>
-		internal static readonly string anm = "SystemProfile";
+		internal static readonly string ProfileKind = "SystemProfile";
 
 		// The entry types, in the order the profile is written.
 		private static readonly string[] EntryTypes = new string[] { "ServerId", "ServerName" };
