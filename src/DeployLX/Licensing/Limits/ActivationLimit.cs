@@ -218,7 +218,7 @@ namespace DeployLX.Licensing.Limits
 			{
 				foreach (ActivationProfile x in _profiles)
 				{
-					if (x.fx_ != null || x.fy_ != null)
+					if (x._machineProfile != null || x._machineCode != null)
 					{
 						return true;
 					}
@@ -413,13 +413,13 @@ namespace DeployLX.Licensing.Limits
 		{
 			get
 			{
-				// Returns DateTime.MinValue when no profile has a later gc_.
+				// Returns DateTime.MinValue when no profile has a later _lastActivated.
 				DateTime y = DateTime.MinValue;
 				foreach (ActivationProfile x in this._profiles)
 				{
-					if (x.gc_ > y)
+					if (x._lastActivated > y)
 					{
-						y = x.gc_;
+						y = x._lastActivated;
 					}
 				}
 				return y;
@@ -511,7 +511,7 @@ namespace DeployLX.Licensing.Limits
 				// Validate all profiles that have codes
 				foreach (ActivationProfile x in this._profiles)
 				{
-					if (x.fx_ != null || x.fy_ != null)
+					if (x._machineProfile != null || x._machineCode != null)
 					{
 						x.Բ(c, true);
 					}
@@ -573,7 +573,7 @@ namespace DeployLX.Licensing.Limits
 		protected virtual ValidationResult ActivateFromRequest(SecureLicenseContext c)
 		{
 			HttpContext y = c.GetHttpContext();
-			// The value is "<LimitId>" for server activation, or "<LimitId>,<code>,<profile gd_>"
+			// The value is "<LimitId>" for server activation, or "<LimitId>,<code>,<profile _profileId>"
 			// for a code, e.g. "X,ABCD,2". Two parts are rejected.
 			string x = y.Request.QueryString["__activate"];
 			if (x != null && x.StartsWith(this.LimitId))
@@ -599,7 +599,7 @@ namespace DeployLX.Licensing.Limits
 					int ai = Int32.Parse(id);
 					foreach (ActivationProfile i in this._profiles)
 					{
-						if (i.gd_ == ai)
+						if (i._profileId == ai)
 						{
 							p = i;
 							break;
@@ -676,7 +676,7 @@ namespace DeployLX.Licensing.Limits
 					}
 
 					LicenseValuesDictionary values = new LicenseValuesDictionary();
-					values["ActiveProfile"] = p == null ? null : p.gd_.ToString();
+					values["ActiveProfile"] = p == null ? null : p._profileId.ToString();
 
 					// Servers are tried in list order. A failed server adds a sub-record and the
 					// next one is tried; the first server that answers ends the loop.
@@ -706,7 +706,7 @@ namespace DeployLX.Licensing.Limits
 						}
 						else
 						{
-							// The server returns a copy of the license. Its newest profile by gc_
+							// The server returns a copy of the license. Its newest profile by _lastActivated
 							// is copied into the local profile with the same _referenceId, under
 							// CacheLock, and the machine is then matched again against the updated
 							// profile.
@@ -716,7 +716,7 @@ namespace DeployLX.Licensing.Limits
 								ActivationProfile newestProfile = null;
 								foreach (ActivationProfile i in secureCopy.Profiles)
 								{
-									if (newestProfile == null || newestProfile.gc_ < i.gc_)
+									if (newestProfile == null || newestProfile._lastActivated < i._lastActivated)
 									{
 										newestProfile = i;
 									}
@@ -980,14 +980,14 @@ namespace DeployLX.Licensing.Limits
 
 			foreach (ActivationProfile p in this._profiles)
 			{
-				if (p.gb_ != null)
+				if (p._systemCode != null)
 				{
-					x.Add("SC." + p.gb_);
+					x.Add("SC." + p._systemCode);
 				}
 				
-				if (p.ga_ != null)
+				if (p._activationCode != null)
 				{
-					x.Add("UC." + p.ga_);
+					x.Add("UC." + p._activationCode);
 				}
 			}
 	
@@ -1031,14 +1031,14 @@ namespace DeployLX.Licensing.Limits
 				for (int i = 1; i < this._profiles.Count; i++)
 				{
 					ActivationProfile ap = this._profiles[i];
-					if (ap.fu_.Count != firstProfile.fu_.Count)
+					if (ap._entries.Count != firstProfile._entries.Count)
 					{
 						throw new SecureLicenseException("E_HardwareListInconsistent");
 					}
 
-					for (int j = 0; j < firstProfile.fu_.Count; j++)
+					for (int j = 0; j < firstProfile._entries.Count; j++)
 					{
-						if (firstProfile.fu_[j].ann != ap.fu_[j].ann)
+						if (firstProfile._entries[j].ann != ap._entries[j].ann)
 						{
 							throw new SecureLicenseException("E_HardwareListInconsistent");
 						}
@@ -1361,8 +1361,8 @@ namespace DeployLX.Licensing.Limits
 		}
 
 		/// <summary>
-		/// Candidates are the profiles whose fv_ is ActivationProfileKind.Any or SystemProfile.ProfileKind. The one with the
-		/// lowest age among those with gf_ false is moved to the front; the others keep their
+		/// Candidates are the profiles whose _kind is ActivationProfileKind.Any or SystemProfile.ProfileKind. The one with the
+		/// lowest age among those with _locked false is moved to the front; the others keep their
 		/// order.
 		/// </summary>
 		public ActivationProfileCollection GetCandidateProfiles()
@@ -1374,24 +1374,24 @@ namespace DeployLX.Licensing.Limits
 
 			foreach (ActivationProfile p in this.Profiles)
 			{
-				if (p.fv_ == ActivationProfileKind.Any || p.fv_ == SystemProfile.ProfileKind)
+				if (p._kind == ActivationProfileKind.Any || p._kind == SystemProfile.ProfileKind)
 				{
 					s.Add(p);
 
-					// The first candidate is the default pick. If its gf_ is set, bestAge stays at
-					// int.MaxValue, so any later candidate with gf_ false replaces it. For
+					// The first candidate is the default pick. If its _locked is set, bestAge stays at
+					// int.MaxValue, so any later candidate with _locked false replaces it. For
 					// example, ages 5 and 2 put the second profile first.
 					if (np == null)
 					{
 						np = p;
-						if (!np.gf_)
+						if (!np._locked)
 						{
-							bestAge = SystemProfile.Compare(p.fx_, p.Է(), false);
+							bestAge = SystemProfile.Compare(p._machineProfile, p.Է(), false);
 						}
 					}
-					else if (!p.gf_)
+					else if (!p._locked)
 					{
-						int newAge = SystemProfile.Compare(p.fx_, p.Է(), false);
+						int newAge = SystemProfile.Compare(p._machineProfile, p.Է(), false);
 						if (newAge < bestAge)
 						{
 							bestAge = newAge;

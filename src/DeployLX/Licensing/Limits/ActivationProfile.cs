@@ -20,40 +20,40 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// The kinds of machine data the profile is made of; empty means all of them.
 		/// </summary>
-		internal MachineProfileEntryCollection fu_ = new MachineProfileEntryCollection();
+		internal MachineProfileEntryCollection _entries = new MachineProfileEntryCollection();
 		/// <summary>
 		/// The kind of profile.
 		/// </summary>
-		internal string fv_ = SystemProfile.ProfileKind;
+		internal string _kind = SystemProfile.ProfileKind;
 		/// <summary>
 		/// The machine profile (<see cref="SystemProfile"/> entries) recorded at activation.
 		/// </summary>
-		internal string fx_;
+		internal string _machineProfile;
 		/// <summary>
 		/// The machine code the activation code was issued for.
 		/// </summary>
-		internal string fy_;
+		internal string _machineCode;
 		/// <summary>
 		/// The activation code that activated the profile (user code).
 		/// </summary>
-		internal string ga_;
+		internal string _activationCode;
 		/// <summary>
 		/// The system code a license server gave with the activation.
 		/// </summary>
-		internal string gb_;
+		internal string _systemCode;
 		/// <summary>
 		/// When the profile was last activated.
 		/// </summary>
-		internal DateTime gc_ = DateTime.MinValue;
+		internal DateTime _lastActivated = DateTime.MinValue;
 		/// <summary>
 		/// The profile number, which activation codes carry.
 		/// </summary>
-		internal int gd_;
+		internal int _profileId;
 		/// <summary>
 		/// Whether the profile is locked: it is then picked for activation only when no unlocked
 		/// profile is a candidate.
 		/// </summary>
-		internal bool gf_;
+		internal bool _locked;
 
 		public ActivationProfile() {
 		}
@@ -77,9 +77,9 @@ namespace DeployLX.Licensing.Limits {
 		/// so the limit can still tell a different machine from one never activated.
 		/// </summary>
 		internal void Բ(SecureLicenseContext c, bool clearExpired) {
-			if (ga_ == null || fy_ == null || _limit == null) return;
+			if (_activationCode == null || _machineCode == null || _limit == null) return;
 			DateTime expires;
-			if (c.TryParseActivationCode(ga_, _limit, this, null, out expires) && expires != DateTime.MinValue && expires <= c.TestDate) {
+			if (c.TryParseActivationCode(_activationCode, _limit, this, null, out expires) && expires != DateTime.MinValue && expires <= c.TestDate) {
 				if (clearExpired) this.Ծ();
 			}
 		}
@@ -89,12 +89,12 @@ namespace DeployLX.Licensing.Limits {
 		/// machine's profile and code, and its activation code is valid and has not expired.
 		/// </summary>
 		internal bool Դ(SecureLicenseContext c) {
-			if (fx_ == null || fy_ == null || ga_ == null || _limit == null) return false;
+			if (_machineProfile == null || _machineCode == null || _activationCode == null || _limit == null) return false;
 			SystemProfile machine = GetMachine();
-			if (SystemProfile.Compare(fx_, machine.Գ(false, fu_), false) != 0) return false;
-			if (fy_ != machine.SystemIdentifier) return false;
+			if (SystemProfile.Compare(_machineProfile, machine.Գ(false, _entries), false) != 0) return false;
+			if (_machineCode != machine.SystemIdentifier) return false;
 			DateTime expires;
-			if (!c.TryParseActivationCode(ga_, _limit, this, null, out expires)) return false;
+			if (!c.TryParseActivationCode(_activationCode, _limit, this, null, out expires)) return false;
 			return expires == DateTime.MinValue || expires > c.TestDate;
 		}
 
@@ -108,16 +108,16 @@ namespace DeployLX.Licensing.Limits {
 				string s = reader.GetAttribute("referenceId");
 				_referenceId = s == null ? 0 : XmlConvert.ToInt32(s);
 				s = reader.GetAttribute("id");
-				gd_ = s == null ? 0 : XmlConvert.ToInt32(s);
+				_profileId = s == null ? 0 : XmlConvert.ToInt32(s);
 				s = reader.GetAttribute("type");
-				fv_ = s == null ? SystemProfile.ProfileKind : s;
-				gf_ = reader.GetAttribute("locked") == "true";
-				fx_ = reader.GetAttribute("machine");
-				fy_ = reader.GetAttribute("machineCode");
-				ga_ = reader.GetAttribute("userCode");
-				gb_ = reader.GetAttribute("systemCode");
+				_kind = s == null ? SystemProfile.ProfileKind : s;
+				_locked = reader.GetAttribute("locked") == "true";
+				_machineProfile = reader.GetAttribute("machine");
+				_machineCode = reader.GetAttribute("machineCode");
+				_activationCode = reader.GetAttribute("userCode");
+				_systemCode = reader.GetAttribute("systemCode");
 				s = reader.GetAttribute("activated");
-				gc_ = s == null ? DateTime.MinValue : XmlConvert.ToDateTime(s, XmlDateTimeSerializationMode.Utc);
+				_lastActivated = s == null ? DateTime.MinValue : XmlConvert.ToDateTime(s, XmlDateTimeSerializationMode.Utc);
 			}
 			catch (FormatException) {
 				return false;
@@ -125,7 +125,7 @@ namespace DeployLX.Licensing.Limits {
 			catch (OverflowException) {
 				return false;
 			}
-			fu_.Clear();
+			_entries.Clear();
 			if (reader.IsEmptyElement) {
 				reader.Read();
 				return true;
@@ -142,7 +142,7 @@ namespace DeployLX.Licensing.Limits {
 					if (reader.Name == "Entry") {
 						string type = reader.GetAttribute("type");
 						if (type == null) return false;
-						fu_.AddEntry(new MachineProfileEntry(type));
+						_entries.AddEntry(new MachineProfileEntry(type));
 					}
 					reader.Skip();
 				}
@@ -157,17 +157,17 @@ namespace DeployLX.Licensing.Limits {
 		internal void Զ(XmlWriter writer, LicenseXml signing) {
 			writer.WriteStartElement("Profile");
 			if (_referenceId != 0) writer.WriteAttributeString("referenceId", XmlConvert.ToString(_referenceId));
-			if (gd_ != 0) writer.WriteAttributeString("id", XmlConvert.ToString(gd_));
-			if (fv_ != null && fv_ != SystemProfile.ProfileKind) writer.WriteAttributeString("type", fv_);
-			if (gf_) writer.WriteAttributeString("locked", "true");
-			if (fx_ != null) writer.WriteAttributeString("machine", fx_);
-			if (fy_ != null) writer.WriteAttributeString("machineCode", fy_);
-			if (ga_ != null) writer.WriteAttributeString("userCode", ga_);
-			if (gb_ != null) writer.WriteAttributeString("systemCode", gb_);
-			if (gc_ != DateTime.MinValue) writer.WriteAttributeString("activated", XmlConvert.ToString(gc_, XmlDateTimeSerializationMode.Utc));
-			for (int i = 0; i < fu_.Count; i++) {
+			if (_profileId != 0) writer.WriteAttributeString("id", XmlConvert.ToString(_profileId));
+			if (_kind != null && _kind != SystemProfile.ProfileKind) writer.WriteAttributeString("type", _kind);
+			if (_locked) writer.WriteAttributeString("locked", "true");
+			if (_machineProfile != null) writer.WriteAttributeString("machine", _machineProfile);
+			if (_machineCode != null) writer.WriteAttributeString("machineCode", _machineCode);
+			if (_activationCode != null) writer.WriteAttributeString("userCode", _activationCode);
+			if (_systemCode != null) writer.WriteAttributeString("systemCode", _systemCode);
+			if (_lastActivated != DateTime.MinValue) writer.WriteAttributeString("activated", XmlConvert.ToString(_lastActivated, XmlDateTimeSerializationMode.Utc));
+			for (int i = 0; i < _entries.Count; i++) {
 				writer.WriteStartElement("Entry");
-				writer.WriteAttributeString("type", fu_[i].ann);
+				writer.WriteAttributeString("type", _entries[i].ann);
 				writer.WriteEndElement();
 			}
 			writer.WriteEndElement();
@@ -177,7 +177,7 @@ namespace DeployLX.Licensing.Limits {
 		/// Gets this machine's profile, written over the profile's kinds of machine data.
 		/// </summary>
 		internal string Է() {
-			return GetMachine().Գ(false, fu_);
+			return GetMachine().Գ(false, _entries);
 		}
 
 		/// <summary>
@@ -191,10 +191,10 @@ namespace DeployLX.Licensing.Limits {
 			DateTime expires;
 			if (!c.TryParseActivationCode(code, _limit, this, machineCode, out expires)) return false;
 			if (expires != DateTime.MinValue && expires <= c.TestDate) return false;
-			fx_ = machine.Գ(false, fu_);
-			fy_ = machineCode;
-			ga_ = code;
-			gc_ = c.TestDate;
+			_machineProfile = machine.Գ(false, _entries);
+			_machineCode = machineCode;
+			_activationCode = code;
+			_lastActivated = c.TestDate;
 			_limit.OnProfileActivated(c, this);
 			return true;
 		}
@@ -204,28 +204,28 @@ namespace DeployLX.Licensing.Limits {
 		/// (a license server's copy of this profile); the owner and reference id stay.
 		/// </summary>
 		internal void Խ(ActivationProfile source) {
-			fu_.Clear();
-			for (int i = 0; i < source.fu_.Count; i++) {
-				fu_.AddEntry(new MachineProfileEntry(source.fu_[i].ann));
+			_entries.Clear();
+			for (int i = 0; i < source._entries.Count; i++) {
+				_entries.AddEntry(new MachineProfileEntry(source._entries[i].ann));
 			}
-			fv_ = source.fv_;
-			fx_ = source.fx_;
-			fy_ = source.fy_;
-			ga_ = source.ga_;
-			gb_ = source.gb_;
-			gc_ = source.gc_;
-			gd_ = source.gd_;
-			gf_ = source.gf_;
+			_kind = source._kind;
+			_machineProfile = source._machineProfile;
+			_machineCode = source._machineCode;
+			_activationCode = source._activationCode;
+			_systemCode = source._systemCode;
+			_lastActivated = source._lastActivated;
+			_profileId = source._profileId;
+			_locked = source._locked;
 		}
 
 		/// <summary>
 		/// Clears the activation of the profile; the date it was last activated stays.
 		/// </summary>
 		internal void Ծ() {
-			fx_ = null;
-			fy_ = null;
-			ga_ = null;
-			gb_ = null;
+			_machineProfile = null;
+			_machineCode = null;
+			_activationCode = null;
+			_systemCode = null;
 		}
 	}
 }

@@ -1330,12 +1330,12 @@ namespace DeployLX.Licensing.Limits {
 			b=DecodeCode(code,limit.License.SerialNumberValue,limit.License.SerialNumber,limit.CodeAlgorithm);
 			if(b==null) b=DecodeCode(code,null,limit.License.SerialNumber,limit.CodeAlgorithm);
 			if(b==null || b.Length<6) return RegisterFailure();
-			int value=profile.gd_;
+			int value=profile._profileId;
 			if(b[2]!=(byte)(b[0]^(0xff-value))
 				|| b[3]!=(byte)(b[1]^(0xff-value))
 				|| b[4]!=(byte)value) return RegisterFailure();
 			
-			if(BitConverter.ToUInt16(b,0)!=(ushort)Hashing.ComputeCrc16(Encoding.UTF8.GetBytes(hash==null ? profile.fy_ : hash))) return RegisterFailure();
+			if(BitConverter.ToUInt16(b,0)!=(ushort)Hashing.ComputeCrc16(Encoding.UTF8.GetBytes(hash==null ? profile._machineCode : hash))) return RegisterFailure();
 			value=BitConverter.ToInt32(b,5);
 			DateTime dtl=new DateTime(2000+(value&0x3ff),((value>>10)&0x0f),value>>14);
 			DateTime dtu=dtl.ToUniversalTime();
@@ -1358,7 +1358,7 @@ namespace DeployLX.Licensing.Limits {
 			}
 			long myTicks=cachedTicks;
 			int fkType = -1;
-			if (limit.ActiveProfile!=null) fkType=Hashing.GetTextHash16(limit.ActiveProfile.fx_);
+			if (limit.ActiveProfile!=null) fkType=Hashing.GetTextHash16(limit.ActiveProfile._machineProfile);
 			byte[] b = new byte[12];
 			System.Array.Copy(BitConverter.GetBytes(myType),0,b,0,2);
 			System.Array.Copy(BitConverter.GetBytes(fkType),0,b,2,2);
