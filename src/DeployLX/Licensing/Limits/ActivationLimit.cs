@@ -1021,7 +1021,7 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		protected override bool WriteToXml(XmlWriter writer, LicenseXml signing)
 		{
-			// All profiles must list the same number of hardware entries with the same ann in each
+			// All profiles must list the same number of hardware entries with the same _type in each
 			// position. The check runs before any attribute is written, so a mismatch throws
 			// without writing partial output.
 			if (this._profiles.Count > 1)
@@ -1038,7 +1038,7 @@ namespace DeployLX.Licensing.Limits
 
 					for (int j = 0; j < firstProfile._entries.Count; j++)
 					{
-						if (firstProfile._entries[j].ann != ap._entries[j].ann)
+						if (firstProfile._entries[j]._type != ap._entries[j]._type)
 						{
 							throw new SecureLicenseException("E_HardwareListInconsistent");
 						}

@@ -167,7 +167,7 @@ namespace DeployLX.Licensing.Limits {
 			if (_lastActivated != DateTime.MinValue) writer.WriteAttributeString("activated", XmlConvert.ToString(_lastActivated, XmlDateTimeSerializationMode.Utc));
 			for (int i = 0; i < _entries.Count; i++) {
 				writer.WriteStartElement("Entry");
-				writer.WriteAttributeString("type", _entries[i].ann);
+				writer.WriteAttributeString("type", _entries[i]._type);
 				writer.WriteEndElement();
 			}
 			writer.WriteEndElement();
@@ -206,7 +206,7 @@ namespace DeployLX.Licensing.Limits {
 		internal void Խ(ActivationProfile source) {
 			_entries.Clear();
 			for (int i = 0; i < source._entries.Count; i++) {
-				_entries.AddEntry(new MachineProfileEntry(source._entries[i].ann));
+				_entries.AddEntry(new MachineProfileEntry(source._entries[i]._type));
 			}
 			_kind = source._kind;
 			_machineProfile = source._machineProfile;

@@ -10,10 +10,10 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// The type of the entry, e.g. "ServerId".
 		/// </summary>
-		internal string ann;
+		internal string _type;
 
 		public MachineProfileEntry(string type) {
-			ann = type;
+			_type = type;
 		}
 	}
 }

@@ -73,7 +73,7 @@ namespace DeployLX.Licensing.Limits {
 			}
 			else {
 				for (int i = 0; i < selected.Count; i++) {
-					string type = selected[i] == null ? null : selected[i].ann;
+					string type = selected[i] == null ? null : selected[i]._type;
 					int index = type == null ? -1 : Array.IndexOf(EntryTypes, type);
 					AppendEntry(sb, withTypes, type, index == -1 ? string.Empty : _entries[index]);
 				}
