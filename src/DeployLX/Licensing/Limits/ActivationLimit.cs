@@ -489,7 +489,7 @@ namespace DeployLX.Licensing.Limits
 		{
 			foreach (ActivationProfile x in _profiles)
 			{
-				if (x.Դ(c))
+				if (x.IsActivatedOnThisMachine(c))
 				{
 					this._validMachine = true;
 					this._activeProfile = x;
@@ -513,7 +513,7 @@ namespace DeployLX.Licensing.Limits
 				{
 					if (x._machineProfile != null || x._machineCode != null)
 					{
-						x.Բ(c, true);
+						x.CheckActivationExpiry(c, true);
 					}
 				}
 
@@ -735,7 +735,7 @@ namespace DeployLX.Licensing.Limits
 								{
 									lock (SecureLicenseProvider.CacheLock)
 									{
-										clientAP.Խ(newestProfile);
+										clientAP.CopyFrom(newestProfile);
 										this.License.Signature = sr.CopyLicense.Signature;
 									}
 									
@@ -787,11 +787,11 @@ namespace DeployLX.Licensing.Limits
 		{
 			// The given profile is tried first. A code that fits another profile counts only if
 			// MatchActiveProfile then succeeds, which also sets ActiveProfile.
-			if (!m.Ը(c, e))
+			if (!m.Activate(c, e))
 			{
 				foreach (ActivationProfile x in _profiles)
 				{
-					if (x != m && x.Ը(c, e))
+					if (x != m && x.Activate(c, e))
 					{
 						return this.MatchActiveProfile(c);
 					}
@@ -1003,7 +1003,7 @@ namespace DeployLX.Licensing.Limits
 
 			foreach (ActivationProfile y in this._profiles)
 			{
-				y.Ծ();
+				y.ClearActivation();
 			}
 		}
 
@@ -1126,7 +1126,7 @@ namespace DeployLX.Licensing.Limits
 
 			foreach (ActivationProfile ap in this._profiles)
 			{
-				ap.Զ(writer, signing);
+				ap.WriteXml(writer, signing);
 			}
 
 			foreach (string server in this._servers)
@@ -1220,7 +1220,7 @@ namespace DeployLX.Licensing.Limits
 						{
 							case "Profile":
 								ActivationProfile newAP = new ActivationProfile();
-								if (!newAP.Ե(reader))
+								if (!newAP.ReadXml(reader))
 								{
 									return false;
 								}
@@ -1386,12 +1386,12 @@ namespace DeployLX.Licensing.Limits
 						np = p;
 						if (!np._locked)
 						{
-							bestAge = SystemProfile.Compare(p._machineProfile, p.Է(), false);
+							bestAge = SystemProfile.Compare(p._machineProfile, p.GetMachineProfile(), false);
 						}
 					}
 					else if (!p._locked)
 					{
-						int newAge = SystemProfile.Compare(p._machineProfile, p.Է(), false);
+						int newAge = SystemProfile.Compare(p._machineProfile, p.GetMachineProfile(), false);
 						if (newAge < bestAge)
 						{
 							bestAge = newAge;

@@ -76,11 +76,11 @@ namespace DeployLX.Licensing.Limits {
 		/// set, an activation whose code has expired is cleared. Codes of another machine are left,
 		/// so the limit can still tell a different machine from one never activated.
 		/// </summary>
-		internal void Բ(SecureLicenseContext c, bool clearExpired) {
+		internal void CheckActivationExpiry(SecureLicenseContext c, bool clearExpired) {
 			if (_activationCode == null || _machineCode == null || _limit == null) return;
 			DateTime expires;
 			if (c.TryParseActivationCode(_activationCode, _limit, this, null, out expires) && expires != DateTime.MinValue && expires <= c.TestDate) {
-				if (clearExpired) this.Ծ();
+				if (clearExpired) this.ClearActivation();
 			}
 		}
 
@@ -88,7 +88,7 @@ namespace DeployLX.Licensing.Limits {
 		/// Returns whether the profile is activated for this machine: it was activated for this
 		/// machine's profile and code, and its activation code is valid and has not expired.
 		/// </summary>
-		internal bool Դ(SecureLicenseContext c) {
+		internal bool IsActivatedOnThisMachine(SecureLicenseContext c) {
 			if (_machineProfile == null || _machineCode == null || _activationCode == null || _limit == null) return false;
 			SystemProfile machine = GetMachine();
 			if (SystemProfile.Compare(_machineProfile, machine.Գ(false, _entries), false) != 0) return false;
@@ -101,7 +101,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// Reads the Profile element the reader is on, and moves past it.
 		/// </summary>
-		internal bool Ե(XmlReader reader) {
+		internal bool ReadXml(XmlReader reader) {
 			reader.MoveToContent();
 			if (!reader.IsStartElement("Profile")) return false;
 			try {
@@ -154,7 +154,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// Writes the Profile element; values at their defaults are left out.
 		/// </summary>
-		internal void Զ(XmlWriter writer, LicenseXml signing) {
+		internal void WriteXml(XmlWriter writer, LicenseXml signing) {
 			writer.WriteStartElement("Profile");
 			if (_referenceId != 0) writer.WriteAttributeString("referenceId", XmlConvert.ToString(_referenceId));
 			if (_profileId != 0) writer.WriteAttributeString("id", XmlConvert.ToString(_profileId));
@@ -176,7 +176,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// Gets this machine's profile, written over the profile's kinds of machine data.
 		/// </summary>
-		internal string Է() {
+		internal string GetMachineProfile() {
 			return GetMachine().Գ(false, _entries);
 		}
 
@@ -184,7 +184,7 @@ namespace DeployLX.Licensing.Limits {
 		/// Activates the profile with an activation code issued for this machine's code. Returns
 		/// false, changing nothing, when the code is not valid for it or has expired.
 		/// </summary>
-		internal bool Ը(SecureLicenseContext c, string code) {
+		internal bool Activate(SecureLicenseContext c, string code) {
 			if (code == null || _limit == null) return false;
 			SystemProfile machine = GetMachine();
 			string machineCode = machine.SystemIdentifier;
@@ -203,7 +203,7 @@ namespace DeployLX.Licensing.Limits {
 		/// Takes over the kinds of machine data and the activation of <paramref name="source"/>
 		/// (a license server's copy of this profile); the owner and reference id stay.
 		/// </summary>
-		internal void Խ(ActivationProfile source) {
+		internal void CopyFrom(ActivationProfile source) {
 			_entries.Clear();
 			for (int i = 0; i < source._entries.Count; i++) {
 				_entries.AddEntry(new MachineProfileEntry(source._entries[i]._type));
@@ -221,7 +221,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// Clears the activation of the profile; the date it was last activated stays.
 		/// </summary>
-		internal void Ծ() {
+		internal void ClearActivation() {
 			_machineProfile = null;
 			_machineCode = null;
 			_activationCode = null;
