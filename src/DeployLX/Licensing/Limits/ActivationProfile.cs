@@ -91,7 +91,7 @@ namespace DeployLX.Licensing.Limits {
 		internal bool IsActivatedOnThisMachine(SecureLicenseContext c) {
 			if (_machineProfile == null || _machineCode == null || _activationCode == null || _limit == null) return false;
 			SystemProfile machine = GetMachine();
-			if (SystemProfile.Compare(_machineProfile, machine.Գ(false, _entries), false) != 0) return false;
+			if (SystemProfile.Compare(_machineProfile, machine.ToProfileString(false, _entries), false) != 0) return false;
 			if (_machineCode != machine.SystemIdentifier) return false;
 			DateTime expires;
 			if (!c.TryParseActivationCode(_activationCode, _limit, this, null, out expires)) return false;
@@ -177,7 +177,7 @@ namespace DeployLX.Licensing.Limits {
 		/// Gets this machine's profile, written over the profile's kinds of machine data.
 		/// </summary>
 		internal string GetMachineProfile() {
-			return GetMachine().Գ(false, _entries);
+			return GetMachine().ToProfileString(false, _entries);
 		}
 
 		/// <summary>
@@ -191,7 +191,7 @@ namespace DeployLX.Licensing.Limits {
 			DateTime expires;
 			if (!c.TryParseActivationCode(code, _limit, this, machineCode, out expires)) return false;
 			if (expires != DateTime.MinValue && expires <= c.TestDate) return false;
-			_machineProfile = machine.Գ(false, _entries);
+			_machineProfile = machine.ToProfileString(false, _entries);
 			_machineCode = machineCode;
 			_activationCode = code;
 			_lastActivated = c.TestDate;

@@ -1412,9 +1412,9 @@ namespace DeployLX.Licensing.Limits {
 				_LicenseServer lksrv=new _LicenseServer();
 				if (values==null) values=new LicenseValuesDictionary();
 				if (values["MachineProfile"]==null) {
-					values["MachineProfile"]=SystemProfile.CurrentMachine.Գ(false,null);
+					values["MachineProfile"]=SystemProfile.CurrentMachine.ToProfileString(false,null);
 				} else {
-					values["MachineProfile.Absolute"]=SystemProfile.CurrentMachine.Գ(false,null);
+					values["MachineProfile.Absolute"]=SystemProfile.CurrentMachine.ToProfileString(false,null);
 				}
 				values["LicensedType"]=licensedType.FullName;
 				values["LicensedAssembly"]=licensedType.Assembly.FullName;

@@ -63,7 +63,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <see cref="MachineProfileEntryCollection"/> that picks the entries and their order (an
 		/// entry type this profile lacks is written empty); null or an empty collection writes all.
 		/// </summary>
-		public string Գ(bool withTypes, object entries) {
+		public string ToProfileString(bool withTypes, object entries) {
 			MachineProfileEntryCollection selected = entries as MachineProfileEntryCollection;
 			StringBuilder sb = new StringBuilder();
 			if (selected == null || selected.Count == 0) {
@@ -105,7 +105,7 @@ namespace DeployLX.Licensing.Limits {
 		/// string is expected.
 		/// </summary>
 		public static implicit operator string(SystemProfile profile) {
-			return profile == null ? null : profile.Գ(false, null);
+			return profile == null ? null : profile.ToProfileString(false, null);
 		}
 
 		private static void AppendEntry(StringBuilder sb, bool withTypes, string type, string value) {
