@@ -377,7 +377,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// Whether this limit takes part in deactivation: it must allow deactivation.
 		/// </summary>
-		internal bool fh_
+		internal bool TakesPartInDeactivation
 		{
 			get
 			{
@@ -388,7 +388,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// Whether there is an activation to deactivate: some profile carries codes.
 		/// </summary>
-		internal bool fn_
+		internal bool HasActivationToDeactivate
 		{
 			get
 			{

@@ -505,7 +505,7 @@ namespace DeployLX.Licensing.Limits
 						for (int num = 0; num < array.Length; num++)
 						{
 							ActivationLimit activationLimit = (ActivationLimit)array[num];
-							flag |= (activationLimit.fh_ && activationLimit.fn_);
+							flag |= (activationLimit.TakesPartInDeactivation && activationLimit.HasActivationToDeactivate);
 						}
 						if (flag)
 						{
@@ -519,7 +519,7 @@ namespace DeployLX.Licensing.Limits
 							{
 								foreach (ActivationLimit activationLimit2 in array)
 								{
-									if (activationLimit2.fh_ && activationLimit2.fn_ && activationLimit2.Deactivate(context, true, currentDeactivationPhase) != ValidationResult.Valid)
+									if (activationLimit2.TakesPartInDeactivation && activationLimit2.HasActivationToDeactivate && activationLimit2.Deactivate(context, true, currentDeactivationPhase) != ValidationResult.Valid)
 									{
 										bool flag2 = false;
 										return flag2;
