@@ -812,7 +812,7 @@ namespace DeployLX.Licensing.Limits {
 		/// Gets the prefix that the serial numbers of this license start with.
 		/// </summary>
 		public string Prefix {
-			get {return this._serialNumberInfo.bw_;}
+			get {return this._serialNumberInfo._prefix;}
 		}
 		
 		/// <summary>

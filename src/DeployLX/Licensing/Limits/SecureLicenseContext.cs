@@ -1105,7 +1105,7 @@ namespace DeployLX.Licensing.Limits {
 			}
 			
 			StringBuilder sb = new StringBuilder(code);
-			string hyphen = info.bw_;
+			string hyphen = info._prefix;
 			if(hyphen==null || hyphen.IndexOf('-')==-1) sb.Replace("-","");
 			if(hyphen!=null) {
 				if(String.Compare(hyphen,0,sb.ToString(),0,hyphen.Length,true)!=0)
@@ -1137,14 +1137,14 @@ namespace DeployLX.Licensing.Limits {
 				case CodeAlgorithm.ActivationCode:
 				case CodeAlgorithm.Basic:
 				case CodeAlgorithm.Advanced:
-					charsUsed = info.Ժ;
+					charsUsed = info._characters;
 					break;
 				default:
 					er = SecureLicenseProvider.GetRegisteredProcessor(this,algorithm);
 					if (er==null) {
 						continue;
 					}
-					charsUsed = info.Ժ;
+					charsUsed = info._characters;
 					break;
 				}
 				if (charsUsed==null) charsUsed="U9VWT2FG3Q7RS0AC1DEYMNX6P8HJ4KL5";
@@ -1256,7 +1256,7 @@ namespace DeployLX.Licensing.Limits {
 			if (code==null) return false;
 			byte[] a;
 			int b;
-			a = DecodeCode(code, null, info, info.Թ);
+			a = DecodeCode(code, null, info, info._algorithm);
 			if(a==null) return RegisterFailure();
 			if(a.Length<4) return RegisterFailure();
 			b=a[3];
@@ -1317,7 +1317,7 @@ namespace DeployLX.Licensing.Limits {
 			b[1]^=swap;
 			b[2]^=swap;
 			b[3]^=swap;
-			return Hashing.EncodeInAlphabet(b,limit.License.SerialNumber.Ժ);
+			return Hashing.EncodeInAlphabet(b,limit.License.SerialNumber._characters);
 		}
 
 		public bool TryParseActivationCode(string code,ActivationLimit limit,ActivationProfile profile,string hash,out DateTime expires) {
@@ -1382,10 +1382,10 @@ namespace DeployLX.Licensing.Limits {
 			System.Array.Copy(b,0,b1,17,1);
 			b=b1;
 			
-			StringBuilder sb = new StringBuilder(Hashing.EncodeRangeInAlphabet(b,limit.License.SerialNumber.Ժ,-1,0,b.Length,true));
+			StringBuilder sb = new StringBuilder(Hashing.EncodeRangeInAlphabet(b,limit.License.SerialNumber._characters,-1,0,b.Length,true));
 			for (int index=5;index<sb.Length;index+=6) sb.Insert(index,'-');
-			if(limit.License.SerialNumber.bw_!=null && limit.License.SerialNumber.bw_.IndexOf('-')==-1) sb.Insert(0,'-');
-			sb.Insert(0,limit.License.SerialNumber.bw_);
+			if(limit.License.SerialNumber._prefix!=null && limit.License.SerialNumber._prefix.IndexOf('-')==-1) sb.Insert(0,'-');
+			sb.Insert(0,limit.License.SerialNumber._prefix);
 			this.lastActivationCode=sb.ToString();
 			return sb.ToString();
 		}
@@ -1651,7 +1651,7 @@ namespace DeployLX.Licensing.Limits {
 				if (this.CurrentLicense==null) return Result;
 				System.Collections.Generic.List<string> SerialsKnown=new System.Collections.Generic.List<string>();
 				foreach(SecureLicense sl in CurrentLicense.FileSource.Licenses) {
-					if (!sl.IsEncrypted && sl.SerialNumber.bw_!=null) SerialsKnown.Add(sl.SerialNumber.bw_);
+					if (!sl.IsEncrypted && sl.SerialNumber._prefix!=null) SerialsKnown.Add(sl.SerialNumber._prefix);
 				}
 				if (SerialsKnown.Count==0) return Result;
 				string Foots=Hashing.GetClipboardData("Text") as string;

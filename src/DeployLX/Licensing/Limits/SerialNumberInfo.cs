@@ -24,15 +24,15 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// The prefix that starts every code.
 		/// </summary>
-		internal string bw_;
+		internal string _prefix;
 		/// <summary>
 		/// The algorithm of the codes; NotSet tries each.
 		/// </summary>
-		internal CodeAlgorithm Թ = CodeAlgorithm.NotSet;
+		internal CodeAlgorithm _algorithm = CodeAlgorithm.NotSet;
 		/// <summary>
 		/// The characters the codes are written with; null for the default set.
 		/// </summary>
-		internal string Ժ;
+		internal string _characters;
 
 		private int _minSeed;
 		private int _maxSeed = DefaultMaxSeed;
@@ -135,9 +135,9 @@ namespace DeployLX.Licensing.Limits {
 		/// </summary>
 		public void Clear() {
 			_seed = 0;
-			bw_ = null;
-			Թ = CodeAlgorithm.NotSet;
-			Ժ = null;
+			_prefix = null;
+			_algorithm = CodeAlgorithm.NotSet;
+			_characters = null;
 			_minSeed = 0;
 			_maxSeed = DefaultMaxSeed;
 			_seedStep = 1;
@@ -159,7 +159,7 @@ namespace DeployLX.Licensing.Limits {
 			StringCollection flagNames = new StringCollection();
 			try {
 				string s;
-				bw_ = reader.GetAttribute("prefix");
+				_prefix = reader.GetAttribute("prefix");
 				s = reader.GetAttribute("minSeed");
 				_minSeed = s == null ? 0 : XmlConvert.ToInt32(s);
 				s = reader.GetAttribute("maxSeed");
@@ -167,8 +167,8 @@ namespace DeployLX.Licensing.Limits {
 				s = reader.GetAttribute("seedStep");
 				_seedStep = s == null ? 1 : XmlConvert.ToInt32(s);
 				s = reader.GetAttribute("algorithm");
-				Թ = s == null ? CodeAlgorithm.NotSet : (CodeAlgorithm)XmlConvert.ToInt32(s);
-				Ժ = reader.GetAttribute("characters");
+				_algorithm = s == null ? CodeAlgorithm.NotSet : (CodeAlgorithm)XmlConvert.ToInt32(s);
+				_characters = reader.GetAttribute("characters");
 				_defaultNumber = reader.GetAttribute("default");
 				_number = reader.GetAttribute("number");
 				_isTag = reader.GetAttribute("isTag") == "true";
@@ -213,12 +213,12 @@ namespace DeployLX.Licensing.Limits {
 		/// </summary>
 		public void WriteXml(XmlWriter writer, LicenseXml style) {
 			writer.WriteStartElement("SerialNumber");
-			if (bw_ != null) writer.WriteAttributeString("prefix", bw_);
+			if (_prefix != null) writer.WriteAttributeString("prefix", _prefix);
 			if (_minSeed != 0) writer.WriteAttributeString("minSeed", XmlConvert.ToString(_minSeed));
 			if (_maxSeed != DefaultMaxSeed) writer.WriteAttributeString("maxSeed", XmlConvert.ToString(_maxSeed));
 			if (_seedStep != 1) writer.WriteAttributeString("seedStep", XmlConvert.ToString(_seedStep));
-			if (Թ != CodeAlgorithm.NotSet) writer.WriteAttributeString("algorithm", XmlConvert.ToString((int)Թ));
-			if (Ժ != null) writer.WriteAttributeString("characters", Ժ);
+			if (_algorithm != CodeAlgorithm.NotSet) writer.WriteAttributeString("algorithm", XmlConvert.ToString((int)_algorithm));
+			if (_characters != null) writer.WriteAttributeString("characters", _characters);
 			if (_defaultNumber != null) writer.WriteAttributeString("default", _defaultNumber);
 			if (_number != null) writer.WriteAttributeString("number", _number);
 			if (_isTag) writer.WriteAttributeString("isTag", "true");
