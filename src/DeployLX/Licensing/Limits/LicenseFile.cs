@@ -11,9 +11,9 @@ namespace DeployLX.Licensing.Limits {
 	/// was read from and is saved to.
 	/// </summary>
 	/// <remarks>
-	/// The document is a root element holding an optional Values element (<see cref="b_"/>), an
+	/// The document is a root element holding an optional Values element (<see cref="_values"/>), an
 	/// optional Theme element and one License element per license; the root's "counter" attribute
-	/// is <see cref="k_"/> and its "kind" attribute <see cref="h_"/>. A document whose root is a
+	/// is <see cref="_saveCounter"/> and its "kind" attribute <see cref="_kind"/>. A document whose root is a
 	/// single License element is read as a file with that one license. A location starting with
 	/// "isolated:" is a file of that name in the machine's isolated storage.
 	/// </remarks>
@@ -30,29 +30,29 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// The path the file was read from, or null when it was read from a stream or a string.
 		/// </summary>
-		internal string f_;
+		internal string _fileName;
 		/// <summary>
 		/// The identity of the file, made from the ids of its licenses: a file holding other
 		/// licenses has another identity.
 		/// </summary>
-		internal int ang;
+		internal int _identity;
 		/// <summary>
 		/// The save counter: each stamped save (see <see cref="SaveTo"/>) raises it, so the newer of
 		/// two copies of a file has the larger counter.
 		/// </summary>
-		internal int k_;
+		internal int _saveCounter;
 		/// <summary>
 		/// The values kept with the file, outside its licenses.
 		/// </summary>
-		internal LicenseValuesDictionary b_ = new LicenseValuesDictionary();
+		internal LicenseValuesDictionary _values = new LicenseValuesDictionary();
 		/// <summary>
 		/// The kind of file.
 		/// </summary>
-		internal LicenseFileKind h_;
+		internal LicenseFileKind _kind;
 		/// <summary>
 		/// The theme the file gives its forms, or null.
 		/// </summary>
-		internal SuperFormTheme o_;
+		internal SuperFormTheme _theme;
 
 		/// <summary>
 		/// Creates an empty license file with no location.
@@ -64,20 +64,20 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// Reads the license file at <paramref name="location"/>. A local data file
 		/// (<paramref name="isLocalData"/>) that is not there is read from the machine's isolated
-		/// storage or from its alternate path (<see cref="dg"/>) instead.
+		/// storage or from its alternate path (<see cref="GetAlternatePath"/>) instead.
 		/// </summary>
 		public LicenseFile(string location, bool isLocalData) : this() {
 			if (location == null) throw new ArgumentNullException("location");
 			_location = location;
 			_isLocal = isLocalData;
-			f_ = location;
+			_fileName = location;
 			string source = location;
 			if (isLocalData && !Exists(location)) {
-				if (de(location)) source = IsolatedPrefix + IsolatedName(location);
-				else if (File.Exists(dg(location))) source = dg(location);
+				if (ExistsInIsolatedStorage(location)) source = IsolatedPrefix + IsolatedName(location);
+				else if (File.Exists(GetAlternatePath(location))) source = GetAlternatePath(location);
 			}
 			using (MemoryStream stream = new MemoryStream(ReadAll(source))) {
-				this.Ձ(stream);
+				this.LoadFromStream(stream);
 			}
 		}
 
@@ -100,7 +100,7 @@ namespace DeployLX.Licensing.Limits {
 		/// Gets the path the file was read from, or null.
 		/// </summary>
 		public string FileName {
-			get {return f_;}
+			get {return _fileName;}
 		}
 
 		/// <summary>
@@ -113,7 +113,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// What error messages show for the file: its location.
 		/// </summary>
-		internal object e_ {
+		internal object DisplayName {
 			get {return _location;}
 		}
 
@@ -130,7 +130,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// Reads the file from a stream, replacing what it held.
 		/// </summary>
-		internal void Ձ(Stream stream) {
+		internal void LoadFromStream(Stream stream) {
 			if (stream == null) throw new ArgumentNullException("stream");
 			XmlTextReader reader = new XmlTextReader(stream);
 			reader.XmlResolver = null;
@@ -140,7 +140,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// Writes the file to a stream.
 		/// </summary>
-		internal void Ն(Stream stream) {
+		internal void SaveToStream(Stream stream) {
 			if (stream == null) throw new ArgumentNullException("stream");
 			this.Write(stream, LicenseXml.Source);
 		}
@@ -148,7 +148,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// Ends the loading of the file: its licenses count as loaded.
 		/// </summary>
-		internal void Ի() {
+		internal void EndLoading() {
 			foreach (SecureLicense license in _licenses) {
 				license.isLoaded = true;
 			}
@@ -157,7 +157,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// Returns the licenses of the file that accept the type of that full name.
 		/// </summary>
-		internal SecureLicenseCollection Խ(string typeName) {
+		internal SecureLicenseCollection GetLicensesForType(string typeName) {
 			SecureLicenseCollection result = new SecureLicenseCollection(this);
 			foreach (SecureLicense license in _licenses) {
 				if (license.IsComponentAllowed(typeName)) result.AddLicense(license);
@@ -188,11 +188,11 @@ namespace DeployLX.Licensing.Limits {
 			}
 			catch (UnauthorizedAccessException) {
 				if (!_isLocal || IsIsolated(_location)) throw;
-				this.SaveTo(dg(_location), force, LicenseXml.Source, false);
+				this.SaveTo(GetAlternatePath(_location), force, LicenseXml.Source, false);
 			}
 			catch (IOException) {
 				if (!_isLocal || IsIsolated(_location)) throw;
-				this.SaveTo(dg(_location), force, LicenseXml.Source, false);
+				this.SaveTo(GetAlternatePath(_location), force, LicenseXml.Source, false);
 			}
 		}
 
@@ -200,7 +200,7 @@ namespace DeployLX.Licensing.Limits {
 		/// Saves the file where it is located, as <see cref="SaveTo"/> does; a file with no
 		/// location is not saved.
 		/// </summary>
-		internal void Ջ(bool overwrite, bool sign) {
+		internal void SaveInPlace(bool overwrite, bool sign) {
 			if (_location == null) return;
 			this.SaveTo(_location, overwrite, LicenseXml.Source, sign);
 		}
@@ -213,7 +213,7 @@ namespace DeployLX.Licensing.Limits {
 		public void SaveTo(string location, bool overwrite, LicenseXml style, bool sign) {
 			if (location == null) throw new ArgumentNullException("location");
 			if (!overwrite && Exists(location)) return;
-			if (sign) k_++;
+			if (sign) _saveCounter++;
 			byte[] data;
 			using (MemoryStream stream = new MemoryStream()) {
 				this.Write(stream, style);
@@ -228,7 +228,7 @@ namespace DeployLX.Licensing.Limits {
 		/// </summary>
 		public void MakeReadOnly() {
 			_isReadOnly = true;
-			((IChange)b_).MakeReadOnly();
+			((IChange)_values).MakeReadOnly();
 		}
 
 		public void Dispose() {
@@ -242,7 +242,7 @@ namespace DeployLX.Licensing.Limits {
 		/// <summary>
 		/// Returns whether a file of that path's name is in the machine's isolated storage.
 		/// </summary>
-		internal static bool de(string path) {
+		internal static bool ExistsInIsolatedStorage(string path) {
 			if (path == null) return false;
 			try {
 				using (IsolatedStorageFile store = IsolatedStorageFile.GetMachineStoreForAssembly()) {
@@ -259,7 +259,7 @@ namespace DeployLX.Licensing.Limits {
 		/// (<see cref="DeveloperMode.StorageFolder"/>), for a file that cannot be kept where it
 		/// belongs.
 		/// </summary>
-		internal static string dg(string path) {
+		internal static string GetAlternatePath(string path) {
 			if (path == null) return null;
 			return Path.Combine(DeveloperMode.StorageFolder, IsolatedName(path));
 		}
@@ -267,10 +267,10 @@ namespace DeployLX.Licensing.Limits {
 		private void Read(XmlReader reader) {
 			if (_isReadOnly) throw new SecureLicenseException("E_LicenseReadOnly");
 			_licenses = new SecureLicenseCollection(this);
-			b_ = new LicenseValuesDictionary();
-			h_ = default(LicenseFileKind);
-			o_ = null;
-			k_ = 0;
+			_values = new LicenseValuesDictionary();
+			_kind = default(LicenseFileKind);
+			_theme = null;
+			_saveCounter = 0;
 			reader.MoveToContent();
 			if (reader.NodeType != XmlNodeType.Element) throw new SecureLicenseException("E_InvalidLicenseFile");
 			if (reader.Name == "License") {
@@ -278,9 +278,9 @@ namespace DeployLX.Licensing.Limits {
 			}
 			else {
 				string s = reader.GetAttribute("counter");
-				if (s != null) k_ = XmlConvert.ToInt32(s);
+				if (s != null) _saveCounter = XmlConvert.ToInt32(s);
 				s = reader.GetAttribute("kind");
-				if (s != null) h_ = (LicenseFileKind)XmlConvert.ToInt32(s);
+				if (s != null) _kind = (LicenseFileKind)XmlConvert.ToInt32(s);
 				if (!reader.IsEmptyElement) {
 					int depth = reader.Depth;
 					reader.Read();
@@ -292,10 +292,10 @@ namespace DeployLX.Licensing.Limits {
 									this.ReadLicense(reader);
 									break;
 								case "Values":
-									b_.ReadXml(reader);
+									_values.ReadXml(reader);
 									break;
 								case "Theme":
-									o_ = new SuperFormTheme();
+									_theme = new SuperFormTheme();
 									reader.Skip();
 									break;
 								default:
@@ -313,7 +313,7 @@ namespace DeployLX.Licensing.Limits {
 			foreach (SecureLicense license in _licenses) {
 				identity ^= StableHash(license.LicenseId);
 			}
-			ang = identity;
+			_identity = identity;
 		}
 
 		private void ReadLicense(XmlReader reader) {
@@ -333,10 +333,10 @@ namespace DeployLX.Licensing.Limits {
 
 		private void WriteContent(XmlWriter writer, LicenseXml style) {
 			writer.WriteStartElement(RootElement);
-			if (k_ != 0) writer.WriteAttributeString("counter", XmlConvert.ToString(k_));
-			if (h_ != default(LicenseFileKind)) writer.WriteAttributeString("kind", XmlConvert.ToString((int)h_));
-			b_.WriteXml(writer, "Values");
-			if (o_ != null) {
+			if (_saveCounter != 0) writer.WriteAttributeString("counter", XmlConvert.ToString(_saveCounter));
+			if (_kind != default(LicenseFileKind)) writer.WriteAttributeString("kind", XmlConvert.ToString((int)_kind));
+			_values.WriteXml(writer, "Values");
+			if (_theme != null) {
 				writer.WriteStartElement("Theme");
 				writer.WriteEndElement();
 			}
@@ -378,7 +378,7 @@ namespace DeployLX.Licensing.Limits {
 		}
 
 		private static bool Exists(string location) {
-			if (IsIsolated(location)) return de(location);
+			if (IsIsolated(location)) return ExistsInIsolatedStorage(location);
 			return File.Exists(location);
 		}
 

@@ -665,7 +665,7 @@ namespace DeployLX.Licensing.Limits {
 				UnlockLicense(license);
 				((IChange)license).MakeReadOnly();
 				if (theme == null) {
-					theme = license.FileSource.o_;
+					theme = license.FileSource._theme;
 				}
 			}
 		}
@@ -1465,7 +1465,7 @@ namespace DeployLX.Licensing.Limits {
 							// get the license file for the secure license
 							// to pass to the web service
 							using(MemoryStream ShttpCookies=new MemoryStream()) {
-								b.FileSource.Ն(ShttpCookies);
+								b.FileSource.SaveToStream(ShttpCookies);
 								b1=ShttpCookies.ToArray();
 							}
 						}
@@ -1489,9 +1489,9 @@ namespace DeployLX.Licensing.Limits {
 					} else {
 						using(MemoryStream ms=new MemoryStream(b1)) {
 							lthis = new LicenseFile();
-							lthis.Ձ(ms);
+							lthis.LoadFromStream(ms);
 						}
-						if (lthis.h_==LicenseFileKind.Default) lthis.Location=b.FileSource.Location;
+						if (lthis._kind==LicenseFileKind.Default) lthis.Location=b.FileSource.Location;
 						if (lthis.Location==null) {
 							if (b.FileSource.Location!=null) {
 								string dir=b.FileSource.Location;
@@ -1504,10 +1504,10 @@ namespace DeployLX.Licensing.Limits {
 						ls=lthis.Licenses.Count>0;
 						if (ls) {
 							// this "hack" allows it to always be a new license
-							if(lthis.b_["__NEWLICENSE"]=="true") {
+							if(lthis._values["__NEWLICENSE"]=="true") {
 								isChanged=true;
-								lthis.b_.Remove("__NEWLICENSE");
-							} else if (lthis.ang != b.FileSource.ang || lthis.Licenses[b.LicenseId]==null) {
+								lthis._values.Remove("__NEWLICENSE");
+							} else if (lthis._identity != b.FileSource._identity || lthis.Licenses[b.LicenseId]==null) {
 								isChanged=true;
 							} else {
 								mthis=lthis.Licenses[b.LicenseId];

@@ -528,7 +528,7 @@ namespace DeployLX.Licensing.Limits
 								currentDeactivationPhase = DeactivationPhase.Commit;
 							}
 							license.Deactivate(false);
-							license.FileSource.Ջ(true, true);
+							license.FileSource.SaveInPlace(true, true);
 							if (activationCodes == null)
 							{
 								activationCodes = new string[1];
@@ -691,7 +691,7 @@ namespace DeployLX.Licensing.Limits
 				}
 				stringCollection.Add(secureLicenseCollection._licenseFile.Location);
 				context.AddLicenseFile(secureLicenseCollection.LicenseFile);
-				string f_ = secureLicenseCollection.LicenseFile.f_;
+				string f_ = secureLicenseCollection.LicenseFile._fileName;
 				if (f_ != null)
 				{
 					try
@@ -719,7 +719,7 @@ namespace DeployLX.Licensing.Limits
 						// When the file on disk has a different identity value or a larger
 						// counter, the newer file's licenses replace the ones in memory, and it is
 						// marked as tried too.
-						if (licenseFile.ang != secureLicenseCollection.LicenseFile.ang || licenseFile.k_ > secureLicenseCollection.LicenseFile.k_)
+						if (licenseFile._identity != secureLicenseCollection.LicenseFile._identity || licenseFile._saveCounter > secureLicenseCollection.LicenseFile._saveCounter)
 						{
 							context.RaiseError("E_OriginalUpdated", licenseFile, null, ErrorSeverity.High, new object[]
 							{
@@ -743,13 +743,13 @@ namespace DeployLX.Licensing.Limits
 						return null;
 					}
 				}
-				licenses = secureLicenseCollection.LicenseFile.Խ(context.LicensedType.FullName);
+				licenses = secureLicenseCollection.LicenseFile.GetLicensesForType(context.LicensedType.FullName);
 				if (licenses.Count == 0)
 				{
 					context.RaiseError("E_NoComponentInLicense", secureLicenseCollection, null, ErrorSeverity.High, new object[]
 					{
 						context.LicensedType.FullName,
-						secureLicenseCollection.LicenseFile.e_
+						secureLicenseCollection.LicenseFile.DisplayName
 					});
 					return null;
 				}
@@ -771,7 +771,7 @@ namespace DeployLX.Licensing.Limits
 							context.RaiseError("E_InvalidSignature", secureLicense, null, ErrorSeverity.Exception, new object[]
 							{
 								secureLicense.LicenseId,
-								secureLicense.FileSource.e_
+								secureLicense.FileSource.DisplayName
 							});
 						}
 						else
@@ -779,7 +779,7 @@ namespace DeployLX.Licensing.Limits
 							context.RaiseError("E_DifferentProduct", secureLicense, null, ErrorSeverity.High, new object[]
 							{
 								context.LicensedType.FullName,
-								secureLicense.FileSource.e_
+								secureLicense.FileSource.DisplayName
 							});
 						}
 					}
@@ -792,7 +792,7 @@ namespace DeployLX.Licensing.Limits
 							context.RaiseError("E_SkipTrial", secureLicense, null, ErrorSeverity.High, new object[]
 							{
 								secureLicense,
-								secureLicense.FileSource.e_
+								secureLicense.FileSource.DisplayName
 							});
 							continue;
 						}
@@ -878,7 +878,7 @@ namespace DeployLX.Licensing.Limits
 								context.RaiseError("E_InvalidSignature", license, null, ErrorSeverity.Exception, new object[]
 								{
 									license.LicenseId,
-									license.FileSource.e_
+									license.FileSource.DisplayName
 								});
 							}
 							else
@@ -886,7 +886,7 @@ namespace DeployLX.Licensing.Limits
 								context.RaiseError("E_DifferentProduct", license, null, ErrorSeverity.High, new object[]
 								{
 									context.LicensedType.FullName,
-									license.FileSource.e_
+									license.FileSource.DisplayName
 								});
 							}
 							result = null;
@@ -1016,8 +1016,8 @@ namespace DeployLX.Licensing.Limits
 				if (stream != null)
 				{
 					LicenseFile licenseFile = new LicenseFile();
-					licenseFile.Ձ(stream);
-					licenseFile.Ի();
+					licenseFile.LoadFromStream(stream);
+					licenseFile.EndLoading();
 					string text2 = null;
 					ITypeResolutionService typeResolutionService;
 					string pathOfAssembly;
@@ -1040,12 +1040,12 @@ namespace DeployLX.Licensing.Limits
 						text2 = new Uri(type.Assembly.CodeBase).LocalPath + ".ldat";
 					}
 					licenseFile.Location = text2;
-					string text3 = LicenseFile.dg(text2);
-					if (File.Exists(text2) || LicenseFile.de(text2) || File.Exists(text3))
+					string text3 = LicenseFile.GetAlternatePath(text2);
+					if (File.Exists(text2) || LicenseFile.ExistsInIsolatedStorage(text2) || File.Exists(text3))
 					{
 						LicenseFile licenseFile2 = new LicenseFile(text2, true);
-						licenseFile2.Ի();
-						if (licenseFile.k_ <= licenseFile2.k_)
+						licenseFile2.EndLoading();
+						if (licenseFile._saveCounter <= licenseFile2._saveCounter)
 						{
 							return licenseFile2;
 						}
