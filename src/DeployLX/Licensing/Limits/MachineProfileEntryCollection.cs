@@ -17,7 +17,7 @@ namespace DeployLX.Licensing.Limits {
         /// Represents the entry at the specified index of the <see cref="MachineProfileEntry"/>.
         /// </summary>
         /// <param name="index">The zero-based index of the entry to locate in the collection.</param>
-        [System.Runtime.CompilerServices.IndexerName("ano")]
+        [System.Runtime.CompilerServices.IndexerName("Item")]
         public MachineProfileEntry this[int index]
         {
             get {
