@@ -628,16 +628,16 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// Contacts the list of license servers in order to activate the limit.
 		/// </summary>
-		public ValidationResult ActivateOnServers(SecureLicenseContext c, bool e, ActivationProfile m)
+		public ValidationResult ActivateOnServers(SecureLicenseContext c, bool reportErrors, ActivationProfile profile)
 		{
-			return this.ActivateOnServersCore(c, e, new object[] { m });
+			return this.ActivateOnServersCore(c, reportErrors, new object[] { profile });
 		}
 
 		/// <summary>
 		/// The arguments are packed in object[] so this method fits the ValidationStep delegate
-		/// used by BeginActivate; m[0] is the profile or null.
+		/// used by BeginActivate; args[0] is the profile or null.
 		/// </summary>
-		private ValidationResult ActivateOnServersCore(SecureLicenseContext c, bool e, object[] m)
+		private ValidationResult ActivateOnServersCore(SecureLicenseContext c, bool reportErrors, object[] args)
 		{
 			ValidationRecord n = new ValidationRecord("E_CouldNotActivateAtServer",
 				this, null, ErrorSeverity.Normal);
@@ -653,7 +653,7 @@ namespace DeployLX.Licensing.Limits
 					// The profile is resolved in order: the argument, then
 					// ExtraValues["ActiveProfile"], then the candidate list. An unattended context
 					// with several candidates returns Canceled because no one can pick one.
-					ActivationProfile p = m[0] as ActivationProfile;
+					ActivationProfile p = args[0] as ActivationProfile;
 					if (p == null)
 					{
 						p = c.ExtraValues["ActiveProfile"] as ActivationProfile;
@@ -743,7 +743,7 @@ namespace DeployLX.Licensing.Limits
 									if (!MatchActiveProfile(c))
 									{
 										n.SubRecords.AddNew("E_MachineMismatch", this, null, ErrorSeverity.Normal);
-										if (e)
+										if (reportErrors)
 										{
 											c.Invalidate(n);
 										}
@@ -768,9 +768,9 @@ namespace DeployLX.Licensing.Limits
 				n.SubRecords.AddNew("E_AbortedByUser", this, te, ErrorSeverity.Low);
 			}
 
-			// With e set, the failure record is pushed into the context; otherwise the caller only
+			// With reportErrors set, the failure record is pushed into the context; otherwise the caller only
 			// gets Invalid.
-			if (e)
+			if (reportErrors)
 			{
 				c.Invalidate(n);
 			}
@@ -778,20 +778,20 @@ namespace DeployLX.Licensing.Limits
 			return ValidationResult.Invalid;
 		}
 
-		public IActivationTracker BeginActivate(SecureLicenseContext c, bool e, ActivationProfile m, EventHandler x)
+		public IActivationTracker BeginActivate(SecureLicenseContext c, bool reportErrors, ActivationProfile profile, EventHandler callback)
 		{
-			return new IActivationTracker(new ValidationStep(this.ActivateOnServersCore), c, e, new object[] { m }, x);
+			return new IActivationTracker(new ValidationStep(this.ActivateOnServersCore), c, reportErrors, new object[] { profile }, callback);
 		}
 
-		public bool CheckActivationCode(SecureLicenseContext c, string e, ActivationProfile m)
+		public bool CheckActivationCode(SecureLicenseContext c, string code, ActivationProfile profile)
 		{
 			// The given profile is tried first. A code that fits another profile counts only if
 			// MatchActiveProfile then succeeds, which also sets ActiveProfile.
-			if (!m.Activate(c, e))
+			if (!profile.Activate(c, code))
 			{
 				foreach (ActivationProfile x in _profiles)
 				{
-					if (x != m && x.Activate(c, e))
+					if (x != profile && x.Activate(c, code))
 					{
 						return this.MatchActiveProfile(c);
 					}
@@ -833,20 +833,20 @@ namespace DeployLX.Licensing.Limits
 		/// Deactivates the limit, notifying the license servers when any are defined.
 		/// </summary>
 		[EditorBrowsable(EditorBrowsableState.Advanced)]
-		public ValidationResult Deactivate(SecureLicenseContext c, bool e, DeactivationPhase m)
+		public ValidationResult Deactivate(SecureLicenseContext c, bool reportErrors, DeactivationPhase phase)
 		{
-			return this.DeactivateCore(c, e, new object[] { m });
+			return this.DeactivateCore(c, reportErrors, new object[] { phase });
 		}
 
 		/// <summary>
-		/// m[0] holds the DeactivationPhase; the object[] form lets this method serve as a
+		/// args[0] holds the DeactivationPhase; the object[] form lets this method serve as a
 		/// ValidationStep for BeginDeactivate.
 		/// </summary>
-		private ValidationResult DeactivateCore(SecureLicenseContext c, bool e, object[] m)
+		private ValidationResult DeactivateCore(SecureLicenseContext c, bool reportErrors, object[] args)
 		{
 			if (!this._canDeactivate)
 			{
-				if (e)
+				if (reportErrors)
 				{
 					c.RaiseError("E_CannotDeactivate", this, null, ErrorSeverity.High);
 				}
@@ -855,7 +855,7 @@ namespace DeployLX.Licensing.Limits
 
 			try
 			{
-				DeactivationPhase q = (DeactivationPhase)m[0];
+				DeactivationPhase q = (DeactivationPhase)args[0];
 
 				// In the Commit phase local activation state is cleared before the servers are
 				// told, so the machine is no longer activated even if every server fails.
@@ -867,7 +867,7 @@ namespace DeployLX.Licensing.Limits
 				// A server failure stops deactivation only in phase none and only when
 				// CanDeactivateWithoutServer is off. With no servers defined, deactivation
 				// continues locally.
-				if (_servers.Count > 0 && this.DeactivateOnServers(c, e, q) != ValidationResult.Valid && q == DeactivationPhase.none && !this._canDeactivateWithoutServer)
+				if (_servers.Count > 0 && this.DeactivateOnServers(c, reportErrors, q) != ValidationResult.Valid && q == DeactivationPhase.none && !this._canDeactivateWithoutServer)
 				{
 					return ValidationResult.Invalid;
 				}
@@ -886,21 +886,21 @@ namespace DeployLX.Licensing.Limits
 		}
 
 		[EditorBrowsable(EditorBrowsableState.Advanced)]
-		public IActivationTracker BeginDeactivate(SecureLicenseContext c, bool e, DeactivationPhase m, EventHandler x)
+		public IActivationTracker BeginDeactivate(SecureLicenseContext c, bool reportErrors, DeactivationPhase phase, EventHandler callback)
 		{
-			return new IActivationTracker(new ValidationStep(DeactivateCore), c, e, new object[] { m }, x);
+			return new IActivationTracker(new ValidationStep(DeactivateCore), c, reportErrors, new object[] { phase }, callback);
 		}
 
 		/// <summary>
 		/// Contacts the list of license servers in order to deactivate the limit.
 		/// </summary>
 		[EditorBrowsable(EditorBrowsableState.Advanced)]
-		public ValidationResult DeactivateOnServers(SecureLicenseContext c, bool e, DeactivationPhase m)
+		public ValidationResult DeactivateOnServers(SecureLicenseContext c, bool reportErrors, DeactivationPhase phase)
 		{
-			return this.DeactivateOnServersCore(c, e, new object[] { m });
+			return this.DeactivateOnServersCore(c, reportErrors, new object[] { phase });
 		}
 
-		private ValidationResult DeactivateOnServersCore(SecureLicenseContext c, bool e, object[] m)
+		private ValidationResult DeactivateOnServersCore(SecureLicenseContext c, bool reportErrors, object[] args)
 		{
 			ValidationRecord n = new ValidationRecord("E_CouldNotDeactivateAtServer",
 				this, null, ErrorSeverity.Normal);
@@ -918,7 +918,7 @@ namespace DeployLX.Licensing.Limits
 				{
 					LicenseValuesDictionary values = new LicenseValuesDictionary();
 					values["ConfirmationCode"] = c.BuildActivationCode(this);
-					values["DeactivationPhase"] = ((DeactivationPhase)m[0]).ToString();
+					values["DeactivationPhase"] = ((DeactivationPhase)args[0]).ToString();
 
 					foreach (string server in this._servers)
 					{
@@ -951,8 +951,8 @@ namespace DeployLX.Licensing.Limits
 				n.SubRecords.AddNew("E_AbortedByUser", this, te, ErrorSeverity.Low);
 			}
 
-			// Errors are reported only when e is set; Invalid is returned either way.
-			if (e)
+			// Errors are reported only when reportErrors is set; Invalid is returned either way.
+			if (reportErrors)
 			{
 				LicenseSettings2.ReportError(n.Message, c, true);
 			}
@@ -961,9 +961,9 @@ namespace DeployLX.Licensing.Limits
 		}
 
 		[EditorBrowsable(EditorBrowsableState.Advanced)]
-		public IActivationTracker BeginDeactivateAtServers(SecureLicenseContext c, bool e, DeactivationPhase m, EventHandler x)
+		public IActivationTracker BeginDeactivateAtServers(SecureLicenseContext c, bool reportErrors, DeactivationPhase phase, EventHandler callback)
 		{
-			return new IActivationTracker(new ValidationStep(DeactivateOnServersCore), c, e, new object[] { m }, x);
+			return new IActivationTracker(new ValidationStep(DeactivateOnServersCore), c, reportErrors, new object[] { phase }, callback);
 		}
 
 		/// <summary>
