@@ -55,21 +55,21 @@ namespace DeployLX.Licensing.Limits
 		{
 			if (e.Action == CollectionChangeAction.Add)
 			{
-				ActivationProfile m = e.Element as ActivationProfile;
-				if (m._referenceId == 0)
+				ActivationProfile profile = e.Element as ActivationProfile;
+				if (profile._referenceId == 0)
 				{
-					int x = 0;
-					foreach (ActivationProfile y in _profiles)
+					int nextId = 0;
+					foreach (ActivationProfile existing in _profiles)
 					{
-						if (y._referenceId >= x)
+						if (existing._referenceId >= nextId)
 						{
-							x = y._referenceId + 1;
+							nextId = existing._referenceId + 1;
 						}
 					}
-					m._referenceId = x;
+					profile._referenceId = nextId;
 				}
 				// Sets the owner back-reference on each added profile.
-				m._limit = this;
+				profile._limit = this;
 			}
 
 			RaiseChildChanged(c, "Profiles", e);
@@ -414,15 +414,15 @@ namespace DeployLX.Licensing.Limits
 			get
 			{
 				// Returns DateTime.MinValue when no profile has a later _lastActivated.
-				DateTime y = DateTime.MinValue;
-				foreach (ActivationProfile x in this._profiles)
+				DateTime latest = DateTime.MinValue;
+				foreach (ActivationProfile profile in this._profiles)
 				{
-					if (x._lastActivated > y)
+					if (profile._lastActivated > latest)
 					{
-						y = x._lastActivated;
+						latest = profile._lastActivated;
 					}
 				}
-				return y;
+				return latest;
 			}
 		}
 
@@ -572,34 +572,34 @@ namespace DeployLX.Licensing.Limits
 
 		protected virtual ValidationResult ActivateFromRequest(SecureLicenseContext c)
 		{
-			HttpContext y = c.GetHttpContext();
+			HttpContext httpContext = c.GetHttpContext();
 			// The value is "<LimitId>" for server activation, or "<LimitId>,<code>,<profile _profileId>"
 			// for a code, e.g. "X,ABCD,2". Two parts are rejected.
-			string x = y.Request.QueryString["__activate"];
-			if (x != null && x.StartsWith(this.LimitId))
+			string value = httpContext.Request.QueryString["__activate"];
+			if (value != null && value.StartsWith(this.LimitId))
 			{
-				string[] z = x.Split(',');
-				if (z.Length == 1)
+				string[] parts = value.Split(',');
+				if (parts.Length == 1)
 				{
 					return this.ActivateOnServers(c, true, null);
 				}
-				else if (z.Length < 3)
+				else if (parts.Length < 3)
 				{
 					return ValidationResult.Invalid;
 				}
 
-				string serial = z[1];
-				string id = z[2];
+				string serial = parts[1];
+				string id = parts[2];
 
 				ActivationProfile p = null;
 				try
 				{
 					// A non-numeric profile id is caught here and reported as a message instead of
 					// throwing.
-					int ai = Int32.Parse(id);
+					int profileId = Int32.Parse(id);
 					foreach (ActivationProfile i in this._profiles)
 					{
-						if (i._profileId == ai)
+						if (i._profileId == profileId)
 						{
 							p = i;
 							break;
@@ -639,14 +639,14 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		private ValidationResult ActivateOnServersCore(SecureLicenseContext c, bool reportErrors, object[] args)
 		{
-			ValidationRecord n = new ValidationRecord("E_CouldNotActivateAtServer",
+			ValidationRecord record = new ValidationRecord("E_CouldNotActivateAtServer",
 				this, null, ErrorSeverity.Normal);
 
 			try
 			{
 				if (_servers.Count == 0)
 				{
-					n.SubRecords.AddNew("E_NoServersDefined", this, null, ErrorSeverity.Low);
+					record.SubRecords.AddNew("E_NoServersDefined", this, null, ErrorSeverity.Low);
 				}
 				else
 				{
@@ -661,12 +661,12 @@ namespace DeployLX.Licensing.Limits
 
 					if (p == null)
 					{
-						ActivationProfileCollection o = this.GetCandidateProfiles();
-						if (o.Count > 0 && c.ExtraValues["ActiveProfile"] == null)
+						ActivationProfileCollection candidates = this.GetCandidateProfiles();
+						if (candidates.Count > 0 && c.ExtraValues["ActiveProfile"] == null)
 						{
-							if (o.Count == 1 || !c.IsUnattended)
+							if (candidates.Count == 1 || !c.IsUnattended)
 							{
-								p = o[0];
+								p = candidates[0];
 							}
 							else
 							{
@@ -690,11 +690,11 @@ namespace DeployLX.Licensing.Limits
 							SecureLicenseException slex = sr.Error as SecureLicenseException;
 							if (slex == null || c.LicenseConfig.Զ)
 							{
-								n.SubRecords.AddNew("E_UnexpectedErrorFromServer", this, sr.Error, ErrorSeverity.High, server);
+								record.SubRecords.AddNew("E_UnexpectedErrorFromServer", this, sr.Error, ErrorSeverity.High, server);
 							}
 							else
 							{
-								n.SubRecords.AddNew(slex.ErrorId, this, null, ErrorSeverity.High, server);
+								record.SubRecords.AddNew(slex.ErrorId, this, null, ErrorSeverity.High, server);
 							}
 
 							continue;
@@ -742,10 +742,10 @@ namespace DeployLX.Licensing.Limits
 									c.ExtraValues["Activating"] = "true";
 									if (!MatchActiveProfile(c))
 									{
-										n.SubRecords.AddNew("E_MachineMismatch", this, null, ErrorSeverity.Normal);
+										record.SubRecords.AddNew("E_MachineMismatch", this, null, ErrorSeverity.Normal);
 										if (reportErrors)
 										{
-											c.Invalidate(n);
+											c.Invalidate(record);
 										}
 										return ValidationResult.Invalid;
 									}
@@ -765,14 +765,14 @@ namespace DeployLX.Licensing.Limits
 			}
 			catch (System.Threading.ThreadAbortException te)
 			{
-				n.SubRecords.AddNew("E_AbortedByUser", this, te, ErrorSeverity.Low);
+				record.SubRecords.AddNew("E_AbortedByUser", this, te, ErrorSeverity.Low);
 			}
 
 			// With reportErrors set, the failure record is pushed into the context; otherwise the caller only
 			// gets Invalid.
 			if (reportErrors)
 			{
-				c.Invalidate(n);
+				c.Invalidate(record);
 			}
 
 			return ValidationResult.Invalid;
@@ -820,8 +820,8 @@ namespace DeployLX.Licensing.Limits
 				return false;
 			}
 
-			PeekResult w = this.Peek(c);
-			if (w == PeekResult.Unknown || w == PeekResult.Invalid)
+			PeekResult peek = this.Peek(c);
+			if (peek == PeekResult.Unknown || peek == PeekResult.Invalid)
 			{
 				return false;
 			}
@@ -855,11 +855,11 @@ namespace DeployLX.Licensing.Limits
 
 			try
 			{
-				DeactivationPhase q = (DeactivationPhase)args[0];
+				DeactivationPhase phase = (DeactivationPhase)args[0];
 
 				// In the Commit phase local activation state is cleared before the servers are
 				// told, so the machine is no longer activated even if every server fails.
-				if (q == DeactivationPhase.Commit)
+				if (phase == DeactivationPhase.Commit)
 				{
 					this.ClearActivationState();
 				}
@@ -867,12 +867,12 @@ namespace DeployLX.Licensing.Limits
 				// A server failure stops deactivation only in phase none and only when
 				// CanDeactivateWithoutServer is off. With no servers defined, deactivation
 				// continues locally.
-				if (_servers.Count > 0 && this.DeactivateOnServers(c, reportErrors, q) != ValidationResult.Valid && q == DeactivationPhase.none && !this._canDeactivateWithoutServer)
+				if (_servers.Count > 0 && this.DeactivateOnServers(c, reportErrors, phase) != ValidationResult.Valid && phase == DeactivationPhase.none && !this._canDeactivateWithoutServer)
 				{
 					return ValidationResult.Invalid;
 				}
 
-				if (q == DeactivationPhase.Commit)
+				if (phase == DeactivationPhase.Commit)
 				{
 					License.StartWatcher();
 				}
@@ -902,17 +902,17 @@ namespace DeployLX.Licensing.Limits
 
 		private ValidationResult DeactivateOnServersCore(SecureLicenseContext c, bool reportErrors, object[] args)
 		{
-			ValidationRecord n = new ValidationRecord("E_CouldNotDeactivateAtServer",
+			ValidationRecord record = new ValidationRecord("E_CouldNotDeactivateAtServer",
 				this, null, ErrorSeverity.Normal);
 			try
 			{
 				if (!this._canDeactivate)
 				{
-					n.SubRecords.AddNew("E_CannotDeactivate", this, null, ErrorSeverity.Low);
+					record.SubRecords.AddNew("E_CannotDeactivate", this, null, ErrorSeverity.Low);
 				}
 				else if (this._servers.Count == 0)
 				{
-					n.SubRecords.AddNew("E_NoServersDefined", this, null, ErrorSeverity.Low);
+					record.SubRecords.AddNew("E_NoServersDefined", this, null, ErrorSeverity.Low);
 				}
 				else
 				{
@@ -936,11 +936,11 @@ namespace DeployLX.Licensing.Limits
 							SecureLicenseException slex = sr.Error as SecureLicenseException;
 							if (slex == null || c.LicenseConfig.Զ)
 							{
-								n.SubRecords.AddNew("E_UnexpectedErrorFromServer", this, sr.Error, ErrorSeverity.High, server);
+								record.SubRecords.AddNew("E_UnexpectedErrorFromServer", this, sr.Error, ErrorSeverity.High, server);
 							}
 							else
 							{
-								n.SubRecords.AddNew(slex.ErrorId, this, sr.Error, ErrorSeverity.High, server);
+								record.SubRecords.AddNew(slex.ErrorId, this, sr.Error, ErrorSeverity.High, server);
 							}
 						}
 					}
@@ -948,13 +948,13 @@ namespace DeployLX.Licensing.Limits
 			}
 			catch (System.Threading.ThreadAbortException te)
 			{
-				n.SubRecords.AddNew("E_AbortedByUser", this, te, ErrorSeverity.Low);
+				record.SubRecords.AddNew("E_AbortedByUser", this, te, ErrorSeverity.Low);
 			}
 
 			// Errors are reported only when reportErrors is set; Invalid is returned either way.
 			if (reportErrors)
 			{
-				LicenseSettings2.ReportError(n.Message, c, true);
+				LicenseSettings2.ReportError(record.Message, c, true);
 			}
 
 			return ValidationResult.Invalid;
@@ -976,22 +976,22 @@ namespace DeployLX.Licensing.Limits
 				return null;
 			}
 
-			ArrayList x = new ArrayList();
+			ArrayList keys = new ArrayList();
 
 			foreach (ActivationProfile p in this._profiles)
 			{
 				if (p._systemCode != null)
 				{
-					x.Add("SC." + p._systemCode);
+					keys.Add("SC." + p._systemCode);
 				}
 				
 				if (p._activationCode != null)
 				{
-					x.Add("UC." + p._activationCode);
+					keys.Add("UC." + p._activationCode);
 				}
 			}
 	
-			return x.ToArray(typeof(string)) as string[];
+			return keys.ToArray(typeof(string)) as string[];
 		}
 
 		/// <summary>
@@ -1346,14 +1346,14 @@ namespace DeployLX.Licensing.Limits
 
 				foreach (Limit child in ((Limit)limit).Limits.GetAllExtendable())
 				{
-					IExtendableLimit e = (IExtendableLimit)child;
+					IExtendableLimit extendable = (IExtendableLimit)child;
 					if (limits.Length > 0)
 					{
 						limits.Append(' ');
 						limits.Append(divider);
 						limits.Append(' ');
 					}
-					limits.Append(e.ComputeCode(context));
+					limits.Append(extendable.ComputeCode(context));
 				}
 			}
 
@@ -1367,24 +1367,24 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		public ActivationProfileCollection GetCandidateProfiles()
 		{
-			ActivationProfileCollection s = new ActivationProfileCollection();
+			ActivationProfileCollection candidates = new ActivationProfileCollection();
 
-			ActivationProfile np = null;
+			ActivationProfile bestProfile = null;
 			int bestAge = int.MaxValue;
 
 			foreach (ActivationProfile p in this.Profiles)
 			{
 				if (p._kind == ActivationProfileKind.Any || p._kind == SystemProfile.ProfileKind)
 				{
-					s.Add(p);
+					candidates.Add(p);
 
 					// The first candidate is the default pick. If its _locked is set, bestAge stays at
 					// int.MaxValue, so any later candidate with _locked false replaces it. For
 					// example, ages 5 and 2 put the second profile first.
-					if (np == null)
+					if (bestProfile == null)
 					{
-						np = p;
-						if (!np._locked)
+						bestProfile = p;
+						if (!bestProfile._locked)
 						{
 							bestAge = SystemProfile.Compare(p._machineProfile, p.GetMachineProfile(), false);
 						}
@@ -1395,21 +1395,21 @@ namespace DeployLX.Licensing.Limits
 						if (newAge < bestAge)
 						{
 							bestAge = newAge;
-							np = p;
+							bestProfile = p;
 						}
 					}
 				}
 			}
 
-			if (np != null)
+			if (bestProfile != null)
 			{
-				// The chosen profile is removed and reinserted at index 0 so callers taking o[0]
+				// The chosen profile is removed and reinserted at index 0 so callers taking candidates[0]
 				// get it.
-				s.Remove(np);
-				s.Insert(0, np);
+				candidates.Remove(bestProfile);
+				candidates.Insert(0, bestProfile);
 			}
 
-			return s;
+			return candidates;
 		}
 	}
 }
