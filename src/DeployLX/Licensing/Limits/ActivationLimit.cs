@@ -485,11 +485,11 @@ namespace DeployLX.Licensing.Limits
 			return base.Peek(context);
 		}
 
-		protected bool MatchActiveProfile(SecureLicenseContext c)
+		protected bool MatchActiveProfile(SecureLicenseContext context)
 		{
 			foreach (ActivationProfile x in _profiles)
 			{
-				if (x.IsActivatedOnThisMachine(c))
+				if (x.IsActivatedOnThisMachine(context))
 				{
 					this._validMachine = true;
 					this._activeProfile = x;
@@ -502,7 +502,7 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// Attempts to activate the limit with a configured activation code, the license servers or extendable child limits.
 		/// </summary>
-		public ValidationResult TryActivate(SecureLicenseContext c)
+		public ValidationResult TryActivate(SecureLicenseContext context)
 		{
 			// The "Activating" flag set below stays in ExtraValues only for this call; the finally
 			// block clears it on every return path.
@@ -513,50 +513,50 @@ namespace DeployLX.Licensing.Limits
 				{
 					if (x._machineProfile != null || x._machineCode != null)
 					{
-						x.CheckActivationExpiry(c, true);
+						x.CheckActivationExpiry(context, true);
 					}
 				}
 
-				c.ExtraValues["Activating"] = "true";
+				context.ExtraValues["Activating"] = "true";
 
 				// Only plain web requests try to activate; service and web-service requests, and
 				// anything not a web request, fall through to Invalid.
-				if (!c.IsServiceRequest && !c.IsWebService && c.IsWebRequest)
+				if (!context.IsServiceRequest && !context.IsWebService && context.IsWebRequest)
 				{ 
-					c.ExtraValues["skipForm"] = true;
-					c.ExtraValues[this.LimitId + ".AttachedToWeb"] = this;
+					context.ExtraValues["skipForm"] = true;
+					context.ExtraValues[this.LimitId + ".AttachedToWeb"] = this;
 
 					// Do we have a serial Code?
-					if (!String.IsNullOrEmpty(c.LicenseConfig.ServerUrl))
+					if (!String.IsNullOrEmpty(context.LicenseConfig.ServerUrl))
 					{
 						 // Profiles[0] always exists because the constructor and ReadFromXml each
 						 // leave at least one profile in the collection.
-						 if (!this.CheckActivationCode(c, c.LicenseConfig.ServerUrl, this.Profiles[0]))
+						 if (!this.CheckActivationCode(context, context.LicenseConfig.ServerUrl, this.Profiles[0]))
 						 {
 							 return ValidationResult.Invalid;
 						 }
 						else
 						{
-							if (this.MatchActiveProfile(c))
+							if (this.MatchActiveProfile(context))
 							{
-								c.ExtraValues["SuccessActivation"] = true;
+								context.ExtraValues["SuccessActivation"] = true;
 
 								this.FormShown = true;
 								return ValidationResult.Valid;
 							}  
 
-							if (this.CanActivateWithExtensions(c))
+							if (this.CanActivateWithExtensions(context))
 							{
 								return ValidationResult.Valid;
 							}						 
 						}
 
 					}
-					else if (c.LicenseConfig.UseProxy)
+					else if (context.LicenseConfig.UseProxy)
 					{
-						return this.ActivateOnServers(c, true, this.Profiles[0]);
+						return this.ActivateOnServers(context, true, this.Profiles[0]);
 					}
-					else if (this.CanActivateWithExtensions(c))
+					else if (this.CanActivateWithExtensions(context))
 					{
 						return ValidationResult.Valid;
 					}
@@ -566,13 +566,13 @@ namespace DeployLX.Licensing.Limits
 			}
 			finally
 			{
-				c.ExtraValues["Activating"] = null;
+				context.ExtraValues["Activating"] = null;
 			}
 		}
 
-		protected virtual ValidationResult ActivateFromRequest(SecureLicenseContext c)
+		protected virtual ValidationResult ActivateFromRequest(SecureLicenseContext context)
 		{
-			HttpContext httpContext = c.GetHttpContext();
+			HttpContext httpContext = context.GetHttpContext();
 			// The value is "<LimitId>" for server activation, or "<LimitId>,<code>,<profile _profileId>"
 			// for a code, e.g. "X,ABCD,2". Two parts are rejected.
 			string value = httpContext.Request.QueryString["__activate"];
@@ -581,7 +581,7 @@ namespace DeployLX.Licensing.Limits
 				string[] parts = value.Split(',');
 				if (parts.Length == 1)
 				{
-					return this.ActivateOnServers(c, true, null);
+					return this.ActivateOnServers(context, true, null);
 				}
 				else if (parts.Length < 3)
 				{
@@ -608,7 +608,7 @@ namespace DeployLX.Licensing.Limits
 				}
 				catch (Exception e)
 				{
-					return c.RaiseMessage(ValidationRecord.GetExceptionText(e), this);
+					return context.RaiseMessage(ValidationRecord.GetExceptionText(e), this);
 				}
 
 				if (p == null)
@@ -616,11 +616,11 @@ namespace DeployLX.Licensing.Limits
 					return ValidationResult.Invalid;
 				}
 
-				if (this.CheckActivationCode(c, serial, p))
+				if (this.CheckActivationCode(context, serial, p))
 				{
 					return ValidationResult.Valid;
 				}
-				return c.RaiseMessage("E_ActivationCodeInvalid", this);
+				return context.RaiseMessage("E_ActivationCodeInvalid", this);
 			}
 			return ValidationResult.Invalid;
 		}
@@ -628,16 +628,16 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// Contacts the list of license servers in order to activate the limit.
 		/// </summary>
-		public ValidationResult ActivateOnServers(SecureLicenseContext c, bool reportErrors, ActivationProfile profile)
+		public ValidationResult ActivateOnServers(SecureLicenseContext context, bool reportErrors, ActivationProfile profile)
 		{
-			return this.ActivateOnServersCore(c, reportErrors, new object[] { profile });
+			return this.ActivateOnServersCore(context, reportErrors, new object[] { profile });
 		}
 
 		/// <summary>
 		/// The arguments are packed in object[] so this method fits the ValidationStep delegate
 		/// used by BeginActivate; args[0] is the profile or null.
 		/// </summary>
-		private ValidationResult ActivateOnServersCore(SecureLicenseContext c, bool reportErrors, object[] args)
+		private ValidationResult ActivateOnServersCore(SecureLicenseContext context, bool reportErrors, object[] args)
 		{
 			ValidationRecord record = new ValidationRecord("E_CouldNotActivateAtServer",
 				this, null, ErrorSeverity.Normal);
@@ -656,15 +656,15 @@ namespace DeployLX.Licensing.Limits
 					ActivationProfile p = args[0] as ActivationProfile;
 					if (p == null)
 					{
-						p = c.ExtraValues["ActiveProfile"] as ActivationProfile;
+						p = context.ExtraValues["ActiveProfile"] as ActivationProfile;
 					}
 
 					if (p == null)
 					{
 						ActivationProfileCollection candidates = this.GetCandidateProfiles();
-						if (candidates.Count > 0 && c.ExtraValues["ActiveProfile"] == null)
+						if (candidates.Count > 0 && context.ExtraValues["ActiveProfile"] == null)
 						{
-							if (candidates.Count == 1 || !c.IsUnattended)
+							if (candidates.Count == 1 || !context.IsUnattended)
 							{
 								p = candidates[0];
 							}
@@ -682,13 +682,13 @@ namespace DeployLX.Licensing.Limits
 					// next one is tried; the first server that answers ends the loop.
 					foreach (string server in this._servers)
 					{
-						ServerResult sr = c.SendServerRequest("ACTIVATE", server,
+						ServerResult sr = context.SendServerRequest("ACTIVATE", server,
 							this, null, values, false);
 
 						if (!sr.Success)
 						{
 							SecureLicenseException slex = sr.Error as SecureLicenseException;
-							if (slex == null || c.LicenseConfig.Զ)
+							if (slex == null || context.LicenseConfig.Զ)
 							{
 								record.SubRecords.AddNew("E_UnexpectedErrorFromServer", this, sr.Error, ErrorSeverity.High, server);
 							}
@@ -739,13 +739,13 @@ namespace DeployLX.Licensing.Limits
 										this.License.Signature = sr.CopyLicense.Signature;
 									}
 									
-									c.ExtraValues["Activating"] = "true";
-									if (!MatchActiveProfile(c))
+									context.ExtraValues["Activating"] = "true";
+									if (!MatchActiveProfile(context))
 									{
 										record.SubRecords.AddNew("E_MachineMismatch", this, null, ErrorSeverity.Normal);
 										if (reportErrors)
 										{
-											c.Invalidate(record);
+											context.Invalidate(record);
 										}
 										return ValidationResult.Invalid;
 									}
@@ -758,7 +758,7 @@ namespace DeployLX.Licensing.Limits
 
 							// When the returned copy has no matching limit or profile, the whole
 							// server license is applied instead.
-							return c.ApplyServerLicense(sr.CopyLicense.FileSource, sr.CopyLicense.LicenseId);
+							return context.ApplyServerLicense(sr.CopyLicense.FileSource, sr.CopyLicense.LicenseId);
 						}
 					}
 				}
@@ -772,28 +772,28 @@ namespace DeployLX.Licensing.Limits
 			// gets Invalid.
 			if (reportErrors)
 			{
-				c.Invalidate(record);
+				context.Invalidate(record);
 			}
 
 			return ValidationResult.Invalid;
 		}
 
-		public IActivationTracker BeginActivate(SecureLicenseContext c, bool reportErrors, ActivationProfile profile, EventHandler callback)
+		public IActivationTracker BeginActivate(SecureLicenseContext context, bool reportErrors, ActivationProfile profile, EventHandler callback)
 		{
-			return new IActivationTracker(new ValidationStep(this.ActivateOnServersCore), c, reportErrors, new object[] { profile }, callback);
+			return new IActivationTracker(new ValidationStep(this.ActivateOnServersCore), context, reportErrors, new object[] { profile }, callback);
 		}
 
-		public bool CheckActivationCode(SecureLicenseContext c, string code, ActivationProfile profile)
+		public bool CheckActivationCode(SecureLicenseContext context, string code, ActivationProfile profile)
 		{
 			// The given profile is tried first. A code that fits another profile counts only if
 			// MatchActiveProfile then succeeds, which also sets ActiveProfile.
-			if (!profile.Activate(c, code))
+			if (!profile.Activate(context, code))
 			{
 				foreach (ActivationProfile x in _profiles)
 				{
-					if (x != profile && x.Activate(c, code))
+					if (x != profile && x.Activate(context, code))
 					{
-						return this.MatchActiveProfile(c);
+						return this.MatchActiveProfile(context);
 					}
 				}
 
@@ -807,7 +807,7 @@ namespace DeployLX.Licensing.Limits
 		/// Activation through extensions needs at least one child limit that implements
 		/// IExtendableLimit and a Peek result other than Unknown or Invalid.
 		/// </summary>
-		public bool CanActivateWithExtensions(SecureLicenseContext c)
+		public bool CanActivateWithExtensions(SecureLicenseContext context)
 		{
 			if (!this.HasLimits)
 			{
@@ -820,7 +820,7 @@ namespace DeployLX.Licensing.Limits
 				return false;
 			}
 
-			PeekResult peek = this.Peek(c);
+			PeekResult peek = this.Peek(context);
 			if (peek == PeekResult.Unknown || peek == PeekResult.Invalid)
 			{
 				return false;
@@ -833,22 +833,22 @@ namespace DeployLX.Licensing.Limits
 		/// Deactivates the limit, notifying the license servers when any are defined.
 		/// </summary>
 		[EditorBrowsable(EditorBrowsableState.Advanced)]
-		public ValidationResult Deactivate(SecureLicenseContext c, bool reportErrors, DeactivationPhase phase)
+		public ValidationResult Deactivate(SecureLicenseContext context, bool reportErrors, DeactivationPhase phase)
 		{
-			return this.DeactivateCore(c, reportErrors, new object[] { phase });
+			return this.DeactivateCore(context, reportErrors, new object[] { phase });
 		}
 
 		/// <summary>
 		/// args[0] holds the DeactivationPhase; the object[] form lets this method serve as a
 		/// ValidationStep for BeginDeactivate.
 		/// </summary>
-		private ValidationResult DeactivateCore(SecureLicenseContext c, bool reportErrors, object[] args)
+		private ValidationResult DeactivateCore(SecureLicenseContext context, bool reportErrors, object[] args)
 		{
 			if (!this._canDeactivate)
 			{
 				if (reportErrors)
 				{
-					c.RaiseError("E_CannotDeactivate", this, null, ErrorSeverity.High);
+					context.RaiseError("E_CannotDeactivate", this, null, ErrorSeverity.High);
 				}
 				return ValidationResult.Invalid;
 			}
@@ -867,7 +867,7 @@ namespace DeployLX.Licensing.Limits
 				// A server failure stops deactivation only in phase none and only when
 				// CanDeactivateWithoutServer is off. With no servers defined, deactivation
 				// continues locally.
-				if (_servers.Count > 0 && this.DeactivateOnServers(c, reportErrors, phase) != ValidationResult.Valid && phase == DeactivationPhase.none && !this._canDeactivateWithoutServer)
+				if (_servers.Count > 0 && this.DeactivateOnServers(context, reportErrors, phase) != ValidationResult.Valid && phase == DeactivationPhase.none && !this._canDeactivateWithoutServer)
 				{
 					return ValidationResult.Invalid;
 				}
@@ -886,21 +886,21 @@ namespace DeployLX.Licensing.Limits
 		}
 
 		[EditorBrowsable(EditorBrowsableState.Advanced)]
-		public IActivationTracker BeginDeactivate(SecureLicenseContext c, bool reportErrors, DeactivationPhase phase, EventHandler callback)
+		public IActivationTracker BeginDeactivate(SecureLicenseContext context, bool reportErrors, DeactivationPhase phase, EventHandler callback)
 		{
-			return new IActivationTracker(new ValidationStep(DeactivateCore), c, reportErrors, new object[] { phase }, callback);
+			return new IActivationTracker(new ValidationStep(DeactivateCore), context, reportErrors, new object[] { phase }, callback);
 		}
 
 		/// <summary>
 		/// Contacts the list of license servers in order to deactivate the limit.
 		/// </summary>
 		[EditorBrowsable(EditorBrowsableState.Advanced)]
-		public ValidationResult DeactivateOnServers(SecureLicenseContext c, bool reportErrors, DeactivationPhase phase)
+		public ValidationResult DeactivateOnServers(SecureLicenseContext context, bool reportErrors, DeactivationPhase phase)
 		{
-			return this.DeactivateOnServersCore(c, reportErrors, new object[] { phase });
+			return this.DeactivateOnServersCore(context, reportErrors, new object[] { phase });
 		}
 
-		private ValidationResult DeactivateOnServersCore(SecureLicenseContext c, bool reportErrors, object[] args)
+		private ValidationResult DeactivateOnServersCore(SecureLicenseContext context, bool reportErrors, object[] args)
 		{
 			ValidationRecord record = new ValidationRecord("E_CouldNotDeactivateAtServer",
 				this, null, ErrorSeverity.Normal);
@@ -917,12 +917,12 @@ namespace DeployLX.Licensing.Limits
 				else
 				{
 					LicenseValuesDictionary values = new LicenseValuesDictionary();
-					values["ConfirmationCode"] = c.BuildActivationCode(this);
+					values["ConfirmationCode"] = context.BuildActivationCode(this);
 					values["DeactivationPhase"] = ((DeactivationPhase)args[0]).ToString();
 
 					foreach (string server in this._servers)
 					{
-						ServerResult sr = c.SendServerRequest("DEACTIVATE", server,
+						ServerResult sr = context.SendServerRequest("DEACTIVATE", server,
 							this, null, values, false);
 
 						// The first server that accepts the request ends deactivation at the
@@ -934,7 +934,7 @@ namespace DeployLX.Licensing.Limits
 						else
 						{
 							SecureLicenseException slex = sr.Error as SecureLicenseException;
-							if (slex == null || c.LicenseConfig.Զ)
+							if (slex == null || context.LicenseConfig.Զ)
 							{
 								record.SubRecords.AddNew("E_UnexpectedErrorFromServer", this, sr.Error, ErrorSeverity.High, server);
 							}
@@ -954,16 +954,16 @@ namespace DeployLX.Licensing.Limits
 			// Errors are reported only when reportErrors is set; Invalid is returned either way.
 			if (reportErrors)
 			{
-				LicenseSettings2.ReportError(record.Message, c, true);
+				LicenseSettings2.ReportError(record.Message, context, true);
 			}
 
 			return ValidationResult.Invalid;
 		}
 
 		[EditorBrowsable(EditorBrowsableState.Advanced)]
-		public IActivationTracker BeginDeactivateAtServers(SecureLicenseContext c, bool reportErrors, DeactivationPhase phase, EventHandler callback)
+		public IActivationTracker BeginDeactivateAtServers(SecureLicenseContext context, bool reportErrors, DeactivationPhase phase, EventHandler callback)
 		{
-			return new IActivationTracker(new ValidationStep(DeactivateOnServersCore), c, reportErrors, new object[] { phase }, callback);
+			return new IActivationTracker(new ValidationStep(DeactivateOnServersCore), context, reportErrors, new object[] { phase }, callback);
 		}
 
 		/// <summary>
@@ -1007,7 +1007,7 @@ namespace DeployLX.Licensing.Limits
 			}
 		}
 
-		internal void OnProfileActivated(SecureLicenseContext c, ActivationProfile p)
+		internal void OnProfileActivated(SecureLicenseContext context, ActivationProfile p)
 		{
 			if (ArgumentGuard.IsFullyTrusted())
 			{
