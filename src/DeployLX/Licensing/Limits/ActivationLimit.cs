@@ -1344,7 +1344,7 @@ namespace DeployLX.Licensing.Limits
 				string divider = (limit.License.Limits.FindFirstOfType(typeof(OrLimit), true) == null
 					  ? LicenseLog.GetMessage("M_Or") : LicenseLog.GetMessage("M_And"));
 
-				foreach (Limit child in ((Limit)limit).Limits.GetAllExtendable())
+				foreach (Limit child in limit.Limits.GetAllExtendable())
 				{
 					IExtendableLimit extendable = (IExtendableLimit)child;
 					if (limits.Length > 0)
