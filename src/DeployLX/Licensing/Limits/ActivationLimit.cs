@@ -41,9 +41,9 @@ namespace DeployLX.Licensing.Limits
 			this._servers.Changed += new LicenseStatusHandler(this.OnServersChanged);
 		}
 
-		private void OnServersChanged(object c, CollectionChangeArgs e)
+		private void OnServersChanged(object sender, CollectionChangeArgs e)
 		{
-			RaiseChildChanged(c, "Servers", e);
+			RaiseChildChanged(sender, "Servers", e);
 		}
 
 		/// <summary>
@@ -51,7 +51,7 @@ namespace DeployLX.Licensing.Limits
 		/// For example, ids 2 and 5 give 6. Ids must stay unique because server results are matched
 		/// back to local profiles by _referenceId.
 		/// </summary>
-		private void OnProfilesChanged(object c, CollectionChangeArgs e)
+		private void OnProfilesChanged(object sender, CollectionChangeArgs e)
 		{
 			if (e.Action == CollectionChangeAction.Add)
 			{
@@ -72,7 +72,7 @@ namespace DeployLX.Licensing.Limits
 				profile._limit = this;
 			}
 
-			RaiseChildChanged(c, "Profiles", e);
+			RaiseChildChanged(sender, "Profiles", e);
 			if (this.License != null)
 			{
 				this.License.SubscribeChildChanges(e);
@@ -597,11 +597,11 @@ namespace DeployLX.Licensing.Limits
 					// A non-numeric profile id is caught here and reported as a message instead of
 					// throwing.
 					int profileId = Int32.Parse(id);
-					foreach (ActivationProfile i in this._profiles)
+					foreach (ActivationProfile candidate in this._profiles)
 					{
-						if (i._profileId == profileId)
+						if (candidate._profileId == profileId)
 						{
-							p = i;
+							p = candidate;
 							break;
 						}
 					}
@@ -714,11 +714,11 @@ namespace DeployLX.Licensing.Limits
 							if (secureCopy != null)
 							{
 								ActivationProfile newestProfile = null;
-								foreach (ActivationProfile i in secureCopy.Profiles)
+								foreach (ActivationProfile serverProfile in secureCopy.Profiles)
 								{
-									if (newestProfile == null || newestProfile._lastActivated < i._lastActivated)
+									if (newestProfile == null || newestProfile._lastActivated < serverProfile._lastActivated)
 									{
-										newestProfile = i;
+										newestProfile = serverProfile;
 									}
 								}
 

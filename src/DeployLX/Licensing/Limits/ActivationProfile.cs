@@ -76,10 +76,10 @@ namespace DeployLX.Licensing.Limits {
 		/// set, an activation whose code has expired is cleared. Codes of another machine are left,
 		/// so the limit can still tell a different machine from one never activated.
 		/// </summary>
-		internal void CheckActivationExpiry(SecureLicenseContext c, bool clearExpired) {
+		internal void CheckActivationExpiry(SecureLicenseContext context, bool clearExpired) {
 			if (_activationCode == null || _machineCode == null || _limit == null) return;
 			DateTime expires;
-			if (c.TryParseActivationCode(_activationCode, _limit, this, null, out expires) && expires != DateTime.MinValue && expires <= c.TestDate) {
+			if (context.TryParseActivationCode(_activationCode, _limit, this, null, out expires) && expires != DateTime.MinValue && expires <= context.TestDate) {
 				if (clearExpired) this.ClearActivation();
 			}
 		}
@@ -88,14 +88,14 @@ namespace DeployLX.Licensing.Limits {
 		/// Returns whether the profile is activated for this machine: it was activated for this
 		/// machine's profile and code, and its activation code is valid and has not expired.
 		/// </summary>
-		internal bool IsActivatedOnThisMachine(SecureLicenseContext c) {
+		internal bool IsActivatedOnThisMachine(SecureLicenseContext context) {
 			if (_machineProfile == null || _machineCode == null || _activationCode == null || _limit == null) return false;
 			SystemProfile machine = GetMachine();
 			if (SystemProfile.Compare(_machineProfile, machine.ToProfileString(false, _entries), false) != 0) return false;
 			if (_machineCode != machine.SystemIdentifier) return false;
 			DateTime expires;
-			if (!c.TryParseActivationCode(_activationCode, _limit, this, null, out expires)) return false;
-			return expires == DateTime.MinValue || expires > c.TestDate;
+			if (!context.TryParseActivationCode(_activationCode, _limit, this, null, out expires)) return false;
+			return expires == DateTime.MinValue || expires > context.TestDate;
 		}
 
 		/// <summary>
@@ -184,18 +184,18 @@ namespace DeployLX.Licensing.Limits {
 		/// Activates the profile with an activation code issued for this machine's code. Returns
 		/// false, changing nothing, when the code is not valid for it or has expired.
 		/// </summary>
-		internal bool Activate(SecureLicenseContext c, string code) {
+		internal bool Activate(SecureLicenseContext context, string code) {
 			if (code == null || _limit == null) return false;
 			SystemProfile machine = GetMachine();
 			string machineCode = machine.SystemIdentifier;
 			DateTime expires;
-			if (!c.TryParseActivationCode(code, _limit, this, machineCode, out expires)) return false;
-			if (expires != DateTime.MinValue && expires <= c.TestDate) return false;
+			if (!context.TryParseActivationCode(code, _limit, this, machineCode, out expires)) return false;
+			if (expires != DateTime.MinValue && expires <= context.TestDate) return false;
 			_machineProfile = machine.ToProfileString(false, _entries);
 			_machineCode = machineCode;
 			_activationCode = code;
-			_lastActivated = c.TestDate;
-			_limit.OnProfileActivated(c, this);
+			_lastActivated = context.TestDate;
+			_limit.OnProfileActivated(context, this);
 			return true;
 		}
 
