@@ -216,9 +216,9 @@ namespace DeployLX.Licensing.Limits
 		{
 			get
 			{
-				foreach (ActivationProfile x in _profiles)
+				foreach (ActivationProfile profile in _profiles)
 				{
-					if (x._machineProfile != null || x._machineCode != null)
+					if (profile._machineProfile != null || profile._machineCode != null)
 					{
 						return true;
 					}
@@ -487,12 +487,12 @@ namespace DeployLX.Licensing.Limits
 
 		protected bool MatchActiveProfile(SecureLicenseContext context)
 		{
-			foreach (ActivationProfile x in _profiles)
+			foreach (ActivationProfile profile in _profiles)
 			{
-				if (x.IsActivatedOnThisMachine(context))
+				if (profile.IsActivatedOnThisMachine(context))
 				{
 					this._validMachine = true;
-					this._activeProfile = x;
+					this._activeProfile = profile;
 					return true;
 				}
 			}
@@ -509,11 +509,11 @@ namespace DeployLX.Licensing.Limits
 			try 
 			{
 				// Validate all profiles that have codes
-				foreach (ActivationProfile x in this._profiles)
+				foreach (ActivationProfile profile in this._profiles)
 				{
-					if (x._machineProfile != null || x._machineCode != null)
+					if (profile._machineProfile != null || profile._machineCode != null)
 					{
-						x.CheckActivationExpiry(context, true);
+						profile.CheckActivationExpiry(context, true);
 					}
 				}
 
@@ -789,9 +789,9 @@ namespace DeployLX.Licensing.Limits
 			// MatchActiveProfile then succeeds, which also sets ActiveProfile.
 			if (!profile.Activate(context, code))
 			{
-				foreach (ActivationProfile x in _profiles)
+				foreach (ActivationProfile other in _profiles)
 				{
-					if (x != profile && x.Activate(context, code))
+					if (other != profile && other.Activate(context, code))
 					{
 						return this.MatchActiveProfile(context);
 					}
@@ -1001,9 +1001,9 @@ namespace DeployLX.Licensing.Limits
 		{
 			_validMachine = false;
 
-			foreach (ActivationProfile y in this._profiles)
+			foreach (ActivationProfile profile in this._profiles)
 			{
-				y.ClearActivation();
+				profile.ClearActivation();
 			}
 		}
 
