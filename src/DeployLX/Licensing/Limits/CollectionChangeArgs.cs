@@ -5,28 +5,28 @@ namespace DeployLX.Licensing.Limits
 {
 	internal class CollectionChangeArgs : EventArgs
 	{
-		private object adq;
-		private CollectionChangeAction adr;
+		private object _element;
+		private CollectionChangeAction _action;
 
 		public CollectionChangeArgs()
 		{
 		}
 
-		public CollectionChangeArgs(CollectionChangeAction c, object e)
+		public CollectionChangeArgs(CollectionChangeAction action, object element)
 		{
-			adq = e;
-			adr = c;
+			_element = element;
+			_action = action;
 		}
 
 		public object Element
 		{
 			get
 			{
-				return adq;
+				return _element;
 			}
 			set
 			{
-				adq = value;
+				_element = value;
 			}
 		}
 
@@ -34,11 +34,11 @@ namespace DeployLX.Licensing.Limits
 		{
 			get
 			{
-				return adr;
+				return _action;
 			}
 			set
 			{
-				adr = value;
+				_action = value;
 			}
 		}
 	}
