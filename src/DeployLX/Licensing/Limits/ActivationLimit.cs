@@ -688,7 +688,7 @@ namespace DeployLX.Licensing.Limits
 						if (!sr.Success)
 						{
 							SecureLicenseException slex = sr.Error as SecureLicenseException;
-							if (slex == null || context.LicenseConfig.Զ)
+							if (slex == null || context.LicenseConfig.ShowFullServerErrors)
 							{
 								record.SubRecords.AddNew("E_UnexpectedErrorFromServer", this, sr.Error, ErrorSeverity.High, server);
 							}
@@ -934,7 +934,7 @@ namespace DeployLX.Licensing.Limits
 						else
 						{
 							SecureLicenseException slex = sr.Error as SecureLicenseException;
-							if (slex == null || context.LicenseConfig.Զ)
+							if (slex == null || context.LicenseConfig.ShowFullServerErrors)
 							{
 								record.SubRecords.AddNew("E_UnexpectedErrorFromServer", this, sr.Error, ErrorSeverity.High, server);
 							}

@@ -823,7 +823,7 @@ namespace DeployLX.Licensing.Limits {
         /// <summary>
         /// Whether server errors are recorded with their full exception.
         /// </summary>
-        internal bool Զ {
+        internal bool ShowFullServerErrors {
             get {
                 return this.showErrors;
             }
