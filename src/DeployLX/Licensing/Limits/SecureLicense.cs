@@ -1484,7 +1484,7 @@ namespace DeployLX.Licensing.Limits {
 					this._resources.SaveToXml(innerWriter, style);
 					// The Data element is produced only when content went to the separate string
 					// writer, which happens in Source style with a key.
-					if ((object)writer != (object)innerWriter) {
+					if (writer != innerWriter) {
 						innerWriter.WriteEndElement();
 						if (this._needsReSigning && key == null) throw new SecureLicenseException("E_CannotSaveEncryptedWithoutKey");
 						string data = xwWriter.ToString();

@@ -792,7 +792,7 @@ namespace DeployLX.Licensing.Limits {
 			if (delayedWorkers == null) {
 				delayedWorkers = new Hashtable();
 			}
-			DelayedLimitWorker worker = delayedWorkers[((Limit)limit).LimitId] as DelayedLimitWorker;
+			DelayedLimitWorker worker = delayedWorkers[limit.LimitId] as DelayedLimitWorker;
 			if (worker == null) {
 				worker = new DelayedLimitWorker();
 				worker.Limit = limit;
@@ -800,7 +800,7 @@ namespace DeployLX.Licensing.Limits {
 				worker.Worker = new Thread(new ThreadStart(worker.Run));
 				worker.Worker.IsBackground = true;
 				worker.Worker.SetApartmentState(ApartmentState.STA);
-				delayedWorkers.Add(((Limit)limit).LimitId, worker);
+				delayedWorkers.Add(limit.LimitId, worker);
 				if (limit.License.pendingChanges == null) {
 					limit.License.pendingChanges = new ArrayList();
 				}
@@ -1862,7 +1862,7 @@ namespace DeployLX.Licensing.Limits {
 				} finally {
 					lock (Owner) {
 						license = Owner.currentLicense;
-						Owner.delayedWorkers.Remove(((Limit)this.Limit).LimitId);
+						Owner.delayedWorkers.Remove(this.Limit.LimitId);
 						if (Owner.delayedWorkers.Count == 0) {
 							if (!Owner.hasValidationFailure && Owner.failureRecord == null) {
 								Limit.License.SaveIfChanged(Owner, false);
