@@ -775,13 +775,13 @@ namespace DeployLX.Licensing.Limits
 			using (StringWriter w = new StringWriter(ourXml))
 			{
 				XmlTextWriter writer = new XmlTextWriter(w);
-				this.WriteXml(writer, 0);
+				this.WriteXml(writer, LicenseXml.None);
 				writer.Close();
 			}
 			using (StringWriter w = new StringWriter(theirXml))
 			{
 				XmlTextWriter writer = new XmlTextWriter(w);
-				limit.WriteXml(writer, 0);
+				limit.WriteXml(writer, LicenseXml.None);
 				writer.Close();
 			}
 
@@ -843,7 +843,7 @@ namespace DeployLX.Licensing.Limits
 			using (StringWriter w = new StringWriter())
 			{
 				System.Xml.XmlTextWriter writer = new System.Xml.XmlTextWriter(w);
-				this.WriteXml(writer, 0);
+				this.WriteXml(writer, LicenseXml.None);
 				info.AddValue("Limit", w.ToString());
 			}
 		}
@@ -861,7 +861,7 @@ namespace DeployLX.Licensing.Limits
 			using (StringWriter w = new StringWriter(builder))
 			{
 				XmlTextWriter writer = new XmlTextWriter(w);
-				this.WriteXml(writer, 0);
+				this.WriteXml(writer, LicenseXml.None);
 				writer.Close();
 			}
 			XmlTextReader reader = new XmlTextReader(builder.ToString(), XmlNodeType.Element, null);
