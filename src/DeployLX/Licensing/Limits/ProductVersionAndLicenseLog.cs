@@ -120,9 +120,7 @@ namespace DeployLX.Licensing.Limits
 		/// Maps known build numbers to a framework name; any other build has no name.
 		/// </summary>
 		static string BuildNameFromBuild(int dwBuild) {
-			int dwBuild2 = dwBuild;
-			
-			switch (dwBuild2) {
+			switch (dwBuild) {
 			case 1000:
 			case 3300:
 				return "1.0";
@@ -317,9 +315,7 @@ namespace DeployLX.Licensing.Limits
 		public System.Version ToSystemVersion() {
 		    // Reparses the original text with the System.Version parser, so a value built from
 		    // "2.0 R 3 beta" fails to convert even though Parse accepted it.
-		    System.Version val = new System.Version(this.m_sFullVersion);
-		    
-		    return val;
+		    return new System.Version(this.m_sFullVersion);
 		}
 
 		
