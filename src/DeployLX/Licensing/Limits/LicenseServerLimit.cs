@@ -422,8 +422,8 @@ namespace DeployLX.Licensing.Limits
         {
             EnsureWritable();
             if (!IsPeriodic || machine == null) return false;
-            DateTime base_ = context == null ? DateTime.UtcNow : context.TestDate;
-            CachePeriodExpires = base_.AddHours(this.CachePeriodLength);
+            DateTime periodStart = context == null ? DateTime.UtcNow : context.TestDate;
+            CachePeriodExpires = periodStart.AddHours(this.CachePeriodLength);
             ValidatedMachine = machine;
             return true;
         }
