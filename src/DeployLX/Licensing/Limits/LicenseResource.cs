@@ -13,7 +13,7 @@ namespace DeployLX.Licensing.Limits
 		#region members
 
 		private bool _isReadOnly = false;
-		private LicenseEventHandler _e;
+		private LicenseEventHandler _changed;
 
 		private string _name;
 		private byte[] _data;
@@ -28,24 +28,24 @@ namespace DeployLX.Licensing.Limits
 		public event LicenseEventHandler Changed
 		{
 			add { LicenseEventHandler prev;
-				LicenseEventHandler newValue = _e;
+				LicenseEventHandler newValue = _changed;
 				do
 				{
 					prev = newValue;
 					LicenseEventHandler next = (LicenseEventHandler)Delegate.Combine(prev, value);
 					// Retries until no other thread replaced the handler list between the read and
 					// the swap, so concurrent subscriptions are never lost.
-					newValue = System.Threading.Interlocked.CompareExchange(ref _e, next, prev);
+					newValue = System.Threading.Interlocked.CompareExchange(ref _changed, next, prev);
 				}
 				while ((object)newValue != (object)prev);
             }
 			remove { LicenseEventHandler prev;
-				LicenseEventHandler newValue = _e;
+				LicenseEventHandler newValue = _changed;
 				do
 				{
 					prev = newValue;
 					LicenseEventHandler next = (LicenseEventHandler)Delegate.Remove(prev, value);
-					newValue = System.Threading.Interlocked.CompareExchange(ref _e, next, prev);
+					newValue = System.Threading.Interlocked.CompareExchange(ref _changed, next, prev);
 				}
 				while ((object)newValue != (object)prev);
             }
@@ -53,8 +53,8 @@ namespace DeployLX.Licensing.Limits
 
 		private void OnChanged(ComponentChangedArgs e)
 		{
-			if (_e != null)
-				_e(this, e);
+			if (_changed != null)
+				_changed(this, e);
 		}
 
 		#region .ctor
