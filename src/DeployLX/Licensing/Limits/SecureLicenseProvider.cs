@@ -691,8 +691,8 @@ namespace DeployLX.Licensing.Limits
 				}
 				stringCollection.Add(secureLicenseCollection._licenseFile.Location);
 				context.AddLicenseFile(secureLicenseCollection.LicenseFile);
-				string f_ = secureLicenseCollection.LicenseFile._fileName;
-				if (f_ != null)
+				string fileName = secureLicenseCollection.LicenseFile._fileName;
+				if (fileName != null)
 				{
 					try
 					{
@@ -700,21 +700,21 @@ namespace DeployLX.Licensing.Limits
 						// A missing path is accepted only for an ".ldat" file, and then only if
 						// the bundled file loads from that same path (compared without case) or
 						// the enterprise check passes.
-						if (!File.Exists(f_))
+						if (!File.Exists(fileName))
 						{
-							if (!f_.EndsWith(".ldat"))
+							if (!fileName.EndsWith(".ldat"))
 							{
 								return null;
 							}
 							licenseFile = LoadLicenseFile(context.LicensedType);
-							if ((licenseFile == null || string.Compare(licenseFile.Location, f_, true) != 0) && !LicenseSettings2.IsEnterpriseLicensed())
+							if ((licenseFile == null || string.Compare(licenseFile.Location, fileName, true) != 0) && !LicenseSettings2.IsEnterpriseLicensed())
 							{
 								return null;
 							}
 						}
 						else
 						{
-							licenseFile = new LicenseFile(f_, false);
+							licenseFile = new LicenseFile(fileName, false);
 						}
 						// When the file on disk has a different identity value or a larger
 						// counter, the newer file's licenses replace the ones in memory, and it is
@@ -723,7 +723,7 @@ namespace DeployLX.Licensing.Limits
 						{
 							context.RaiseError("E_OriginalUpdated", licenseFile, null, ErrorSeverity.High, new object[]
 							{
-								f_
+								fileName
 							});
 							secureLicenseCollection = licenseFile.Licenses;
 							if (stringCollection.Contains(secureLicenseCollection._licenseFile.Location))
