@@ -1409,7 +1409,7 @@ namespace DeployLX.Licensing.Limits {
 		private ServerResult SendServerRequestOnce(string command, string address, Limit limit, SecureLicense license, LicenseValuesDictionary values,bool silent) {
 				Uri u = LicenseChecker.CreateServerUri(address,this);
 
-				_LicenseServer lksrv=new _LicenseServer();
+				_LicenseServer licenseServer=new _LicenseServer();
 				if (values==null) values=new LicenseValuesDictionary();
 				if (values["MachineProfile"]==null) {
 					values["MachineProfile"]=SystemProfile.CurrentMachine.ToProfileString(false,null);
@@ -1428,25 +1428,25 @@ namespace DeployLX.Licensing.Limits {
 				foreach(DictionaryEntry de in LicenseConfig.SharedValues) {
 					values["Server."+de.Key]=de.Value as string;
 				}
-				lksrv.Url=u.ToString();
-				lksrv.Proxy=DeveloperMode.Proxy;
-				lksrv.AllowAutoRedirect=true;
-				lksrv.Timeout=DeveloperMode.RequestTimeout;
-				ServicePoint sp=ServicePointManager.FindServicePoint(lksrv.Url,lksrv.Proxy);
+				licenseServer.Url=u.ToString();
+				licenseServer.Proxy=DeveloperMode.Proxy;
+				licenseServer.AllowAutoRedirect=true;
+				licenseServer.Timeout=DeveloperMode.RequestTimeout;
+				ServicePoint sp=ServicePointManager.FindServicePoint(licenseServer.Url,licenseServer.Proxy);
 				sp.Expect100Continue=false;
 				
-				string en=Guid.NewGuid().ToString("N");
+				string nonce=Guid.NewGuid().ToString("N");
 				if (LicenseConfig.DeveloperMode) {
-					byte[] kr=Hashing.ComputeSha1(Encoding.UTF8.GetBytes(en));
+					byte[] kr=Hashing.ComputeSha1(Encoding.UTF8.GetBytes(nonce));
 					values["DeveloperMode"]=Convert.ToBase64String(kr);
-					if (lksrv.Timeout==120000) lksrv.Timeout=600000;
+					if (licenseServer.Timeout==120000) licenseServer.Timeout=600000;
 				}
 
-				bool ls=true;
+				bool success=true;
 				bool isChanged=false;
-				Exception x1=null;
-				LicenseFile lthis=null;
-				SecureLicense mthis=null;
+				Exception error=null;
+				LicenseFile responseFile=null;
+				SecureLicense responseLicense=null;
 				try {
 					SecureLicense b=license==null ? limit==null ? this.currentLicense : limit.License : license;
 					if (license!=null && limit!=null && license.Limits.GetLimitById(limit.LimitId)!=limit) {
@@ -1464,113 +1464,113 @@ namespace DeployLX.Licensing.Limits {
 						} else {
 							// get the license file for the secure license
 							// to pass to the web service
-							using(MemoryStream ShttpCookies=new MemoryStream()) {
-								b.FileSource.SaveToStream(ShttpCookies);
-								b1=ShttpCookies.ToArray();
+							using(MemoryStream stream=new MemoryStream()) {
+								b.FileSource.SaveToStream(stream);
+								b1=stream.ToArray();
 							}
 						}
 					}
 					DelayedLimit dl = limit as DelayedLimit;
 					if (dl==null || !dl.IsDelayed || licenseConfig.ServerCheck) {
-						b1=lksrv.Dispatch(command,b1,b == null ? null : b.LicenseId,limit == null ? null : limit.LimitId,b == null ? null : b.KeyName,Thread.CurrentThread.CurrentUICulture.ToString(),values.ToXmlString(),en);
+						b1=licenseServer.Dispatch(command,b1,b == null ? null : b.LicenseId,limit == null ? null : limit.LimitId,b == null ? null : b.KeyName,Thread.CurrentThread.CurrentUICulture.ToString(),values.ToXmlString(),nonce);
 					} else {
-						IAsyncResult ar=lksrv.BeginDispatch(command,b1,b == null ? null : b.LicenseId,limit == null ? null : limit.LimitId,b == null ? null : b.KeyName,Thread.CurrentThread.CurrentUICulture.Name,values.ToXmlString(),en,null,null);
+						IAsyncResult ar=licenseServer.BeginDispatch(command,b1,b == null ? null : b.LicenseId,limit == null ? null : limit.LimitId,b == null ? null : b.KeyName,Thread.CurrentThread.CurrentUICulture.Name,values.ToXmlString(),nonce,null,null);
 						WaitHandle[] lw=new WaitHandle[]{ar.AsyncWaitHandle};
 						while (!ar.IsCompleted) {
 							WaitHandle.WaitAny(lw,100,false);
 							if (isAbortRequested) return new ServerResult(false,null,null,false);
 						}
-						b1=lksrv.EndDispatch(ar);
+						b1=licenseServer.EndDispatch(ar);
 					}
 					
-					if (b1 == null || b1.Length==0) ls=false;
+					if (b1 == null || b1.Length==0) success=false;
 					else if (b1[0]==0xff) {
-						VerifyServerResponse(en,b1);
+						VerifyServerResponse(nonce,b1);
 					} else {
 						using(MemoryStream ms=new MemoryStream(b1)) {
-							lthis = new LicenseFile();
-							lthis.LoadFromStream(ms);
+							responseFile = new LicenseFile();
+							responseFile.LoadFromStream(ms);
 						}
-						if (lthis._kind==LicenseFileKind.Default) lthis.Location=b.FileSource.Location;
-						if (lthis.Location==null) {
+						if (responseFile._kind==LicenseFileKind.Default) responseFile.Location=b.FileSource.Location;
+						if (responseFile.Location==null) {
 							if (b.FileSource.Location!=null) {
 								string dir=b.FileSource.Location;
 								if (dir.StartsWith("isolated:")) dir=dir.Substring(9);
-								lthis.Location=Path.Combine(Path.GetDirectoryName(dir),b.LicenseId + ".lic");
+								responseFile.Location=Path.Combine(Path.GetDirectoryName(dir),b.LicenseId + ".lic");
 							} else {
-								lthis.Location=LicenseChecker.GetDefaultLicensePath(b.LicenseId+".lic");
+								responseFile.Location=LicenseChecker.GetDefaultLicensePath(b.LicenseId+".lic");
 							}
 						}
-						ls=lthis.Licenses.Count>0;
-						if (ls) {
+						success=responseFile.Licenses.Count>0;
+						if (success) {
 							// this "hack" allows it to always be a new license
-							if(lthis._values["__NEWLICENSE"]=="true") {
+							if(responseFile._values["__NEWLICENSE"]=="true") {
 								isChanged=true;
-								lthis._values.Remove("__NEWLICENSE");
-							} else if (lthis._identity != b.FileSource._identity || lthis.Licenses[b.LicenseId]==null) {
+								responseFile._values.Remove("__NEWLICENSE");
+							} else if (responseFile._identity != b.FileSource._identity || responseFile.Licenses[b.LicenseId]==null) {
 								isChanged=true;
 							} else {
-								mthis=lthis.Licenses[b.LicenseId];
+								responseLicense=responseFile.Licenses[b.LicenseId];
 								
-								bool isFalse=false;
-								bool isTrue=false;
+								bool hasModifiedMark=false;
+								bool hasLimitMark=false;
 								string key="__MODIFIEDATSERVER."+limit.LimitId;
-								foreach(DictionaryEntry de in mthis.MetaValues) {
-									string mlks_tKey=de.Key as string;
-									if (mlks_tKey!=null && String.Compare(mlks_tKey,0,"__MODIFIEDATSERVER",0,16,true)==0) {
-										isFalse=true;
-										if (String.Compare(key,mlks_tKey,true)!=0) {
+								foreach(DictionaryEntry de in responseLicense.MetaValues) {
+									string metaKey=de.Key as string;
+									if (metaKey!=null && String.Compare(metaKey,0,"__MODIFIEDATSERVER",0,16,true)==0) {
+										hasModifiedMark=true;
+										if (String.Compare(key,metaKey,true)!=0) {
 											isChanged=true;
 											break;
 										} else {
-											isTrue=true;
+											hasLimitMark=true;
 										}
 									}
 								}
-								isChanged|=isFalse && !isTrue;
+								isChanged|=hasModifiedMark && !hasLimitMark;
 							}
-							if(mthis!=null) mthis.MetaValues.RemoveByPrefix("__MODIFIEDATSERVER");
+							if(responseLicense!=null) responseLicense.MetaValues.RemoveByPrefix("__MODIFIEDATSERVER");
 						}
 					}
-					if (!ls) {
-						x1=new SecureLicenseException("E_InvalidResponseFromServer");
+					if (!success) {
+						error=new SecureLicenseException("E_InvalidResponseFromServer");
 					}
 				} catch (ThreadAbortException x2) {
-					ls=false;
+					success=false;
 					throw x2;
 				} catch (System.Web.Services.Protocols.SoapException x2) {
-					ls=false;
+					success=false;
 					throw x2;
 				} catch (WebException x2) {
 					if (LicenseConfig.DeveloperMode) {
-						x1=new SecureLicenseException(x2.ToString(),x2,ErrorSeverity.Normal,new object[0]);
+						error=new SecureLicenseException(x2.ToString(),x2,ErrorSeverity.Normal,new object[0]);
 					} else {
-						x1=new SecureLicenseException(x2.Message,x2,ErrorSeverity.Normal,new object[0]);
+						error=new SecureLicenseException(x2.Message,x2,ErrorSeverity.Normal,new object[0]);
 					}
-					ls=false;
-					throw x1;
+					success=false;
+					throw error;
 				} catch (Exception x2) {
-					x1=x2;
-					ls=false;
+					error=x2;
+					success=false;
 					throw x2;
 				}
 				
 				// attempt to update cached license
 				if (isChanged) {
-					if (lthis!=null) lthis.Save(this,true);
-					ApplyServerLicense(lthis,mthis==null ? null : mthis.LicenseId);
+					if (responseFile!=null) responseFile.Save(this,true);
+					ApplyServerLicense(responseFile,responseLicense==null ? null : responseLicense.LicenseId);
 				}
 
-				if(mthis!=null && mthis.MetaValues["__SUCCESSMESSAGE"]!=null) {
-					mthis.MetaValues.Remove("__SUCCESSMESSAGE");
+				if(responseLicense!=null && responseLicense.MetaValues["__SUCCESSMESSAGE"]!=null) {
+					responseLicense.MetaValues.Remove("__SUCCESSMESSAGE");
 				}
 
-				if (!isChanged && lthis!=null) {
-					foreach(SecureLicense sl in lthis.Licenses) {
+				if (!isChanged && responseFile!=null) {
+					foreach(SecureLicense sl in responseFile.Licenses) {
 						UnlockLicense(sl);
 					}
 				}
-				return new ServerResult(ls,x1,mthis,isChanged);
+				return new ServerResult(success,error,responseLicense,isChanged);
 		}
 			
 		public ValidationResult ApplyServerLicense(LicenseFile file,string licenseId) {
