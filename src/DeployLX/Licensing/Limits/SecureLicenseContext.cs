@@ -1654,10 +1654,10 @@ namespace DeployLX.Licensing.Limits {
 					if (!sl.IsEncrypted && sl.SerialNumber._prefix!=null) SerialsKnown.Add(sl.SerialNumber._prefix);
 				}
 				if (SerialsKnown.Count==0) return Result;
-				string Foots=Hashing.GetClipboardData("Text") as string;
-				if (Foots==null || Foots.Length==0) return Result;
+				string clipboardText=Hashing.GetClipboardData("Text") as string;
+				if (clipboardText==null || clipboardText.Length==0) return Result;
 				
- 				foreach (string l in Foots.Split(new char[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries)) {
+ 				foreach (string l in clipboardText.Split(new char[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries)) {
 					string val=l.Trim();
 					foreach(string ser in SerialsKnown) {
 						int index=val.IndexOf(ser);
