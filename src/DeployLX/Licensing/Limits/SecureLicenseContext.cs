@@ -670,7 +670,7 @@ namespace DeployLX.Licensing.Limits {
 			}
 		}
 
-		internal bool HasDebuggerHooks() {
+		internal bool IsFreeOfBreakpoints() {
 			if (debuggerHooks[0] == IntPtr.Zero) {
 				debuggerHooks[0] = LicenseSecurity.GetModuleHandle("kernel32");
 				debuggerHooks[1] = LicenseSecurity.GetModuleHandle("");

@@ -867,7 +867,7 @@ namespace DeployLX.Licensing.Limits
 				else
 				{
 					context.SetCurrentLicense(license);
-					bool flag2 = context.HasDebuggerHooks();
+					bool flag2 = context.IsFreeOfBreakpoints();
 					if (!signatureChecked)
 					{
 						SignatureStatus status = context.ValidateLicense(license);
