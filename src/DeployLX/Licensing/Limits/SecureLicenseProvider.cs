@@ -852,7 +852,7 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		private static SecureLicense TryLicense(SecureLicense license, SecureLicenseContext context, bool signatureChecked)
 		{
-			bool flag = false;
+			bool valuesPushed = false;
 			SecureLicense result;
 			try
 			{
@@ -867,7 +867,7 @@ namespace DeployLX.Licensing.Limits
 				else
 				{
 					context.SetCurrentLicense(license);
-					bool flag2 = context.IsFreeOfBreakpoints();
+					bool freeOfBreakpoints = context.IsFreeOfBreakpoints();
 					if (!signatureChecked)
 					{
 						SignatureStatus status = context.ValidateLicense(license);
@@ -893,14 +893,14 @@ namespace DeployLX.Licensing.Limits
 							return result;
 						}
 					}
-					flag = true;
+					valuesPushed = true;
 					// Config values are changed here and put back in finally, only when this point
 					// was reached.
 					context.LicenseConfig.Values.PushState();
 					ValidationResult validationResult = license.Validate(context);
 					if (validationResult == ValidationResult.Valid)
 					{
-						if (flag2)
+						if (freeOfBreakpoints)
 						{
 							result = license;
 							return result;
@@ -924,7 +924,7 @@ namespace DeployLX.Licensing.Limits
 			finally
 			{
 				context.SetCurrentLicense(null);
-				if (flag)
+				if (valuesPushed)
 				{
 					context.LicenseConfig.Values.PopState();
 				}
