@@ -337,37 +337,37 @@ namespace DeployLX.Licensing.Limits {
 				this.licensedType = instance.GetType();
 			}
 			if (this.licensedType != null) {
-				LicenseKeyAttribute apcArg=Attribute.GetCustomAttribute(this.licensedType.Assembly, typeof(LicenseKeyAttribute)) as LicenseKeyAttribute;
-				byte[] by;
-				string cb=null;
-				if (apcArg==null) {
+				LicenseKeyAttribute keyAttribute=Attribute.GetCustomAttribute(this.licensedType.Assembly, typeof(LicenseKeyAttribute)) as LicenseKeyAttribute;
+				byte[] keyData;
+				string encodedKey=null;
+				if (keyAttribute==null) {
 					ObfuscationAttribute attrObfuscation=Attribute.GetCustomAttribute(licensedType.Assembly, typeof(ObfuscationAttribute)) as ObfuscationAttribute;
 					if (attrObfuscation!=null) {
-						cb=attrObfuscation.Feature;
+						encodedKey=attrObfuscation.Feature;
 					}
 				} else {
-					cb=apcArg.Key;
+					encodedKey=keyAttribute.Key;
 				}
-				if (cb!=null) {
-					by=Hashing.ComputeSha1(Hashing.DecodeFromAlphabet(cb,"7$,lsj*0mkyL._JV3b{Y;^HO~nSK8W@?[w`9F%RP(!qiC52DA&/4v:p)ZcU-6T|Med§GN=g'hoE}+]zQBft¶ax#rI1X"));
+				if (encodedKey!=null) {
+					keyData=Hashing.ComputeSha1(Hashing.DecodeFromAlphabet(encodedKey,"7$,lsj*0mkyL._JV3b{Y;^HO~nSK8W@?[w`9F%RP(!qiC52DA&/4v:p)ZcU-6T|Med§GN=g'hoE}+]zQBft¶ax#rI1X"));
 				} else {
 					throw new SecureLicenseException("E_MissingPublicKey",null,ErrorSeverity.Critical,new object[]{type.Assembly});								
 				}
 				
 				int index=0;
 				for (;index<keyHeader.Length;index++) {
-					if (by[index]!=keyHeader[index]) {
+					if (keyData[index]!=keyHeader[index]) {
 						return;
 					}
 				}
-				int ver=BitConverter.ToInt32(by,index);
+				int ver=BitConverter.ToInt32(keyData,index);
 				index+=4;
 				Version v=new Version(ver >> 16,ver & 0xffff);
 				if (v!=productVersion) {
 					return;
 				}
 				byte[] key = new byte[128];
-				ReadBytes(by, key, ref index);
+				ReadBytes(keyData, key, ref index);
 				byte[] keyIv;
 				{
 					RijndaelManaged s=new RijndaelManaged();
@@ -379,7 +379,7 @@ namespace DeployLX.Licensing.Limits {
 						Buffer.BlockCopy(key, s.IV.Length, k, 0, k.Length);
 						s.Key = k;
 						k = new byte[32];
-						ReadBytes(by, k, ref index);
+						ReadBytes(keyData, k, ref index);
 						keyIv = s.CreateDecryptor().TransformFinalBlock(k, 0, k.Length);
 					} finally {
 						if (s!=null) {
@@ -390,9 +390,9 @@ namespace DeployLX.Licensing.Limits {
 				byte[] key2 = new byte[32];
 				Buffer.BlockCopy(EmbeddedImages.image12Data,128,key2,0,key2.Length);
 
-				byte[] mod = new byte[BitConverter.ToInt32(by, index)];
+				byte[] mod = new byte[BitConverter.ToInt32(keyData, index)];
 				index+=4;
-				ReadBytes(by, mod, ref index);
+				ReadBytes(keyData, mod, ref index);
 				byte[] exp=null;
 				using (MemoryStream ms=new MemoryStream(EmbeddedImages.image01Data)) {
 					using (Bitmap b=Image.FromStream(ms) as Bitmap) {
@@ -444,7 +444,7 @@ namespace DeployLX.Licensing.Limits {
 				} finally {
 					des.Clear();
 				}
-				Array.Clear(by,0,by.Length);
+				Array.Clear(keyData,0,keyData.Length);
 				Array.Clear(mod,0,mod.Length);
 				Array.Reverse(mod2,0,mod2.Length);
 
