@@ -985,9 +985,9 @@ namespace DeployLX.Licensing.Limits {
 				// After a successful activation, other licenses in the same file that can be
 				// unlocked are deactivated, and this one is marked for re-signing.
 				if (context.ExtraValues["SuccessActivation"] != null && ret == ValidationResult.Valid) {
-					foreach (SecureLicense alic in this.FileSource.Licenses) {
-						if (context.UnlockLicense(alic) && alic != this) {
-							alic.Deactivate(false);
+					foreach (SecureLicense fileLicense in this.FileSource.Licenses) {
+						if (context.UnlockLicense(fileLicense) && fileLicense != this) {
+							fileLicense.Deactivate(false);
 						}
 					}
 					this._needsReSigning = true;
@@ -1040,7 +1040,7 @@ namespace DeployLX.Licensing.Limits {
 		}
 		
 		private ImpersonationScope AdminRequired(SecureLicenseContext context){
-			ImpersonationScope retStruct = new ImpersonationScope();
+			ImpersonationScope scope = new ImpersonationScope();
 			
 			// Optional never checks admin rights. Required checks everywhere, and other modes
 			// check only outside the web.
@@ -1072,14 +1072,14 @@ namespace DeployLX.Licensing.Limits {
 										if (currentPrincipal.IsInRole(WindowsBuiltInRole.Administrator)) {
 											currentIdentity = currentPrincipal.Identity as WindowsIdentity;
 											if (currentIdentity != null) {
-												retStruct.impersonationContext = currentIdentity.Impersonate();
+												scope.impersonationContext = currentIdentity.Impersonate();
 											}
 											this._isCurrentUserAdmin = true;
 										}
 									}
 									// A web request that did not get an administrator to
 									// impersonate is ended with status 401.
-									if (retStruct.impersonationContext == null) {
+									if (scope.impersonationContext == null) {
 										webContext.Response.Status = "401 " +  LicenseLog.GetMessage("E_AdminRequiredFirstRun", new object[0]);
 										webContext.Response.End();
 									}
@@ -1097,12 +1097,12 @@ namespace DeployLX.Licensing.Limits {
 						}
 						else if (!context.IsServiceRequest && !context.HasWarnings) {
 							context.HasWarnings = true;
-							if (!retStruct.IsImpersonating) context.IsSealed = true;
+							if (!scope.IsImpersonating) context.IsSealed = true;
 							this._isCurrentUserAdmin = true;
 						}
 						// Null means no impersonation is in effect. Otherwise the caller receives
 						// the scope holding the impersonation.
-						if (!retStruct.IsImpersonating) {
+						if (!scope.IsImpersonating) {
 							return null;
 						}
 						
@@ -1113,7 +1113,7 @@ namespace DeployLX.Licensing.Limits {
 					}
 				}
 			}
-			return retStruct;
+			return scope;
 		}
 		
 		/// <summary>
