@@ -1119,7 +1119,7 @@ namespace DeployLX.Licensing.Limits {
 			sb.Length=0;
 			sb.Append(rc);
 			
-			SecureLicenseProvider.ProcessorRegistration re=null;
+			SecureLicenseProvider.ProcessorRegistration matchedProcessor=null;
 			if (algorithms!=null && algorithms.Length==1 && algorithms[0]==0 || algorithms.Length==0) algorithms=null;
 			CodeAlgorithm a = CodeAlgorithm.NotSet;
 			string charsUsed = null;
@@ -1127,7 +1127,7 @@ namespace DeployLX.Licensing.Limits {
 				// test all possible values
 				algorithms=(CodeAlgorithm[])Enum.GetValues(typeof(CodeAlgorithm));
 			}
-			SecureLicenseProvider.ProcessorRegistration er=null;
+			SecureLicenseProvider.ProcessorRegistration processor=null;
 			foreach (CodeAlgorithm algorithm in algorithms) {
 				switch (algorithm) {
 				case CodeAlgorithm.Simple:
@@ -1140,8 +1140,8 @@ namespace DeployLX.Licensing.Limits {
 					charsUsed = info._characters;
 					break;
 				default:
-					er = SecureLicenseProvider.GetRegisteredProcessor(this,algorithm);
-					if (er==null) {
+					processor = SecureLicenseProvider.GetRegisteredProcessor(this,algorithm);
+					if (processor==null) {
 						continue;
 					}
 					charsUsed = info._characters;
@@ -1150,7 +1150,7 @@ namespace DeployLX.Licensing.Limits {
 				if (charsUsed==null) charsUsed="U9VWT2FG3Q7RS0AC1DEYMNX6P8HJ4KL5";
 				if(charsUsed.Length>=(int)algorithm && sb[0]==charsUsed[(int)algorithm]) {
 					a=algorithm;
-					re=er;
+					matchedProcessor=processor;
 					break;
 				}
 			}
@@ -1209,8 +1209,8 @@ namespace DeployLX.Licensing.Limits {
 					b1 = DecodeSerialNumber(b,this);
 					break;
 				default:
-					if (re == null) return null;
-					b1 = re.Method.Invoke(re.Processor, new object[]{b, this}) as byte[];
+					if (matchedProcessor == null) return null;
+					b1 = matchedProcessor.Method.Invoke(matchedProcessor.Processor, new object[]{b, this}) as byte[];
 					break;
 				}
 			} catch (Exception ex) {
