@@ -1105,13 +1105,13 @@ namespace DeployLX.Licensing.Limits {
 			}
 			
 			StringBuilder sb = new StringBuilder(code);
-			string hyphen = info._prefix;
-			if(hyphen==null || hyphen.IndexOf('-')==-1) sb.Replace("-","");
-			if(hyphen!=null) {
-				if(String.Compare(hyphen,0,sb.ToString(),0,hyphen.Length,true)!=0)
+			string prefix = info._prefix;
+			if(prefix==null || prefix.IndexOf('-')==-1) sb.Replace("-","");
+			if(prefix!=null) {
+				if(String.Compare(prefix,0,sb.ToString(),0,prefix.Length,true)!=0)
 					return null;
-				sb.Remove(0,hyphen.Length);
-				if(hyphen.IndexOf('-')>-1) sb.Replace("-","");
+				sb.Remove(0,prefix.Length);
+				if(prefix.IndexOf('-')>-1) sb.Replace("-","");
 			}
 			if(sb.Length==0) return null;
 			char[] rc = sb.ToString().ToCharArray();
@@ -1173,9 +1173,9 @@ namespace DeployLX.Licensing.Limits {
 			b=c1;
 
 			// decode the code using the offsets given and the algo defined
-			if(hyphen!=null) {
+			if(prefix!=null) {
 				// custom serial is xor'd with this or any given user_id
-				byte[] kb=Encoding.UTF8.GetBytes(hyphen);
+				byte[] kb=Encoding.UTF8.GetBytes(prefix);
 				for(int i=0,j=0;i<b.Length;i++) {
 					b[i]^=kb[j++];
 					if(j==kb.Length) j=0;
