@@ -334,18 +334,18 @@ namespace DeployLX.Licensing.Limits
         private LicenseLog() {}
 		
 		public static string GetMessage(string name, params object[] args) {
-			return rs.GetString(name, true, args);
+			return logWriter.GetString(name, true, args);
 		}
 		
 		public static void WriteEntry (object src, bool ShowWindow, params object[] args) {
-			rs.Trace(src, true, ShowWindow, args);
+			logWriter.Trace(src, true, ShowWindow, args);
 		}
 		
 		public static void WriteControlEntry(System.Windows.Forms.Control parent, bool create_enabler, params object[] args) {
-			rs.AddErrorControls(parent, true, create_enabler, args);
+			logWriter.AddErrorControls(parent, true, create_enabler, args);
 		}
 
-		static LogWriter rs = new LogWriter("DeployLX.Licensing.v3"); 
+		static LogWriter logWriter = new LogWriter("DeployLX.Licensing.v3"); 
 	}
 	
 	#endregion
