@@ -1230,16 +1230,16 @@ namespace DeployLX.Licensing.Limits {
                 }
                 builder.Append("(");
 
-                var pi = method.GetParameters();
-                for (int j = 0; j < pi.Length; j++)
+                var parameters = method.GetParameters();
+                for (int j = 0; j < parameters.Length; j++)
                 {
                     // Used as the type text when a parameter reports no type.
-                    string unknownType = "<UnknownType>";
-                    if (pi[j].ParameterType != null)
+                    string typeName = "<UnknownType>";
+                    if (parameters[j].ParameterType != null)
                     {
-                        unknownType = pi[j].ParameterType.Name;
+                        typeName = parameters[j].ParameterType.Name;
                     }
-                    builder.Append(((j != 0) ? ", " : "") + unknownType + " " + pi[j].Name);
+                    builder.Append(((j != 0) ? ", " : "") + typeName + " " + parameters[j].Name);
                 }
                 builder.Append(")");
 
