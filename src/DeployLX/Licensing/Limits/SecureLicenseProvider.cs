@@ -1133,11 +1133,11 @@ namespace DeployLX.Licensing.Limits
 			{
 				return;
 			}
-			string str = AssemblyFingerprint.GetFingerprint(type.Assembly);
-			string key = str + type.FullName;
+			string fingerprint = AssemblyFingerprint.GetFingerprint(type.Assembly);
+			string key = fingerprint + type.FullName;
 			// The assembly fingerprint appears twice here, which matches an "AB.*" key only when
 			// the instance and licensed assemblies share a fingerprint.
-			string value = str + str + ".*";
+			string wildcardKey = fingerprint + fingerprint + ".*";
 			string fullName = type.FullName;
 			ArrayList arrayList = new ArrayList();
 			object obj;
@@ -1149,7 +1149,7 @@ namespace DeployLX.Licensing.Limits
 					string text = dictionaryEntry.Key as string;
 					// Matching is by prefix, so a type whose full name starts with another type's
 					// name is removed along with it.
-					if (text.StartsWith(fullName) || text.StartsWith(key) || text.StartsWith(value))
+					if (text.StartsWith(fullName) || text.StartsWith(key) || text.StartsWith(wildcardKey))
 					{
 						arrayList.Add(dictionaryEntry);
 					}
