@@ -584,20 +584,20 @@ namespace DeployLX.Licensing.Limits
 			{
 				return null;
 			}
-			string encodedTypeDescriptorName = null;
+			string instanceFingerprint = null;
 			if (GrantLicense(context, license) != ValidationResult.Valid)
 			{
 				return null;
 			}
-			encodedTypeDescriptorName = ((context.LicensedInstance != null) ? AssemblyFingerprint.GetFingerprint(context.LicensedInstance.GetType().Assembly) : null);
+			instanceFingerprint = ((context.LicensedInstance != null) ? AssemblyFingerprint.GetFingerprint(context.LicensedInstance.GetType().Assembly) : null);
 			string name;
 			if (license.Classes.Contains("*") || license.Classes.Count == 0)
 			{
-				name = encodedTypeDescriptorName + AssemblyFingerprint.GetFingerprint(context.LicensedType.Assembly) + ".*";
+				name = instanceFingerprint + AssemblyFingerprint.GetFingerprint(context.LicensedType.Assembly) + ".*";
 			}
 			else
 			{
-				name = encodedTypeDescriptorName + context.LicensedType.FullName;
+				name = instanceFingerprint + context.LicensedType.FullName;
 			}
 			// Caching happens only when demos are not allowed. A different license already stored
 			// under the key is disposed before it is replaced, and the same instance is never
