@@ -264,18 +264,18 @@ namespace DeployLX.Licensing.Limits
 			try
 			{
 				result = null;
-				ArrayList arrayList = new ArrayList();
+				ArrayList deferredLicenses = new ArrayList();
 				SecureLicenseContext previousContext = null;
 				SecureLicenseContext context = null;
 				CultureInfo cultureInfo = null;
-				IntPtr num = IntPtr.Zero;
+				IntPtr oldRedirection = IntPtr.Zero;
 				try
 				{
 					if (LicenseSecurity.IsWow64 && (int)RuntimeInfo.Current.PackedVersion > 81)
 					{
 						try
 						{
-							LicenseSecurity.Wow64DisableWow64FsRedirection(ref num);
+							LicenseSecurity.Wow64DisableWow64FsRedirection(ref oldRedirection);
 						}
 						catch
 						{
@@ -304,7 +304,7 @@ namespace DeployLX.Licensing.Limits
 						string text = PersistedStorage.GetProperty(LicenseSettings2.TargetServer, Constants.EnterpriseLicenseName);
 						LicenseFile licenseFile = new LicenseFile();
 						licenseFile.LoadXml(text);
-						result = FinalizeLicense(context, FindLicense(context, licenseFile.Licenses, false, arrayList));
+						result = FinalizeLicense(context, FindLicense(context, licenseFile.Licenses, false, deferredLicenses));
 						if (result != null)
 						{
 							SecureLicense result2 = result;
@@ -318,7 +318,7 @@ namespace DeployLX.Licensing.Limits
 						string text2 = PersistedStorage.GetProperty(LicenseSettings2.TargetServer, LicenseSettings2.GetProductTag());
 						LicenseFile licenseFile2 = new LicenseFile();
 						licenseFile2.LoadXml(text2);
-						result = FinalizeLicense(context, FindLicense(context, licenseFile2.Licenses, false, arrayList));
+						result = FinalizeLicense(context, FindLicense(context, licenseFile2.Licenses, false, deferredLicenses));
 						if (result != null)
 						{
 							SecureLicense result3 = result;
@@ -332,7 +332,7 @@ namespace DeployLX.Licensing.Limits
 							LicenseFile licenseFile3 = LoadLicenseFile(type);
 							if (licenseFile3 != null)
 							{
-								result = FinalizeLicense(context, FindLicense(context, licenseFile3.Licenses, false, arrayList));
+								result = FinalizeLicense(context, FindLicense(context, licenseFile3.Licenses, false, deferredLicenses));
 							}
 							else
 							{
@@ -344,12 +344,12 @@ namespace DeployLX.Licensing.Limits
 							context.RaiseError("E_NoLicensesFound", null, ex, ErrorSeverity.Exception, new object[] { LicenseLog.GetMessage("M_CurrentAssembly", new object[0]) });
 						}
 					}
-					// The first passes collect deferred licenses in arrayList. This last pass
+					// The first passes collect deferred licenses in deferredLicenses. This last pass
 					// tries them with trialsLast set, so trial licenses come after every other
 					// candidate.
 					if (result == null)
 					{
-						result = FinalizeLicense(context, FindLicense(context, arrayList, true, null));
+						result = FinalizeLicense(context, FindLicense(context, deferredLicenses, true, null));
 					}
 					if (result != null)
 					{
@@ -426,9 +426,9 @@ namespace DeployLX.Licensing.Limits
 					}
 					finally
 					{
-						if (num != IntPtr.Zero)
+						if (oldRedirection != IntPtr.Zero)
 						{
-							LicenseSecurity.Wow64RevertWow64FsRedirection(num);
+							LicenseSecurity.Wow64RevertWow64FsRedirection(oldRedirection);
 						}
 					}
 				}
