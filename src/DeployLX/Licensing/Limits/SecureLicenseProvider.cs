@@ -498,16 +498,16 @@ namespace DeployLX.Licensing.Limits
 					currentContext = context;
 					SecureLicenseContext.CurrentContext = context;
 					context.IsTopLevel = (HelpRequested != null);
-					Limit[] array = license.Limits.GetLimitsOfType(typeof(ActivationLimit), true);
-					if (array != null)
+					Limit[] activationLimits = license.Limits.GetLimitsOfType(typeof(ActivationLimit), true);
+					if (activationLimits != null)
 					{
-						bool flag = false;
-						for (int num = 0; num < array.Length; num++)
+						bool canDeactivate = false;
+						for (int num = 0; num < activationLimits.Length; num++)
 						{
-							ActivationLimit activationLimit = (ActivationLimit)array[num];
-							flag |= (activationLimit.TakesPartInDeactivation && activationLimit.HasActivationToDeactivate);
+							ActivationLimit activationLimit = (ActivationLimit)activationLimits[num];
+							canDeactivate |= (activationLimit.TakesPartInDeactivation && activationLimit.HasActivationToDeactivate);
 						}
-						if (flag)
+						if (canDeactivate)
 						{
 							context.SetCurrentLicense(license);
 							DeactivationPhase currentDeactivationPhase = DeactivationPhase.CheckPermission;
@@ -517,7 +517,7 @@ namespace DeployLX.Licensing.Limits
 							// committed.
 							for (int num = 0; num < 2; num++)
 							{
-								foreach (ActivationLimit activationLimit2 in array)
+								foreach (ActivationLimit activationLimit2 in activationLimits)
 								{
 									if (activationLimit2.TakesPartInDeactivation && activationLimit2.HasActivationToDeactivate && activationLimit2.Deactivate(context, true, currentDeactivationPhase) != ValidationResult.Valid)
 									{
