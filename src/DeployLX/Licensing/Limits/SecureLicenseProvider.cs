@@ -675,21 +675,21 @@ namespace DeployLX.Licensing.Limits
 				return null;
 			}
 			SecureLicenseCollection secureLicenseCollection = licenses as SecureLicenseCollection;
-			ArrayList arrayList = new ArrayList();
+			ArrayList heldBackTrials = new ArrayList();
 			context.SetCurrentLicense(null);
-			StringCollection stringCollection = context.ExtraValues["TriedLicenseFiles"] as StringCollection;
-			if (stringCollection == null)
+			StringCollection triedFiles = context.ExtraValues["TriedLicenseFiles"] as StringCollection;
+			if (triedFiles == null)
 			{
-				stringCollection = new StringCollection();
-				context.ExtraValues["TriedLicenseFiles"] = stringCollection;
+				triedFiles = new StringCollection();
+				context.ExtraValues["TriedLicenseFiles"] = triedFiles;
 			}
 			if (secureLicenseCollection != null)
 			{
-				if (stringCollection.Contains(secureLicenseCollection._licenseFile.Location))
+				if (triedFiles.Contains(secureLicenseCollection._licenseFile.Location))
 				{
 					return null;
 				}
-				stringCollection.Add(secureLicenseCollection._licenseFile.Location);
+				triedFiles.Add(secureLicenseCollection._licenseFile.Location);
 				context.AddLicenseFile(secureLicenseCollection.LicenseFile);
 				string fileName = secureLicenseCollection.LicenseFile._fileName;
 				if (fileName != null)
@@ -726,11 +726,11 @@ namespace DeployLX.Licensing.Limits
 								fileName
 							});
 							secureLicenseCollection = licenseFile.Licenses;
-							if (stringCollection.Contains(secureLicenseCollection._licenseFile.Location))
+							if (triedFiles.Contains(secureLicenseCollection._licenseFile.Location))
 							{
 								return null;
 							}
-							stringCollection.Add(secureLicenseCollection._licenseFile.Location);
+							triedFiles.Add(secureLicenseCollection._licenseFile.Location);
 						}
 						else
 						{
@@ -803,7 +803,7 @@ namespace DeployLX.Licensing.Limits
 						{
 							if (trialsLast && secureLicense.HasTrialLimit)
 							{
-								arrayList.Add(secureLicense);
+								heldBackTrials.Add(secureLicense);
 								continue;
 							}
 							delayLicenses.Add(secureLicense);
@@ -811,7 +811,7 @@ namespace DeployLX.Licensing.Limits
 						}
 						if (secureLicense.HasTrialLimit && trialsLast && !secureLicense.IsSerialValid)
 						{
-							arrayList.Add(secureLicense);
+							heldBackTrials.Add(secureLicense);
 						}
 						else
 						{
@@ -825,9 +825,9 @@ namespace DeployLX.Licensing.Limits
 				}
 			}
 			// Trials held back above are tried only after every non-trial candidate has failed.
-			if (trialsLast && arrayList.Count > 0)
+			if (trialsLast && heldBackTrials.Count > 0)
 			{
-				foreach (SecureLicense secureLicense3 in arrayList)
+				foreach (SecureLicense secureLicense3 in heldBackTrials)
 				{
 					if (context.IsDeveloperMode)
 					{
@@ -954,12 +954,12 @@ namespace DeployLX.Licensing.Limits
 			}
 			else if (context.activeLicense == null)
 			{
-				ArrayList arrayList = new ArrayList();
+				ArrayList deferredLicenses = new ArrayList();
 				LicenseFile activeFile = context.activeFile;
-				SecureLicense secureLicense = FindLicense(context, activeFile.Licenses, false, arrayList);
+				SecureLicense secureLicense = FindLicense(context, activeFile.Licenses, false, deferredLicenses);
 				if (secureLicense == null)
 				{
-					secureLicense = FindLicense(context, arrayList, true, null);
+					secureLicense = FindLicense(context, deferredLicenses, true, null);
 				}
 				if (secureLicense != null)
 				{
