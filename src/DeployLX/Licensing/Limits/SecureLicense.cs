@@ -921,7 +921,7 @@ namespace DeployLX.Licensing.Limits {
 							foreach (String serialNumber in possibles) {
 								// The current number is skipped unless it is a tag, so a request
 								// for a new serial cannot accept the old one again.
-								if (serialNumber != null && (this._serialNumberInfo.IsTag || serialNumber != this._serialNumberInfo.Number) && this.serialNumberHandler(context, serialNumber) == ValidationResult.Valid) {
+								if (serialNumber != null && (this._serialNumberInfo.IsTag || serialNumber != this._serialNumberInfo.Number) && this.ValidateSerialNumber(context, serialNumber) == ValidationResult.Valid) {
 									foundSerialNumber = serialNumber;
 									success = true;
 									break;
@@ -935,7 +935,7 @@ namespace DeployLX.Licensing.Limits {
 							if (possibles == null && context.LicenseValidator.AssemblyName != null) possibles = DeveloperMode.FindSerialNumbers(context.LicenseValidator.AssemblyName);
 							if (possibles != null) {
 								foreach (string serialNumber in possibles) {
-									if (serialNumber != null && (this._serialNumberInfo.IsTag || serialNumber != this._serialNumberInfo.Number) && this.serialNumberHandler(context, serialNumber) == ValidationResult.Valid) {
+									if (serialNumber != null && (this._serialNumberInfo.IsTag || serialNumber != this._serialNumberInfo.Number) && this.ValidateSerialNumber(context, serialNumber) == ValidationResult.Valid) {
 										foundSerialNumber = serialNumber;
 										success = true;
 										break;
@@ -963,7 +963,7 @@ namespace DeployLX.Licensing.Limits {
 							return context.RaiseError("E_MissingSerialNumber", this, null, ErrorSeverity.Low, new object[0]);
 						}
 						
-						ValidationResult result = this.serialNumberHandler(context, this._serialNumberInfo.Number);
+						ValidationResult result = this.ValidateSerialNumber(context, this._serialNumberInfo.Number);
 						if (result != ValidationResult.Valid) {
 							return result;
 						}
@@ -1005,7 +1005,7 @@ namespace DeployLX.Licensing.Limits {
 			}
 		}
 		
-		private ValidationResult serialNumberHandler(SecureLicenseContext context, string serialNumber) {
+		private ValidationResult ValidateSerialNumber(SecureLicenseContext context, string serialNumber) {
 			// The out parameters overwrite the stored seed and key before the range checks below.
 			// A rejected serial therefore still leaves its parsed seed and key behind.
 			if (!context.TryParseSerialCode(serialNumber, this._serialNumberInfo, out this._serialNumberInfo._seed, out _encryptionKey))  {
@@ -1132,7 +1132,7 @@ namespace DeployLX.Licensing.Limits {
 				byte[] keyDummy;
 				return context.TryParseSerialCode(serialNumber, this._serialNumberInfo, out seedDummy, out keyDummy);
 			}
-			if (this.serialNumberHandler(context, serialNumber) == ValidationResult.Valid) {
+			if (this.ValidateSerialNumber(context, serialNumber) == ValidationResult.Valid) {
 				this._serialNumberInfo.Number = serialNumber;
 				return true;
 			}
