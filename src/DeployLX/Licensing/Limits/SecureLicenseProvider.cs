@@ -1005,20 +1005,20 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		public static LicenseFile LoadLicenseFile(Type type)
 		{
-			string text = "runtime.lic";
+			string resourceName = "runtime.lic";
 			if (LicenseSettings2.IsEnterpriseLicensed())
 			{
-				text = "Enterprise.lic";
+				resourceName = "Enterprise.lic";
 			}
-			PriradorTraceProvider.LogTrace("VLM monitoring: Uses lic file " + text);
-			using (Stream stream = LicenseChecker.OpenLicenseResource(type, text, out _))
+			PriradorTraceProvider.LogTrace("VLM monitoring: Uses lic file " + resourceName);
+			using (Stream stream = LicenseChecker.OpenLicenseResource(type, resourceName, out _))
 			{
 				if (stream != null)
 				{
 					LicenseFile licenseFile = new LicenseFile();
 					licenseFile.LoadFromStream(stream);
 					licenseFile.EndLoading();
-					string text2 = null;
+					string localDataPath = null;
 					ITypeResolutionService typeResolutionService;
 					string pathOfAssembly;
 					if (LicenseManager.CurrentContext != null)
@@ -1029,25 +1029,25 @@ namespace DeployLX.Licensing.Limits
 							pathOfAssembly = typeResolutionService.GetPathOfAssembly(type.Assembly.GetName());
 							if (pathOfAssembly != null)
 							{
-								text2 = Path.Combine(pathOfAssembly, type.Assembly.GetName().Name + ".ldat");
+								localDataPath = Path.Combine(pathOfAssembly, type.Assembly.GetName().Name + ".ldat");
 							}
 						}
 					}
-					if (text2 == null)
+					if (localDataPath == null)
 					{
 						// CodeBase is a URI, so LocalPath turns it into a file system path before
 						// the suffix is added.
-						text2 = new Uri(type.Assembly.CodeBase).LocalPath + ".ldat";
+						localDataPath = new Uri(type.Assembly.CodeBase).LocalPath + ".ldat";
 					}
-					licenseFile.Location = text2;
-					string text3 = LicenseFile.GetAlternatePath(text2);
-					if (File.Exists(text2) || LicenseFile.ExistsInIsolatedStorage(text2) || File.Exists(text3))
+					licenseFile.Location = localDataPath;
+					string alternatePath = LicenseFile.GetAlternatePath(localDataPath);
+					if (File.Exists(localDataPath) || LicenseFile.ExistsInIsolatedStorage(localDataPath) || File.Exists(alternatePath))
 					{
-						LicenseFile licenseFile2 = new LicenseFile(text2, true);
-						licenseFile2.EndLoading();
-						if (licenseFile._saveCounter <= licenseFile2._saveCounter)
+						LicenseFile localDataFile = new LicenseFile(localDataPath, true);
+						localDataFile.EndLoading();
+						if (licenseFile._saveCounter <= localDataFile._saveCounter)
 						{
-							return licenseFile2;
+							return localDataFile;
 						}
 					}
 					return licenseFile;
