@@ -25,7 +25,7 @@ namespace DeployLX.Licensing.Limits {
 		
 		internal static readonly Version[] SupportedVersions = new Version[] { MinimumVersion };
 		public static readonly Version CurrentVersion = MinimumVersion;
-		private static Hashtable _licenses = new Hashtable();
+		private static Hashtable _cacheEntries = new Hashtable();
 		private static readonly byte[] HEADER = new byte[] { 60, 82, 111, 111, 116, 62 };
 		private static Hashtable _versions = new Hashtable();
 		
@@ -635,13 +635,13 @@ namespace DeployLX.Licensing.Limits {
 				if (this._cacheData == null) {
 					// Entries are keyed by LicenseId, so license objects with the same id share
 					// one store.
-					CacheEntry data = SecureLicense._licenses[this._licenseId] as CacheEntry;
+					CacheEntry data = SecureLicense._cacheEntries[this._licenseId] as CacheEntry;
 					if (data == null) {
 						data = new CacheEntry();
-						SecureLicense._licenses[this._licenseId] = data;
+						SecureLicense._cacheEntries[this._licenseId] = data;
 						// Once there are more than 20 entries, entries idle longer than the
 						// timeout are evicted.
-						if (SecureLicense._licenses.Count > 20) {
+						if (SecureLicense._cacheEntries.Count > 20) {
 							// The timeout is 60 minutes, or the web session timeout when that is
 							// longer. If reading the session fails, 60 is kept.
 							int timeout = 60;
@@ -650,10 +650,10 @@ namespace DeployLX.Licensing.Limits {
 							}
 							catch {}
 							ArrayList expired = new ArrayList();
-							foreach (DictionaryEntry entry in SecureLicense._licenses) {
+							foreach (DictionaryEntry entry in SecureLicense._cacheEntries) {
 								if (((CacheEntry)entry.Value).LastAccess.AddMinutes(timeout) < DateTime.UtcNow) expired.Add(entry.Key);
 							}
-							foreach (object o in expired) SecureLicense._licenses.Remove(o);
+							foreach (object o in expired) SecureLicense._cacheEntries.Remove(o);
 						}
 					}
 					this._cacheData = data;
