@@ -1347,7 +1347,7 @@ namespace DeployLX.Licensing.Limits {
 		long cachedTicks=0;
 		public string BuildActivationCode(ActivationLimit limit) {
 			ArgumentGuard.NotNull(limit,"limit");
-			int myType=Hashing.GetTextHash16(limit.License.SerialNumberValue);
+			int serialHash=Hashing.GetTextHash16(limit.License.SerialNumberValue);
 			// cache ticks
 			if (cachedTicks==0) {
 				if (SecureLicenseProvider.CurrentValidationContext != null) {
@@ -1356,14 +1356,14 @@ namespace DeployLX.Licensing.Limits {
 					cachedTicks=this.TestDate.Ticks;
 				}
 			}
-			long myTicks=cachedTicks;
-			int fkType = -1;
-			if (limit.ActiveProfile!=null) fkType=Hashing.GetTextHash16(limit.ActiveProfile._machineProfile);
+			long ticks=cachedTicks;
+			int profileHash = -1;
+			if (limit.ActiveProfile!=null) profileHash=Hashing.GetTextHash16(limit.ActiveProfile._machineProfile);
 			byte[] b = new byte[12];
-			System.Array.Copy(BitConverter.GetBytes(myType),0,b,0,2);
-			System.Array.Copy(BitConverter.GetBytes(fkType),0,b,2,2);
+			System.Array.Copy(BitConverter.GetBytes(serialHash),0,b,0,2);
+			System.Array.Copy(BitConverter.GetBytes(profileHash),0,b,2,2);
 			// this uses 8 bytes to guard against restored clock
-			System.Array.Copy(BitConverter.GetBytes(myTicks),0,b,4,8);
+			System.Array.Copy(BitConverter.GetBytes(ticks),0,b,4,8);
 			Rijndael aes=new RijndaelManaged();
 			try {
 				aes.IV=new byte[16];
