@@ -255,7 +255,7 @@ namespace DeployLX.Licensing.Limits
 			set
 			{
 				this.EnsureWritable();
-				ArgumentGuard.EnsureValue(value, 0, "ContinueDelay");
+				ArgumentGuard.AtLeast(value, 0, "ContinueDelay");
 				if (_continueDelay != value)
 				{
 					_continueDelay = value;

@@ -8,8 +8,7 @@ using System.Security.Permissions;
 namespace DeployLX.Licensing.Limits
 {
 	/// <summary>
-	/// Argument checks, and checks of what this process is allowed to do. The callers know the
-	/// null check and the minimum check under several names; each name does the same.
+	/// Argument checks, and checks of what this process is allowed to do.
 	/// </summary>
 	internal static class ArgumentGuard
 	{
@@ -24,36 +23,6 @@ namespace DeployLX.Licensing.Limits
 				throw new ArgumentNullException(name);
 		}
 
-		public static void Argument(object value, string name)
-		{
-			NotNull(value, name);
-		}
-
-		public static void ArgumentRequired(object value, string name)
-		{
-			NotNull(value, name);
-		}
-
-		public static void AssertNotNull(object value, string name)
-		{
-			NotNull(value, name);
-		}
-
-		public static void CheckArgumentNull(object value, string name)
-		{
-			NotNull(value, name);
-		}
-
-		public static void CheckNull(object value, string name)
-		{
-			NotNull(value, name);
-		}
-
-		public static void VerifyNotNull(object value, string name)
-		{
-			NotNull(value, name);
-		}
-
 		#endregion
 
 		#region Minimum checks
@@ -61,20 +30,10 @@ namespace DeployLX.Licensing.Limits
 		/// <summary>
 		/// Throws ArgumentOutOfRangeException naming the argument when value is below minimum.
 		/// </summary>
-		public static void EnsureValue(int value, int minimum, string name)
+		public static void AtLeast(int value, int minimum, string name)
 		{
 			if (value < minimum)
 				throw new ArgumentOutOfRangeException(name, value, null);
-		}
-
-		public static void EnsureNonNegative(int value, int minimum, string name)
-		{
-			EnsureValue(value, minimum, name);
-		}
-
-		public static void ValidateProperty(int value, int minimum, string name)
-		{
-			EnsureValue(value, minimum, name);
 		}
 
 		#endregion

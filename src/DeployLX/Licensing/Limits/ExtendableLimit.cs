@@ -360,7 +360,7 @@ namespace DeployLX.Licensing.Limits
 
 		public virtual bool TryExtendWithCode(SecureLicenseContext context, string serialNumber, int cryptIndex)
 		{
-			ArgumentGuard.ArgumentRequired(serialNumber, "serialNumber");
+			ArgumentGuard.NotNull(serialNumber, "serialNumber");
 			if (!ArgumentGuard.IsRegistered())
 			{
 				return false;

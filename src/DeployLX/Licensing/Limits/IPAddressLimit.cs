@@ -310,8 +310,8 @@ namespace DeployLX.Licensing.Limits
 		/// <param name="last">IP address that is the last address in the range.</param>
 		public IPRange(System.Net.IPAddress first, System.Net.IPAddress last)
 		{
-			ArgumentGuard.ArgumentRequired(first, "first");
-			ArgumentGuard.ArgumentRequired(last, "last");
+			ArgumentGuard.NotNull(first, "first");
+			ArgumentGuard.NotNull(last, "last");
 			if (first.AddressFamily != last.AddressFamily)
 			{
 				throw new SecureLicenseException("E_IPMustBeSameFamily");

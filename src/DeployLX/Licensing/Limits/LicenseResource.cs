@@ -241,7 +241,7 @@ namespace DeployLX.Licensing.Limits
 
 		public void WriteXml(XmlWriter writer, LicenseXml flags)
 		{
-			ArgumentGuard.CheckNull(writer, "writer");
+			ArgumentGuard.NotNull(writer, "writer");
 
 			writer.WriteStartElement("Resource");
 
@@ -318,7 +318,7 @@ namespace DeployLX.Licensing.Limits
 
 		public void ReadXml(XmlReader reader)
 		{
-			ArgumentGuard.CheckNull(reader, "reader");
+			ArgumentGuard.NotNull(reader, "reader");
 
 			CheckReadOnly();
 

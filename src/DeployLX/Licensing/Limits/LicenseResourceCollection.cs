@@ -105,7 +105,7 @@ namespace DeployLX.Licensing.Limits
 		}
 
 		public void LoadFromXml(XmlReader reader) {
-			ArgumentGuard.Argument(reader, "reader");
+			ArgumentGuard.NotNull(reader, "reader");
 			// Loading replaces and never merges; when the root is not Resources, the collection is
 			// left empty.
 			if(Count > 0)
@@ -138,7 +138,7 @@ namespace DeployLX.Licensing.Limits
 		}
 
 		public void SaveToXml(XmlWriter writer, LicenseXml secureContext) {
-			ArgumentGuard.Argument(writer, "writer");
+			ArgumentGuard.NotNull(writer, "writer");
 			// Nothing is written when empty, which LoadFromXml reads back as an empty collection.
 			if(Count == 0)
 				return;

@@ -200,7 +200,7 @@ namespace DeployLX.Licensing.Limits
 
         public void RemoveByPrefix(string prefix)
         {
-            ArgumentGuard.VerifyNotNull(prefix, "prefix");
+            ArgumentGuard.NotNull(prefix, "prefix");
             ArrayList remove = new ArrayList();
             // Matching keys are gathered first because removing while enumerating Keys would
             // invalidate the enumeration. The prefix match ignores case.
@@ -228,11 +228,11 @@ namespace DeployLX.Licensing.Limits
 
         public void WriteXml(XmlWriter writer, string nodeName)
         {
-            ArgumentGuard.VerifyNotNull(writer, "writer");
+            ArgumentGuard.NotNull(writer, "writer");
             if (Count == 0) return;
             // An empty dictionary writes nothing at all, not even the container element, and
             // ReadXml on such output leaves the dictionary empty.
-            ArgumentGuard.VerifyNotNull(writer, "writer");
+            ArgumentGuard.NotNull(writer, "writer");
             if (nodeName == null) nodeName = "Values";
             writer.WriteStartElement(nodeName);
             string[] keys = new string[Keys.Count];
@@ -252,7 +252,7 @@ namespace DeployLX.Licensing.Limits
 
         public void ReadXml(XmlReader reader)
         {
-            ArgumentGuard.VerifyNotNull(reader, "reader");
+            ArgumentGuard.NotNull(reader, "reader");
             // Clearing goes through the public Clear, so it throws when read-only and raises
             // Removed for each old entry.
             if (Count > 0)

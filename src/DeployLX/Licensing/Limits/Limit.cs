@@ -303,13 +303,13 @@ namespace DeployLX.Licensing.Limits
 		/// <returns>A <see cref="ValidationResult" /> value indicating if <see cref="Limit" /> is valid.</returns>
 		public virtual ValidationResult Validate(SecureLicenseContext context)
 		{
-			ArgumentGuard.CheckArgumentNull(context, "context");
+			ArgumentGuard.NotNull(context, "context");
 			return this.ValidateChildLimits(context);
 		}
 
 		private ValidationResult ValidateChildLimits(SecureLicenseContext context)
 		{
-			ArgumentGuard.CheckArgumentNull(context, "context");
+			ArgumentGuard.NotNull(context, "context");
 			// Stops at the first child that is not Valid and returns its result. Later children
 			// are not validated, so their order matters.
 			if (this.HasLimits)
@@ -327,7 +327,7 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		public virtual ValidationResult Granted(SecureLicenseContext context)
 		{
-			ArgumentGuard.CheckArgumentNull(context, "context");
+			ArgumentGuard.NotNull(context, "context");
 			return this.GrantedChildLimits(context);
 		}
 
@@ -359,7 +359,7 @@ namespace DeployLX.Licensing.Limits
 
 		internal bool WriteXml(XmlWriter writer, LicenseXml signing)
 		{
-			ArgumentGuard.CheckArgumentNull(writer, "writer");
+			ArgumentGuard.NotNull(writer, "writer");
 			writer.WriteStartElement("Limit");
 			writer.WriteAttributeString("type", this.GetLimitName());
 			// "netType" is written only when the type name cannot be rebuilt from "type": either
@@ -390,7 +390,7 @@ namespace DeployLX.Licensing.Limits
 
 		internal bool ReadXml(XmlReader reader)
 		{
-			ArgumentGuard.CheckArgumentNull(reader, "reader");
+			ArgumentGuard.NotNull(reader, "reader");
 			reader.MoveToContent();
 			if (reader.Name != "Limit")
 				return false;
@@ -578,7 +578,7 @@ namespace DeployLX.Licensing.Limits
 		[ReflectionPermission(SecurityAction.Demand)]
 		public static Limit CreateLimit(string name)
 		{
-			ArgumentGuard.CheckArgumentNull(name, "name");
+			ArgumentGuard.NotNull(name, "name");
 			Limit limit = null;
 			// Built-in names map straight to types with no reflection. Other names are resolved in
 			// the default case.

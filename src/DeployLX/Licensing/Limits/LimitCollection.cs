@@ -295,7 +295,7 @@ namespace DeployLX.Licensing.Limits
         /// </summary>
         public int IndexOf(Limit targetLimit)
         {
-            ArgumentGuard.CheckArgumentNull(targetLimit, "limit");
+            ArgumentGuard.NotNull(targetLimit, "limit");
             int count = 0;
             return DoIndexOf(targetLimit, this, ref count);
         }

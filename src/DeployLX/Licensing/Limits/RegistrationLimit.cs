@@ -68,7 +68,7 @@ namespace DeployLX.Licensing.Limits
 			set
 			{
 				EnsureWritable();
-				ArgumentValidator.AtLeast(value, 0, "ReminderPeriod");
+				ArgumentGuard.AtLeast(value, 0, "ReminderPeriod");
 				if (_reminderPeriod != value)
 				{
 					_reminderPeriod = value;
@@ -675,8 +675,8 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		public SecureLicense FindMatchingLicense(SecureLicenseContext c, string serialNumber)
 		{
-			ArgumentValidator.NotNull(c, "context");
-			ArgumentValidator.NotNull(serialNumber, "serialNumber");
+			ArgumentGuard.NotNull(c, "context");
+			ArgumentGuard.NotNull(serialNumber, "serialNumber");
 
 			bool moreLicenses = false;
 			int keyID;
@@ -702,8 +702,8 @@ namespace DeployLX.Licensing.Limits
 
 		public UpgradeLimit FindUpgradeLimit(SecureLicenseContext context, SecureLicense license, string oldSerialNumber)
 		{
-			ArgumentValidator.NotNull(context, "context");
-			ArgumentValidator.NotNull(license, "license");
+			ArgumentGuard.NotNull(context, "context");
+			ArgumentGuard.NotNull(license, "license");
 
 			// A null old serial number means no upgrade was requested, so null is returned without
 			// raising any message.

@@ -1168,7 +1168,7 @@ namespace DeployLX.Licensing.Limits {
 		}
 		
 		internal void LoadFromXml(XmlReader reader, byte[] key) {
-			ArgumentGuard.AssertNotNull(reader, "reader");
+			ArgumentGuard.NotNull(reader, "reader");
 			this.EnsureWritable();
 			try {
 				reader.MoveToContent();
@@ -1415,7 +1415,7 @@ namespace DeployLX.Licensing.Limits {
 		/// Writes this license to an XmlWriter.
 		/// </summary>
 		public bool WriteXml(XmlWriter writer, LicenseXml style, byte[] key) {
-			ArgumentGuard.AssertNotNull(writer, "writer");
+			ArgumentGuard.NotNull(writer, "writer");
 			if (style != LicenseXml.Source && this._tagsEncrypted && key != null) {
 				this.Decrypt(key);
 			}

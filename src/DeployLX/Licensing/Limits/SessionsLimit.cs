@@ -31,7 +31,7 @@ namespace DeployLX.Licensing.Limits
 			set
 			{
 				EnsureWritable();
-				ArgumentGuard.EnsureValue(value, 0, "Allowed");
+				ArgumentGuard.AtLeast(value, 0, "Allowed");
 				if (_allowed != value)
 				{
 					_allowed = value;
@@ -50,7 +50,7 @@ namespace DeployLX.Licensing.Limits
 			set
 			{
 				EnsureWritable();
-				ArgumentGuard.EnsureValue(value, 0, "Timeout");
+				ArgumentGuard.AtLeast(value, 0, "Timeout");
 				if (_timeout != value)
 				{
 					_timeout = value;

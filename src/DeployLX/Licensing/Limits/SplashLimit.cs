@@ -87,7 +87,7 @@ namespace DeployLX.Licensing.Limits
 			set
 			{
 				EnsureWritable();
-				ArgumentGuard.EnsureNonNegative(value, 0, "ContinueDelay");
+				ArgumentGuard.AtLeast(value, 0, "ContinueDelay");
 				if (_continueDelay != value)
 				{
 					_continueDelay = value;

@@ -61,7 +61,7 @@ namespace DeployLX.Licensing.Limits
 		{
 		// An empty list writes nothing, not even the wrapping list element.
 		if (Count == 0) return;
-		ArgumentGuard.AssertNotNull(writer, "writer");
+		ArgumentGuard.NotNull(writer, "writer");
 
 		if (nodeName == null) nodeName = "Item";
 		if (valueName == null) valueName = "value";
@@ -85,7 +85,7 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		public bool ReadXml(XmlReader reader, string listName, string nodeName, string valueName, bool clearFirst)
 		{
-		ArgumentGuard.AssertNotNull(reader, "reader");
+		ArgumentGuard.NotNull(reader, "reader");
 
 		if (nodeName == null) nodeName = "Item";
 		if (valueName == null) valueName = "value";

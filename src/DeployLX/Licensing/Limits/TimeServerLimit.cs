@@ -24,7 +24,7 @@ namespace DeployLX.Licensing.Limits
 			set
 			{
 				EnsureWritable();
-				ArgumentGuard.ValidateProperty(value, 5, "AllowedDifference");
+				ArgumentGuard.AtLeast(value, 5, "AllowedDifference");
 				if (_allowedDifference != value)
 				{
 					_allowedDifference = value;

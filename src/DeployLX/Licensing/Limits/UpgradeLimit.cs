@@ -56,7 +56,7 @@ namespace DeployLX.Licensing.Limits
 		/// </summary>
 		public bool RecognizeSerialNumberRequest(SecureLicenseContext context, string serialNumber)
 		{
-			ArgumentGuard.CheckArgumentNull(context, "context");
+			ArgumentGuard.NotNull(context, "context");
 			int seed;
 			byte[] data;
 			if (serialNumber != null && context.TryParseSerialCode(serialNumber, this.SerialNumberInfo, out seed, out data))
