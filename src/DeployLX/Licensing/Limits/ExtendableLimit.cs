@@ -218,7 +218,7 @@ namespace DeployLX.Licensing.Limits
 				if (this._purchaseUrl != value)
 				{
 					// Called to check the value before it is stored; its result is not kept.
-					Hashing.GetUri(value, true);
+					Hashing.CheckAbsoluteUri(value, true);
 					this._purchaseUrl = value;
 					this.RaisePropertyChanged("PurchaseUrl");
 				}

@@ -203,22 +203,7 @@ namespace DeployLX.Licensing.Limits
 		/// text pass and give null; anything else that is not an absolute URI throws
 		/// UriFormatException.
 		/// </summary>
-		public static Uri CheckUnecapedAbsoluteUri(string value, bool allowEmpty)
-		{
-			return CheckUri(value, allowEmpty, UriKind.Absolute);
-		}
-
-		public static Uri GetUri(string value, bool allowEmpty)
-		{
-			return CheckUri(value, allowEmpty, UriKind.Absolute);
-		}
-
-		public static Uri ParseUri(string value, bool allowEmpty)
-		{
-			return CheckUri(value, allowEmpty, UriKind.Absolute);
-		}
-
-		public static Uri ValidateAddress(string value, bool allowEmpty)
+		public static Uri CheckAbsoluteUri(string value, bool allowEmpty)
 		{
 			return CheckUri(value, allowEmpty, UriKind.Absolute);
 		}
@@ -227,11 +212,6 @@ namespace DeployLX.Licensing.Limits
 		/// Checks the address of a resource, which may also be relative (a resource name).
 		/// </summary>
 		public static Uri CheckResourceUri(string value, bool allowEmpty)
-		{
-			return CheckUri(value, allowEmpty, UriKind.RelativeOrAbsolute);
-		}
-
-		public static Uri EnsureValidBundleName(string value, bool allowEmpty)
 		{
 			return CheckUri(value, allowEmpty, UriKind.RelativeOrAbsolute);
 		}

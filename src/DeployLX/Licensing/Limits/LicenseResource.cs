@@ -224,7 +224,7 @@ namespace DeployLX.Licensing.Limits
 				if (_address != value)
 				{
 					// Runs before the assignment, so if it throws the previous address is kept.
-					Hashing.ParseUri(value, true);
+					Hashing.CheckAbsoluteUri(value, true);
 					_address = value;
 					OnChanged(new ComponentChangedArgs("Address", this));
                 }

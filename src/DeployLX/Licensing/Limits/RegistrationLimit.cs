@@ -90,7 +90,7 @@ namespace DeployLX.Licensing.Limits
 				EnsureWritable();
 				if (_followUpUrl != value)
 				{
-					ResourceValidator.Validate(value, true);
+					Hashing.CheckResourceUri(value, true);
 					_followUpUrl = value;
 					RaisePropertyChanged("FollowUpUrl");
 				}
@@ -105,7 +105,7 @@ namespace DeployLX.Licensing.Limits
 				EnsureWritable();
 				if (_privacyPolicyAddress != value)
 				{
-					ResourceValidator.Validate(value, true);
+					Hashing.CheckResourceUri(value, true);
 					_privacyPolicyAddress = value;
 					RaisePropertyChanged("PrivacyPolicyAddress");
 				}
@@ -120,7 +120,7 @@ namespace DeployLX.Licensing.Limits
 				EnsureWritable();
 				if (_purchaseUrl != value)
 				{
-					ResourceValidator.Validate(value, true);
+					Hashing.CheckResourceUri(value, true);
 					_purchaseUrl = value;
 					RaisePropertyChanged("PurchaseUrl");
 				}
@@ -169,7 +169,7 @@ namespace DeployLX.Licensing.Limits
 				EnsureWritable();
 				if (_logoResource != value)
 				{
-					ResourceValidator.Validate(value, true);
+					Hashing.CheckResourceUri(value, true);
 					_logoResource = value;
 					RaisePropertyChanged("LogoResource");
 				}

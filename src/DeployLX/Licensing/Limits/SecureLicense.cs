@@ -459,7 +459,7 @@ namespace DeployLX.Licensing.Limits {
 			set {
 				this.EnsureWritable();
 				if (_eulaAddress != value) {
-					Hashing.ValidateAddress(value, true);
+					Hashing.CheckAbsoluteUri(value, true);
 					_eulaAddress = value;
 					this.OnChanged("EulaAddress");
 				}

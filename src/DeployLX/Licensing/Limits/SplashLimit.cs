@@ -70,7 +70,7 @@ namespace DeployLX.Licensing.Limits
 				{
 					// The name is validated before assignment so an invalid value leaves the old
 					// one in place.
-					Hashing.EnsureValidBundleName(value, true);
+					Hashing.CheckResourceUri(value, true);
 					_splashResource = value;
 					RaisePropertyChanged("SplashResource");
 				}

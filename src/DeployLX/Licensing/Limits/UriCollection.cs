@@ -39,7 +39,7 @@ namespace DeployLX.Licensing.Limits
 		protected override void OnChanging(CollectionChangeArgs e) 
 		{
 			string uri = e.Element as string;
-			Hashing.CheckUnecapedAbsoluteUri(uri, true);
+			Hashing.CheckAbsoluteUri(uri, true);
 			base.OnChanging (e);
 		}
 
@@ -127,7 +127,7 @@ namespace DeployLX.Licensing.Limits
 			foreach (string s in list) 
 			{
 				url = s.Trim();
-				Hashing.CheckUnecapedAbsoluteUri(url, true);
+				Hashing.CheckAbsoluteUri(url, true);
 				if (url.Length > 0) 
 					urls.AddUri(url);
 			}
