@@ -322,12 +322,12 @@ namespace DeployLX.Licensing.Limits
 			// Read Limit Properties
 			string s = reader.GetAttribute("allowedFailures" );
 			if (s != null) 
-				this._allowedFailures = LicenseChecker.ToInt32(s);
+				this._allowedFailures = LicenseChecker.ParseInt32(s);
 			else 
 				this._allowedFailures = 0;
 			s = reader.GetAttribute("serverRetries" );
 			if (s != null) 
-				this._serverRetries = LicenseChecker.ToInt32(s);
+				this._serverRetries = LicenseChecker.ParseInt32(s);
 			else 
 				this._serverRetries = 0;
 			// Only the exact text "true" makes the limit periodic.
@@ -336,7 +336,7 @@ namespace DeployLX.Licensing.Limits
 			{
 				s = reader.GetAttribute("cachePeriodLength" );
 				if (s != null) 
-					this._cachePeriodLength = LicenseChecker.ToInt32(s);
+					this._cachePeriodLength = LicenseChecker.ParseInt32(s);
 				else 
 					this._cachePeriodLength = 24;
 				s = reader.GetAttribute("cachePeriodExpires" );

@@ -76,9 +76,9 @@ namespace DeployLX.Licensing.Limits
 							continue;
 							
 						if (this.m_iMajor == -1)
-							this.m_iMajor = LicenseChecker.ParseInt(sPart);
+							this.m_iMajor = LicenseChecker.ParseInt32(sPart);
 						else if (this.m_iMinor == -1)
-							this.m_iMinor = LicenseChecker.ParseInt(sPart);
+							this.m_iMinor = LicenseChecker.ParseInt32(sPart);
 						else if (sPart.Length > 0 && (sPart[0] == 'R' || sPart[0] == 'r')) {
 							// A bare "R" takes its revision from the next non-empty token, so "2.0
 							// R 3" and "2.0 R3" both set revision 3.
@@ -90,16 +90,16 @@ namespace DeployLX.Licensing.Limits
 										break;
 								}
 								if (sPart.Length > 0)
-									this.m_iRevision = LicenseChecker.ParseInt(sPart);
+									this.m_iRevision = LicenseChecker.ParseInt32(sPart);
 							} else 
-								this.m_iRevision = LicenseChecker.ParseInt(sPart.Substring(1));
+								this.m_iRevision = LicenseChecker.ParseInt32(sPart.Substring(1));
 						}
 						else if (this.m_iBuild == -1) {
-							this.m_iBuild = LicenseChecker.ParseInt(sPart);
+							this.m_iBuild = LicenseChecker.ParseInt32(sPart);
 							this.m_sBuildName = BuildNameFromBuild(this.m_iBuild);
 						}
 						else if (m_iRevision == -1)
-							m_iRevision = LicenseChecker.ParseInt(sPart);
+							m_iRevision = LicenseChecker.ParseInt32(sPart);
 						else  {
 							// Tokens after the revision are joined with single spaces into the
 							// extra text, so "beta 2" is kept as one value.

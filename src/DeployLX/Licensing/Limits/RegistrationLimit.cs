@@ -434,7 +434,7 @@ namespace DeployLX.Licensing.Limits
 			string att = reader.GetAttribute("serverRetries");
 			if (att != null)
 			{
-				_serverRetries = ValueFormatter.ParseInt(att);
+				_serverRetries = LicenseChecker.ParseInt32(att);
 			}
 			else
 			{
@@ -451,7 +451,7 @@ namespace DeployLX.Licensing.Limits
 			att = reader.GetAttribute("reminderPeriod");
 			if (att != null)
 			{
-				_reminderPeriod = ValueFormatter.ParseInt(att);
+				_reminderPeriod = LicenseChecker.ParseInt32(att);
 			}
 			else
 			{
@@ -511,7 +511,7 @@ namespace DeployLX.Licensing.Limits
 							string customType = reader.GetAttribute("customType");
 							// The numeric type attribute is cast to LicenseFeatureLevel without
 							// checking that it is a defined value.
-							_customFields.AddField(new CustomRegistrationField(fieldName, displayName, (LicenseFeatureLevel)ValueFormatter.ParseInt(att), customType));
+							_customFields.AddField(new CustomRegistrationField(fieldName, displayName, (LicenseFeatureLevel)LicenseChecker.ParseInt32(att), customType));
 							reader.Read();
 							continue;
 

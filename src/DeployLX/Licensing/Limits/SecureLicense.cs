@@ -1310,11 +1310,11 @@ namespace DeployLX.Licensing.Limits {
 							this._eulaAddress = LicenseChecker.NullIfEmpty(reader.GetAttribute("eulaAddress"));
 							this._type = reader.GetAttribute("type");
 							temp = reader.GetAttribute("requireAdmin");
-							if (temp != null) this._reqdAdminOnFirstRun = (LicenseAdminMode)LicenseChecker.ParseInt(temp);
+							if (temp != null) this._reqdAdminOnFirstRun = (LicenseAdminMode)LicenseChecker.ParseInt32(temp);
 							this._allowAuthenticatedWeb = reader.GetAttribute("demandCredentials") != "false";
 							this._disallowImpersonationForWeb = reader.GetAttribute("disallowImpersonation") != "false";
 							temp = reader.GetAttribute("secureStorageRequirement");
-							if (temp != null) this._secureStorageRequirement = (SecureStorageRequirement)LicenseChecker.ParseInt(temp);
+							if (temp != null) this._secureStorageRequirement = (SecureStorageRequirement)LicenseChecker.ParseInt32(temp);
 							this._canUnlock = reader.GetAttribute("canUnlock") == "true";
 							this._isTemplate = reader.GetAttribute("isTemplate") == "true";
 							this._hardFailureIfFormShown = reader.GetAttribute("hardFailureIfFormShown") != "false";

@@ -195,7 +195,7 @@ namespace DeployLX.Licensing.Limits
 
 			string value = reader.GetAttribute("timeLimitType");
 			if (value == null) return false;
-			_timeLimitType = (LicenseTerm)LicenseChecker.FormatInt(value);
+			_timeLimitType = (LicenseTerm)LicenseChecker.ParseInt32(value);
 
 			if (reader.IsEmptyElement)
 			{
@@ -220,7 +220,7 @@ namespace DeployLX.Licensing.Limits
 							reader.Skip(); continue;
 					}
 
-					Servers.AddUri(LicenseChecker.FormatString(value));
+					Servers.AddUri(LicenseChecker.URLDecode(value));
 					reader.Read();
 				}
 				else
@@ -241,7 +241,7 @@ namespace DeployLX.Licensing.Limits
 			foreach (string address in (IEnumerable)Servers)
 			{
 				writer.WriteStartElement("Server");
-				writer.WriteAttributeString("address", LicenseChecker.UnformatString(address));
+				writer.WriteAttributeString("address", LicenseChecker.URLEncode(address));
 				writer.WriteEndElement();
 			}
 

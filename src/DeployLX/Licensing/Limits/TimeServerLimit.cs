@@ -192,7 +192,7 @@ namespace DeployLX.Licensing.Limits
 			foreach (string address in (IEnumerable)_addresses)
 			{
 				writer.WriteStartElement("Server");
-				writer.WriteAttributeString("address", LicenseChecker.UnformatString(address));
+				writer.WriteAttributeString("address", LicenseChecker.URLEncode(address));
 				writer.WriteEndElement();
 			}
 
@@ -204,7 +204,7 @@ namespace DeployLX.Licensing.Limits
 			_addresses.Clear();
 			string value = reader.GetAttribute("allowedDifference");
 			if (value != null)
-				_allowedDifference = LicenseChecker.FormatInt(value);
+				_allowedDifference = LicenseChecker.ParseInt32(value);
 			else
 				_allowedDifference = 1200;
 
@@ -231,7 +231,7 @@ namespace DeployLX.Licensing.Limits
 							reader.Skip(); continue;
 					}
 
-					_addresses.Add(LicenseChecker.FormatString(value));
+					_addresses.Add(LicenseChecker.URLDecode(value));
 					reader.Read();
 				}
 				else

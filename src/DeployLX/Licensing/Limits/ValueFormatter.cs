@@ -11,11 +11,6 @@ namespace DeployLX.Licensing.Limits
 	/// </summary>
 	internal static class ValueFormatter
 	{
-		public static int ParseInt(string s)
-		{
-			return LicenseChecker.ParseInt32(s);
-		}
-
 		public static string DateTimeToXml(DateTime d)
 		{
 			return XmlConvert.ToString(d, XmlDateTimeSerializationMode.RoundtripKind);
